@@ -1,0 +1,12 @@
+using TORDEVAN;
+
+namespace dxsecsgem
+{
+    public class TORDEVANSecsConfigTaskJson : DriverConfigTaskJson
+    {
+        public TORDEVANSecsConfigTaskJson()
+        {
+            id = "secs01";
+        }
+    }
+}

@@ -1,0 +1,3 @@
+using dxmemobus;
+
+await TORDEVAN.Common.CreateHostBuilder<MemobusMaster>(args).Build().RunAsync();
