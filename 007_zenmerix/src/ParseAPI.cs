@@ -216,7 +216,7 @@ namespace TORDEVAN
         /// </summary>
         /// <param name="date"></param>
         /// <returns></returns>
-        public static long ToEpochMicrosecond(DateTime date)
+        public static long ToEpochMicrosecond(this DateTime date)
         {
             return (long)(date.ToUniversalTime() - DateTime.UnixEpoch).TotalMicroseconds;
         }
@@ -246,7 +246,7 @@ namespace TORDEVAN
             return ToDateTime(input, format, out var date) && date < DateTime.UtcNow.Date;
         }
 
-        public static DateTime ToUtc(DateTime input)
+        public static DateTime ToUtc(this DateTime input)
         {
             if (input.Kind != DateTimeKind.Unspecified)
             {

@@ -51,8 +51,8 @@ namespace Licensing
 
             if (allowedIds != null && allowedIds.Any() && entries != null && entries.Any())
             {
-                entries.Where(entry => allowedIds.Contains(entry.Id)).ToList()
-                    .ForEach(entry => entry.Active = true);
+                entries.Where(entry => allowedIds.Contains(entry.PartA)).ToList()
+                    .ForEach(entry => entry.Completed = true);
             }
             return entries;
         }

@@ -16,7 +16,9 @@ namespace TORDEVAN
 		Disconnecting,
 		Disconnected,
 		ReadError,
-		WriteError
+		WriteError,
+		Normal,
+		Offline
 	}
 
 	public enum StatusType
@@ -65,5 +67,9 @@ namespace TORDEVAN
 		/// The status represents a migration message.
 		/// </summary>
 		Migration = 1 << 8,
+
+		Error = Failed,
+		ERROR = Failed,
+		TASK_WARNING = Warning,
 	}
 }

@@ -17,9 +17,10 @@ namespace TORDEVAN
 		Disconnected = -1,
 		Connecting = -2,
 		FailedToConnect = 0,
+		None = -3,
 	}
 
-	public enum Command { Idle = -1, Stop = 0, Restart = 1 }
+	public enum Command { Idle = -1, Stop = 0, Restart = 1, Exit = 2 }
 
 	public enum LicenseType
 	{
@@ -36,6 +37,7 @@ namespace TORDEVAN
 		InstallService = 2,
 		UninstallService = 3,
 		InstallStartService = 4,
+		standalone = 5,
 	}
 
 	public enum ServiceCredential
@@ -51,7 +53,18 @@ namespace TORDEVAN
 		None = 0,
 		Value = 1,
 		Timestamp = 2,
-		Any = 4
+		Any = 4,
+		AutoOnInit = 8,
+		Both = Value | Timestamp,
+		OnChange = Value | Timestamp,
+		ONCHANGE = OnChange,
+		TagEvent = Value | Timestamp,
+		All = Value | Timestamp | Any,
+		PassThrough = Any,
+		DoNothing = None,
+		PreserveOldValueIfTheSame = Value,
+		SubscribeToPublishForcedPeriodical = Any,
+		TAG_OUT = Any,
 	}
 
 	public enum CompareEnum

@@ -52,6 +52,8 @@ namespace TORDEVAN
             return true;
         }
 
+        public MqttConnector GetConnector() => connectors?.FirstOrDefault();
+
         /// <summary>
         /// Status is receiving data, this can happen from engine or monitor modules
         /// </summary>

@@ -389,6 +389,7 @@ namespace TORDEVAN
                         }
                     }
 
+                    SeedDataStore();
                     PublishStatus(stoppingToken);
 
                     FlushStateOninit();
@@ -1576,6 +1577,10 @@ namespace TORDEVAN
         //  Per-module hook, fired on every status event, also during shutdown.
         //  Default: no-op.
         protected virtual void NotifyStatusToTriggers(TagData data)
+        {
+        }
+
+        protected virtual void SeedDataStore()
         {
         }
 

@@ -257,7 +257,7 @@ namespace TORDEVAN
             }
             return roles;
         }
-        public string Read(string query, string role = "", string topic = "", bool clear = false, HashSet<string> assignedTaskIds = null)
+        public string Read(string query = "", string role = "", string topic = "", bool clear = false, HashSet<string> assignedTaskIds = null)
         {
             Dictionary<string, dynamic> dict = new Dictionary<string, dynamic>();
             if (string.IsNullOrWhiteSpace(role)) role = "NoRole";

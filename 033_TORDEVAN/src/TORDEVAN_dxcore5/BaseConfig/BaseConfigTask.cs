@@ -346,7 +346,7 @@ namespace TORDEVAN
 
             try
             {
-                triggerObj.Register(src.trigger, evaluationPeriod: 10);
+                triggerObj.Register(src.trigger, minimum: 10);
             }
             catch (Exception e)
             {
@@ -390,7 +390,7 @@ namespace TORDEVAN
         {
             try
             {
-                triggerObj.Register(trigger, evaluationPeriod: 10);
+                triggerObj.Register(trigger, minimum: 10);
             }
             catch (Exception e)
             {

@@ -141,7 +141,7 @@ namespace TORDEVAN
             // v= build watchdog instance using config settings
             string moduleDirectory = Path.GetDirectoryName(cmdline.config);
             string logDirectory = Path.Combine(moduleDirectory, "log");
-            watchdog = new DataWatchdog(config.watchdog, status, logDirectory, ProcessName, () => cmd = Command.Restart);
+            watchdog = new DataWatchdog(config.watchdog, status, logDirectory, Module.ProcessName, () => cmd = Command.Restart);
 
             // v= register all tasks with watchdog for data flow monitoring.
             // v= the logical task id drives telemetry; the unique task id is the data baseline key.
@@ -158,7 +158,7 @@ namespace TORDEVAN
         {
             base.MergeSharedConfig(sharedcfgs, filecfgs);
 
-            filecfgs.update = ParseAPI.MergeListFallback(filecfgs.update, sharedcfgs.update);
+            filecfgs.update = ParseAPI.CoalesceValid(filecfgs.update, sharedcfgs.update);
 
             // v= merge watchdog from shared config when not set in file config
             if (filecfgs.watchdog == 0)
@@ -695,7 +695,7 @@ namespace TORDEVAN
 
         protected void SetTag(TagData data, List<string> roles, string? taskId = null)
         {
-            roles.ForEach(role => SetTag(data, role, taskId));
+            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, taskId));
         }
 
         protected override void SetTag(TagData? data, string? role = null, string? taskId = null)
@@ -724,7 +724,7 @@ namespace TORDEVAN
 
         protected void SetTag(List<TagData> data, List<string> roles, string? taskId = null)
         {
-            roles.ForEach(role => SetTag(data, role, taskId));
+            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, taskId));
         }
 
         protected void SetTag(List<TagData> data, string? role = null, string? taskId = null)

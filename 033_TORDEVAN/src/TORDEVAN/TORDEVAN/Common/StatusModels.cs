@@ -41,6 +41,11 @@ namespace TORDEVAN
             }
         }
 
+        public void Append(StatusMessage msg)
+        {
+            Append(new[] { msg });
+        }
+
         public List<StatusMessage> Snapshot()
         {
             lock (gate)
