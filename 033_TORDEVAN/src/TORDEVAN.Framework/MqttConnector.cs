@@ -33,11 +33,13 @@ namespace TORDEVAN
         private int pending;
         private CancellationTokenSource cts;
         private readonly SemaphoreSlim connectLock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim syncLock = new SemaphoreSlim(1, 1);
         private readonly Channel<MqttApplicationMessage> outbox = Channel.CreateUnbounded<MqttApplicationMessage>();
         private readonly TagOnChangeHandler cache = new TagOnChangeHandler();
         private readonly HashSet<string> baseTopics = new HashSet<string>();
         private readonly Dictionary<string, string> registered = new Dictionary<string, string>();
-        private readonly HashSet<string> subscribed = new HashSet<string>();
+        private readonly HashSet<string> seeds = new HashSet<string>();
+        private readonly HashSet<string> active = new HashSet<string>();
         private Action<string> statusSeed;
         private Action<string, string> dataSeed;
 
@@ -74,10 +76,6 @@ namespace TORDEVAN
             if (option.customTopics != null)
             {
                 baseTopics.UnionWith(option.customTopics.Where(x => !string.IsNullOrWhiteSpace(x)));
-            }
-            lock (subscribed)
-            {
-                subscribed.UnionWith(baseTopics);
             }
 
             client = new MqttClientFactory().CreateMqttClient();
@@ -182,7 +180,7 @@ namespace TORDEVAN
                 if (result.ResultCode == MqttClientConnectResultCode.Success)
                 {
                     failedReason = null;
-                    await Subscribe(SubscribedTopics());
+                    await Sync(true);
                     state = ConnectionState.Connected;
                 }
                 else
@@ -247,60 +245,74 @@ namespace TORDEVAN
         }
 
         #region subscriptions
-        private List<string> SubscribedTopics()
+        //  Brings the broker's subscriptions in line with the wanted topics. A topic covered by a
+        //  wider one ending in + or # is left out (the broker would deliver twice); seeds are always
+        //  subscribed on their own so that their retained message is sent again.
+        private async Task Sync(bool fresh = false)
         {
-            lock (subscribed)
-            {
-                return subscribed.ToList();
-            }
-        }
-
-        private async Task Subscribe(List<string> topics)
-        {
-            lock (subscribed)
-            {
-                subscribed.UnionWith(topics);
-            }
-            if (!topics.Any() || client == null || !client.IsConnected)
-            {
-                return;
-            }
-            var b = new MqttClientSubscribeOptionsBuilder();
-            foreach (var topic in topics)
-            {
-                b.WithTopicFilter(f => f.WithTopic(topic).WithQualityOfServiceLevel((MqttQualityOfServiceLevel)option.qos).WithNoLocal(!option.allowDataBounceBack));
-            }
+            await syncLock.WaitAsync();
             try
             {
-                await client.SubscribeAsync(b.Build());
-                cbSubscribe?.Invoke(topics);
+                if (fresh)
+                {
+                    active.Clear();
+                }
+                HashSet<string> keep;
+                lock (baseTopics)
+                {
+                    var wanted = new HashSet<string>(baseTopics.Concat(registered.Values));
+                    var wide = wanted.Where(x => x.EndsWith('+') || x.EndsWith('#')).ToList();
+                    keep = new HashSet<string>(wanted.Where(t => !wide.Any(w => w != t && Covers(w, t))).Concat(seeds));
+                }
+                var remove = active.Except(keep).ToList();
+                var add = keep.Except(active).ToList();
+                if (client == null || !client.IsConnected)
+                {
+                    return;
+                }
+                if (remove.Any())
+                {
+                    var ub = new MqttClientUnsubscribeOptionsBuilder();
+                    remove.ForEach(x => ub.WithTopicFilter(x));
+                    await client.UnsubscribeAsync(ub.Build());
+                    active.ExceptWith(remove);
+                }
+                if (add.Any())
+                {
+                    var sb = new MqttClientSubscribeOptionsBuilder();
+                    add.ForEach(x => sb.WithTopicFilter(f => f.WithTopic(x).WithQualityOfServiceLevel((MqttQualityOfServiceLevel)option.qos).WithNoLocal(!option.allowDataBounceBack)));
+                    await client.SubscribeAsync(sb.Build());
+                    active.UnionWith(add);
+                    cbSubscribe?.Invoke(add);
+                }
             }
             catch (Exception ex)
             {
                 failedReason = ex.Message;
             }
+            finally
+            {
+                syncLock.Release();
+            }
         }
 
-        private async Task Unsubscribe(List<string> topics)
+        //  True when topic filter a matches everything topic filter b matches.
+        private static bool Covers(string a, string b)
         {
-            lock (subscribed)
+            var x = a.Split('/');
+            var y = b.Split('/');
+            for (int i = 0; i < x.Length; i++)
             {
-                topics = topics.Where(x => !baseTopics.Contains(x)).ToList();
-                subscribed.ExceptWith(topics);
+                if (x[i] == "#")
+                {
+                    return true;
+                }
+                if (i >= y.Length || y[i] == "#" || (x[i] != "+" && x[i] != y[i]))
+                {
+                    return false;
+                }
             }
-            if (!topics.Any() || client == null || !client.IsConnected)
-            {
-                return;
-            }
-            var b = new MqttClientUnsubscribeOptionsBuilder();
-            topics.ForEach(x => b.WithTopicFilter(x));
-            try
-            {
-                await client.UnsubscribeAsync(b.Build());
-            }
-            catch (Exception)
-            {
-            }
+            return x.Length == y.Length;
         }
 
         //  Raw topics (with "://") as they are, tag names on any source and destination.
@@ -311,12 +323,11 @@ namespace TORDEVAN
 
         public void SubscribeCustomTopics(IEnumerable<string> topics)
         {
-            var list = topics.Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
-            lock (subscribed)
+            lock (baseTopics)
             {
-                baseTopics.UnionWith(list);
+                baseTopics.UnionWith(topics.Where(x => !string.IsNullOrWhiteSpace(x)));
             }
-            _ = Subscribe(list);
+            _ = Sync();
         }
 
         public void Register(List<string> tags, OnChangeEnum option, string role)
@@ -329,15 +340,11 @@ namespace TORDEVAN
             {
                 cache.Add(tags, option);
             }
-            var topics = tags.Distinct().ToDictionary(x => x, x => TagTopic(x, Common.IsNoRole(role) ? "+" : role));
-            lock (subscribed)
+            lock (baseTopics)
             {
-                foreach (var t in topics)
-                {
-                    registered[t.Key] = t.Value;
-                }
+                tags.ForEach(x => registered[x] = TagTopic(x, Common.IsNoRole(role) ? "+" : role));
             }
-            _ = Subscribe(topics.Values.Distinct().ToList());
+            _ = Sync();
         }
 
         public void Unregister(List<string> tags)
@@ -350,13 +357,11 @@ namespace TORDEVAN
             {
                 cache.Remove(tags);
             }
-            List<string> topics;
-            lock (subscribed)
+            lock (baseTopics)
             {
-                topics = tags.Where(registered.ContainsKey).Select(x => registered[x]).ToList();
                 tags.ForEach(x => registered.Remove(x));
             }
-            _ = Unsubscribe(topics);
+            _ = Sync();
         }
 
         public void UnregisterAll()
@@ -365,13 +370,11 @@ namespace TORDEVAN
             {
                 cache.Clear();
             }
-            List<string> topics;
-            lock (subscribed)
+            lock (baseTopics)
             {
-                topics = registered.Values.Distinct().ToList();
                 registered.Clear();
             }
-            _ = Unsubscribe(topics);
+            _ = Sync();
         }
 
         public string OwnOnStatusTopic()
@@ -383,26 +386,44 @@ namespace TORDEVAN
         public void BeginStatusSeed(Action<string> onPayload)
         {
             statusSeed = onPayload;
-            _ = Subscribe(new List<string> { OwnOnStatusTopic() });
+            Seed(OwnOnStatusTopic(), true);
         }
 
         public void EndStatusSeed()
         {
             statusSeed = null;
-            _ = Unsubscribe(new List<string> { OwnOnStatusTopic() });
+            Seed(OwnOnStatusTopic(), false);
         }
 
         //  Hands this client's retained oninit payloads (topic, payload) to the callback until EndDataSeed.
         public void BeginDataSeed(Action<string, string> onPayload)
         {
             dataSeed = onPayload;
-            _ = Subscribe(new List<string> { $"{Scheme}{Source}/+/oninit" });
+            Seed(DataSeedTopic, true);
         }
 
         public void EndDataSeed()
         {
             dataSeed = null;
-            _ = Unsubscribe(new List<string> { $"{Scheme}{Source}/+/oninit" });
+            Seed(DataSeedTopic, false);
+        }
+
+        private string DataSeedTopic => $"{Scheme}{Source}/+/oninit";
+
+        private void Seed(string topic, bool on)
+        {
+            lock (baseTopics)
+            {
+                if (on)
+                {
+                    seeds.Add(topic);
+                }
+                else
+                {
+                    seeds.Remove(topic);
+                }
+            }
+            _ = Sync();
         }
         #endregion
 
@@ -420,14 +441,14 @@ namespace TORDEVAN
                     return Task.CompletedTask;
                 }
                 var seed = dataSeed;
-                if (seed != null && MqttTopicFilterComparer.Compare(topic, $"{Scheme}{Source}/+/oninit") == MqttTopicFilterCompareResult.IsMatch)
+                if (seed != null && MqttTopicFilterComparer.Compare(topic, DataSeedTopic) == MqttTopicFilterCompareResult.IsMatch)
                 {
                     seed(topic, payload);
                     return Task.CompletedTask;
                 }
 
-                SplitTopic(topic, out string src, out string dst, out string name);
-                if (!option.allowDataBounceBack && src == Source)
+                SplitTopic(topic, out string origin, out string src, out string dst, out string name);
+                if (!option.allowDataBounceBack && origin == Source)
                 {
                     return Task.CompletedTask;
                 }
@@ -462,20 +483,19 @@ namespace TORDEVAN
         }
 
         //  xda.json://{src}/{dst}/{name}: src without the scheme; other schemes keep it in src
-        //  (xda.csv://...); a topic without a scheme is its own source.
-        private static void SplitTopic(string topic, out string src, out string dst, out string name)
+        //  (xda.csv://...); a topic without a scheme is its own source. origin: src without any scheme.
+        private static void SplitTopic(string topic, out string origin, out string src, out string dst, out string name)
         {
             int i = topic.IndexOf("://", StringComparison.Ordinal);
             if (i < 0)
             {
-                src = topic;
+                origin = src = name = topic;
                 dst = "";
-                name = topic;
                 return;
             }
-            string scheme = topic.Substring(0, i + 3);
             var parts = topic.Substring(i + 3).Split('/', 3);
-            src = (scheme == Scheme ? "" : scheme) + parts[0];
+            origin = parts[0];
+            src = (topic.StartsWith(Scheme, StringComparison.Ordinal) ? "" : topic.Substring(0, i + 3)) + origin;
             dst = parts.Length > 1 ? parts[1] : "";
             name = parts[parts.Length - 1];
         }
@@ -606,7 +626,7 @@ namespace TORDEVAN
             }
         }
 
-        //  Drops the tags from the cache and clears their retained plain tag topics.
+        //  Drops the tags' change options and clears their retained plain tag topics.
         public void Remove(List<string> tags)
         {
             if (tags == null)
