@@ -19,6 +19,8 @@ namespace TORDEVAN {
 		private HashSet<string> FailLogged = new HashSet<string>();
 		private HashSet<string> LwtLogged = new HashSet<string>();
 		private readonly object connectionLock = new object();
+		// registrations made before a server connects are handed on to it once it is up
+		private readonly List<(List<string> tags, OnChangeEnum option)> registered = new();
 
 		public Tags() {}
 
@@ -163,6 +165,7 @@ namespace TORDEVAN {
 				IsConnected.Add($"{tagOption.server}:{tagOption.port}", false);
 				connected.status = status;
 				var tag_connected = await connected.Connect(tagOption, cbData, cbConnect);
+				lock (registered) registered.ForEach(r => connected.Register(r.tags, r.option));
 				if (tag_connected) {
 					status_connected = status.Connect(connected.connector);
 				}
@@ -207,10 +210,11 @@ namespace TORDEVAN {
 		}
 
 		public void Register(string tag, OnChangeEnum option) {
-			tags?.ToList().ForEach(x => x.Value.Register(tag, option));
+			Register(new List<string> { tag }, option);
 		}
 
 		public void Register(List<string> tag, OnChangeEnum option) {
+			lock (registered) registered.Add((tag.ToList(), option));
 			tags?.ToList().ForEach(x => x.Value.Register(tag, option));
 		}
 
@@ -219,6 +223,7 @@ namespace TORDEVAN {
 		}
 
 		public void UnregisterAll() {
+			lock (registered) registered.Clear();
 			tags?.ToList().ForEach(x => x.Value.UnregisterAll());
 		}
 
