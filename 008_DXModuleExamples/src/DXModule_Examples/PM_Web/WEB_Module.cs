@@ -27,7 +27,6 @@ using System.Net.Sockets;
 using System.Net;
 using System.Net.NetworkInformation;
 
-using dxcore;
 using Microsoft.Extensions.Options;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
@@ -283,7 +282,9 @@ namespace dxweb
                 {
                     app.UseDeveloperExceptionPage();
                 }
-                else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                // Only when run extracted from a single-file bundle (<extract dir>/<app>/<bundle id>/), never beside an installed exe
+                else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux) && Path.GetDirectoryName(Environment.ProcessPath) != Path.GetDirectoryName(AppContext.BaseDirectory)
+                    && Directory.GetParent(Path.GetDirectoryName(AppContext.BaseDirectory)).Name == Path.GetFileNameWithoutExtension(Environment.ProcessPath))
                 {
                     // Clean up temp files once web server has started up 
                     string curFolder = (new DirectoryInfo(System.IO.Path.GetDirectoryName(AppContext.BaseDirectory))).Name;
