@@ -102,7 +102,7 @@ namespace TORDEVAN
             return Newtonsoft.Json.JsonConvert.DeserializeObject(JsonFile.DeserializeJsonES6(json), _settings);
         }
 
-        public static T DeserializeObject<T>(this string json, bool errorMsg = true) where T : new()
+        public static T DeserializeObject<T>(string json, bool errorMsg = true) where T : new()
         {
             var strErrorMsg = json;
 

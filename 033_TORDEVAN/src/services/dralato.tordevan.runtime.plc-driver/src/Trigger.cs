@@ -429,7 +429,7 @@ namespace TORDEVAN
                 if ((tag.Name.Equals("onchange") || tag.Name.Equals("onalm") || tag.Name.Equals("oninit")))
                 {
                     // onAlm example => "onalm": { "tag1": [[date1, alarminfo1],[date2, alarminfo2]], "tag2": [[date1, alarminfo1],[date2, alarminfo2]] }
-                    var arr = tag.Value.ToString().DeserializeObject<Dictionary<string, List<List<object>>>>();
+                    var arr = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(tag.Value.ToString());
                     foreach (var x in arr!)
                     {
                         foreach (var f in x.Value)
