@@ -141,7 +141,7 @@ namespace dxmanager
             base.ModuleBuilder(token);
             // Service mode: the shared machine-wide broker already runs
             // (dxbroker -s). Running a second broker here would just fail the
-            // port bind. Standalone (-s=u) keeps hosting the embedded broker so
+            // port bind. Standalone (-s=a) keeps hosting the embedded broker so
             // dev/standalone on engineer machines stays self-contained.
             if (cmdline.mode == OperatingMode.standalone)
             {
@@ -410,10 +410,9 @@ namespace dxmanager
             // Linux — service control through the module's own install/uninstall switches.
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                var cfgArg = string.IsNullOrWhiteSpace(task.path) ? "" : Path.GetFileName(task.path);
                 var verb = task.start ? "-s=i" : "-s=u";
-                status.LogInformation($"{(task.start ? "Starting" : "Stopping")} service: {task.moduleName} {cfgArg}".TrimEnd());
-                LinuxProcess.RunCommand($"{task.moduleName} {verb} {cfgArg}".Trim());
+                status.LogInformation($"{(task.start ? "Starting" : "Stopping")} service: {task.moduleName} {Path.GetFileName(task.path)}".TrimEnd());
+                LinuxProcess.RunCommand(LinuxModuleCommand(task, verb));
                 if (task.start)
                 {
                     // service owns the process; track the config handle only
@@ -425,6 +424,14 @@ namespace dxmanager
             }
             return success;
 		}
+
+        // Linux twin of the Windows launch: the module beside dxmanager, run in its config's folder, config by -c=.
+        private string LinuxModuleCommand(MRunTask task, string verb)
+        {
+            var dir = Path.GetDirectoryName(string.IsNullOrWhiteSpace(task.path) ? cmdline.config : task.path);
+            var cfgArg = string.IsNullOrWhiteSpace(task.path) ? "" : $" -c={Path.GetFileName(task.path)}";
+            return $"cd \"{dir}\" && \"{Path.Combine(AppContext.BaseDirectory, task.moduleName)}\" {verb}{cfgArg}";
+        }
 		#region Base implementation
         override protected void StopTask()
         {
@@ -451,9 +458,8 @@ namespace dxmanager
                     }
                     else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                     {
-                        var cfgArg = string.IsNullOrWhiteSpace(task.path) ? "" : Path.GetFileName(task.path);
-                        status.LogInformation($"Stopping service: {task.moduleName} {cfgArg}".TrimEnd());
-                        LinuxProcess.RunCommand($"{task.moduleName} -s=u {cfgArg}".Trim());
+                        status.LogInformation($"Stopping service: {task.moduleName} {Path.GetFileName(task.path)}".TrimEnd());
+                        LinuxProcess.RunCommand(LinuxModuleCommand(task, "-s=u"));
                     }
                 }
                 catch (Exception ex)
@@ -1993,15 +1999,19 @@ namespace dxmanager
                        #region Kestrel
                        webBuilder.UseKestrel(o => //KestrelServerOptions
                        {
-                           o.ListenAnyIP(TcpIp, l =>
+                           // TLS: the TCP port is served encrypted by MQTTnet's own endpoint (below).
+                           if (!useTls)
                            {
-                               l.UseMqtt();
-                           });
+                               o.ListenAnyIP(TcpIp, l =>
+                               {
+                                   l.UseMqtt();
+                               });
+                           }
                            status.LogSuccess($"Opening ipv4 listen socket on port {TcpIp}.");
 
                            if (useTls)
                            {
-                               o.ListenAnyIP(WebSocket, l => l.UseHttps());
+                               o.ListenAnyIP(WebSocket, l => l.UseHttps(certificate));
                            }
                            else
                            {

@@ -249,9 +249,9 @@ namespace TORDEVAN
         /// <summary>
         /// Page a CSV body: the header row stays on every page, followed by pageSize data lines of
         /// the 1-based page pageIdx. pageSize or pageIdx of 0 or less returns the content unchanged.
-        /// total = lines after the header, trailing blank lines excluded.
+        /// lines = lines after the header, trailing blank lines excluded.
         /// </summary>
-        public static (string sliced, int total) SliceCsvPage(string content, int pageSize, int pageIdx)
+        public static (string slice, int lines) SliceCsvPage(string content, int pageSize, int pageIdx)
         {
             var lines = (content ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
             if (lines.Length == 0 || (lines.Length == 1 && lines[0].Length == 0))

@@ -166,6 +166,20 @@ namespace TORDEVAN
             return result;
         }
 
+        /// The checks of an apply (write rules, size, blocking schema errors) without writing anything.
+        public bool ValidateOnly(string relPath, string content, out string error)
+        {
+            error = null;
+            if (ConfigEdit.IsWriteExcluded(relPath)) error = ConfigEdit.WriteExcludedReason(relPath);
+            else if (!IsWritableConfigFile(relPath)) error = WriteNotAllowedReason(relPath);
+            else if (!IsOverSizeLimit(content, out error))
+            {
+                var blocking = ValidateConfig(relPath, content).Where(e => e.Blocking).Select(e => e.Message).ToList();
+                if (blocking.Any()) error = string.Join("; ", blocking);
+            }
+            return error == null;
+        }
+
         /// Reject oversized payloads (editable-file limit).
         private bool IsOverSizeLimit(string content, out string error)
         {

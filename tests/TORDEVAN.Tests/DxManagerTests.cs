@@ -1,0 +1,227 @@
+// dxmanager end to end: its embedded broker, the modules it launches, its dx-config requests.
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using MQTTnet;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TORDEVAN.Tests;
+
+public class DxManagerTests
+{
+    const string Project = "DXMTEST";
+
+    /// <summary>bin/dxmanager -s=a (standalone: hosts the broker) on a project folder, stopped by SIGTERM.</summary>
+    sealed class ManagerRun : IDisposable
+    {
+        public readonly int Tcp = Broker.FreePort(), Ws = Broker.FreePort();
+        public readonly string Dir = TempDir.Create();
+        Process process;
+        readonly System.Text.StringBuilder output = new();
+
+        public ManagerRun(string pwdFile = "", string cert = "", string user = null, string pass = null)
+        {
+            var server = $$"""{ "url": "127.0.0.1:{{Tcp}}", "project": "{{Project}}", "tls": {{(cert != "" ? "true" : "false")}}{{(user == null ? "" : $", \"username\": \"{user}\", \"password\": \"{pass}\"")}} }""";
+            File.WriteAllText(Path.Combine(Dir, "dxmanager.json"), $$"""
+                { "servers": [ {{server}} ], "id": "module01", "meta": { "name": "dxmanager" },
+                  "task": [ { "enable": true, "id": "manager01", "tcpip": {{Tcp}}, "websocket": {{Ws}},
+                              "pwdFile": "{{pwdFile}}", "cert": "{{cert}}", "data": [ { "$csv": "dxmanager.csv" } ] } ] }
+                """);
+            File.WriteAllText(Path.Combine(Dir, "dxmanager.csv"), "disable,name,description\n");
+        }
+
+        public string ModuleConfig(string name, string user = null, string pass = null)
+        {
+            File.WriteAllText(Path.Combine(Dir, name + ".json"), $$"""
+                { "servers": [ { "url": "127.0.0.1:{{Tcp}}", "project": "{{Project}}"{{(user == null ? "" : $", \"username\": \"{user}\", \"password\": \"{pass}\"")}} } ],
+                  "id": "{{name}}", "meta": { "name": "dxnetscan" },
+                  "task": [ { "enable": true, "id": "grp1", "trigger": 500, "timeout": 500, "data": [ { "$csv": "{{name}}.csv" } ] } ] }
+                """);
+            File.WriteAllText(Path.Combine(Dir, name + ".csv"), $"disable,name,description,url\n,self,,127.0.0.1:{Tcp}\n");
+            return Path.Combine(Dir, name + ".json");
+        }
+
+        public ManagerRun Start(string path = null)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(ModuleProcess.BinDir, "dxmanager"), $"-s=a -c={Dir}/dxmanager.json")
+            { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Dir };
+            psi.Environment["DX_BIN"] = ModuleProcess.BinDir;
+            if (path != null) psi.Environment["PATH"] = path + ":" + psi.Environment["PATH"];
+            process = Process.Start(psi);
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (int i = 0; i < 150 && !Output.Contains("Connected to server 127.0.0.1:" + Tcp); i++) Thread.Sleep(100);
+            return this;
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Stop()
+        {
+            Process.Start("kill", $"-TERM {process.Id}").WaitForExit();
+            process.WaitForExit(15000);
+        }
+
+        public void Dispose()
+        {
+            try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(3000); } } catch { }
+        }
+    }
+
+    /// <summary>An MQTT client over TCP/TLS or WebSocket that keeps what it receives.</summary>
+    static IMqttClient Connect(MqttClientOptionsBuilder b, List<(string topic, string payload)> into, params string[] topics)
+    {
+        var c = new MqttClientFactory().CreateMqttClient();
+        c.ApplicationMessageReceivedAsync += e =>
+        {
+            lock (into) into.Add((e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString()));
+            return Task.CompletedTask;
+        };
+        c.ConnectAsync(b.WithClientId("t" + Guid.NewGuid().ToString("N")[..8]).WithTimeout(TimeSpan.FromSeconds(5)).Build()).Wait();
+        foreach (var t in topics) c.SubscribeAsync(t).Wait();
+        return c;
+    }
+
+    static (string topic, string payload)? WaitFor(List<(string topic, string payload)> got, Func<(string topic, string payload), bool> match, int ms = 15000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < ms)
+        {
+            lock (got) foreach (var m in got) if (match(m)) return m;
+            Thread.Sleep(100);
+        }
+        return null;
+    }
+
+    static readonly string TagTopic = $"xda.json://{Project}/{Project}/ns.grp1.self";
+
+    [Fact]
+    public void BrokerCarriesModuleTagsOverTcpAndWebSocket()
+    {
+        using var mgr = new ManagerRun("users.txt", user: "dx", pass: "pw1");
+        File.WriteAllText(Path.Combine(mgr.Dir, "users.txt"), "dx:pw1\nop:pw2\n");
+        mgr.Start();
+        using var module = new ModuleProcess("dxnetscan", $"-s=c -c={mgr.ModuleConfig("ns", "dx", "pw1")}");
+        var tcp = new List<(string, string)>();
+        var ws = new List<(string, string)>();
+        using var c1 = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp).WithCredentials("op", "pw2"), tcp, TagTopic);
+        using var c2 = Connect(new MqttClientOptionsBuilder().WithWebSocketServer(o => o.WithUri($"ws://127.0.0.1:{mgr.Ws}/")).WithCredentials("dx", "pw1"), ws, TagTopic);
+
+        Assert.NotNull(WaitFor(tcp, m => m.topic == TagTopic && (long)JObject.Parse(m.payload)["ns.grp1.self"][0][1] > 0));
+        Assert.NotNull(WaitFor(ws, m => m.topic == TagTopic));
+        Assert.Contains("Connected to server 127.0.0.1:" + mgr.Tcp, module.Output);
+    }
+
+    [Fact]
+    public void BrokerRefusesWrongPassword()
+    {
+        using var mgr = new ManagerRun("users.txt", user: "dx", pass: "pw1");
+        File.WriteAllText(Path.Combine(mgr.Dir, "users.txt"), "dx:pw1\n");
+        mgr.Start();
+        var got = new List<(string, string)>();
+        foreach (var b in new[] { new MqttClientOptionsBuilder().WithCredentials("dx", "bad"), new MqttClientOptionsBuilder() })
+        {
+            using var client = new MqttClientFactory().CreateMqttClient();
+            var result = client.ConnectAsync(b.WithTcpServer("127.0.0.1", mgr.Tcp).Build()).Result;
+            Assert.Equal(MqttClientConnectResultCode.BadUserNameOrPassword, result.ResultCode);
+        }
+        using var module = new ModuleProcess("dxnetscan", $"-s=c -c={mgr.ModuleConfig("ns", "dx", "bad")}");
+        Assert.True(module.WaitForOutput("Failed to connect to server 127.0.0.1:" + mgr.Tcp), module.Output);
+        using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp).WithCredentials("dx", "pw1"), got);
+        Assert.True(c.IsConnected);
+    }
+
+    [Fact]
+    public void BrokerUsesTlsWhenCertIsSet()
+    {
+        var dir = TempDir.Create();
+        using var rsa = RSA.Create(2048);
+        var req = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var pfx = Path.Combine(dir, "server.pfx");
+        File.WriteAllBytes(pfx, req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx, ""));
+        using var mgr = new ManagerRun(cert: pfx).Start();
+        var topic = "xda.json://+/dx-config";
+        var tls = new List<(string, string)>();
+        var wss = new List<(string, string)>();
+        void Tls(MqttClientTlsOptionsBuilder t) => t.UseTls().WithCertificateValidationHandler(_ => true);
+        using var c1 = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp).WithTlsOptions(Tls), tls, topic);
+        using var c2 = Connect(new MqttClientOptionsBuilder().WithWebSocketServer(o => o.WithUri($"wss://127.0.0.1:{mgr.Ws}/")).WithTlsOptions(Tls), wss, topic);
+
+        Assert.True(WaitFor(tls, m => m.payload.Contains("dxmanager.json")) != null, mgr.Output);
+        Assert.True(WaitFor(wss, m => m.payload.Contains("dxmanager.json")) != null, mgr.Output);
+        Assert.ThrowsAny<Exception>(() => Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), tls));
+    }
+
+    [Fact]
+    public void ModulesFromRowsAreStartedAndStoppedOnStop()
+    {
+        // Stand-in for the Linux service tool the modules' -s=i/-s=u call: runs the module in the config's folder.
+        var tools = Path.GetDirectoryName(TempDir.Create());
+        File.WriteAllText(Path.Combine(tools, "dxservice"),
+            "#!/bin/sh\necho \"$*\" >> dxservice.calls\ncase \"$1\" in\n" +
+            "  start) nohup \"$DX_BIN/$2\" -s=c -c=\"$3\" > \"$2.log\" 2>&1 & echo $! > \"$2.pid\" ;;\n" +
+            "  stop) kill \"$(cat \"$2.pid\")\" ;;\nesac\n");
+        File.SetUnixFileMode(Path.Combine(tools, "dxservice"), (UnixFileMode)0x1ed);
+        using var mgr = new ManagerRun();
+        mgr.ModuleConfig("ns");
+        File.WriteAllText(Path.Combine(mgr.Dir, "dxmanager.csv"), "disable,name,description\nfalse,ns.json,scan\n");
+        mgr.Start(tools);
+        var got = new List<(string, string)>();
+        using (var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, TagTopic))
+            Assert.True(WaitFor(got, m => m.topic == TagTopic) != null, mgr.Output);
+        var pid = int.Parse(File.ReadAllText(Path.Combine(mgr.Dir, "dxnetscan.pid")).Trim());
+
+        mgr.Stop();
+        var calls = Path.Combine(mgr.Dir, "dxservice.calls");
+        for (int i = 0; i < 50 && File.ReadAllLines(calls).Length < 2; i++) Thread.Sleep(100);
+        Assert.Equal(new[] { "start dxnetscan ns.json", "stop dxnetscan ns.json" }, File.ReadAllLines(calls));
+        var stat = $"/proc/{pid}/stat";
+        for (int i = 0; i < 100 && File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z "); i++) Thread.Sleep(100);
+        Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), "module still running");
+    }
+
+    [Fact]
+    public void ConfigRequestsAreAnsweredOnTheReplyTopic()
+    {
+        using var mgr = new ManagerRun();
+        mgr.ModuleConfig("ns");
+        File.WriteAllText(Path.Combine(mgr.Dir, "ghost.json"), """{ "id": "ghost", "meta": { "name": "dxnosuch" }, "task": [] }""");
+        mgr.Start();
+        var got = new List<(string, string)>();
+        using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, "xda.json://+/ed1/oncfg");
+        int n = 0;
+        JObject Ask(string op, object args = null)
+        {
+            var body = JObject.FromObject(args ?? new { });
+            body["reqId"] = (++n).ToString();
+            body["op"] = op;
+            c.PublishStringAsync("xda.json://ed1/dx-config/oncfg/?", body.ToString()).Wait();
+            var id = n.ToString();
+            var m = WaitFor(got, x => x.topic.StartsWith($"xda.json://{Project}.dxmanager.") && (string)JObject.Parse(x.payload)["req_id"] == id);
+            Assert.True(m != null, op + " not answered\n" + mgr.Output);
+            return JObject.Parse(m.Value.payload);
+        }
+        string Hash(string f) => (string)Ask("get", new { path = f })["baseHash"];
+
+        Assert.True((bool)Ask("index")["ok"]);
+        var page = Ask("get", new { path = "ns.csv", page = new { size = 1, idx = 1 } });
+        Assert.Equal((1, $"disable,name,description,url\n,self,,127.0.0.1:{mgr.Tcp}"), ((int)page["lines"], (string)page["content"]));
+        Assert.True((bool)Ask("schema", new { path = "ns.json" })["ok"]);
+        Assert.True((bool)Ask("types")["ok"]);
+        Assert.Equal("no default template for 'dxnosuch'", (string)Ask("defaults", new { content = "dxnosuch" })["error"]);
+        Assert.True((bool)Ask("save", new { path = "ns.csv", content = "disable,name,description,url\n,a,,h\n" })["ok"]);
+        Assert.True((bool)Ask("apply", new { path = "ns.csv", content = "disable,name,description,url\n,b,,h\n" })["ok"]);
+        Assert.Equal("disable,name,description,url\n,b,,h\n", File.ReadAllText(Path.Combine(mgr.Dir, "ns.csv")));
+        Assert.True((bool)Ask("rename", new { path = "ns.json", newPath = "ns2.json", baseHash = Hash("ns.json") })["ok"]);
+        Assert.True(File.Exists(Path.Combine(mgr.Dir, "ns2.json")) && !File.Exists(Path.Combine(mgr.Dir, "ns.json")));
+        Assert.True((bool)Ask("delete", new { path = "ns2.json", baseHash = Hash("ns2.json") })["ok"]);
+        Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns2.json")));
+        foreach (var op in new[] { "stop", "restart", "svcstate" })
+            Assert.NotNull(Ask(op, new { path = "ghost.json" })["ok"]);
+        var bad = Ask("start", new { path = "ghost.json" });
+        Assert.Equal((false, "module 'dxnosuch' is not installed."), ((bool)bad["ok"], (string)bad["error"]));
+    }
+}
