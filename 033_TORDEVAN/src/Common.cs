@@ -367,7 +367,7 @@ namespace TORDEVAN
                 });
         }
 
-        //  -c=<config> (or a bare path), -v=<verbose>, -s=<c|s|i|1|u|a>, -g=<generation>, -a=<1|0>.
+        //  -c=<config> (or a bare path), -v=<verbose>, -s=<c|s|i|1|u>, -g=<generation>, -a=<1|0>.
         //  The config defaults to <process name>.json in the working folder.
         private static CommandLineOption ParseCommandLine(string[] args)
         {
@@ -396,7 +396,6 @@ namespace TORDEVAN
                             "s" => OperatingMode.Service,
                             "i" or "1" => OperatingMode.InstallStartService,
                             "u" => OperatingMode.UninstallService,
-                            "a" => OperatingMode.standalone,
                             _ => OperatingMode.Console
                         };
                         break;

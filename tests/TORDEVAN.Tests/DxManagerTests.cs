@@ -12,7 +12,7 @@ public class DxManagerTests
 {
     const string Project = "DXMTEST";
 
-    /// <summary>bin/dxmanager -s=a (standalone: hosts the broker) on a project folder, stopped by SIGTERM.</summary>
+    /// <summary>bin/dxmanager -s=c (console = standalone: hosts the broker) on a project folder, stopped by SIGTERM.</summary>
     sealed class ManagerRun : IDisposable
     {
         public readonly int Tcp = Broker.FreePort(), Ws = Broker.FreePort();
@@ -44,7 +44,7 @@ public class DxManagerTests
 
         public ManagerRun Start(string path = null)
         {
-            var psi = new ProcessStartInfo(Path.Combine(ModuleProcess.BinDir, "dxmanager"), $"-s=a -c={Dir}/dxmanager.json")
+            var psi = new ProcessStartInfo(Path.Combine(ModuleProcess.BinDir, "dxmanager"), $"-s=c -c={Dir}/dxmanager.json")
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Dir };
             psi.Environment["DX_BIN"] = ModuleProcess.BinDir;
             if (path != null) psi.Environment["PATH"] = path + ":" + psi.Environment["PATH"];

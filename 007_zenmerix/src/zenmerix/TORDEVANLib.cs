@@ -37,7 +37,7 @@ namespace TORDEVAN
 		InstallService = 2,
 		UninstallService = 3,
 		InstallStartService = 4,
-		standalone = 5,
+		standalone = Console,
 	}
 
 	public enum ServiceCredential

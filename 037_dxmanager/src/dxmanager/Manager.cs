@@ -141,7 +141,7 @@ namespace dxmanager
             base.ModuleBuilder(token);
             // Service mode: the shared machine-wide broker already runs
             // (dxbroker -s). Running a second broker here would just fail the
-            // port bind. Standalone (-s=a) keeps hosting the embedded broker so
+            // port bind. Standalone (-s=u) keeps hosting the embedded broker so
             // dev/standalone on engineer machines stays self-contained.
             if (cmdline.mode == OperatingMode.standalone)
             {
