@@ -17,7 +17,7 @@ namespace TORDEVAN
     ///   FilterEvaluator   : 1 行 JSON ログ (`{ alarmid: [[t, st, v...], …] }`) を走査して件数を返す純関数
     ///   AlarmIdMessageStore: alarm_main.csv を 1 回読んで alarmid → msg/description/role を引けるようにする
     /// </summary>
-    public static class DXHist
+    namespace DXHist
     {
         // ══════════════════════════════════════════════
         // FilterSpec — フロント⇔サーバの JSON フィルタ

@@ -1778,7 +1778,7 @@ namespace TORDEVAN
             var fromMe = config.projects.Contains(topicSrc.Split('.').First());
         }
 
-        protected virtual void SetTag(TagData data, string role = null, string taskId = null)
+        protected virtual void SetTag(TagData data, string role = null, string uniqueTaskId = null)
         {
             try
             {

@@ -687,23 +687,23 @@ namespace TORDEVAN
             });
         }
 
-        protected void SetTag(string name, DateTime timestamp, object value, string? role = null, string? taskId = null)
+        protected void SetTag(string name, DateTime timestamp, object value, string? role = null, string? uniqueTaskId = null)
         {
             TagData data = new TagData(name, timestamp, value);
-            SetTag(data, role, taskId);
+            SetTag(data, role, uniqueTaskId);
         }
 
-        protected void SetTag(TagData data, List<string> roles, string? taskId = null)
+        protected void SetTag(TagData data, List<string> roles, string? uniqueTaskId = null)
         {
-            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, taskId));
+            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, uniqueTaskId));
         }
 
-        protected override void SetTag(TagData? data, string? role = null, string? taskId = null)
+        protected override void SetTag(TagData? data, string? role = null, string? uniqueTaskId = null)
         {
             if (data == null)
                 return;
 
-            string? effectiveTaskId = taskId ?? PollingContext.CurrentUniqueTaskId;
+            string? effectiveTaskId = uniqueTaskId ?? PollingContext.CurrentUniqueTaskId;
             try
             {
                 if (config.update.configured)
@@ -722,14 +722,14 @@ namespace TORDEVAN
             }
         }
 
-        protected void SetTag(List<TagData> data, List<string> roles, string? taskId = null)
+        protected void SetTag(List<TagData> data, List<string> roles, string? uniqueTaskId = null)
         {
-            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, taskId));
+            (roles ?? new List<string> { null }).ForEach(role => SetTag(data, role, uniqueTaskId));
         }
 
-        protected void SetTag(List<TagData> data, string? role = null, string? taskId = null)
+        protected void SetTag(List<TagData> data, string? role = null, string? uniqueTaskId = null)
         {
-            string? effectiveTaskId = taskId ?? PollingContext.CurrentUniqueTaskId;
+            string? effectiveTaskId = uniqueTaskId ?? PollingContext.CurrentUniqueTaskId;
             try
             {
                 if (config.update.configured)
