@@ -18,6 +18,7 @@ namespace TORDEVAN
 		Connecting = -2,
 		FailedToConnect = 0,
 		None = -3,
+		Error = FailedToConnect,
 	}
 
 	public enum Command { Idle = -1, Stop = 0, Restart = 1, Exit = 2 }
