@@ -555,6 +555,25 @@ namespace TORDEVAN
             }
             return payload;
         }
+        /// <summary>Remove the buffered samples older than the given time; returns copies of the tags holding only those samples.</summary>
+        public List<TagStored> EvictBefore(DateTime time)
+        {
+            var evicted = new List<TagStored>();
+            lock (bufferLock)
+            {
+                foreach (var tag in new_buffer)
+                {
+                    var parts = tag.Buffer.ToLookup(x => x.GetDateTime().ToUtc() < time.ToUtc());
+                    if (!parts[true].Any()) continue;
+                    var copy = tag.Clone();
+                    copy.Buffer = new LinkedList<Data>(parts[true]);
+                    evicted.Add(copy);
+                    tag.Buffer = new LinkedList<Data>(parts[false]);
+                    tag.RebuildDedup();
+                }
+            }
+            return evicted;
+        }
         /// <summary>
         /// Read and clear only data belonging to the specified role.
         /// Data from other roles is preserved in the buffer.
