@@ -147,7 +147,7 @@ namespace dxhissim
         protected override string CSV_DEFAULT_CONTENT { get { return "disable,name,description"; } }
         public HistorianSimulator(TORDEVAN.CommandLineOption _cmdline, ILogger<HistorianSimulator> _logger, IHostApplicationLifetime _appLifetime) : base(_cmdline, _logger, _appLifetime)
         {
-            store = new TORDEVAN.Store(isComReset: false, isSaveOnChange: true, isSaveUpdateTime: false); //記錄 onchange/period
+            store = new TORDEVAN.Store(false, true, false); //記錄 onchange/period
         }
 
         protected override bool StartTask(SimulatorConfigTask task, CancellationToken token)

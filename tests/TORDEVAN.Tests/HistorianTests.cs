@@ -1,0 +1,89 @@
+// dxhislog (024) and dxhissim (017) end to end: MQTT onchange/onalm/onaudit into historian files, hour files replayed as onchange.
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TORDEVAN.Tests;
+
+public class HistorianTests
+{
+    private static string WriteConfig(string dir, string name, int port, string tasks, string extra = "")
+    {
+        var config = Path.Combine(dir, name + ".json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{port}}", "project": "DEM0" } ], "id": "his", "meta": { "name": "{{name}}" }, {{extra}}
+              "task": [ {{tasks}} ] }
+            """);
+        return config;
+    }
+
+    private static JObject WaitForFile(string dir, string pattern, Func<JObject, bool> match)
+    {
+        for (int i = 0; i < 100; i++, Thread.Sleep(100))
+        {
+            foreach (var f in Directory.Exists(dir) ? Directory.GetFiles(dir, pattern) : [])
+                try { if (JObject.Parse(File.ReadAllText(f)) is var o && match(o)) return o; } catch (Exception) { }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void LoggerWritesOnchangeHourFilesAlarmsAndAudits()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var data = Path.Combine(dir, "data");
+        var task = $$"""{ "enable": true, "id": "ID", "mode": "MODE", "url": "{{data}}", "trigger": 1000, "data": [ { "$csv": "dxhislog.csv" } ] }""";
+        var config = WriteConfig(dir, "dxhislog", broker.Port, task.Replace("ID", "log").Replace("MODE", "log") + "," + task.Replace("ID", "alm").Replace("MODE", "alarm"));
+        using var listener = new Listener(broker.Port);
+        using var module = new ModuleProcess("dxhislog", $"-s=c -c={config}");
+        Assert.True(module.WaitForOutput("Loading Logger alm"), module.Output);
+        Thread.Sleep(3500); // messages of the first 3 s after start are not logged
+
+        var now = DateTime.UtcNow;
+        long ms(DateTime t) => new DateTimeOffset(t).ToUnixTimeMilliseconds();
+        var past = now.AddHours(-2);
+        listener.Publish("xda.json://DEM0.dxsim.sim1/DEM0/onchange", $$"""{"sim1.t1":[["{{now:O}}",1.5]],"sim1.t2":[[{{ms(past)}},9.5]]}""").Wait();
+        listener.Publish("xda.json://DEM0.dxalm.alm/DEM0/onalm", $$"""{"alm.hi":[[{{ms(now)}},["1","high",42]]]}""").Wait();
+        listener.Publish("xda.json://DEM0.dxalm.alm/DEM0/onaudit", $$"""{"user1":[[{{ms(now)}},["7","ack"]]],"user2":[[{{ms(now) + 1}},["3","login"]]]}""").Wait();
+
+        var hour = WaitForFile(data, $"-{now:yyyyMMdd-HH}.log", o => o["sim1.t1"] != null);
+        Assert.True(hour != null, module.Output);
+        Assert.Equal((ms(now), 1.5), ((long)hour["sim1.t1"][0][0], (double)hour["sim1.t1"][0][1]));
+        Assert.Null(hour["sim1.t2"]);
+        var pastHour = WaitForFile(data, $"-{past:yyyyMMdd-HH}.log", o => o["sim1.t2"] != null);
+        Assert.Equal(9.5, (double)pastHour["sim1.t2"][0][1]);
+        var alarm = WaitForFile(Path.Combine(data, "his.log.alarm"), $"-{now:yyyyMMdd}-?.log", o => o["alm.hi"] != null);
+        Assert.Equal("high", (string)alarm["alm.hi"][0][1][1]);
+        var audit = WaitForFile(Path.Combine(data, "his.log.audit"), $"{now:yyyyMMdd}.log", o => o["user2"] != null);
+        Assert.Equal("ack", (string)audit["user1"][0][1][1]);
+        var manifest = WaitForFile(Path.Combine(data, "his.log.audit"), "datacount.json", o => o["daily"] != null);
+        Assert.Equal(1, (long)manifest["daily"][now.ToString("yyyyMMdd")]);
+    }
+
+    [Fact]
+    public void SimulatorReplaysHourFileAsOnchangeKeepingTheSpacing()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var data = Path.Combine(dir, "data");
+        Directory.CreateDirectory(data);
+        // an hour file as dxhislog writes it (newest first, date stamp third), and its count file which is skipped
+        File.WriteAllText(Path.Combine(data, "-20240301-10.log"), "{\"s.a\":[[\n1709287202000,3,\"0301\"],[\n1709287200000,1,\"0301\"]],\n\"s.b\":[[\n1709287201000,\"on\",\"0301\"]]}");
+        File.WriteAllText(Path.Combine(data, "datacount.log"), "{ \"20240301\": 3 }");
+        var config = WriteConfig(dir, "dxhissim", broker.Port,
+            $$"""{ "enable": true, "id": "log", "url": "{{data}}", "trigger": 500, "data": [ { "$csv": "dxhissim.csv" } ] }""", "\"update\": [ \"500\" ],");
+        using var listener = new Listener(broker.Port, "xda.json://+/DEM0/onchange");
+        using var module = new ModuleProcess("dxhissim", $"-s=c -c={config}");
+
+        var points = new List<(string tag, DateTime ts, JToken value)>();
+        Assert.True(listener.WaitFor(m =>
+        {
+            points = listener.Messages.SelectMany(x => JObject.Parse(x.payload).Properties()
+                .SelectMany(p => p.Value.Select(v => (p.Name, (DateTime)v[0], v[1])))).Where(x => x.Name.StartsWith("s.")).OrderBy(x => x.Item2).ToList();
+            return points.Count >= 3;
+        }) != null, module.Output);
+        Assert.Equal(new[] { "s.a=1", "s.b=on", "s.a=3" }, points.Take(3).Select(p => $"{p.tag}={p.value}"));
+        Assert.Equal(1000, (points[1].ts - points[0].ts).TotalMilliseconds, 1);
+        Assert.Equal(2000, (points[2].ts - points[0].ts).TotalMilliseconds, 1);
+    }
+}
