@@ -244,6 +244,16 @@ namespace TORDEVAN
             }
         }
         /// <summary>
+        /// Writes accepted command values back for the role, also when Filter already took them as the tag's last value.
+        /// </summary>
+        public void WriteEcho(List<TagData> datas, string role = "")
+        {
+            lock (bufferLock)
+                foreach (var d in datas.Where(x => x != null && tagLocater.ContainsKey(x.Name)))
+                    new_buffer.ElementAt(tagLocater[d.Name]).LastWriteRole.Remove(ResolveWriteRole(d.Name, role));
+            Write(datas, role);
+        }
+        /// <summary>
         /// Returns all distinct roles across all tags currently in the buffer.
         /// </summary>
         public HashSet<string> GetDistinctRoles()
