@@ -22,7 +22,7 @@ namespace dxhisque
         protected override ModuleType DEFAULT_MODULETYPE => ModuleType.AuxillaryType;
         protected override string DEFAULT_ADDINNAME => "Historian Query";
         protected override string CSV_DEFAULT_CONTENT => "disable,name,description\n";
-        protected override HashSet<string> CUSTOMIZE_TOPICS => new HashSet<string> { "xda.json://+/+/onaudit/count/+/boundary", "xda.json://+/+/onaudit/count/l/+", "xda.csv://+/+/solvalor.csv" };
+        protected override HashSet<string> CUSTOMIZE_TOPICS => new HashSet<string> { "xda.json://+/+/onlog/?", "xda.json://+/+/onalm/?", "xda.json://+/+/onaudit/?", "xda.json://+/+/onreport/#", "xda.json://+/+/onaudit/count/+/boundary", "xda.json://+/+/onaudit/count/l/+", "xda.csv://+/+/solvalor.csv" };
 
         private readonly string onrequest;
         #endregion

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BaseLib;
+using TORDEVAN;
 using MoreLinq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

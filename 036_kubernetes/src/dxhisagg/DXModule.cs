@@ -1342,7 +1342,7 @@ namespace dxhisagg
                 try
                 {
                     DateTime parsed = default;
-                    TORDEVAN.ParseAPI.ToDateTime(datePart + timePart, "yyyyMMddHHmmss", ref parsed);
+                    TORDEVAN.ParseAPI.ToDateTime(datePart + timePart, "yyyyMMddHHmmss", out parsed);
                     long epochMs = new DateTimeOffset(parsed).ToUnixTimeMilliseconds();
 
                     // Check if already in hourly file

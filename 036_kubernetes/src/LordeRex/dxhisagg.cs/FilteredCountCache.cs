@@ -254,7 +254,7 @@ namespace dxhisagg
                         specByHash[hash] = spec;
 
                         long todayCount = FilterEvaluator.CountInFile(
-                            todayFile, spec, msgs, narrowingTailBytes: 10);
+                            todayFile, spec, msgs, 10);
 
                         cache[(hash, roleDir, todayUtc)] = todayCount;
 
@@ -326,7 +326,7 @@ namespace dxhisagg
                             long newCount = 0;
                             if (File.Exists(logFile))
                                 newCount = FilterEvaluator.CountInFile(
-                                    logFile, spec, msgs, narrowingTailBytes: 10);
+                                    logFile, spec, msgs, 10);
 
                             long oldCount = daily.GetValueOrDefault(date, 0);
                             if (newCount != oldCount)
@@ -376,7 +376,7 @@ namespace dxhisagg
                             long newCount = 0;
                             if (File.Exists(logFile))
                                 newCount = FilterEvaluator.CountInFile(
-                                    logFile, spec, msgs, narrowingTailBytes: 10);
+                                    logFile, spec, msgs, 10);
 
                             long oldCount = daily.GetValueOrDefault(date, 0);
                             if (newCount != oldCount)
@@ -498,7 +498,7 @@ namespace dxhisagg
             try
             {
                 if (useCache && cache.TryGetValue(key, out long cached2)) return cached2;
-                long count = FilterEvaluator.CountInFile(filePath, spec, msgs, ct, narrowingTailBytes: 10);
+                long count = FilterEvaluator.CountInFile(filePath, spec, msgs, ct, 10);
                 if (useCache) cache[key] = count;
                 return count;
             }
@@ -511,7 +511,7 @@ namespace dxhisagg
 
         private static void WriteFilteredManifest(
             string manifestPath, long total, Dictionary<string, long> daily,
-            FilterSpec? spec, string filterHash, string? browserId,
+            FilterSpec? spec, string filterHash, string? browserId = null,
             List<string>? alarmIds = null)
         {
             var dailyObj = new JObject();
@@ -644,7 +644,7 @@ namespace dxhisagg
                             && AuditReconciler.IsPlausibleDate(x.date!, manifestSanityWindowYears))
                 .ToList())
             {
-                long count = FilterEvaluator.CountInFile(day.path, spec, msgs, narrowingTailBytes: 10);
+                long count = FilterEvaluator.CountInFile(day.path, spec, msgs, 10);
                 cache[(filterHash, roleDir, day.date!)] = count;
                 var prevToken = daily[day.date!];
                 long prev = prevToken == null ? 0L : prevToken.Value<long>();

@@ -252,7 +252,7 @@ namespace dxhisagg
             {
                 string text = File.ReadAllText(srcPath);
                 if (String.IsNullOrWhiteSpace(text)) return 0;
-                source = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, append: true);
+                source = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, true);
             }
             catch (Exception ex)
             {
@@ -359,7 +359,7 @@ namespace dxhisagg
                 {
                     string text = File.ReadAllText(targetPath);
                     if (!String.IsNullOrWhiteSpace(text))
-                        existing = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, append: true)
+                        existing = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, true)
                                    ?? new Dictionary<string, List<List<object>>>();
                 }
                 catch (Exception ex)
@@ -445,7 +445,7 @@ namespace dxhisagg
                 if (slot == null || !slot.StartsWith(date, StringComparison.Ordinal)) continue;
                 try
                 {
-                    Dictionary<string, List<List<object>>> data = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(File.ReadAllText(path), append: true);
+                    Dictionary<string, List<List<object>>> data = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(File.ReadAllText(path), true);
                     if (data != null) count += data.Sum(kv => (long)kv.Value.Count);
                 }
                 catch { /* unreadable file counts as zero */ }

@@ -1,0 +1,49 @@
+// dxhisagg (036) end to end: promotion of a past day's trend files, closing of alarms, filtered audit counts.
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TORDEVAN.Tests;
+
+public class HistorianAggregatorTests
+{
+    [Fact]
+    public void PromotesPastDayClosesAlarmAndCountsFilteredAudit()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var data = Path.Combine(dir, "data");
+        var alarms = Path.Combine(data, "his.log.alarm");
+        var audit = Path.Combine(data, "his.log.audit");
+        Directory.CreateDirectory(alarms);
+        Directory.CreateDirectory(audit);
+        var t = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-1).AddHours(10)).ToUnixTimeMilliseconds();
+        var day = DateTime.UtcNow.AddDays(-1).ToString("yyyyMMdd");
+        File.WriteAllText(Path.Combine(data, $"-{day}-10.log"), $"{{\"t1\":[[{t},1.0],[{t + 1000},5.0],[{t + 2000},3.0]]}}");
+        File.WriteAllText(Path.Combine(data, "datacount.log"), $"{{\"{day}\": 3}}");
+        File.WriteAllText(Path.Combine(alarms, $"-{DateTime.UtcNow:yyyyMMdd}-1.log"), $"{{\"a1\":[[{t},[\"7\",\"x\"]]],\"a2\":[[{t},[\"1\",\"y\"]]]}}");
+        File.WriteAllText(Path.Combine(audit, day + ".log"), $"{{\"e1\":[[{t},[\"7\",\"u1\"]]]}}\n{{\"e2\":[[{t + 1},[\"7\",\"u2\"]]]}}\n");
+        var config = Path.Combine(dir, "dxhisagg.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "agg1", "meta": { "name": "dxhisagg" },
+              "task": [ { "enable": true, "id": "dev1", "url": "{{data}}", "trigger": ["1000"], "purge": ["365d"], "timeout": "0", "data": [ { "$csv": "dxhisagg.csv" } ] } ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "dxhisagg.csv"), "disable,name,url,description,purge\n");
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        using var module = new ModuleProcess("dxhisagg", $"-s=c -c={config}");
+        Assert.NotNull(listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxhisagg.") && m.topic.EndsWith("/DEM0/onchange")));
+
+        listener.Publish("xda.json://DEM0.dxhislog.log1/DEM0/onalm/closed", "[\"a1\"]").Wait();
+        listener.Publish("xda.json://DEM0.web.1/DEM0/onaudit/count/p/h1", "{\"filter\":{\"cols\":{\"v1\":[\"u2\"]}}}").Wait();
+        var year = Path.Combine(data, day[..4] + ".log");
+        var filtered = Path.Combine(audit, "datacount_p_h1.json");
+        for (int i = 0; i < 150 && !(File.Exists(year) && File.Exists(filtered) && Directory.GetFiles(alarms, "!*.log").Any()); i++) Thread.Sleep(100);
+
+        Assert.True(File.Exists(Path.Combine(data, $"{day}-10.log")) && !File.Exists(Path.Combine(data, $"-{day}-10.log")), module.Output);
+        var points = JObject.Parse(File.ReadAllText(year))["t1"].Select(p => (double)p[1]).ToList();
+        Assert.Equal(new[] { 5.0, 1.0 }, points);
+        Assert.Equal(2, (long)JObject.Parse(File.ReadAllText(Path.Combine(data, "datacount.log")))[day[..4]]);
+        Assert.Contains("\"a1\"", File.ReadAllText(Directory.GetFiles(alarms, "!*.log").Single()));
+        Assert.DoesNotContain("\"a1\"", File.ReadAllText(Directory.GetFiles(alarms, "-*.log").Single()));
+        Assert.Equal(1, (long)JObject.Parse(File.ReadAllText(filtered))["total"]);
+    }
+}
