@@ -251,7 +251,8 @@ namespace TORDEVAN
             {
                 if (CronExpression.IsValidExpression(trigger))
                 {
-                    cronExp.Add(trigger);
+                    if (!cronExp.Contains(trigger))
+                        cronExp.Add(trigger);
                     return;
                 }
                 else if (int.TryParse(trigger, out var i))
