@@ -174,7 +174,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                                 if (m.Captures.Count > 0)
                                 {
                                     readData = m.Value;
-                                    this.SetTag(new TagData(Common.ComposeTagName(this.config.id, port.id, t.name), DateTime.Now, readData), uniqueTaskId: port.uniqueTaskId);
+                                    this.SetTag(new TagData(t.name, DateTime.Now, readData), uniqueTaskId: port.uniqueTaskId);
                                     this.status.LogInformation("--- TORDEVAN Customized Driver: Data Received. --- Value: " + readData);
                                 }
                             }

@@ -59,7 +59,7 @@ namespace dxforward
             base.InitializeStartingObject();
             buffer = new Dictionary<string, Dictionary<string, List<string>>>();
             contentTags = new List<string>();
-            QuestPDF.Settings.License = LicenseType.Professional;
+            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
         }
 
         private void RegisterContent()
@@ -238,17 +238,17 @@ namespace dxforward
                 if (t.title.StartsWith("$"))
                 {
                     var tag = tags.Get(RegexForTagName(t.title));
-                    filePath = url + "\\" + tag.Value?.ToString();
+                    filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString();
                     if (File.Exists(filePath))
                     {
                         string currentDateTime = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                        filePath = url + "\\" + tag.Value?.ToString() + "-" + currentDateTime;
+                        filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString() + "-" + currentDateTime;
                     }
 
                 }
                 else
                 {
-                    filePath = url + "\\" + t.title;
+                    filePath = url + Path.DirectorySeparatorChar + t.title;
                 }
 
                 string textToAppend = "";
@@ -313,17 +313,17 @@ namespace dxforward
                 if (t.title.StartsWith("$"))
                 {
                     var tag = tags.Get(RegexForTagName(t.title));
-                    filePath = url + "\\" + tag.Value?.ToString();
+                    filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString();
                     if (File.Exists(filePath))
                     {
                         string currentDateTime = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                        filePath = url + "\\" + tag.Value?.ToString() + "-" + currentDateTime;
+                        filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString() + "-" + currentDateTime;
                     }
 
                 }
                 else
                 {
-                    filePath = url + "\\" + t.title;
+                    filePath = url + Path.DirectorySeparatorChar + t.title;
 
                 }
         
@@ -413,15 +413,15 @@ namespace dxforward
 
                 var builder = new Multipart("mixed");
 
-                if (task.type.ToLower() == "text")
+                if (task.format.ToLower() == "text")
                 {
                     if (!string.IsNullOrWhiteSpace(task.header))
                     {
-                        textToAppend = File.ReadAllText(path + "\\" + task.header) + "\n" + textToAppend;
+                        textToAppend = File.ReadAllText(path + Path.DirectorySeparatorChar + task.header) + "\n" + textToAppend;
                     }
                     if (!string.IsNullOrWhiteSpace(task.footer))
                     {
-                        textToAppend = textToAppend + "\n" + File.ReadAllText(path + "\\" + task.footer);
+                        textToAppend = textToAppend + "\n" + File.ReadAllText(path + Path.DirectorySeparatorChar + task.footer);
                     }
 
                     builder.Add(new TextPart("plain") { Text = textToAppend });

@@ -1,0 +1,72 @@
+// dxforward (038): on trigger, buffered tag values go into a text file, a PDF and a mail (to a one-shot SMTP sink), and <name>.output pulses.
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace TORDEVAN.Tests;
+
+public class ForwardTests
+{
+    private static Task<string> SmtpSink(TcpListener server) => Task.Run(() =>
+    {
+        using var client = server.AcceptTcpClient();
+        using var stream = client.GetStream();
+        var reader = new StreamReader(stream);
+        var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+        var mail = new StringBuilder();
+        bool data = false;
+        writer.WriteLine("220 sink");
+        for (string line; (line = reader.ReadLine()) != null;)
+        {
+            if (data) { if (line == ".") { data = false; writer.WriteLine("250 ok"); } else mail.AppendLine(line); }
+            else if (line.StartsWith("DATA")) { data = true; writer.WriteLine("354 go"); }
+            else if (line.StartsWith("QUIT")) { writer.WriteLine("221 bye"); break; }
+            else writer.WriteLine("250 ok");
+        }
+        return mail.ToString();
+    });
+
+    [Fact]
+    public void TriggerWritesTextPdfAndMailAndPulsesOutput()
+    {
+        using var broker = new Broker();
+        var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var mail = SmtpSink(smtp);
+        var dir = TempDir.Create();
+        var outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+        var config = Path.Combine(dir, "dxforward.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "fwd", "meta": { "name": "dxforward" },
+              "task": [ { "enable": true, "id": "t1", "type": "text", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "t1.csv" } ] },
+                        { "enable": true, "id": "p1", "type": "pdf", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "p1.csv" } ] },
+                        { "enable": true, "id": "m1", "type": "email", "url": "127.0.0.1:{{((IPEndPoint)smtp.LocalEndpoint).Port}}", "uid": "dx@example.com",
+                          "reply": "ops@example.com", "format": "text", "trigger": 300, "data": [ { "$csv": "m1.csv" } ] } ] }
+            """);
+        const string header = "disable,name,title,content,trigger,description\n";
+        File.WriteAllText(Path.Combine(dir, "t1.csv"), header + ",log,report.txt,{line},,\n");
+        File.WriteAllText(Path.Combine(dir, "p1.csv"), header + ",rep,report,{line},,\n");
+        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",alarm,Pump report,{line},,\n");
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
+        Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
+
+        listener.Publish("xda.json://DEM0.other.x1/DEM0/onchange", """{"line":[[1796925679768,"first line\\nsecond line"]]}""").Wait();
+
+        foreach (var name in new[] { "log", "rep", "alarm" })
+        {
+            Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith($"/{name}.output") && m.payload.Contains("true")));
+            Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith($"/{name}.output") && m.payload.Contains("false")));
+        }
+        Assert.Equal("first line\nsecond line", File.ReadAllText(Path.Combine(outDir, "report.txt")));
+        var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", $"{Path.Combine(outDir, "report.pdf")} -") { RedirectStandardOutput = true });
+        Assert.Equal("first line\nsecond line", pdftotext.StandardOutput.ReadToEnd().Trim());
+        Assert.True(mail.Wait(10000), module.Output);
+        Assert.Contains("Subject: Pump report", mail.Result);
+        Assert.Contains("Content-Type: text/plain", mail.Result);
+        Assert.Contains("first line\\nsecond line", mail.Result);
+        smtp.Stop();
+    }
+}
