@@ -322,7 +322,7 @@ namespace solvalor
             base.ForwardTag(role);
             // write onchange tag
             string onchangeTopic = "onchange";
-            var onchangeValues = this.storeOnchange.Read(roleData: role, key: onchangeTopic, ignoreRedundantCheck: false, assignedTaskIds: assignedTaskIds);
+            var onchangeValues = this.storeOnchange.Read(role: role, topic: onchangeTopic, assignedTaskIds: assignedTaskIds);
             if (!string.IsNullOrWhiteSpace(onchangeValues))
             {
                 var onchangeTags = new List<TagData>() { new TagData(onchangeTopic, DateTime.Now, onchangeValues) };
@@ -343,7 +343,7 @@ namespace solvalor
 
             // write onaudit tag
             string auditTopic = "onaudit";
-            var auditValues = this.storeOnAudit.Read(roleData: role, key: auditTopic, ignoreRedundantCheck: false, assignedTaskIds: assignedTaskIds);
+            var auditValues = this.storeOnAudit.Read(role: role, topic: auditTopic, assignedTaskIds: assignedTaskIds);
             if (!string.IsNullOrWhiteSpace(auditValues))
             {
                 var auditTags = new List<TagData>() { new TagData(auditTopic, DateTime.Now, auditValues) };
@@ -529,7 +529,7 @@ namespace solvalor
             try
             {
                 if (this.config.update.configured)
-                    this.storeOnAudit.Write(tag, roleData: role, taskId: taskId);
+                    this.storeOnAudit.Write(tag, role: role, taskId: taskId);
                 else
                     this.tags.Set(tag, new SetOption() { role = role });
             }
@@ -541,7 +541,7 @@ namespace solvalor
         private void SetOnchangeTag(TagData data, string role, string taskId = null)
         {
             if (this.config.update.configured)
-                this.storeOnchange.Write(data, roleData: role, taskId: taskId);
+                this.storeOnchange.Write(data, role: role, taskId: taskId);
             else
                 this.tags.Set(data, new SetOption() { role = Common.IsNoRole(role) ? null : role });
         }
@@ -712,7 +712,7 @@ namespace solvalor
                                             task.alarmState[content.Key] = 0;
                                             DateTime currentTime = DateTime.Now;
                                             this.SetTag(content.Key, currentTime, this.GetAlarmPayload(task.alarmProcesses.First(x => x.id.Equals(content.Key)), 
-                                                task.ValueRecord, 7, 0, DateTime.UnixEpoch), task.role, taskId: task.uniqueTaskId);
+                                                task.ValueRecord, 7, 0, DateTime.UnixEpoch), task.role, uniqueTaskId: task.uniqueTaskId);
                                             this.ClearInitDataAlarm(content.Key);
                                             this.status.LogDebug("Alarm " + content.Key + " set closed");
                                         }
@@ -806,7 +806,7 @@ namespace solvalor
                         task.alarmState[content.Key] = 0;
                         DateTime currentTime = DateTime.Now;
                         this.SetTag(content.Key, currentTime, this.GetAlarmPayload(task.alarmProcesses.First(x => x.id.Equals(content.Key)), 
-                            task.ValueRecord, 7, 0, DateTime.UnixEpoch), task.role, taskId: task.uniqueTaskId);
+                            task.ValueRecord, 7, 0, DateTime.UnixEpoch), task.role, uniqueTaskId: task.uniqueTaskId);
                         this.ClearInitDataAlarm(content.Key);
                         this.status.LogDebug("Alarm " + content.Key + " set closed");
                     }

@@ -58,7 +58,7 @@ namespace solvalor
             if (valid)
             {
                 double dif; // 퍼센트 적용된 값임 절대로 상대값 아님.
-                if (tag1 != null && tag2 != null && double.TryParse(dict[tag1].Value.ToString(), out double tag1val) && double.TryParse(dict[tag2].Value.ToString(), out double tag2val))
+                if (tag1 != null && tag2 != null && double.TryParse((string)dict[tag1].Value.ToString(), out double tag1val) && double.TryParse((string)dict[tag2].Value.ToString(), out double tag2val))
                 {
                     dif = tag1val * deadbandVal / 100;
                     double dif2 = tag2val * deadbandVal / 100;

@@ -523,11 +523,11 @@ namespace solvalor
             }
             bool ProcessPercentage()
             {
-                return Exp1.PercentageResult(dict) && Exp2.PercentageResult(dict);
+                return !(Exp1.PercentageResult(dict) && Exp2.PercentageResult(dict));
             }
             bool ProcessFixedValue()
             {
-                return Exp1.FixedValResult(dict) && Exp2.FixedValResult(dict);
+                return !(Exp1.FixedValResult(dict) && Exp2.FixedValResult(dict));
             }
             switch (dbType)
             {
