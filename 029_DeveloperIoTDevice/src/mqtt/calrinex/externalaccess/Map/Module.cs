@@ -24,7 +24,7 @@ namespace calrinex
 
         protected override string DEFAULT_ADDINNAME => " MQTT Map";
 
-        protected override string CSV_DEFAULT_CONTENT => $"{nameof(MqttConfigTaskJson.disable)},{nameof(MqttConfigJson.name)},{nameof(MqttConfigJson.address)},{nameof(MqttConfigJson.time)},{nameof(MqttConfigTaskJson.description)}\n\"false\",\"$.name\", \"$.value\", \"$.timestamp\",value with timestamp";
+        protected override string CSV_DEFAULT_CONTENT => $"{nameof(MqttConfigDataCsv.disable)},{nameof(MqttConfigDataCsv.name)},{nameof(MqttConfigDataCsv.address)},{nameof(MqttConfigDataCsv.time)},{nameof(MqttConfigDataCsv.description)}\n\"false\",\"$.name\", \"$.value\", \"$.timestamp\",value with timestamp";
 
 
         private ConcurrentDictionary<string, Tag> connection = new ConcurrentDictionary<string, Tag>();
