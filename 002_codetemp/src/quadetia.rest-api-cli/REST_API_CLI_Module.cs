@@ -773,11 +773,11 @@ namespace dxrestapicli
 
             if (!string.IsNullOrWhiteSpace(device.id))
             {
-                csvFullFilePath = dirForConfigFile + @"\" + config.id + "." + device.id + ".all.csv";
+                csvFullFilePath = dirForConfigFile + "/" + config.id + "." + device.id + ".all.csv";
             }
             else
             {
-                csvFullFilePath = dirForConfigFile + @"\" + config.id + ".dx.all.csv";
+                csvFullFilePath = dirForConfigFile + "/" + config.id + ".dx.all.csv";
             }
 
 
