@@ -213,7 +213,7 @@ namespace dxscript {
                                 taglistbytask.TryAdd(u.id, temp);
                             }
 
-                            var role = t.role ?? "";
+                            var role = !string.IsNullOrEmpty(t.role) ? t.role : u.role as string ?? "";
                             tagsByRole.AddOrUpdate(
                                 role,
                                 _ => new HashSet<string>(temp),
@@ -304,7 +304,7 @@ namespace dxscript {
                     ((!x.roles.All((r) => string.IsNullOrWhiteSpace(r)) && !x.roles.Contains(role)) ||
                      (x.srcFilter.Any() && !x.srcFilter.Any((f) => topicSrc.Contains(f))))) return;
 
-                var valuesInRole = store.Filter(writable, x.readOnly, role, topicSrc, passUnowned: false, defaultRole: x.role?.ToString());
+                var valuesInRole = store.Filter(writable, x.readOnly, role, topicSrc, false, (string)x.role?.ToString());
                 if (!valuesInRole.Any()) return;
 
                 foreach (TagData item in valuesInRole) {
@@ -1087,7 +1087,7 @@ namespace dxscript {
         }
 
         protected override void SetDeviceOffline(TORDEVANScriptConfigTask task) {
-            SetTaskStatusCode(task, (byte)TaskStatus.BROKEN, "");
+            SetTaskStatusCode(task, 0, "");
             base.SetTaskStatus(task, false);
         }
 
