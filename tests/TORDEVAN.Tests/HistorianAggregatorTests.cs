@@ -36,9 +36,10 @@ public class HistorianAggregatorTests
         listener.Publish("xda.json://DEM0.web.1/DEM0/onaudit/count/p/h1", "{\"filter\":{\"cols\":{\"v1\":[\"u2\"]}}}").Wait();
         var year = Path.Combine(data, day[..4] + ".log");
         var filtered = Path.Combine(audit, "datacount_p_h1.json");
-        for (int i = 0; i < 150 && !(File.Exists(year) && File.Exists(filtered) && Directory.GetFiles(alarms, "!*.log").Any()); i++) Thread.Sleep(100);
+        var promoted = Path.Combine(data, $"{day}-10.log");
+        for (int i = 0; i < 150 && !(File.Exists(year) && File.Exists(promoted) && File.Exists(filtered) && Directory.GetFiles(alarms, "!*.log").Any()); i++) Thread.Sleep(100);
 
-        Assert.True(File.Exists(Path.Combine(data, $"{day}-10.log")) && !File.Exists(Path.Combine(data, $"-{day}-10.log")), module.Output);
+        Assert.True(File.Exists(promoted) && !File.Exists(Path.Combine(data, $"-{day}-10.log")), module.Output);
         var points = JObject.Parse(File.ReadAllText(year))["t1"].Select(p => (double)p[1]).ToList();
         Assert.Equal(new[] { 5.0, 1.0 }, points);
         Assert.Equal(2, (long)JObject.Parse(File.ReadAllText(Path.Combine(data, "datacount.log")))[day[..4]]);
