@@ -1,4 +1,4 @@
-// dxforward (038): on trigger, buffered tag values go into a text file, a PDF and a mail (to a one-shot SMTP sink), and <name>.output pulses.
+// dxforward (038): on trigger, tag values (from another module's onchange, or a plain tag topic) go into a text file, a PDF and a mail (to a one-shot SMTP sink), and <name>.output pulses.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -48,12 +48,13 @@ public class ForwardTests
         const string header = "disable,name,title,content,trigger,description\n";
         File.WriteAllText(Path.Combine(dir, "t1.csv"), header + ",log,report.txt,{line},,\n");
         File.WriteAllText(Path.Combine(dir, "p1.csv"), header + ",rep,report,{line},,\n");
-        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",alarm,Pump report,{line},,\n");
+        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",alarm,Pump report,{note},,\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
         using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
         Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
 
         listener.Publish("xda.json://DEM0.other.x1/DEM0/onchange", """{"line":[[1796925679768,"first line\\nsecond line"]]}""").Wait();
+        listener.Publish("xda.json://DEM0/DEM0/note", """{"note":[[1796925679768,"pump 3 stopped"]]}""", retain: true).Wait();
 
         foreach (var name in new[] { "log", "rep", "alarm" })
         {
@@ -66,7 +67,7 @@ public class ForwardTests
         Assert.True(mail.Wait(10000), module.Output);
         Assert.Contains("Subject: Pump report", mail.Result);
         Assert.Contains("Content-Type: text/plain", mail.Result);
-        Assert.Contains("first line\\nsecond line", mail.Result);
+        Assert.Contains("pump 3 stopped", mail.Result);
         smtp.Stop();
     }
 }

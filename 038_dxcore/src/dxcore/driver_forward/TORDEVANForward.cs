@@ -36,6 +36,7 @@ namespace dxforward
         protected override void ModuleBuilder(CancellationToken token)
         {
             RegisterContent();
+            tags.Register(contentTags, OnChangeEnum.OnChange);
             RunTaskAsync(token);
         }
 
