@@ -1,7 +1,5 @@
-using dxcore;
 using System;
 using System.Collections.Generic;
-using ClassExtensions;
 using TORDEVAN;
 
 namespace dxmodslave

@@ -62,9 +62,9 @@ namespace dxmodslave
       if (data == null || !data.Any()) return;
       try
       {
+        List<TagData> filtered = store.Filter(data, false);
         config.task.ForEach(x =>
         {
-          List<TagData> filtered = store.Filter(data, false, include_filter: "", exclude_filter: "");
           if (filtered.Any())
           {
             lock (writeTags_lock)
@@ -73,6 +73,7 @@ namespace dxmodslave
               {
                 writeTags.Add(x.id, new List<TagData>());
               }
+              writeTags[x.id].RemoveAll(t => filtered.Any(f => f.Name == t.Name));
               writeTags[x.id].AddRange(filtered);
             }
           }
@@ -247,6 +248,7 @@ namespace dxmodslave
                         input = t.Value;
                       }
                     });
+                    tags_to_write.RemoveAll(t => t.Name == x.name);
                   }
                 }
               }
@@ -261,11 +263,6 @@ namespace dxmodslave
                   status.LogException(ex, $"Function code: {numReg}, " + $"Tag: {x.name}");
                 }
               }
-            }
-
-            if (writeTags.ContainsKey(device.id))
-            {
-              writeTags.Remove(device.id);
             }
             break;
           case 0x02:
@@ -291,6 +288,7 @@ namespace dxmodslave
                         input = t.Value;
                       }
                     });
+                    tags_to_write.RemoveAll(t => t.Name == x.name);
                   }
                 }
               }
@@ -305,11 +303,6 @@ namespace dxmodslave
                   status.LogException(ex, $"Function code: {numReg}, " + $"Tag: {x.name}");
                 }
               }
-            }
-
-            if (writeTags.ContainsKey(device.id))
-            {
-              writeTags.Remove(device.id);
             }
             break;
           case 0x03:
@@ -335,6 +328,7 @@ namespace dxmodslave
                         input = t.Value;
                       }
                     });
+                    tags_to_write.RemoveAll(t => t.Name == x.name);
                   }
                 }
               }
@@ -382,10 +376,6 @@ namespace dxmodslave
                 }
               }
             }
-            if (writeTags.ContainsKey(device.id))
-            {
-              writeTags.Remove(device.id);
-            }
             break;
           case 0x04:
             if (x.addressEx == 3 && (x.address <= (numAdd - device.offset + regCount) && x.address >= (numAdd - device.offset)) && x.stationID == numSta)
@@ -411,6 +401,7 @@ namespace dxmodslave
                         input = t.Value;
                       }
                     });
+                    tags_to_write.RemoveAll(t => t.Name == x.name);
                   }
                 }
               }
@@ -457,10 +448,6 @@ namespace dxmodslave
                   status.LogException(ex, $"Function code: {numReg}, " + $"Tag: {x.name}");
                 }
               }
-            }
-            if (writeTags.ContainsKey(device.id))
-            {
-              writeTags.Remove(device.id);
             }
             break;
           case 0x05:

@@ -1309,6 +1309,7 @@ namespace veldevan
                                         {
                                             if (m is ModbusTcpNet m1) return await m1.ReadCoilAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                             if (m is ModbusRtuOverTcp m2) return await m2.ReadCoilAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
+                                            if (m is ModbusUdpNet m3) return await m3.ReadCoilAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                             return await ((ModbusRtu)m).ReadCoilAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                         }, device, type.Key, nStartingAddress, nQuantity, token);
                                         if (read.IsSuccess)
@@ -1336,6 +1337,7 @@ namespace veldevan
                                         {
                                             if (m is ModbusTcpNet m1) return await m1.ReadDiscreteAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                             if (m is ModbusRtuOverTcp m2) return await m2.ReadDiscreteAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
+                                            if (m is ModbusUdpNet m3) return await m3.ReadDiscreteAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                             return await ((ModbusRtu)m).ReadDiscreteAsync($"s={device.stationId};{nStartingAddress}", nQuantity);
                                         }, device, type.Key, nStartingAddress, nQuantity, token);
                                         if (read.IsSuccess)
