@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Microsoft.Extensions.DependencyInjection;
-using static dxcore.RuntimeLog;
 using System.Runtime.Versioning;
 
 

@@ -226,7 +226,7 @@ namespace dxrun
 	            try
 	            {
 	                if (_consoleChildren.TryGetValue(ConsoleKey(dir), out var lst))
-	                    return lst.Any(c => { try { return !c.p.HasExited; } catch { return false; } });
+	                    return lst.Any(c => { try { return !c.proc.HasExited; } catch { return false; } });
 	            }
 	            catch { }
 	            return false;
@@ -249,11 +249,11 @@ namespace dxrun
 	                    {
 	                        try
 	                        {
-	                            if (pl[i].p.HasExited) { pl.RemoveAt(i); continue; }
+	                            if (pl[i].proc.HasExited) { pl.RemoveAt(i); continue; }
 	                            list.Add(new Dictionary<string, object?>
 	                            {
 	                                ["project"] = prj, ["container"] = cont,
-	                                ["exe"] = pl[i].p.ProcessName, ["cfg"] = pl[i].cfg, ["running"] = true
+	                                ["exe"] = pl[i].proc.ProcessName, ["cfg"] = pl[i].cfg, ["running"] = true
 	                            });
 	                        }
 	                        catch { try { pl.RemoveAt(i); } catch { } }

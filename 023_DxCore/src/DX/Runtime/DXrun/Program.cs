@@ -12,7 +12,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using NDesk.Options;
+using Mono.Options;
 using TORDEVAN;
 using dxrun;
 

@@ -35,7 +35,7 @@ internal sealed partial class ServiceBackend
                 Directory.Delete(demoDst, true);
             }
             Directory.CreateDirectory(projects);
-            ProjectRunner.CopyDirectory(demoSrc, demoDst, overwrite: true);
+            ProjectRunner.CopyDirectory(demoSrc, demoDst, recursive: true);
             Log("seeded DEM0 demo (" + (overwrite ? "reset/overwrite" : "if-absent") + $") -> {demoDst}");
         }
         catch (Exception ex) { Log($"seed DEM0: {ex.Message}"); }
@@ -57,7 +57,7 @@ internal sealed partial class ServiceBackend
         if (!TORDEVAN.Common.IsWindows())
         {
             // No-follow rule: never delete beyond one permitted symlink deref.
-            string? derr = LinuxConfineProjectDir(folder, out _, allowMissing: false);
+            string? derr = LinuxConfineProjectDir(folder, out _, allowOutsideRoot: false);
             if (derr != null) { o.WriteLine($"dxrun: '{name}' — {derr}; nothing deleted."); return false; }
         }
         string root = Path.GetFullPath(Path.GetDirectoryName(folder) ?? ProjectsRoot());
