@@ -14,6 +14,9 @@ namespace HslCommunication
         public OperateResult(int err, string msg) { ErrorCode = err; Message = msg; }
 
         internal static OperateResult Ok() => new OperateResult { IsSuccess = true, Message = "Success" };
+
+        public static OperateResult<T> CreateSuccessResult<T>(T value) => OperateResult<T>.Ok(value);
+        public static OperateResult<T> CreateFailedResult<T>(OperateResult failed) => OperateResult<T>.From(failed);
     }
 
     public class OperateResult<T> : OperateResult
