@@ -1,0 +1,69 @@
+// PLC stand-in (not a device rebuild): `plcstandin <protocol> <port> [table.json]` answers one PLC protocol on a
+// loopback TCP port from an in-memory table {"AREA.offset": "hex bytes", ...}; each write is printed as "WRITE AREA.offset=HEX".
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+
+// Each protocol: (serve one connection, bytes per address unit of its table keys)
+(Action<NetworkStream, PlcMemory> serve, int unit) protocol = args[0] switch
+{
+    "s7" => (S7Plc.Serve, 1),
+    _ => throw new ArgumentException("Unknown protocol " + args[0])
+};
+var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
+var memory = new PlcMemory(table, protocol.unit);
+var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
+listener.Start();
+Console.WriteLine($"LISTENING {args[0]} {args[1]}");
+while (true)
+{
+    var client = listener.AcceptTcpClient();
+    _ = Task.Run(() =>
+    {
+        using (client)
+            try { protocol.serve(client.GetStream(), memory); }
+            catch (Exception ex) when (ex is IOException or EndOfStreamException) { }
+    });
+}
+
+// The PLC's memory: one byte array per area, grown on demand; byte offsets inside, address units in keys and WRITE lines.
+public class PlcMemory
+{
+    private readonly Dictionary<string, byte[]> areas = new();
+    private readonly int unit;
+
+    public PlcMemory(Dictionary<string, string> table, int unit)
+    {
+        this.unit = unit;
+        foreach (var (key, hex) in table)
+            Put(key[..key.LastIndexOf('.')], int.Parse(key[(key.LastIndexOf('.') + 1)..]) * unit, Convert.FromHexString(hex));
+    }
+
+    private void Put(string area, int offset, byte[] data)
+    {
+        var a = areas.GetValueOrDefault(area, Array.Empty<byte>());
+        if (a.Length < offset + data.Length) Array.Resize(ref a, offset + data.Length);
+        data.CopyTo(a, offset);
+        areas[area] = a;
+    }
+
+    public byte[] Read(string area, int offset, int count)
+    {
+        lock (areas)
+        {
+            var r = new byte[count];
+            var a = areas.GetValueOrDefault(area, Array.Empty<byte>());
+            if (offset < a.Length) Array.Copy(a, offset, r, 0, Math.Min(count, a.Length - offset));
+            return r;
+        }
+    }
+
+    public void Write(string area, int offset, byte[] data)
+    {
+        lock (areas)
+        {
+            Put(area, offset, data);
+            Console.WriteLine($"WRITE {area}.{offset / unit}={Convert.ToHexString(data)}");
+        }
+    }
+}
