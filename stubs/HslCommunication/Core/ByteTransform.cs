@@ -29,5 +29,10 @@ namespace HslCommunication.Core
         public ulong[] TransUInt64(byte[] buffer, int index, int length) => Trans(buffer, index, length, 8, b => BinaryPrimitives.ReadUInt64BigEndian(b));
         public float[] TransSingle(byte[] buffer, int index, int length) => Trans(buffer, index, length, 4, b => BinaryPrimitives.ReadSingleBigEndian(b));
         public double[] TransDouble(byte[] buffer, int index, int length) => Trans(buffer, index, length, 8, b => BinaryPrimitives.ReadDoubleBigEndian(b));
+
+        // `length` bits from bit `index` on, numbered within each 16-bit word from its lowest bit.
+        public bool[] TransBool(byte[] buffer, int index, int length) =>
+            Enumerable.Range(index, length).Select(i => (BinaryPrimitives.ReadUInt16BigEndian(Order(buffer[(i / 16 * 2)..(i / 16 * 2 + 2)])) >> (i % 16) & 1) == 1).ToArray();
+        public bool TransBool(byte[] buffer, int index) => TransBool(buffer, index, 1)[0];
     }
 }
