@@ -280,7 +280,7 @@ namespace TORDEVAN
         {
             foreach (var pair in vals)
             {
-                CheckPayloadLimit(pair.Value.ToString());
+                CheckPayloadLimit(pair.Value?.ToString() ?? "");
             }
             if (connector != null && !expired)
             {
