@@ -8,6 +8,7 @@ using System.Text.Json;
 (Action<NetworkStream, PlcMemory> serve, int unit) protocol = args[0] switch
 {
     "s7" => (S7Plc.Serve, 1),
+    "ads" => (AdsPlc.Serve, 1),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
 var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
