@@ -367,7 +367,7 @@ namespace dxiec104
             }
             if (tagData.Any())
             {
-                tagData.ForEach(x => ((DXModule<IEC104Config, IEC104ConfigTask, IEC104ConfigJson, IEC104ConfigTaskJson>)this).SetTag(x));
+                tagData.ForEach(x => SetTag(x));
             }
             return true; // keep receiving ASDUs
         }
