@@ -9,10 +9,14 @@ using System.Text.Json;
 {
     "s7" => (S7Plc.Serve, 1),
     "ads" => (AdsPlc.Serve, 1),
+    "fins" => (FinsPlc.Serve, 2),
+    "mewtocol" => (MewtocolPlc.Serve, 2),
+    "yokogawa" => (YokogawaPlc.Serve, 2),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
 var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
 var memory = new PlcMemory(table, protocol.unit);
+if (args[0] == "fins") FinsPlc.ServeUdp(int.Parse(args[1]), memory);
 var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
 listener.Start();
 Console.WriteLine($"LISTENING {args[0]} {args[1]}");
