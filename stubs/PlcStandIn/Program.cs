@@ -12,6 +12,7 @@ using System.Text.Json;
     "fins" => (FinsPlc.Serve, 2),
     "mewtocol" => (MewtocolPlc.Serve, 2),
     "yokogawa" => (YokogawaPlc.Serve, 2),
+    "memobus" => (MemobusPlc.Serve, 2),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
 var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
