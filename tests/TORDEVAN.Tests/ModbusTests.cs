@@ -91,9 +91,14 @@ public class ModbusTests
         using (slave) using (master)
         {
             Assert.True(Seen(listener, "master.m1.h1", "0"), master.Output);
-            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            listener.Publish("xda.json://DEM0/DEM0/master.m1.h1", $"{{\"master.m1.h1\":[[{now},789]]}}").Wait();
-            listener.Publish("xda.json://DEM0/DEM0/master.m1.c1", $"{{\"master.m1.c1\":[[{now},true]]}}").Wait();
+            // a write older than the master's last poll of the tag is dropped by the store: repeat it with fresh timestamps
+            for (int i = 0; i < 10 && !listener.Messages.Any(m => m.payload.Contains("\"slave.s1.h1\"") && m.payload.Contains(",789]")); i++)
+            {
+                var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                listener.Publish("xda.json://DEM0/DEM0/master.m1.h1", $"{{\"master.m1.h1\":[[{now},789]]}}").Wait();
+                listener.Publish("xda.json://DEM0/DEM0/master.m1.c1", $"{{\"master.m1.c1\":[[{now},true]]}}").Wait();
+                Thread.Sleep(1500);
+            }
 
             Assert.True(Seen(listener, "slave.s1.h1", "789"), slave.Output);
             Assert.True(Seen(listener, "slave.s1.c1", "True"), slave.Output);
