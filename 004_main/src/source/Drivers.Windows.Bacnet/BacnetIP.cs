@@ -375,12 +375,11 @@ namespace quaneno
                 {
                     BacnetObjectId oid = new((BacnetObjectTypes)tag.objectType, tag.address);
                     uint invokeId = (uint)System.Threading.Interlocked.Increment(ref subscribedTags);
+                    tagLocater.TryAdd(invokeId, tag.name);
 
                     bool subscribed = comm.SubscribeCOVRequest(adr, oid, invokeId,
                         false, false, 0, NextInvokeId());
                     status.LogDebug($"tag {tag.name} with address {tag.address} Subscribed status: {subscribed}");
-
-                    tagLocater.TryAdd(invokeId, tag.name);
                 }
                 catch (Exception ex)
                 {
