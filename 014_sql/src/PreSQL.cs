@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using TORDEVAN;
+using ConnectionState = System.Data.ConnectionState;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MoreLinq.Extensions;
@@ -33,7 +34,7 @@ namespace dxpresql
 
         protected override string CSV_DEFAULT_CONTENT =>
             "name,sql,trigger,description\n" +
-            "\"\",\"$\",\"\",\"built-in dynamic access\"\n" +
+            "\"dxpresql\",\"$\",\"\",\"built-in dynamic access\"\n" +
             "\"sql01\",\"INSERT OR IGNORE INTO dxpresql (K, T, U, V) VALUES ('@K', '@T', @U, '@V')\",\"${my.pre.sql01?}\",\"sample: tag.set('my.pre.sql01', K=1&T=2&U=3&V=4)\"";
 
         private readonly object _writeTagLock = new object();
@@ -65,6 +66,7 @@ namespace dxpresql
                 }
             });
             store.Register(taglist, task.role);
+            tags.Register(taglist, OnChangeEnum.OnChange);
         }
 
         protected override void ProcessOnTriggerData(IEnumerable<TagData> data, string role)
@@ -88,12 +90,12 @@ namespace dxpresql
                 {
                     string databaseTableName = config.id + "_" + task.id + ".db";
                     string connectionString = "DRIVER=SQLite3 ODBC Driver;Database=" + databaseTableName;
-                    sharedConnection = Database.CreateConnection(connectionString, ref error);
+                    sharedConnection = Database.CreateConnection(connectionString, out error);
                     EnsureDefaultTableExists(sharedConnection, task);
                 }
                 else
                 {
-                    sharedConnection = Database.CreateConnection(task.url, ref error);
+                    sharedConnection = Database.CreateConnection(task.url, out error);
                     if (sharedConnection == null || sharedConnection.State != ConnectionState.Open)
                     {
                         status.LogError($"Failed to create connection for task {task.id}: {error}");
@@ -118,7 +120,7 @@ namespace dxpresql
                     {
                         string json = JsonConvert.SerializeObject(initTableData);
                         string systemTag = "$.dxpresql." + config.id + "." + task.id + "." + tableName + "?";
-                        tags.Register(systemTag, OnChangeEnum.DoNothing);
+                        tags.Register(systemTag, OnChangeEnum.OnChange);
                         TagData data = new TagData(systemTag, DateTime.Now, json);
                         SetTag(data);
                     }
@@ -323,13 +325,13 @@ namespace dxpresql
                 string connStr = "DRIVER= SQLite3 ODBC Driver; Database = " + databaseTableName;
                 connectionString = connStr;
                 string dummyError = null;
-                sharedConnection = Database.CreateConnection(connectionString, ref dummyError);
+                sharedConnection = Database.CreateConnection(connectionString, out dummyError);
             }
             else
             {
                 connectionString = task.url;
                 string dummyError = null;
-                sharedConnection = Database.CreateConnection(connectionString, ref dummyError);
+                sharedConnection = Database.CreateConnection(connectionString, out dummyError);
             }
 
             if (!tagData.Value.ToString().Contains("["))
@@ -424,7 +426,7 @@ namespace dxpresql
                         return;
                     }
 
-                    if (writeTag.ContainsKey(id) && t.sql != "$")
+                    if (writeTag.TryGetValue(id, out List<TagData> written) && written.Any(d => d.Name == tagkey) && t.sql != "$")
                     {
                         if (writeTag.TryGetValue(id, out List<TagData> tagDatas))
                         {
@@ -482,15 +484,13 @@ namespace dxpresql
             {
                 switch (connectionInfo.server)
                 {
-                    case Server.SQLServer:
-                    case Server.Sybase:
-                    case Server.DB2I5Native:
-                    case Server.DB2NexusAME:
+                    case Server.MSSQL:
+                    case Server.ASE:
                         return $"SELECT TOP {limit} * FROM {tableName}";
                     case Server.Informix:
                         return $"SELECT FIRST {limit} * FROM {tableName}";
-                    case Server.DB2UDBFOR:
-                    case Server.DB2iSeries:
+                    case Server.DB2:
+                    case Server.AS400:
                         return $"SELECT * FROM {tableName} FETCH FIRST {limit} ROWS ONLY";
                 }
             }

@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Data.Sqlite;
 using System.Data.SQLite;
 using TORDEVAN;
+using ConnectionState = System.Data.ConnectionState;
 
 using Newtonsoft.Json;
 
