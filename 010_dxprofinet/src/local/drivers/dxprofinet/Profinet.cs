@@ -240,7 +240,7 @@ namespace dxprofinet
             if (addresses == null || addresses.Length == 0) return result;
 
             // Parse each address into letter part + number part
-            var regex = new System.Text.RegularExpressions.Regex(@"^([A-Za-z]+)(\d+)$");
+            var regex = new System.Text.RegularExpressions.Regex(@"^(.*?)(\d+)$");
             var parsed = new List<(string area, int start, string original)>();
             foreach (var addr in addresses)
             {
@@ -284,7 +284,7 @@ namespace dxprofinet
         private string[] PadAddress(string[] addresses, int count)
         {
             var allAddresses = new List<string>();
-            var regex = new Regex(@"([^\d]*)(\d+)");
+            var regex = new Regex(@"^(.*?)(\d+)$");
             foreach (var address in addresses)
             {
                 var match = regex.Match(address);
@@ -295,7 +295,7 @@ namespace dxprofinet
 
                     for (int i = 0; i <= count; i++)
                     {
-                        allAddresses.Add(prefix + (number + i).ToString());
+                        allAddresses.Add(prefix + (number + i * 2).ToString());
                     }
                 }
             }
@@ -306,11 +306,11 @@ namespace dxprofinet
         {
             // Read each contiguous range in one call, then extract values from the result buffer
             byte[] allBytes = new byte[addresses.Length * 2]; // 2 bytes per word/address
-            var regex = new System.Text.RegularExpressions.Regex(@"^([A-Za-z]+)(\d+)$");
+            var regex = new System.Text.RegularExpressions.Regex(@"^(.*?)(\d+)$");
 
             foreach (var (start, count) in ranges)
             {
-                var result = device.Read(start, count);
+                var result = device.Read(start, (ushort)(count + 1));
                 if (!result.IsSuccess)
                     return OperateResult.CreateFailedResult<byte[]>(result);
 
@@ -325,7 +325,7 @@ namespace dxprofinet
                         string addr = $"{area}{startNum + j}";
                         if (addressIndex.TryGetValue(addr, out int idx))
                         {
-                            Array.Copy(result.Content, j * 2, allBytes, idx * 2, 2);
+                            Array.Copy(result.Content, j, allBytes, idx * 2, 2);
                         }
                     }
                 }
