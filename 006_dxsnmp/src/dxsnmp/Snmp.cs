@@ -77,7 +77,7 @@ namespace dxsnmp
                                     csv.WriteRecords (AllAddress);
                                 }
                         status.LogDebug("Successfully listed all available address from the interrogation");
-                        device.dataVal.Clear();
+                        AllAddress.Clear();
                     }
                 } 
             }
