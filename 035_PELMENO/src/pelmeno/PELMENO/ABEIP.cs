@@ -171,7 +171,8 @@ namespace pelmeno
                     case "implicit":
                         {
                             var eeip = new EEIPClient();
-                            eeip.IPAddress = task.url;
+                            eeip.IPAddress = address;
+                            eeip.TCPPort = (ushort)port;
 
                             eeip.RegisterSession();
                             this.status.LogSuccess("Session to " + task.url + " is registered successfull.");
@@ -392,7 +393,7 @@ namespace pelmeno
                 {
                     if (Common.ReadServerSetting(task.url, out string addr, out int p, 44818) && addr.Any() && p <= 65535)
                     {
-                        var client = new EEIPClient { IPAddress = addr };
+                        var client = new EEIPClient { IPAddress = addr, TCPPort = (ushort)p };
                         client.RegisterSession();
                         this.status.LogSuccess($"Explicit messaging session to {addr}:{p} registered for CIP path reads.");
                         return client;
