@@ -49,7 +49,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
         // 启动thread任务 
         TriggerTask(task, token, () =>
         {
-            return Read(task, client, token);
+            Read(task, client, token);
         });
 
         WriteProcess(task, token, (Dictionary<string, object> name2value) =>
@@ -279,7 +279,15 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
 
                 values.ForEach((item) =>
                 {
-                    var b = JsonSerializer.SerializeToUtf8Bytes(name2value[item.name]);
+                    // the object's value in its CSV type (as Read decodes it), not its JSON text
+                    var v = name2value[item.name];
+                    object b = item.type.ToLower() switch
+                    {
+                        "bool" or "boolean" => Convert.ToBoolean(v), "double" => Convert.ToDouble(v),
+                        "int16" or "short" => Convert.ToInt16(v), "int32" or "int" => Convert.ToInt32(v), "int64" or "long" => Convert.ToInt64(v),
+                        "uint16" or "ushort" => Convert.ToUInt16(v), "uint32" or "uint" => Convert.ToUInt32(v), "uint64" or "ulong" => Convert.ToUInt64(v),
+                        _ => JsonSerializer.SerializeToUtf8Bytes(v)
+                    };
                     List<object> data = new List<object>();
                     data.Add(b);
 
