@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using MQTTnet;
 
+// each test starts its own broker and module processes: run them one at a time so their timeouts hold on a small machine
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TORDEVAN.Tests;
 
 public sealed class Broker : IDisposable
