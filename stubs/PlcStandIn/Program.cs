@@ -14,6 +14,7 @@ using System.Text.Json;
     "yokogawa" => (YokogawaPlc.Serve, 2),
     "memobus" => (MemobusPlc.Serve, 2),
     "cip" => (CipPlc.Serve, 1),
+    "secs" => (SecsEquipment.Serve, 1),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
 var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
