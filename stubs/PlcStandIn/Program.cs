@@ -14,6 +14,7 @@ using System.Text.Json;
     "yokogawa" => (YokogawaPlc.Serve, 2),
     "memobus" => (MemobusPlc.Serve, 2),
     "cip" => (CipPlc.Serve, 1),
+    "dnp3" => (Dnp3Outstation.Serve, 8),
     "secs" => (SecsEquipment.Serve, 1),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
@@ -54,6 +55,8 @@ public class PlcMemory
         data.CopyTo(a, offset);
         areas[area] = a;
     }
+
+    public int Size(string area) { lock (areas) return areas.GetValueOrDefault(area, Array.Empty<byte>()).Length; }
 
     public byte[] Read(string area, int offset, int count)
     {
