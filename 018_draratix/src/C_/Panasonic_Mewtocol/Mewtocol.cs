@@ -810,7 +810,7 @@ namespace draratix
             {
                 if (token.IsCancellationRequested)
                     return;
-                if (name2value.TryGetValue(Common.ComposeTagName(config.id, device.id, x.name), out object obj))
+                if (name2value.TryGetValue(x.name, out object obj))
                 {
                     // write vals to device
                     if (string.Compare(x.type.ToLower(), "bool", true) == 0 || string.Compare(x.type.ToLower(), "boolean", true) == 0)
