@@ -46,6 +46,7 @@ namespace dxsecsgem
         {
 
             this.RegisterContent();
+            tags.Register(contentTags, OnChangeEnum.OnChange);
 
             this.RunTaskAsync(token);
 
@@ -83,7 +84,7 @@ namespace dxsecsgem
                     {
                         return;
                     }
-                    string content = File.ReadAllText(currDirectory + '\\' + t.data);
+                    string content = File.ReadAllText(Path.Combine(currDirectory, t.data));
                     var matchs = RegexForTagName(content);
                     matchs.ForEach(contentTag =>
                     {
@@ -183,7 +184,8 @@ namespace dxsecsgem
         {
             try
             {
-                var secs = new SecsHsms(task.url, 5000);
+                Common.ReadServerSetting(task.url, out string host, out int port, 5000);
+                var secs = new SecsHsms(host, port);
                 var connOper = secs.ConnectServer();
                 if (connOper.IsSuccess)
                 {
@@ -213,7 +215,7 @@ namespace dxsecsgem
                 var currDirectory = Directory.GetCurrentDirectory();
                 task.dataVal.ForEach(x =>
                 {
-                    string content = string.IsNullOrWhiteSpace(x.data) ? "" : File.ReadAllText(currDirectory + '\\' + x.data);
+                    string content = string.IsNullOrWhiteSpace(x.data) ? "" : File.ReadAllText(Path.Combine(currDirectory, x.data));
                     var contentTag = RegexForTagName(content);
                     var w = false;
                     byte s = 0x0;
