@@ -338,7 +338,7 @@ namespace dxiec61850
                     }
 
                 case MmsType.MMS_BOOLEAN:
-                    return (value.ToString()).ToBool();
+                    return ParseAPI.ToBool(value.ToString());
 
                 case MmsType.MMS_DATA_ACCESS_ERROR:
                     status.LogDebug($"Unable to find tag {name} in server");

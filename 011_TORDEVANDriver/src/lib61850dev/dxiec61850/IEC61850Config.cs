@@ -55,19 +55,19 @@ namespace dxiec61850
     }
     public class IEC61850ConfigDataCsv : DriverConfigDataCsv
     {
-        public string FunctionalConstraint { get; set; }
+        public string fc { get; set; }
         public IEC61850ConfigDataCsv() : base() {}
     }
 
     public class IEC61850ConfigData : DriverConfigData<IEC61850ConfigData>
     {
-        public string FunctionalConstraint { get; set; }
+        public string fc { get; set; }
         public IEC61850ConfigData() : base() {}
         public IEC61850ConfigData(IEC61850ConfigDataCsv src, string moduleId, string taskId) : base(src, moduleId, taskId)
         {
             if (src != null)
             {
-                FunctionalConstraint = src.FunctionalConstraint;
+                fc = src.fc;
             }
         }
         public override IEC61850ConfigData Create(object src, string moduleId, string taskid)
