@@ -484,7 +484,7 @@ namespace dxopcuacli
                         try
                         {
                             Variant variant = dataValues[i].WrappedValue;
-                            StatusCode statusCode = dataValues[i].StatusCode;
+                            UnifiedAutomation.UaBase.StatusCode statusCode = dataValues[i].StatusCode;
                             DateTime sourceTiming = dataValues[i].SourceTimestamp.ToLocalTime();
                             if (statusCode.IsBad())
                             {

@@ -2,8 +2,6 @@ using Annotations;
 
 using TORDEVAN;
 
-using dxcore;
-
 using dxopcuasvr.Properties;
 
 using Microsoft.Extensions.Hosting;
@@ -117,7 +115,7 @@ namespace dxopcuasvr
             }
             catch (Exception ex)
             {
-                _ = status.LogException(ex, string.Format(Resources.LogDataChangeError, data.Count, topicSrc));
+                status.LogException(ex, string.Format(Resources.LogDataChangeError, data.Count, topicSrc));
             }
         }
 
@@ -263,7 +261,7 @@ namespace dxopcuasvr
                             }
                             catch (Exception e)
                             {
-                                _ = status.LogException(e, string.Format(Resources.LogVariantConvert, config.name, value));
+                                status.LogException(e, string.Format(Resources.LogVariantConvert, config.name, value));
                             }
                         }
                     }
@@ -271,7 +269,7 @@ namespace dxopcuasvr
             }
             catch (Exception ex)
             {
-                _ = status.LogException(ex, Resources.LogGetWriteValueError);
+                status.LogException(ex, Resources.LogGetWriteValueError);
             }
         }
 
@@ -284,7 +282,7 @@ namespace dxopcuasvr
             }
             catch (Exception ex)
             {
-                _ = status.LogException(ex, Resources.LogWriteToModule);
+                status.LogException(ex, Resources.LogWriteToModule);
             }
         }
 

@@ -542,7 +542,7 @@ namespace dxopcuacli
 
                                 DateTime timestamp = e.DataChanges[ii].Value.SourceTimestamp.ToLocalTime();
                                 DateTime timestampSvr = e.DataChanges[ii].Value.ServerTimestamp;
-                                dxopcuacli.TORDEVAN.TagData data = null;
+                                TORDEVAN.TagData data = null;
 
                                 switch (val.DataType)
                                 {

@@ -6,6 +6,7 @@ using UnifiedAutomation.UaServer;
 using System.Collections.Generic;
 using ad;
 using dxopcuasvr;
+using StatusCode = UnifiedAutomation.UaBase.StatusCode;
 
 namespace Annotations
 {
