@@ -8,12 +8,6 @@ namespace TORDEVAN.Tests;
 // attribute read over explicit messaging, SLC data files (PCCC) and Micro800 tags, with a private broker.
 public class AbEipTests
 {
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void TagsFilesAndAttributesBecomeTagsAndTagWritesReachThePlc()
     {
@@ -37,7 +31,7 @@ public class AbEipTests
         using var module = new ModuleProcess("pelmeno", $"-s=c -c={dir}/pelmeno.json");
 
         foreach (var (tag, value) in new[] { ("cip.d1", "1234"), ("cip.r1", "1.5"), ("cip.s1", "hello"), ("cip.a1", "42"), ("slc.n1", "1234"), ("slc.b1", "True"), ("m8.i1", "42") })
-            Assert.True(Seen(listener, "ab." + tag, value), $"ab.{tag} != {value}\n{module.Output}");
+            Assert.True(listener.Seen("ab." + tag, value), $"ab.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000;
         foreach (var (tag, value) in new[] { ("cip.d1", "789"), ("cip.s1", "\"abc\""), ("slc.b1", "false"), ("m8.i1", "7") })

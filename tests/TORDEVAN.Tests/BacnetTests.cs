@@ -33,12 +33,6 @@ public class BacnetTests
     }
 
     // Waits for a message that carries `tag` with `value` (compared as JSON text).
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     private static bool Until(Func<bool> condition)
     {
         for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
@@ -55,12 +49,12 @@ public class BacnetTests
 
         foreach (var task in new[] { "cov", "poll" })
         {
-            Assert.True(Seen(listener, $"bac.{task}.av1", "21.5"), module.Output);
-            Assert.True(Seen(listener, $"bac.{task}.bv1", "1"), module.Output);
+            Assert.True(listener.Seen($"bac.{task}.av1", "21.5"), module.Output);
+            Assert.True(listener.Seen($"bac.{task}.bv1", "1"), module.Output);
         }
         device.Set(BacnetObjectTypes.OBJECT_ANALOG_VALUE, 1, 30f);
-        Assert.True(Seen(listener, "bac.cov.av1", "30"), module.Output);
-        Assert.True(Seen(listener, "bac.poll.av1", "30"), module.Output);
+        Assert.True(listener.Seen("bac.cov.av1", "30"), module.Output);
+        Assert.True(listener.Seen("bac.poll.av1", "30"), module.Output);
     }
 
     [Fact]
@@ -70,7 +64,7 @@ public class BacnetTests
         using var device = Device();
         using var listener = new Listener(broker.Port, "xda.json://#");
         using var module = Start(broker, device, "poll");
-        Assert.True(Seen(listener, "bac.poll.av1", "21.5"), module.Output);
+        Assert.True(listener.Seen("bac.poll.av1", "21.5"), module.Output);
 
         listener.Publish("xda.json://DEM0/DEM0/bac.poll.av1", $"{{\"bac.poll.av1\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},55]]}}").Wait();
         Assert.True(Until(() => Equals(device.PrioritiesOf(BacnetObjectTypes.OBJECT_ANALOG_VALUE, 1)[7], 55f)), module.Output);

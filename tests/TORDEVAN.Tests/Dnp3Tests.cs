@@ -7,13 +7,6 @@ namespace TORDEVAN.Tests;
 // dxdnp3 (013) against the stand-in outstation (plcstandin dnp3) through the dnp3 stand-in master (stubs/dnp3).
 public class Dnp3Tests
 {
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        if (m.topic.StartsWith("xda.json://DEM0/")) return false;
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void ClassPollPointsBecomeTagsAndTagWritesAreAttributeWrites()
     {
@@ -34,7 +27,7 @@ public class Dnp3Tests
         using var master = new ModuleProcess("dxdnp3", $"-s=c -c={dir}/dxdnp3.json");
 
         foreach (var (tag, value) in new[] { ("ai0", "21.5"), ("ai2", "-3.25"), ("bi1", "True"), ("dbbi0", "2"), ("bo3", "True") })
-            Assert.True(Seen(listener, $"dnp.os1.{tag}", value), $"{tag} != {value}\n{master.Output}");
+            Assert.True(listener.Seen($"dnp.os1.{tag}", value, true), $"{tag} != {value}\n{master.Output}");
 
         listener.Publish("xda.json://DEM0/DEM0/dnp.os1.ai0", $"{{\"dnp.os1.ai0\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},123]]}}").Wait();
         Assert.True(outstation.WaitForOutput("WRITE G0.245=313233"), outstation.Output + master.Output);

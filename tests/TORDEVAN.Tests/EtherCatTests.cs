@@ -7,13 +7,6 @@ namespace TORDEVAN.Tests;
 // dxethercat (001) against the stand-in bus (stubs/EtherCAT.NET): the task's interface is a JSON file of slaves and their CoE objects.
 public class EtherCatTests
 {
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        if (m.topic.StartsWith("xda.json://DEM0/")) return false;
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void RootSlaveObjectsBecomeTagsAndTagWritesAreSdoWrites()
     {
@@ -34,12 +27,12 @@ public class EtherCatTests
         using var module = new ModuleProcess("dxethercat", $"-s=c -c={dir}/dxethercat.json");
 
         // objects of the slave named by "root" (the second on the bus), decoded per CSV type
-        Assert.True(Seen(listener, "ec.dev1.temp", "21.5"), module.Output);
-        Assert.True(Seen(listener, "ec.dev1.raw", "-7"), module.Output);
-        Assert.True(Seen(listener, "ec.dev1.set", "5"), module.Output);
+        Assert.True(listener.Seen("ec.dev1.temp", "21.5", true), module.Output);
+        Assert.True(listener.Seen("ec.dev1.raw", "-7", true), module.Output);
+        Assert.True(listener.Seen("ec.dev1.set", "5", true), module.Output);
 
         listener.Publish("xda.json://DEM0/DEM0/ec.dev1.set", $"{{\"ec.dev1.set\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},513]]}}").Wait();
-        Assert.True(Seen(listener, "ec.dev1.set", "513"), module.Output);
+        Assert.True(listener.Seen("ec.dev1.set", "513", true), module.Output);
         Assert.Equal("0102", (string)JArray.Parse(File.ReadAllText(bus))[1]["sdo"]["0x8000:1"]);
     }
 }

@@ -10,12 +10,6 @@ public class FinsTests
     private const string Csv = "disable,name,description,address,batch,type,length,scale\n"
         + ",i1,,D100,-1,int16,1,1\n,f1,,D102,-1,float,2,1\n,b1,,D100.1,-1,bool,1,1\n,w1,,W10,-1,int16,1,1\n";
 
-    internal static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void BatchedReadsBecomeTagsAndTagWritesReachThePlcOverTcpAndUdp()
     {
@@ -36,7 +30,7 @@ public class FinsTests
 
         foreach (var t in new[] { "tcp", "udp" })
             foreach (var (tag, value) in new[] { ("i1", "1234"), ("f1", "1.5"), ("b1", "True"), ("w1", "7") })
-                Assert.True(Seen(listener, $"fins.{t}.{tag}", value), $"fins.{t}.{tag} != {value}\n{module.Output}");
+                Assert.True(listener.Seen($"fins.{t}.{tag}", value), $"fins.{t}.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000; // ahead of the next poll, which would make an older write stale
         listener.Publish("xda.json://DEM0/DEM0/fins.tcp.w1", $"{{\"fins.tcp.w1\":[[{now},789]]}}").Wait();

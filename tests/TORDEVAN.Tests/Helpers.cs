@@ -118,6 +118,14 @@ public sealed class Listener : IDisposable
         return null;
     }
 
+    /// <summary>Whether a message carrying the value for the tag arrives; fromModule skips plain tag topics (the test's own writes).</summary>
+    public bool Seen(string tag, string value, bool fromModule = false) => WaitFor(m =>
+    {
+        if (fromModule && m.topic.StartsWith("xda.json://DEM0/")) return false;
+        try { return Newtonsoft.Json.Linq.JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], System.Globalization.CultureInfo.InvariantCulture) == value) == true; }
+        catch { return false; }
+    }) != null;
+
     public void Dispose()
     {
         try { client.DisconnectAsync().Wait(2000); } catch { }

@@ -29,12 +29,6 @@ public class Iec104Tests
         return (outstation, new ModuleProcess("dxiec104", $"-s=c -c={dir}/dxiec104.json"), table);
     }
 
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void InterrogationAndSpontaneousAsdusBecomeTags()
     {
@@ -45,11 +39,11 @@ public class Iec104Tests
         {
             // general interrogation per CA; the untimed reply also fills the time-tagged address; scale applies
             foreach (var (tag, value) in new[] { ("sp", "True"), ("sptb", "False"), ("nva", "25"), ("flt", "21.5"), ("flt2", "7") })
-                Assert.True(Seen(listener, $"iec.rtu1.{tag}", value), $"{tag} != {value}\n{master.Output}");
+                Assert.True(listener.Seen($"iec.rtu1.{tag}", value), $"{tag} != {value}\n{master.Output}");
 
             File.WriteAllText(table, Table.Replace("M_SP_TB_1,1,101,0", "M_SP_TB_1,1,101,1").Replace("21.5", "33.25"));
-            Assert.True(Seen(listener, "iec.rtu1.sptb", "True"), master.Output);
-            Assert.True(Seen(listener, "iec.rtu1.flt", "33.25"), master.Output);
+            Assert.True(listener.Seen("iec.rtu1.sptb", "True"), master.Output);
+            Assert.True(listener.Seen("iec.rtu1.flt", "33.25"), master.Output);
         }
     }
 
@@ -61,7 +55,7 @@ public class Iec104Tests
         var (outstation, master, _) = Start(broker);
         using (outstation) using (master)
         {
-            Assert.True(Seen(listener, "iec.rtu1.sp", "True"), master.Output);
+            Assert.True(listener.Seen("iec.rtu1.sp", "True"), master.Output);
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             foreach (var (tag, value) in new[] { ("cmd", "true"), ("setf", "12.5"), ("bad", "1") })
                 listener.Publish($"xda.json://DEM0/DEM0/iec.rtu1.{tag}", $"{{\"iec.rtu1.{tag}\":[[{now},{value}]]}}").Wait();

@@ -11,13 +11,6 @@ public class Iec61850Tests
         { "LD0/GGIO1.AnIn1.mag.f[MX]": 21.5, "LD0/GGIO1.Ind1.stVal[ST]": true, "LD0/GGIO1.SPCSO1.ctlVal[CO]": false, "LD0/LLN0.urcb01[RP]": true }
         """;
 
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        if (m.topic.StartsWith("xda.json://DEM0/")) return false;
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void BrowseWritesAllCsvReportsBecomeTagsAndTagWritesReachTheIed()
     {
@@ -39,10 +32,10 @@ public class Iec61850Tests
         using var master = new ModuleProcess("dxiec61850", $"-s=c -c={dir}/dxiec61850.json");
 
         // general interrogation report of the data set made from the CSV rows, then a data change report
-        Assert.True(Seen(listener, "ied.ied1.f", "21.5"), master.Output);
-        Assert.True(Seen(listener, "ied.ied1.ind", "True"), master.Output);
+        Assert.True(listener.Seen("ied.ied1.f", "21.5", true), master.Output);
+        Assert.True(listener.Seen("ied.ied1.ind", "True", true), master.Output);
         File.WriteAllText(model, Model.Replace("21.5", "33.25"));
-        Assert.True(Seen(listener, "ied.ied1.f", "33.25"), master.Output);
+        Assert.True(listener.Seen("ied.ied1.f", "33.25", true), master.Output);
 
         var all = File.ReadAllText(Path.Combine(dir, "dxiec61850_LD0.all.csv"));
         Assert.Contains("false,LD0.GGIO1.AnIn1.mag.f[MX],,LD0/GGIO1.AnIn1.mag.f,MX,real32,-1,,", all);

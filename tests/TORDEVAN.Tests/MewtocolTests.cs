@@ -23,7 +23,7 @@ public class MewtocolTests
         using var module = new ModuleProcess("draratix", $"-s=c -c={dir}/draratix.json");
 
         foreach (var (tag, value) in new[] { ("i1", "1234"), ("f1", "1.5"), ("b1", "True"), ("w1", "7") })
-            Assert.True(FinsTests.Seen(listener, $"mew.p1.{tag}", value), $"mew.p1.{tag} != {value}\n{module.Output}");
+            Assert.True(listener.Seen($"mew.p1.{tag}", value), $"mew.p1.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000; // ahead of the next poll, which would make an older write stale
         listener.Publish("xda.json://DEM0/DEM0/mew.p1.w1", $"{{\"mew.p1.w1\":[[{now},789]]}}").Wait();

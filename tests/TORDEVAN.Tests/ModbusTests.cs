@@ -31,12 +31,6 @@ public class ModbusTests
         $"{{ \"id\": \"{id}\", \"url\": \"127.0.0.1:{port}\", \"trigger\": 300, \"stationId\": 1, \"timeout\": 1000, \"dataFormat\": \"ABCD\"{extra}, \"data\": [ {{ \"$csv\": \"veldevan.csv\" }} ] }}";
 
     // Waits for a message that carries `tag` with `value` (compared as JSON text).
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     // A UDP front end for the slave: each datagram (MBAP frame) goes to its Modbus TCP port, the answer goes back.
     private static UdpClient UdpRelay(int slavePort)
     {
@@ -70,14 +64,14 @@ public class ModbusTests
             MasterTask("m1", slavePort) + "," + MasterTask("m2", ((IPEndPoint)relay.Client.LocalEndPoint).Port, ", \"udp\": true"));
         using (slave) using (master)
         {
-            Assert.True(Seen(listener, "master.m2.h1", "0"), master.Output);
+            Assert.True(listener.Seen("master.m2.h1", "0"), master.Output);
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             listener.Publish("xda.json://DEM0.tester.t1/DEM0/onchange",
                 $"{{\"slave.s1.c1\":[[{now},true]],\"slave.s1.d1\":[[{now},true]],\"slave.s1.i1\":[[{now},123]],\"slave.s1.h1\":[[{now},456]],\"slave.s1.f1\":[[{now},1.5]]}}").Wait();
 
             foreach (var m in new[] { "m1", "m2" })
                 foreach (var (tag, value) in new[] { ("c1", "True"), ("d1", "True"), ("i1", "123"), ("h1", "456"), ("f1", "1.5") })
-                    Assert.True(Seen(listener, $"master.{m}.{tag}", value), $"master.{m}.{tag} != {value}\n{master.Output}");
+                    Assert.True(listener.Seen($"master.{m}.{tag}", value), $"master.{m}.{tag} != {value}\n{master.Output}");
         }
     }
 
@@ -90,7 +84,7 @@ public class ModbusTests
         var (slave, master) = Start(broker, slavePort, MasterTask("m1", slavePort));
         using (slave) using (master)
         {
-            Assert.True(Seen(listener, "master.m1.h1", "0"), master.Output);
+            Assert.True(listener.Seen("master.m1.h1", "0"), master.Output);
             // a write older than the master's last poll of the tag is dropped by the store: repeat it with fresh timestamps
             for (int i = 0; i < 10 && !listener.Messages.Any(m => m.payload.Contains("\"slave.s1.h1\"") && m.payload.Contains(",789]")); i++)
             {
@@ -100,9 +94,9 @@ public class ModbusTests
                 Thread.Sleep(1500);
             }
 
-            Assert.True(Seen(listener, "slave.s1.h1", "789"), slave.Output);
-            Assert.True(Seen(listener, "slave.s1.c1", "True"), slave.Output);
-            Assert.True(Seen(listener, "master.m1.h1", "789"), master.Output);
+            Assert.True(listener.Seen("slave.s1.h1", "789"), slave.Output);
+            Assert.True(listener.Seen("slave.s1.c1", "True"), slave.Output);
+            Assert.True(listener.Seen("master.m1.h1", "789"), master.Output);
         }
     }
 }

@@ -8,13 +8,6 @@ namespace TORDEVAN.Tests;
 public class OpcDaTests
 {
     // A value the module published (not the tester's own tag write)
-    private static bool Seen(Listener listener, string tag, string value) => listener.WaitFor(m =>
-    {
-        if (m.topic.StartsWith("xda.json://DEM0/")) return false;
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     [Fact]
     public void ItemsArePolledIntoScaledTagsAndTagWritesReachTheItems()
     {
@@ -31,14 +24,14 @@ public class OpcDaTests
             "disable,name,description,address,type,length,default,scale\n,i4,,Random.Int4,int32,,,2\n,r8,,Random.Real8,double,,,1\n,w,,Write.Int,int32,,,2\n");
         using var module = new ModuleProcess("dxopcdacli", $"-s=c -c={dir}/dxopcdacli.json");
 
-        Assert.True(Seen(listener, "da.srv1.i4", "42"), module.Output);
-        Assert.True(Seen(listener, "da.srv1.r8", "2.5"), module.Output);
+        Assert.True(listener.Seen("da.srv1.i4", "42", true), module.Output);
+        Assert.True(listener.Seen("da.srv1.r8", "2.5", true), module.Output);
         File.WriteAllText(items, """{ "Random.Int4": 30, "Random.Real8": 2.5, "Write.Int": 0 }""");
-        Assert.True(Seen(listener, "da.srv1.i4", "60"), module.Output);
+        Assert.True(listener.Seen("da.srv1.i4", "60", true), module.Output);
 
         listener.Publish("xda.json://DEM0/DEM0/da.srv1.w", $"{{\"da.srv1.w\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},84]]}}").Wait();
         // the value is unscaled into the item; the next poll reads it back scaled
-        Assert.True(Seen(listener, "da.srv1.w", "84"), module.Output);
+        Assert.True(listener.Seen("da.srv1.w", "84", true), module.Output);
         Assert.Equal(42, (int)JObject.Parse(File.ReadAllText(items))["Write.Int"]);
     }
 }

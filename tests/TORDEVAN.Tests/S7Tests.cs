@@ -27,17 +27,10 @@ internal sealed class PlcDriverRun : IDisposable
         Module = new ModuleProcess(module, $"-s=c -c={dir}/{module}.json");
     }
 
-    // Waits for a message that carries `tag` with `value` (compared as text).
-    public bool Seen(string tag, string value) => Listener.WaitFor(m =>
-    {
-        try { return JObject.Parse(m.payload)[tag]?.Any(e => Convert.ToString(e[1], CultureInfo.InvariantCulture) == value) == true; }
-        catch { return false; }
-    }) != null;
-
     public void AssertRead(params (string tag, string value)[] expected)
     {
         foreach (var (tag, value) in expected)
-            Assert.True(Seen(tag, value), $"{tag} != {value}\n{Module.Output}");
+            Assert.True(Listener.Seen(tag, value), $"{tag} != {value}\n{Module.Output}");
     }
 
     // Sets a tag of the driver as another module would; the driver writes it to the PLC.

@@ -23,7 +23,7 @@ public class YokogawaTests
         using var module = new ModuleProcess("sellevel", $"-s=c -c={dir}/sellevel.json");
 
         foreach (var (tag, value) in new[] { ("i1", "1234"), ("f1", "1.5"), ("b1", "True"), ("m1", "True"), ("w1", "7") })
-            Assert.True(FinsTests.Seen(listener, $"ylt.p1.{tag}", value), $"ylt.p1.{tag} != {value}\n{module.Output}");
+            Assert.True(listener.Seen($"ylt.p1.{tag}", value), $"ylt.p1.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000; // ahead of the next poll, which would make an older write stale
         listener.Publish("xda.json://DEM0/DEM0/ylt.p1.w1", $"{{\"ylt.p1.w1\":[[{now},789]]}}").Wait();
