@@ -1,11 +1,13 @@
 // Plain stand-in for EtherCAT.NET (SOEM master on a raw network interface, not served): the interface name is the path of
 // a JSON file [{"name": "EL3202", "sdo": {"0x6000:1": "hex bytes", ...}}, ...] listing the slaves in bus order and their
 // CoE object dictionaries. SDO reads come from that file, SDO writes go back into it; no frames, PDOs or states.
+// As with the library, a disposed master's context is freed: Configure and SDO calls on it throw ObjectDisposedException.
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using EtherCAT.NET.Definitions;
 using EtherCAT.NET.Infrastructure;
+using EtherCAT.NET.Extensions;
 
 namespace EtherCAT.NET
 {
@@ -40,17 +42,30 @@ namespace EtherCAT.NET
             }
         }
 
+        // Checks the bus against the expected slave and those below it (name at each station address).
         public void Configure(SlaveInfo rootSlave)
         {
-            if (!File.Exists(EcUtilities.Interface(Context))) throw new IOException($"Network interface {EcUtilities.Interface(Context)} not found");
+            var name = EcUtilities.Interface(Context);
+            if (!File.Exists(name)) throw new IOException($"Network interface {name} not found");
+            var actual = EcUtilities.ScanDevices(name).Descendants().ToList();
+            foreach (var slave in new[] { rootSlave }.Concat(rootSlave.Descendants()).Where(x => x.Parent != null))
+                if (!actual.Any(x => x.Csa == slave.Csa && x.Name == slave.Name))
+                    throw new Exception($"Configure: slave {slave.Name} (0x{slave.Csa:X4}) not found on {name}");
+            logger.LogInformation("Configured {slave} on {name}", rootSlave.Name, name);
         }
 
-        public void Dispose() { }
+        public void Dispose()
+        {
+            lock (Interfaces) Interfaces[(int)Context - 1] = null;
+        }
     }
 
     public static class EcUtilities
     {
-        internal static string Interface(IntPtr context) { lock (EcMaster.Interfaces) return EcMaster.Interfaces[(int)context - 1]; }
+        internal static string Interface(IntPtr context)
+        {
+            lock (EcMaster.Interfaces) return EcMaster.Interfaces[(int)context - 1] ?? throw new ObjectDisposedException(nameof(EcMaster), $"EtherCAT context {context} was freed");
+        }
 
         private static JArray Bus(string interfaceName)
         {

@@ -94,6 +94,7 @@ namespace dxethercat
     {
 
         public string root { get; set; }
+        public int rootIndex { get; set; }
 
         public EtherCATConfigTask() { }
 

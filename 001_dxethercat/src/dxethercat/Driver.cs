@@ -94,8 +94,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
     }
 
     #region 初始化
-    private int rootIndex;
-    private List<SlaveInfo>? slaves;
+    private readonly System.Collections.Concurrent.ConcurrentBag<EcMaster> masters = new();
 
 
     void ConnectTcp(EtherCATConfigTask device, CancellationToken token)
@@ -115,25 +114,25 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
             rootSlave.Descendants().ToList()
                 .ForEach(slave => EcUtilities.CreateDynamicData(settings.EsiDirectoryPath, slave));
 
-            slaves = rootSlave.Descendants().ToList();
+            var slaves = rootSlave.Descendants().ToList();
 
             if(string.IsNullOrWhiteSpace(device.root))
-                rootIndex = 0;
+                device.rootIndex = 0;
             else
             {
                 for(int i =0;i<slaves.Count;i++)
                 {
                     if (slaves[i].DynamicData.Name == device.root)
                     {
-                        rootIndex = i;
+                        device.rootIndex = i;
                     }
                 }
             }
 
-            using (var master = new EcMaster(settings, logger))
-            {
-                IOBuilder(master, device, token);
-            }
+            var master = new EcMaster(settings, logger);
+            masters.Add(master);
+            master.Configure(slaves[device.rootIndex]);
+            IOBuilder(master, device, token);
             
             status.LogSuccess($"Successfully loaded EtherCAT Master {device.id} at URL: {device.url}.");
         }
@@ -150,14 +149,12 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
     {
         try
         {
-            master.Configure(slaves![rootIndex]);
-
             foreach (var item in device.dataVal)
             {
                 if (string.Compare("bool", item.type, true) == 0 || string.Compare("boolean", item.type, true) == 0)
                 {
                     byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -169,7 +166,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("double", item.type, true) == 0)
                 {
                     byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -181,7 +178,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("int16", item.type, true) == 0 || string.Compare("short", item.type, true) == 0)
                 {
                     byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -193,7 +190,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("int32", item.type, true) == 0 || string.Compare("int", item.type, true) == 0)
                 {
                     byte[] data = new byte[4];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -205,7 +202,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("int64", item.type, true) == 0 || string.Compare("long", item.type, true) == 0)
                 {
                     byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -217,7 +214,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("uint16", item.type, true) == 0 || string.Compare("ushort", item.type, true) == 0)
                 {
                     byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -229,7 +226,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("uint32", item.type, true) == 0 || string.Compare("uint", item.type, true) == 0)
                 {
                     byte[] data = new byte[4];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -241,7 +238,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                 else if (string.Compare("uint64", item.type, true) == 0 || string.Compare("ulong", item.type, true) == 0)
                 {
                     byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         ref data);
 
@@ -275,8 +272,6 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
         {
             try
             {
-                master.Configure(slaves![rootIndex]);
-
                 values.ForEach((item) =>
                 {
                     // the object's value in its CSV type (as Read decodes it), not its JSON text
@@ -291,7 +286,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
                     List<object> data = new List<object>();
                     data.Add(b);
 
-                    EcUtilities.SdoWrite(master.Context, (ushort)(rootIndex + 1),
+                    EcUtilities.SdoWrite(master.Context, (ushort)(task.rootIndex + 1),
                         Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
                         data);
                 });
@@ -307,7 +302,7 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
     #region 设备结束函数
     protected override void StopDevices()
     {
-        
+        while (masters.TryTake(out var master)) master.Dispose();
     }
 
     #endregion
