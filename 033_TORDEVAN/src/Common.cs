@@ -68,7 +68,7 @@ namespace TORDEVAN
             var scheme = s.IndexOf("://", StringComparison.Ordinal);
             if (scheme >= 0) s = s.Substring(scheme + 3);
             var slash = s.IndexOf('/');
-            if (slash >= 0) s = s.Substring(0, slash);
+            if (slash > 0) s = s.Substring(0, slash);
 
             var colon = s.LastIndexOf(':');
             if (colon < 0)

@@ -1,5 +1,6 @@
 // PLC stand-in (not a device rebuild): `plcstandin <protocol> <port> [table.json]` answers one PLC protocol on a
 // loopback TCP port from an in-memory table {"AREA.offset": "hex bytes", ...}; each write is printed as "WRITE AREA.offset=HEX".
+// `plcstandin df1 <serial device> [table.json]` answers Allen-Bradley DF1 on a serial line (one end of a socat pty pair).
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -16,11 +17,14 @@ using System.Text.Json;
     "cip" => (CipPlc.Serve, 1),
     "dnp3" => (Dnp3Outstation.Serve, 8),
     "secs" => (SecsEquipment.Serve, 1),
+    "df1" => (null, 1),
     _ => throw new ArgumentException("Unknown protocol " + args[0])
 };
 var table = args.Length > 2 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[2])) : new();
 var memory = new PlcMemory(table, protocol.unit);
 if (args[0] == "fins") FinsPlc.ServeUdp(int.Parse(args[1]), memory);
+if (args[0] == "cip") CipPlc.ServeUdp(int.Parse(args[1]), memory);
+if (args[0] == "df1") { Df1Plc.Serve(args[1], memory); return; }
 var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
 listener.Start();
 Console.WriteLine($"LISTENING {args[0]} {args[1]}");

@@ -1,7 +1,8 @@
 // Sres.Net.EEIP replacement: an EtherNet/IP scanner. Explicit messaging: a registered TCP session and Get_Attribute_Single
 // sent unconnected (SendRRData). Implicit messaging: Forward_Open of a class-1 point-to-point I/O connection to the
 // assembly instances O_T_InstanceID / T_O_InstanceID, with the T->O packets asked to this client's own UDP port
-// (sockaddr item); T->O data lands in T_O_IOData, O_T_IOData goes out every RequestedPacketRate_O_T microseconds.
+// (sockaddr item); T->O data lands in T_O_IOData, O_T_IOData goes out every RequestedPacketRate_O_T microseconds to the
+// target's UDP port 2222, or to the port of the O->T sockaddr item of the Forward_Open reply when the target sends one.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -21,6 +22,7 @@ namespace Sres.Net.EEIP
         private ushort connectionSerial;
         private UdpClient udp;
         private Timer sender;
+        private byte[] replyItems = new byte[0];
 
         public string IPAddress { get; set; }
         public ushort TCPPort { get; set; } = 44818;
@@ -91,6 +93,7 @@ namespace Sres.Net.EEIP
             var reply = Command(0x6F, rr.Concat(items ?? new byte[0]).ToArray());
             int at = 8 + 4 + BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(10)) + 2;
             var r = reply[(at + 2)..(at + 2 + BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(at)))];
+            replyItems = reply[(at + 2 + r.Length)..];
             if (r[2] != 0) throw new CIPException($"CIP general status 0x{r[2]:X2}");
             return r[(4 + r[3] * 2)..];
         }
@@ -136,7 +139,10 @@ namespace Sres.Net.EEIP
             T_O_IOData = new byte[T_O_Length];
             if (O_T_IOData.Length != O_T_Length) O_T_IOData = new byte[O_T_Length];
             _ = Task.Run(Receive);
-            var target = new IPEndPoint(Dns.GetHostAddresses(IPAddress)[0], TargetUdpPort);
+            int port = TargetUdpPort;
+            for (int i = 0; i + 4 <= replyItems.Length; i += 4 + BinaryPrimitives.ReadUInt16LittleEndian(replyItems.AsSpan(i + 2)))
+                if (BinaryPrimitives.ReadUInt16LittleEndian(replyItems.AsSpan(i)) == 0x8000) port = BinaryPrimitives.ReadUInt16BigEndian(replyItems.AsSpan(i + 6));
+            var target = new IPEndPoint(Dns.GetHostAddresses(IPAddress)[0], port);
             sender = new Timer(_ => Send(target), null, 0, Math.Max(1, (int)(RequestedPacketRate_O_T / 1000)));
         }
 

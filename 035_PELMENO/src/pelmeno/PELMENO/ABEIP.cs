@@ -208,6 +208,7 @@ namespace pelmeno
                 {
                     this.status.LogError("Failed loading AB Ethernet IP at " + task.url + ". " + res.Message);
                 }
+                return res?.IsSuccess ?? eeipClient_list.ContainsKey(task.id);
             }
             catch (Exception ex)
             {
@@ -662,6 +663,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
                 }
@@ -870,6 +872,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
                 }
@@ -1070,6 +1073,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
                 }
@@ -1251,6 +1255,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
                 }
@@ -1477,6 +1482,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     hadSuccess = true;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
@@ -1686,6 +1692,7 @@ namespace pelmeno
 
                 if (objVal is not null)
                 {
+                    if (x.scale != 1 && objVal is not bool && objVal is not string) objVal = Convert.ToDouble(objVal) * x.scale;
                     hadSuccess = true;
                     var tag = new TagData(x.name, DateTime.Now, objVal);
                     SetTag(tag, uniqueTaskId: device.uniqueTaskId);
