@@ -1,4 +1,5 @@
 // dxforward (038): on trigger, tag values (from another module's onchange, or a plain tag topic) go into a text file, a PDF and a mail (to a one-shot SMTP sink), and <name>.output pulses.
+// File name and mail subject come from tags; the mail has a header and footer and goes out only once there is content.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -43,13 +44,17 @@ public class ForwardTests
               "task": [ { "enable": true, "id": "t1", "type": "text", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "t1.csv" } ] },
                         { "enable": true, "id": "p1", "type": "pdf", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "p1.csv" } ] },
                         { "enable": true, "id": "m1", "type": "email", "url": "127.0.0.1:{{((IPEndPoint)smtp.LocalEndpoint).Port}}", "uid": "dx@example.com",
-                          "reply": "ops@example.com", "format": "text", "trigger": 300, "data": [ { "$csv": "m1.csv" } ] } ] }
+                          "reply": "ops@example.com", "format": "text", "header": "head.txt", "footer": "foot.txt", "trigger": 300, "data": [ { "$csv": "m1.csv" } ] } ] }
             """);
         const string header = "disable,name,title,content,trigger,description\n";
-        File.WriteAllText(Path.Combine(dir, "t1.csv"), header + ",log,report.txt,{line},,\n");
+        File.WriteAllText(Path.Combine(dir, "t1.csv"), header + ",log,${fname},{line},,\n");
         File.WriteAllText(Path.Combine(dir, "p1.csv"), header + ",rep,report,{line},,\n");
-        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",alarm,Pump report,{note},,\n");
+        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",alarm,${subj},{note},,\n");
+        File.WriteAllText(Path.Combine(dir, "head.txt"), "Dear operator,");
+        File.WriteAllText(Path.Combine(dir, "foot.txt"), "-- dxforward");
         using var listener = new Listener(broker.Port, "xda.json://#");
+        listener.Publish("xda.json://DEM0/DEM0/fname", """{"fname":[[1796925679768,"report.txt"]]}""", retain: true).Wait();
+        listener.Publish("xda.json://DEM0/DEM0/subj", """{"subj":[[1796925679768,"Pump report"]]}""", retain: true).Wait();
         using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
         Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
 
@@ -67,7 +72,7 @@ public class ForwardTests
         Assert.True(mail.Wait(10000), module.Output);
         Assert.Contains("Subject: Pump report", mail.Result);
         Assert.Contains("Content-Type: text/plain", mail.Result);
-        Assert.Contains("pump 3 stopped", mail.Result);
+        Assert.Contains("Dear operator,\npump 3 stopped\n-- dxforward", mail.Result.Replace("\r", ""));
         smtp.Stop();
     }
 }

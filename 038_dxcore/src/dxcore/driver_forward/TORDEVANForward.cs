@@ -37,6 +37,7 @@ namespace dxforward
         {
             RegisterContent();
             tags.Register(contentTags, OnChangeEnum.OnChange);
+            tags.Register(config.task.SelectMany(x => x.dataVal).Where(t => t.title.StartsWith("$")).Select(t => RegexForTagName(t.title)).ToList(), OnChangeEnum.OnChange);
             RunTaskAsync(token);
         }
 
@@ -411,6 +412,7 @@ namespace dxforward
                     buffer[(task.id)][tagName].ForEach((x) => { textToAppend += x; });
                     buffer[(task.id)][tagName].Clear();
                 }
+                var content = textToAppend;
 
                 var builder = new Multipart("mixed");
 
@@ -499,7 +501,7 @@ namespace dxforward
 
                 message.Body = builder;
                 
-                if (!string.IsNullOrWhiteSpace(textToAppend))
+                if (!string.IsNullOrWhiteSpace(content))
                 {
                     using (var smtp = new SmtpClient())
                     {
