@@ -1,4 +1,4 @@
-// dxrestapicli (002): an HTTP request on a timer (basic auth here) -> tags from the JSON reply, and the reply's names in <id>.<task>.all.csv.
+// dxrestapicli (002): an HTTP request on a timer (basic auth here; two tasks on one interval) -> tags from the JSON reply, and the reply's names in <id>.<task>.all.csv.
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -35,6 +35,8 @@ public class RestApiClientTests
         File.WriteAllText(config, $$"""
             { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "rest", "meta": { "name": "dxrestapicli" },
               "task": [ { "enable": true, "id": "api", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "basic", "authID": "u", "authPassword": "p",
+                          "method": "get", "body": "", "header": [], "trigger": 300, "data": [ { "$csv": "api.csv" } ] },
+                        { "enable": true, "id": "b", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "basic", "authID": "u", "authPassword": "p",
                           "method": "get", "body": "", "header": [], "trigger": 300, "data": [ { "$csv": "api.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "api.csv"), "name,type\ntemp,\nitems[1].v,\nnested.a,\n");
@@ -50,5 +52,6 @@ public class RestApiClientTests
         Assert.Equal("x", (string)tags["rest.api.nested.a"][0][1]);
         Assert.Equal("name,type\ntemp,\nitems[0].v,\nitems[1].v,\nnested.a,\n", File.ReadAllText(Path.Combine(dir, "rest.api.all.csv")).Replace("\r", ""));
         Assert.Contains("Task 'api': 200 OK.", module.Output);
+        Assert.True(listener.Seen("rest.b.temp", "21.5"), module.Output);
     }
 }

@@ -57,7 +57,7 @@ namespace dxrestapicli
 
         List<RestApiCliConfigTask> OneTimeExecGroup = new List<RestApiCliConfigTask>();
         Dictionary<string, RestApiCliConfigTask> TagOnChangeGroup = new Dictionary<string, RestApiCliConfigTask>();
-        Dictionary<int, RestApiCliConfigTask> TimerGroup = new Dictionary<int, RestApiCliConfigTask>();
+        List<KeyValuePair<int, RestApiCliConfigTask>> TimerGroup = new List<KeyValuePair<int, RestApiCliConfigTask>>();
 
         Dictionary<string, TORDEVAN.TagData> valbuffer = new Dictionary<string, TORDEVAN.TagData>();
         List<string> cronExp = new List<string>();
@@ -172,12 +172,7 @@ namespace dxrestapicli
         {
             if (int.TryParse(trigger.ToString(), out int i))
             {
-                RestApiCliConfigTask group = device;
-                if (TimerGroup.ContainsKey(i))
-                {
-                    TimerGroup.TryGetValue(i, out group);
-                }
-                TimerGroup[i] = group;
+                TimerGroup.Add(new KeyValuePair<int, RestApiCliConfigTask>(i, device));
             }
             else if (Quartz.CronExpression.IsValidExpression(trigger.ToString()))
             {
