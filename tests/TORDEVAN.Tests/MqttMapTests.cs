@@ -1,4 +1,4 @@
-// calrinex (029): JSON from an external broker -> tags by JSONPath; a writing task turns tag changes into JSON on its topic.
+// calrinex (029): JSON from an external broker -> tags by JSONPath; a writing task turns the project's tag changes into JSON on its topic there.
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,7 +29,7 @@ public class MqttMapTests
         for (int i = 0; i < 20 && (tag == null || json == null); i++)
         {
             outside.Publish("plant/a1/data", """{"name":"temp","value":21.5,"timestamp":"2025-01-01T10:00:01Z"}""").Wait();
-            outside.Publish("xda.json://DEM0.other.x1/DEM0/onchange", $$"""{"Mqtt.w1.x":[[1796925679768,{{42 + i}}]]}""").Wait();
+            project.Publish("xda.json://DEM0.other.x1/DEM0/onchange", $$"""{"Mqtt.w1.x":[[1796925679768,{{42 + i}}]]}""").Wait();
             tag = project.WaitFor(m => m.payload.Contains("\"Mqtt.plc1.temp\""), 500);
             json = outside.WaitFor(m => m.topic == "ext/out", 500);
         }

@@ -165,7 +165,7 @@ namespace calrinex
                 debugLog = false,
                 customTopicsOnly = true,
                 readOnly = readOnly,
-                customTopics = readOnly ? new HashSet<string>() { topic } : new HashSet<string>() { topic, "xda.json://+/+/onchange" }
+                customTopics = new HashSet<string>() { topic }
             };
             this.role = src.role;
             this.store = new Store(false, true, false);

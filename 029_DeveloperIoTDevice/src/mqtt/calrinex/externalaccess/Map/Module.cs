@@ -214,6 +214,14 @@ namespace calrinex
 
         }
 
+        protected override void ProcessChange(List<TagData> data, string topicSrc, string topicDst)
+        {
+            foreach (var server in tasks.Keys)
+            {
+                ProcessChangeTask(data, server, topicSrc, topicDst);
+            }
+        }
+
         protected void ProcessChangeTask(List<TagData> data, string server, string topicSrc, string topicDst)
         {
             foreach (var task in tasks[server])
