@@ -1,4 +1,4 @@
-// dxcustdrv (025): lines written to one end of a socat pty pair become tags (Bgn/End + regex, plain line, regex).
+// dxcustdrv (025): lines written to one end of a socat pty pair become tags (Bgn/End + regex, plain line, regex, Bgn/End); each line is matched against every row.
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -24,18 +24,23 @@ public class SerialComTests
                               "data": [ { "$csv": "dxcustdrv.csv" } ] } ] }
                 """);
             File.WriteAllText(Path.Combine(dir, "dxcustdrv.csv"),
-                "disable,name,Bgn,packet,End,EOL,description,scale\n,temp,T=,[0-9.]+,C,,,\n,raw,,,,,,\n,weight,,W[0-9]+,,,,\n");
+                "disable,name,Bgn,packet,End,EOL,description,scale\n,temp,T=,[0-9.]+,C,,,\n,raw,,,,,,\n,weight,,W[0-9]+,,,,\n,state,S:,,!,,,\n");
             using var listener = new Listener(broker.Port, "xda.json://#");
             using var module = new ModuleProcess("dxcustdrv", $"-s=c -c={config}");
             Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && JObject.Parse(m.payload)["cust.p1"]?[0][1].Value<bool>() == true));
 
             using (var port = new FileStream(b, FileMode.Open, FileAccess.Write))
-                port.Write("T=21.5C\nhello world\nxx W123 yy\n"u8);
+                foreach (var line in new[] { "xx W123 yy\n", "S:RUN!\n", "hello world\n", "T=21.5C\n" })
+                {
+                    port.Write(System.Text.Encoding.ASCII.GetBytes(line));
+                    port.Flush();
+                    Thread.Sleep(500);
+                }
 
-            string Value(string tag) => (string)JObject.Parse(listener.WaitFor(m => m.topic.EndsWith("/" + tag))?.payload ?? "{}")[tag]?[0][1];
-            Assert.Equal("21.5", Value("cust.p1.temp"));
-            Assert.Equal("hello world", Value("cust.p1.raw"));
-            Assert.Equal("W123", Value("cust.p1.weight"));
+            Assert.True(listener.Seen("cust.p1.temp", "21.5"));
+            Assert.True(listener.Seen("cust.p1.raw", "hello world"));
+            Assert.True(listener.Seen("cust.p1.weight", "W123"));
+            Assert.True(listener.Seen("cust.p1.state", "S:RUN!"), module.Output);
         }
         finally
         {

@@ -127,11 +127,12 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
 
     private void Read(SerialPort serialPort, SerialComConfigTask port)
     {
+        string val = null;
         port.dataVal.ForEach(t =>
         {
             try
             {
-                if (serialPort.BytesToRead > 0)
+                if (val != null || serialPort.BytesToRead > 0)
                 {
                     serialPort.ReadTimeout = 3000;
                     if (!string.IsNullOrWhiteSpace(t.EOL))
@@ -144,7 +145,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                     var readData = string.Empty;
                     if (String.IsNullOrWhiteSpace(t.packet))
                     {
-                        var val = serialPort.ReadLine();
+                        val ??= serialPort.ReadLine();
                         serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
                         if (!string.IsNullOrWhiteSpace(t.Bgn) || !String.IsNullOrWhiteSpace(t.End))
                         {
@@ -164,7 +165,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                     }
                     else
                     {
-                        var val = serialPort.ReadLine();
+                        val ??= serialPort.ReadLine();
                         serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
                         if (!string.IsNullOrWhiteSpace(t.Bgn) || !String.IsNullOrWhiteSpace(t.End))
                         {
