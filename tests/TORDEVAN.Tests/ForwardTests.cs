@@ -57,6 +57,7 @@ public class ForwardTests
         listener.Publish("xda.json://DEM0/DEM0/subj", """{"subj":[[1796925679768,"Pump report"]]}""", retain: true).Wait();
         using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
         Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
+        Thread.Sleep(1000); // a few trigger ticks with nothing buffered: header and footer alone send no mail
 
         listener.Publish("xda.json://DEM0.other.x1/DEM0/onchange", """{"line":[[1796925679768,"first line\\nsecond line"]]}""").Wait();
         listener.Publish("xda.json://DEM0/DEM0/note", """{"note":[[1796925679768,"pump 3 stopped"]]}""", retain: true).Wait();
