@@ -2327,7 +2327,7 @@ namespace veldevan
 
             if (tTags.Any())
             {
-                LoadWriteTags(name2value, tTags, out Dictionary<int, bool> writedata_0x, out Dictionary<int, ushort> writedata_4x, token);
+                LoadWriteTags(name2value, tTags, task.dataFormat, out Dictionary<int, bool> writedata_0x, out Dictionary<int, ushort> writedata_4x, token);
                 LoadWriteRequest(tTags, out Dictionary<int, Dictionary<int, int[]>> typeBlock, token);
 
                 ManualWrite(modbusnet, task, tTags, typeBlock, writedata_0x, writedata_4x, token);
@@ -2345,7 +2345,7 @@ namespace veldevan
             }
         }
 
-        private void LoadWriteTags(Dictionary<string, object> name2value, List<ModbusConfigData> tTags, out Dictionary<int, bool> writedata_0x, out Dictionary<int, ushort> writedata_4x, CancellationToken token)
+        private void LoadWriteTags(Dictionary<string, object> name2value, List<ModbusConfigData> tTags, string dataFormat, out Dictionary<int, bool> writedata_0x, out Dictionary<int, ushort> writedata_4x, CancellationToken token)
         {
             writedata_0x = new Dictionary<int, bool>();
             writedata_4x = new Dictionary<int, ushort>();
@@ -2376,7 +2376,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "int32", true) == 0)
                         {
                             UInt32 convert = (UInt32)Convert.ToInt32(value);
-                            byte[] bytes = BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             writedata_4x.Add(item.address, data1);
@@ -2385,7 +2385,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "uint32", true) == 0)
                         {
                             UInt32 convert = Convert.ToUInt32(value);
-                            byte[] bytes = BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             writedata_4x.Add(item.address, data1);
@@ -2394,7 +2394,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "real32", true) == 0)
                         {
                             float convert = Convert.ToSingle(value);
-                            byte[] bytes = BitConverter.GetBytes((float)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((float)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             writedata_4x.Add(item.address, data1);
@@ -2403,7 +2403,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "int64", true) == 0)
                         {
                             UInt64 convert = (UInt64)Convert.ToInt64(value);
-                            byte[] bytes = BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             ushort data3 = BitConverter.ToUInt16(bytes, 4);
@@ -2416,7 +2416,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "uint64", true) == 0)
                         {
                             UInt64 convert = Convert.ToUInt64(value);
-                            byte[] bytes = BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             ushort data3 = BitConverter.ToUInt16(bytes, 4);
@@ -2429,7 +2429,7 @@ namespace veldevan
                         else if (String.Compare(item.type, "real64", true) == 0)
                         {
                             double convert = Convert.ToDouble(value);
-                            byte[] bytes = BitConverter.GetBytes((double)(item.scale != 0 ? convert / item.scale : 0));
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((double)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             ushort data3 = BitConverter.ToUInt16(bytes, 4);
@@ -2468,6 +2468,14 @@ namespace veldevan
                     }
                 }
             }
+        }
+
+        // BitConverter's bytes give the registers in CDAB order: reorder them as dataFormat says (as the reads take them)
+        private static byte[] OrderWords(byte[] bytes, string dataFormat)
+        {
+            if (dataFormat == "ABCD" || dataFormat == "BADC") bytes = bytes.Chunk(2).Reverse().SelectMany(x => x).ToArray();
+            if (dataFormat == "BADC" || dataFormat == "DCBA") bytes = bytes.Chunk(2).SelectMany(x => x.Reverse()).ToArray();
+            return bytes;
         }
 
         private void LoadWriteRequest(List<ModbusConfigData> tTags, out Dictionary<int, Dictionary<int, int[]>> typeBlock, CancellationToken token)
