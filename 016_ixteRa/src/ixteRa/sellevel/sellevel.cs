@@ -437,7 +437,7 @@ namespace sellevel
                             }
                             else
                             {
-                                SetTag(new TagData(kvp.Key, DateTime.Now, false), uniqueTaskId: task.uniqueTaskId);
+                                SetTag(new TagData(kvp.Key, DateTime.Now, parts.Length == 1 && boolValues.ContainsKey(parts[0]) && boolValues[parts[0]][0]), uniqueTaskId: task.uniqueTaskId);
                             }
                         }
                     }
@@ -505,7 +505,7 @@ namespace sellevel
 
                         for (int i = 0; i < batch.Count; i++)
                         {
-                            SetTag(new TagData(batch[i].Key, DateTime.Now, values[i]), uniqueTaskId: task.uniqueTaskId);
+                            SetTag(new TagData(batch[i].Key, DateTime.Now, (T)(dynamic)(task.dataVal.First(x => x.name == batch[i].Key).scale * (dynamic)values[i])), uniqueTaskId: task.uniqueTaskId);
                         }
                     }
                     else

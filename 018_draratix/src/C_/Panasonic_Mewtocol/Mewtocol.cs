@@ -348,7 +348,7 @@ namespace draratix
                             if (parts.Length == 2 && parsed.ContainsKey(parts[0]) && int.TryParse(parts[1], out int bitIdx) && bitIdx < parsed[parts[0]].Length)
                                 state = new TagData(kvp.Key, DateTime.Now, parsed[parts[0]][bitIdx]);
                             else
-                                state = new TagData(kvp.Key, DateTime.Now, false);
+                                state = new TagData(kvp.Key, DateTime.Now, parts.Length == 1 && parsed.ContainsKey(parts[0]) && parsed[parts[0]][0]);
                             if (config.update != null) store.Write(state);
                             else tags.Set(state);
                         }
@@ -396,7 +396,7 @@ namespace draratix
                         var values = transform(result.Content, 0, batch.Count);
                         for (int i = 0; i < batch.Count; i++)
                         {
-                            TagData tag = new TagData(batch[i].Key, DateTime.Now, values[i]);
+                            TagData tag = new TagData(batch[i].Key, DateTime.Now, (T)(dynamic)(task.dataVal.First(x => x.name == batch[i].Key).scale * (dynamic)values[i]));
                             if (config.update != null) store.Write(tag);
                             else tags.Set(tag);
                         }
