@@ -156,6 +156,7 @@ namespace dxsecsgem
                     });
                 }
             });
+            base.ProcessOnTriggerData(data, role);
         }
 
         protected override void IOBuilder(dynamic client, TORDEVANSecsConfigTask task, CancellationToken token)
