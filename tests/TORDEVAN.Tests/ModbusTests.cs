@@ -10,9 +10,9 @@ namespace TORDEVAN.Tests;
 public class ModbusTests
 {
     private const string MasterCsv = "disable,name,description,address,type,length,default,scale,addressEx\n"
-        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n";
+        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n";
     private const string SlaveCsv = "disable,name,description,address,stationID,type,length,default,scale,addressEx\n"
-        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n";
+        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n";
 
     private static (ModuleProcess slave, ModuleProcess master) Start(Broker broker, int slavePort, string masterTasks)
     {
@@ -67,10 +67,10 @@ public class ModbusTests
             Assert.True(listener.Seen("master.m2.h1", "0"), master.Output);
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             listener.Publish("xda.json://DEM0.tester.t1/DEM0/onchange",
-                $"{{\"slave.s1.c1\":[[{now},true]],\"slave.s1.d1\":[[{now},true]],\"slave.s1.i1\":[[{now},123]],\"slave.s1.h1\":[[{now},456]],\"slave.s1.f1\":[[{now},1.5]]}}").Wait();
+                $"{{\"slave.s1.c1\":[[{now},true]],\"slave.s1.d1\":[[{now},true]],\"slave.s1.i1\":[[{now},-3]],\"slave.s1.h1\":[[{now},456]],\"slave.s1.f1\":[[{now},1.5]],\"slave.s1.n1\":[[{now},-70000]]}}").Wait();
 
             foreach (var m in new[] { "m1", "m2" })
-                foreach (var (tag, value) in new[] { ("c1", "True"), ("d1", "True"), ("i1", "123"), ("h1", "456"), ("f1", "1.5") })
+                foreach (var (tag, value) in new[] { ("c1", "True"), ("d1", "True"), ("i1", "-3"), ("h1", "456"), ("f1", "1.5"), ("n1", "-70000") })
                     Assert.True(listener.Seen($"master.{m}.{tag}", value), $"master.{m}.{tag} != {value}\n{master.Output}");
         }
     }
@@ -91,12 +91,18 @@ public class ModbusTests
                 var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 listener.Publish("xda.json://DEM0/DEM0/master.m1.h1", $"{{\"master.m1.h1\":[[{now},789]]}}").Wait();
                 listener.Publish("xda.json://DEM0/DEM0/master.m1.c1", $"{{\"master.m1.c1\":[[{now},true]]}}").Wait();
+                listener.Publish("xda.json://DEM0/DEM0/master.m1.n1", $"{{\"master.m1.n1\":[[{now},-70000]]}}").Wait();
+                listener.Publish("xda.json://DEM0/DEM0/master.m1.f1", $"{{\"master.m1.f1\":[[{now},-3.5]]}}").Wait();
                 Thread.Sleep(1500);
             }
 
             Assert.True(listener.Seen("slave.s1.h1", "789"), slave.Output);
             Assert.True(listener.Seen("slave.s1.c1", "True"), slave.Output);
             Assert.True(listener.Seen("master.m1.h1", "789"), master.Output);
+            // 32-bit values go out in the task's dataFormat (ABCD) word order, as the slave and the master's reads take them
+            Assert.True(listener.Seen("slave.s1.n1", "-70000"), slave.Output);
+            Assert.True(listener.Seen("slave.s1.f1", "-3.5"), slave.Output);
+            Assert.True(listener.Seen("master.m1.n1", "-70000", fromModule: true), master.Output);
         }
     }
 }

@@ -4,7 +4,7 @@ using Xunit;
 namespace TORDEVAN.Tests;
 
 // dxsecsgem (022) against the SECS/HSMS equipment stand-in (bin/plcstandin secs), with a private broker: per trigger it
-// sends S1F3 from an XML template filled from a tag, and the equipment's S1F4 reply becomes a tag.
+// sends S1F3 from an XML template filled from a tag, and the equipment's S1F4 reply becomes a tag. The trigger is a tag, ${go}.
 public class SecsTests
 {
     [Fact]
@@ -21,11 +21,16 @@ public class SecsTests
         File.WriteAllText(Path.Combine(dir, "s1f3.xml"), "<List><ASCII>${lot}</ASCII><U4>7</U4></List>");
         File.WriteAllText(Path.Combine(dir, "dxsecsgem.csv"), "disable,name,address,data,description\n,r1,S1F3W,s1f3.xml,\n");
         File.WriteAllText(Path.Combine(dir, "dxsecsgem.json"), $"{{ \"servers\": [ {{ \"url\": \"127.0.0.1:{broker.Port}\", \"project\": \"DEM0\" }} ], \"id\": \"gem\", "
-            + $"\"task\": [ {{ \"id\": \"eq1\", \"url\": \"127.0.0.1:{port}\", \"trigger\": [ \"300\" ], \"data\": [ {{ \"$csv\": \"dxsecsgem.csv\" }} ] }} ] }}");
+            + $"\"task\": [ {{ \"id\": \"eq1\", \"url\": \"127.0.0.1:{port}\", \"trigger\": \"${{go}}\", \"data\": [ {{ \"$csv\": \"dxsecsgem.csv\" }} ] }} ] }}");
         listener.Publish("xda.json://DEM0/DEM0/lot", $"{{\"lot\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},\"LOT42\"]]}}", retain: true).Wait();
         using var module = new ModuleProcess("dxsecsgem", $"-s=c -c={dir}/dxsecsgem.json", dir);
 
+        Assert.True(module.WaitForOutput("Successfully loaded SECS GEM"), module.Output);
+        Thread.Sleep(1500);
+        Assert.DoesNotContain("WRITE", eq.Output); // nothing is sent before go
         // <L <A "LOT42"> <U4 7>>
+        for (int i = 0; i < 5 && !eq.WaitForOutput("WRITE S1F3.0=010241054C4F543432B10400000007", 2000); i++)
+            listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},1]]}}").Wait();
         Assert.True(eq.WaitForOutput("WRITE S1F3.0=010241054C4F543432B10400000007"), eq.Output + module.Output);
         Assert.NotNull(listener.WaitFor(m =>
         {
