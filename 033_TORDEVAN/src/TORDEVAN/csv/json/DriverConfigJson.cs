@@ -112,7 +112,7 @@ namespace TORDEVAN {
     public class DriverConfigTaskJson : BaseConfigTaskJson {
         [JsonProperty(Order = -8)]
         public string url { get; set; }
-        [JsonProperty(Order = -7)]
+        [JsonProperty(Order = -7, ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public object trigger { get; set; }
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public bool? readOnly { get; set; }
