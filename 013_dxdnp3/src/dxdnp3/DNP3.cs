@@ -263,13 +263,13 @@ namespace dxdnp3
             {
                 MasterChannel channel = channel_list[task.id];
 
-                name2value.ForEach(async t =>
+                list_wtite.ForEach(t =>
                 {
                   
                         // Send a response
                         var request = new Request();
-                        request.AddStringAttribute(245, 0, t.Value.ToString());
-                        await channel.SendAndExpectEmptyResponse(associationId, FunctionCode.Write, request);
+                        request.AddStringAttribute(245, 0, name2value[t.name!].ToString());
+                        channel.SendAndExpectEmptyResponse(associationId, FunctionCode.Write, request).GetAwaiter().GetResult();
 
 
                 });
