@@ -31,7 +31,7 @@ namespace dxiec61850
             string dataSetName = report.GetDataSetName().Split('_')[1];
             for (int i = 0; i < values.Size(); i++)
             {
-                Tuple<string, string> tagRef = tagRef_Map[dataSetName][i];
+                Tuple<string, string> tagRef = tagRef_Map[((IEC61850ConfigTask)parameter).id + '/' + dataSetName][i];
                 SetTag(tagRef.Item1, MmsValue.MsTimeToDateTimeOffset(report.GetTimestamp()).DateTime, GetMMSValue(values.GetElement(i), tagRef.Item2, tagRef.Item1));              
             }
             
@@ -204,7 +204,7 @@ namespace dxiec61850
                         var values = mmsCon.ReadMultipleVariables(pairs.Key, pairs.Value);
                         foreach(MmsValue value in values)
                         {
-                            Tuple<string, string> tagRef = tagRef_Map[pairs.Key][index++];
+                            Tuple<string, string> tagRef = tagRef_Map[device.id + '/' + pairs.Key][index++];
                             SetTag(tagRef.Item1, DateTime.Now, GetMMSValue(value, tagRef.Item2, tagRef.Item1), null, device.uniqueTaskId);
                         }
                     }
@@ -262,12 +262,12 @@ namespace dxiec61850
                         device.tag_address_map.Add(dataRef, new List<String>());
                     }
 
-                    if (!tagRef_Map.ContainsKey(dataRef))
+                    if (!tagRef_Map.ContainsKey(device.id + '/' + dataRef))
                     {
-                        tagRef_Map.TryAdd(dataRef, new List<Tuple<string, string>>());
+                        tagRef_Map.TryAdd(device.id + '/' + dataRef, new List<Tuple<string, string>>());
                     }
 
-                    tagRef_Map[dataRef].Add(new Tuple<string, string>(item.name, item.type));
+                    tagRef_Map[device.id + '/' + dataRef].Add(new Tuple<string, string>(item.name, item.type));
 
                     if (!dataRef_DOPath[1].Contains('$') && !device.subscription)
                     {
@@ -384,7 +384,7 @@ namespace dxiec61850
 
                         foreach (var logicNodeRef in con.GetLogicalNodeDirectory(logicalDeviceRef, ACSIClass.ACSI_CLASS_BRCB))
                         {
-                            rcblist.Add(logicalDeviceRef + ".RP." + logicNodeRef);
+                            rcblist.Add(logicalDeviceRef + ".BR." + logicNodeRef);
                             
                         }
                     }
@@ -403,7 +403,7 @@ namespace dxiec61850
 
                         ReportControlBlock rcb = con.GetReportControlBlock(rcblist.First());
                         rcb.GetRCBValues();
-                        rcb.InstallReportHandler(reportHandler, null);
+                        rcb.InstallReportHandler(reportHandler, device);
                         rcb.SetDataSetReference(datasetRef);
                         rcb.SetTrgOps(TriggerOptions.DATA_UPDATE | TriggerOptions.GI | TriggerOptions.DATA_CHANGED);
                         rcb.SetGI(true);
