@@ -80,6 +80,7 @@ namespace UnifiedAutomation.UaClient
             }
             catch
             {
+                tcp = null; // a failed open starts no reconnect of its own: the caller's or Reconnect's loop goes on
                 client.Close();
                 throw;
             }
