@@ -1,5 +1,5 @@
 // Stand-in BACnet/IP device (devices are not rebuilt), for quaneno (004) runs and tests. It listens on 127.0.0.1 on a free
-// UDP port and answers Who-Is (I-Am to the asker), ReadProperty, WriteProperty and SubscribeCOV from an in-memory table
+// UDP port (or the one given) and answers Who-Is (I-Am to the asker), ReadProperty, WriteProperty and SubscribeCOV from an in-memory table
 // that the tester sets: per object a Present_Value commanded through a 16-slot Priority_Array over its Relinquish_Default.
 // Subscribers get a COV notification on subscribing and whenever the Present_Value changes.
 using System.IO.BACnet;
@@ -17,7 +17,7 @@ namespace BacnetDevice
             public BacnetValue Present => Slots.FirstOrDefault(s => s.HasValue) ?? Relinquish;
         }
 
-        private readonly BacnetIpUdpProtocolTransport transport = new(0, false, false, 1472, "127.0.0.1");
+        private readonly BacnetIpUdpProtocolTransport transport;
         private readonly Dictionary<(BacnetObjectTypes, uint), Point> points = new();
         private readonly List<(BacnetAddress adr, uint process, BacnetObjectId oid, bool confirmed)> subscriptions = new();
         private byte invokeSeq;
@@ -25,9 +25,10 @@ namespace BacnetDevice
         public uint DeviceId { get; }
         public int Port => transport.Port;
 
-        public StandInDevice(uint deviceId)
+        public StandInDevice(uint deviceId, int port = 0)
         {
             DeviceId = deviceId;
+            transport = new(port, false, false, 1472, "127.0.0.1");
             transport.Start(Receive);
         }
 
@@ -109,6 +110,7 @@ namespace BacnetDevice
                         uint priority = r.IsCtx(4) ? r.Unsigned() : 16;
                         var point = Find(oid);
                         if (point == null || property is not (PresentValue or RelinquishDefault)) { Error(source, invokeId, service, point == null); return; }
+                        Console.WriteLine($"WRITE {(uint)oid.type}.{oid.instance}[{(property == RelinquishDefault ? "relinquish" : priority)}]={value}");
                         if (property == RelinquishDefault) Change(oid, () => point.Relinquish = value);
                         else Change(oid, () => point.Slots[priority - 1] = value.Tag == BacnetApplicationTags.BACNET_APPLICATION_TAG_NULL ? null : value);
                         SimpleAck(source, invokeId, service);
