@@ -31,5 +31,11 @@ public class Dnp3Tests
 
         listener.Publish("xda.json://DEM0/DEM0/dnp.os1.ai0", $"{{\"dnp.os1.ai0\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},123]]}}").Wait();
         Assert.True(outstation.WaitForOutput("WRITE G0.245=313233"), outstation.Output + master.Output);
+
+        // a write while the outstation is down is a write error, not the end of the master
+        outstation.Dispose();
+        listener.Publish("xda.json://DEM0/DEM0/dnp.os1.ai0", $"{{\"dnp.os1.ai0\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},124]]}}").Wait();
+        Assert.True(master.WaitForOutput("Failed to load DNP3 write tag(s)"), master.Output);
+        Assert.False(master.HasExited, master.Output);
     }
 }

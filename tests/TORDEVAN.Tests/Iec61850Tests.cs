@@ -22,9 +22,16 @@ public class Iec61850Tests
         File.WriteAllText(model, Model);
         using var ied = new ModuleProcess("iec61850ied", $"{port} {model}");
         Assert.True(ied.WaitForOutput("listening"), ied.Output);
+        // a second IED with the same logical device name and only a buffered report control block
+        var port2 = Broker.FreePort();
+        File.WriteAllText(Path.Combine(dir, "model2.json"), Model.Replace("21.5", "42.5").Replace("true", "false").Replace("urcb01[RP]", "brcb01[BR]"));
+        using var ied2 = new ModuleProcess("iec61850ied", $"{port2} {dir}/model2.json");
+        Assert.True(ied2.WaitForOutput("listening"), ied2.Output);
         File.WriteAllText(Path.Combine(dir, "dxiec61850.json"), $$"""
             { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "ied", "update": [ "1000" ],
               "task": [ { "enable": true, "id": "ied1", "url": "127.0.0.1:{{port}}", "subcription": true, "trigger": 500, "maxPdu": 1200, "watchdog": 3000,
+                "data": [ { "$csv": "dxiec61850.csv" } ] },
+                { "enable": true, "id": "ied2", "url": "127.0.0.1:{{port2}}", "subcription": true, "trigger": 500, "maxPdu": 1200, "watchdog": 3000,
                 "data": [ { "$csv": "dxiec61850.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "dxiec61850.csv"), "disable,name,description,address,fc,type,length,default,scale\n"
@@ -34,6 +41,8 @@ public class Iec61850Tests
         // general interrogation report of the data set made from the CSV rows, then a data change report
         Assert.True(listener.Seen("ied.ied1.f", "21.5", true), master.Output);
         Assert.True(listener.Seen("ied.ied1.ind", "True", true), master.Output);
+        Assert.True(listener.Seen("ied.ied2.f", "42.5", true), master.Output);
+        Assert.True(listener.Seen("ied.ied2.ind", "False", true), master.Output);
         File.WriteAllText(model, Model.Replace("21.5", "33.25"));
         Assert.True(listener.Seen("ied.ied1.f", "33.25", true), master.Output);
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -57,11 +59,34 @@ public class OpcUaTests
     {
         using var broker = new Broker();
         var dir = TempDir.Create();
-        var (svrConfig, cliConfig) = WriteConfigs(dir, broker.Port, Broker.FreePort(), "op", false, 500);
+        var uaPort = Broker.FreePort();
+        var (svrConfig, cliConfig) = WriteConfigs(dir, broker.Port, uaPort, "op", false, 500);
         using var listener = new Listener(broker.Port, "xda.json://#");
         using var server = new ModuleProcess("dxopcuasvr", $"-s=c -c={svrConfig}");
         Assert.True(server.WaitForOutput(": Good"), server.Output);
         using var client = new ModuleProcess("dxopcuacli", $"-s=c -c={cliConfig}");
+
+        // a second client with a wrong password, its connections counted on their way to the server
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        int connections = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var c = await relay.AcceptTcpClientAsync();
+                Interlocked.Increment(ref connections);
+                var s = new TcpClient();
+                await s.ConnectAsync(IPAddress.Loopback, uaPort);
+                _ = c.GetStream().CopyToAsync(s.GetStream());
+                _ = s.GetStream().CopyToAsync(c.GetStream());
+            }
+        });
+        var badConfig = Path.Combine(dir, "bad", "dxopcuacli.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(badConfig));
+        File.WriteAllText(badConfig, File.ReadAllText(cliConfig).Replace("\"password\": \"op\"", "\"password\": \"wrong\"")
+            .Replace("\"id\": \"opcuacli\"", "\"id\": \"badcli\"").Replace($":{uaPort}\"", $":{((IPEndPoint)relay.LocalEndpoint).Port}\""));
+        using var badClient = new ModuleProcess("dxopcuacli", $"-s=c -c={badConfig}");
         Assert.True(client.WaitForOutput("Successfully created OPC UA server taglist file"), client.Output);
 
         listener.Publish("xda.json://DEM0/DEM0/opcuacli.c1.Count", $"{{\"opcuacli.c1.Count\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},42]]}}").Wait();
@@ -69,5 +94,11 @@ public class OpcUaTests
 
         Assert.True(listener.WaitFor(m => HasValue(m, "xda.json://DEM0/DEM0/opcuasvr.ua1.Count", "Count", "opcuasvr.ua1.Count", 42)) != null, server.Output + client.Output);
         Assert.NotNull(listener.WaitFor(m => HasValue(m, "xda.json://DEM0.dxopcuacli.", "/onchange", "opcuacli.c1.Temp", 7.25)));
+
+        // the rejected client retries in its own loop (every 5 s) only: one connection per attempt
+        for (int i = 0; i < 200 && badClient.Output.Split("failed. Error").Length <= 3; i++) Thread.Sleep(100);
+        Assert.True(badClient.Output.Split("failed. Error").Length > 3, badClient.Output);
+        Assert.Equal(3, connections);
+        relay.Stop();
     }
 }
