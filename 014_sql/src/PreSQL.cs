@@ -163,7 +163,7 @@ namespace dxpresql
                 }
                 foreach (string tableName in tableNames)
                 {
-                    string createTableSql = $@"CREATE TABLE IF NOT EXISTS {tableName} (K VARCHAR(100), T timestamp, U BIGINT, V VARCHAR(100), PRIMARY KEY (K, T));";
+                    string createTableSql = $@"CREATE TABLE IF NOT EXISTS {tableName} (K VARCHAR(100), T timestamp, U INTEGER UNSIGNED, V VARCHAR(100), PRIMARY KEY (K, T));";
                     conn.Query(createTableSql);
                     status.LogSuccess($"Default table '{tableName}' ensured to exist.");
                 }
@@ -200,7 +200,7 @@ namespace dxpresql
                         }
                         else
                         {
-                            entry.sql = new DirectoryInfo(Path.GetFullPath(cmdline.config)).Parent + "\\" + entry.sql;
+                            entry.sql = Path.Combine(new DirectoryInfo(Path.GetFullPath(cmdline.config)).Parent.FullName, entry.sql);
                             querySQL = File.ReadAllText(entry.sql);
                         }
 
@@ -434,6 +434,7 @@ namespace dxpresql
                             {
                                 if (data.Name == tagkey)
                                 {
+                                    tagDatas.Remove(data);
                                     param = data.Value.ToString();
                                     processQuery = ProcessParams(query, param);
                                     var resultRows = conn.Query(processQuery);
