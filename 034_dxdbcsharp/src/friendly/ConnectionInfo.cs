@@ -315,13 +315,13 @@ namespace TORDEVAN
                 // OleDb - "Provider" is a required parameter
                 if (csbuilder.ContainsKey("provider"))
                 {
-                    if (!OperatingSystem.IsWindows())
+                    if (!OperatingSystem.IsWindows() && !csbuilder["provider"].ToString().StartsWith("MSDASQL", StringComparison.OrdinalIgnoreCase))
                         throw new PlatformNotSupportedException("OLE DB connection strings are only supported on Windows.");
 
-                    var oleDbCsBuilder = new OleDbConnectionStringBuilder(connectionString);
+                    var oleDbCsBuilder = OperatingSystem.IsWindows() ? new OleDbConnectionStringBuilder(connectionString) : null;
 
                     string
-                        provider = oleDbCsBuilder.Provider.ToUpperInvariant();
+                        provider = csbuilder["provider"].ToString().ToUpperInvariant();
 
                     object value;
 
@@ -492,6 +492,10 @@ namespace TORDEVAN
                 {
                     // do nothing
                 }
+            }
+            else
+            {
+                retVal = new _ConnectionInfo(65535, Server.Unknown, Provider.Odbc);
             }
             return retVal!;
         }

@@ -400,7 +400,7 @@ namespace dxhis2sql
             fileSystemWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size;
             fileSystemWatcher.Changed += (s, e) => { ChangedFile(s, e, role, id, legacy); };
             fileSystemWatcher.Created += (s, e) => { ChangedFile(s, e, role, id, legacy); };
-            fileSystemWatcher.IncludeSubdirectories = true;
+            fileSystemWatcher.IncludeSubdirectories = !string.IsNullOrWhiteSpace(role);
             fileSystemWatcher.EnableRaisingEvents = true;
             fileSystemWatchers.Add(fileSystemWatcher);
         }
@@ -505,7 +505,7 @@ namespace dxhis2sql
                     foreach (var prop in parsed.Properties())
                     {
                         string key = prop.Name;
-                        if (!whitelistContent.Contains(key, StringComparison.OrdinalIgnoreCase))
+                        if (!whitelistContent.Split('\n').Any(l => l.Trim().Equals(key, StringComparison.OrdinalIgnoreCase)))
                             continue;
 
                         if (prop.Value is not JArray arr || arr.Count < 2)
@@ -697,9 +697,9 @@ namespace dxhis2sql
 
                 // Debounce file changed event
                 var now = DateTime.Now;
-                if (_debounce.TryGetValue(e.FullPath, out var last) && (now - last) < DebounceTime)
+                if (_debounce.TryGetValue(id + "|" + role + "|" + e.FullPath, out var last) && (now - last) < DebounceTime)
                     return;
-                _debounce[e.FullPath] = now;
+                _debounce[id + "|" + role + "|" + e.FullPath] = now;
 
                 var content = ReadTextShared(e.FullPath);
                 if (!string.IsNullOrWhiteSpace(content))
@@ -724,7 +724,7 @@ namespace dxhis2sql
 
                                     // Convert batch to SQL and execute
                                     string batchInsertSQL = convertContentToSqlInsert(batchKVP, role, connections[id].ConnectionString, legacy);
-                                    connections[id].Query(batchInsertSQL);
+                                    lock (connections[id]) connections[id].Query(batchInsertSQL);
 
                                     totalRecords += batch.Count;
                                 }
@@ -874,7 +874,7 @@ namespace dxhis2sql
 
                                             fullSQL = this.convertContentToSqlInsert(batchKVP, role, conn.ConnectionString, task.legacy);
 
-                                            conn.Query(fullSQL);
+                                            lock (conn) conn.Query(fullSQL);
                                         }
                                         catch (Exception batchEx)
                                         {

@@ -133,7 +133,7 @@ namespace dxsqllog
         {
             var rows = points.SelectMany(p => p.Value.Where(gx => gx.Count > 1).Select(gx =>
             {
-                long ms = gx[0].Value<long>();
+                long ms = gx[0].Value<long>() + (alarm && gx[1] is JArray o && o.Count > 4 ? (long?)o[4] ?? 0 : 0);
                 var values = alarm ? Enumerable.Range(0, 4).Select(i => gx[1] is JArray a && a.Count > i ? Sql(a[i]) : "null") : new[] { Sql(gx[1]) };
                 return $"({Sql(p.Key)}, '{DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime:yyyy-MM-dd HH:mm:ss.fff}', {ms}, {string.Join(", ", values)})";
             })).ToList();
