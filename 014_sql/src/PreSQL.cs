@@ -75,7 +75,7 @@ namespace dxpresql
             {
                 foreach (PreSQLConfigData t in x.dataVal)
                 {
-                    t.triggerObj?.OnData(data.ToList());
+                    t.triggerObj?.OnData(data.Where(d => !d.Name.EndsWith("?")).ToList());
                 }
             });
         }
@@ -273,6 +273,7 @@ namespace dxpresql
                     {
                         writeTag[x.id].AddRange(taglist);
                     }
+                    x.dataVal.ForEach(t => t.triggerObj?.OnData(taglist));
                 }
 
                 List<PreSQLConfigData> queryTableList = x.dataVal.Where(v => v.sql == "$").ToList();
