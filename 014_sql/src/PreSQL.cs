@@ -75,7 +75,7 @@ namespace dxpresql
             {
                 foreach (PreSQLConfigData t in x.dataVal)
                 {
-                    t.triggerObj?.OnData(data.ToList());
+                    t.triggerObj?.OnData(data.Where(d => !d.Name.EndsWith("?")).ToList());
                 }
             });
         }
@@ -163,7 +163,7 @@ namespace dxpresql
                 }
                 foreach (string tableName in tableNames)
                 {
-                    string createTableSql = $@"CREATE TABLE IF NOT EXISTS {tableName} (K VARCHAR(100), T timestamp, U BIGINT, V VARCHAR(100), PRIMARY KEY (K, T));";
+                    string createTableSql = $@"CREATE TABLE IF NOT EXISTS {tableName} (K VARCHAR(100), T timestamp, U INTEGER UNSIGNED, V VARCHAR(100), PRIMARY KEY (K, T));";
                     conn.Query(createTableSql);
                     status.LogSuccess($"Default table '{tableName}' ensured to exist.");
                 }
@@ -200,7 +200,7 @@ namespace dxpresql
                         }
                         else
                         {
-                            entry.sql = new DirectoryInfo(Path.GetFullPath(cmdline.config)).Parent + "\\" + entry.sql;
+                            entry.sql = Path.Combine(new DirectoryInfo(Path.GetFullPath(cmdline.config)).Parent.FullName, entry.sql);
                             querySQL = File.ReadAllText(entry.sql);
                         }
 
@@ -273,6 +273,7 @@ namespace dxpresql
                     {
                         writeTag[x.id].AddRange(taglist);
                     }
+                    x.dataVal.ForEach(t => t.triggerObj?.OnData(taglist));
                 }
 
                 List<PreSQLConfigData> queryTableList = x.dataVal.Where(v => v.sql == "$").ToList();
@@ -434,6 +435,7 @@ namespace dxpresql
                             {
                                 if (data.Name == tagkey)
                                 {
+                                    tagDatas.Remove(data);
                                     param = data.Value.ToString();
                                     processQuery = ProcessParams(query, param);
                                     var resultRows = conn.Query(processQuery);
