@@ -1091,11 +1091,14 @@ namespace dxhislog
                         Directory.CreateDirectory(dirpath);
                         string filepath = Path.Combine(dirpath, current.ToString("-yyyyMMdd-HH") + ".log");
                         IEnumerable<int> count;
+                        long added = 0;
                         lock (logFileLock)
                         {
                             try
                             {
-                                JsonFile.SerializeObjectToLog(Store.Convert(roletaglist, role), filepath);
+                                var written = Store.Convert(roletaglist, role);
+                                added = written.Sum(x => x.Value.Count) - PointCount(filepath);
+                                JsonFile.SerializeObjectToLog(written, filepath);
                             }
                             catch (Exception ex)
                             {
@@ -1103,7 +1106,7 @@ namespace dxhislog
                             }
                         }
                         count = roletaglist.Select(x => x.Buffer.Count);
-                        RecordDataCount(dirpath, current.ToString("yyyyMMdd"), count.Sum());
+                        RecordDataCount(dirpath, current.ToString("yyyyMMdd"), added);
                         sw.Stop();
                         if (string.IsNullOrWhiteSpace(role))
                         {
@@ -1120,6 +1123,12 @@ namespace dxhislog
                     status.LogException(ex);
                 }
             });
+        }
+
+        /* Points in a trend file (0 when absent); the count file grows by what a write adds. */
+        private static long PointCount(string path)
+        {
+            return File.Exists(path) ? JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(File.ReadAllText(path), false)?.Sum(x => x.Value.Count) ?? 0 : 0;
         }
 
         /* Every update of the shared count file goes through the file lock. */
@@ -1184,12 +1193,13 @@ namespace dxhislog
                     string targetPath = File.Exists(stored) ? stored
                                       : File.Exists(fallback) ? fallback
                                       : stored;
-                    if (!JsonFile.WithFileLock(targetPath, () => JsonFile.MergeTrendLog(targetPath, kv.Value), 5000))
+                    long added = 0;
+                    if (!JsonFile.WithFileLock(targetPath, () => { added = -PointCount(targetPath); JsonFile.MergeTrendLog(targetPath, kv.Value); added += PointCount(targetPath); }, 5000))
                     {
                         status.LogWarning($"Past-hour file {Path.GetFileName(targetPath)} busy; {kv.Key} tail not merged this pass (retries next flush)");
                         continue;
                     }
-                    RecordDataCount(roleDir, kv.Key.Substring(0, 8), kv.Value.Sum(t => t.Value.Count));
+                    RecordDataCount(roleDir, kv.Key.Substring(0, 8), added);
                 }
             }
         }
