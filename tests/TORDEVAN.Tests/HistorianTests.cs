@@ -52,6 +52,10 @@ public class HistorianTests
         Assert.Null(hour["sim1.t2"]);
         var pastHour = WaitForFile(data, $"-{past:yyyyMMdd-HH}.log", o => o["sim1.t2"] != null);
         Assert.Equal(9.5, (double)pastHour["sim1.t2"][0][1]);
+        // a second write adds one point: the day counts grow by the points written, 3 in all
+        listener.Publish("xda.json://DEM0.dxsim.sim1/DEM0/onchange", $$"""{"sim1.t1":[[{{ms(now) + 1000}},2.5]]}""").Wait();
+        var count = WaitForFile(data, "datacount.log", o => o.Properties().Sum(p => (long)p.Value) >= 3);
+        Assert.Equal(3, count.Properties().Sum(p => (long)p.Value));
         var alarm = WaitForFile(Path.Combine(data, "his.log.alarm"), $"-{now:yyyyMMdd}-?.log", o => o["alm.hi"] != null);
         Assert.Equal("high", (string)alarm["alm.hi"][0][1][1]);
         var audit = WaitForFile(Path.Combine(data, "his.log.audit"), $"{now:yyyyMMdd}.log", o => o["user2"] != null);
@@ -67,12 +71,16 @@ public class HistorianTests
         var dir = TempDir.Create();
         var data = Path.Combine(dir, "data");
         Directory.CreateDirectory(data);
-        // an hour file as dxhislog writes it (newest first, date stamp third), and its count file which is skipped
-        File.WriteAllText(Path.Combine(data, "-20240301-10.log"), "{\"s.a\":[[\n1709287202000,3,\"0301\"],[\n1709287200000,1,\"0301\"]],\n\"s.b\":[[\n1709287201000,\"on\",\"0301\"]]}");
-        File.WriteAllText(Path.Combine(data, "datacount.log"), "{ \"20240301\": 3 }");
+        // two adjacent hour files as dxhislog writes them (newest first, date stamp third), a role folder, and count files which are skipped
+        File.WriteAllText(Path.Combine(data, "-20240301-11.log"), "{\"s.a\":[[\n1709290801000,5,\"0301\"]]}");
+        File.WriteAllText(Path.Combine(data, "-20240301-10.log"), "{\"s.a\":[[\n1709290799000,3,\"0301\"],[\n1709290797000,1,\"0301\"]],\n\"s.b\":[[\n1709290798000,\"on\",\"0301\"]]}");
+        File.WriteAllText(Path.Combine(data, "datacount.log"), "{ \"20240301\": 4 }");
+        Directory.CreateDirectory(Path.Combine(data, "r1"));
+        File.WriteAllText(Path.Combine(data, "r1", "-20240301-10.log"), "{\"r.x\":[[\n1709290798000,7,\"0301\"]]}");
+        File.WriteAllText(Path.Combine(data, "r1", "datacount.log"), "{ \"20240301\": 1 }");
         var config = WriteConfig(dir, "dxhissim", broker.Port,
             $$"""{ "enable": true, "id": "log", "url": "{{data}}", "trigger": 500, "data": [ { "$csv": "dxhissim.csv" } ] }""", "\"update\": [ \"500\" ],");
-        using var listener = new Listener(broker.Port, "xda.json://+/DEM0/onchange");
+        using var listener = new Listener(broker.Port, "xda.json://+/+/onchange");
         using var module = new ModuleProcess("dxhissim", $"-s=c -c={config}");
 
         var points = new List<(string tag, DateTime ts, JToken value)>();
@@ -80,10 +88,10 @@ public class HistorianTests
         {
             points = listener.Messages.SelectMany(x => JObject.Parse(x.payload).Properties()
                 .SelectMany(p => p.Value.Select(v => (p.Name, (DateTime)v[0], v[1])))).Where(x => x.Name.StartsWith("s.")).OrderBy(x => x.Item2).ToList();
-            return points.Count >= 3;
+            return points.Count >= 4;
         }) != null, module.Output);
-        Assert.Equal(new[] { "s.a=1", "s.b=on", "s.a=3" }, points.Take(3).Select(p => $"{p.tag}={p.value}"));
-        Assert.Equal(1000, (points[1].ts - points[0].ts).TotalMilliseconds, 1);
-        Assert.Equal(2000, (points[2].ts - points[0].ts).TotalMilliseconds, 1);
+        Assert.Equal(new[] { "s.a=1", "s.b=on", "s.a=3", "s.a=5" }, points.Take(4).Select(p => $"{p.tag}={p.value}"));
+        Assert.Equal(new[] { 1000.0, 2000, 4000 }, points.Skip(1).Take(3).Select(p => (p.ts - points[0].ts).TotalMilliseconds));
+        Assert.True(listener.Seen("r.x", "7", true), module.Output);
     }
 }

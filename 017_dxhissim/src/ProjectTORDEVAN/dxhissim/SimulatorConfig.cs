@@ -73,7 +73,7 @@ namespace dxhissim
         public Dictionary<string, long> timeCheck { get; set; }
         public Dictionary<string, long> initialTime { get; set; }
         public Dictionary<string, bool> newTime { get; set; }
-        public DateTime startTime { get; set; }
+        public Dictionary<string, DateTime> startTime { get; set; }
 
         //Constructor
         public SimulatorConfigTask()
@@ -90,6 +90,7 @@ namespace dxhissim
             timeCheck = new Dictionary<string, long>();
             initialTime = new Dictionary<string, long>();
             newTime = new Dictionary<string, bool>();
+            startTime = new Dictionary<string, DateTime>();
         }
         //Create
         public override SimulatorConfigTask Create(dynamic src, string srcPath, string moduleId, ref List<TORDEVAN.StatusMessage> msg)
@@ -169,8 +170,8 @@ namespace dxhissim
                 {
                     if (!task.loglist[role].Any()){
                         List<string> list=Directory.GetFiles(Path.Combine(task.url, role), "*.log",SearchOption.TopDirectoryOnly).ToList<string>();
-                        list.Remove(Path.Combine(task.url, "datacount.log"));
-                        task.loglist[role]=new Queue<string>(list);
+                        list.Remove(Path.Combine(task.url, role, "datacount.log"));
+                        task.loglist[role]=new Queue<string>(list.OrderBy(x=>x,StringComparer.Ordinal));
                         status.LogDebug("Searching for log files at " + task.url);
                         task.newTime[role]=true;
                     }
@@ -188,7 +189,7 @@ namespace dxhissim
                     {
                         if (task.refresh[role]&&task.loglist[role].Any())
                         {
-                        task.startTime=DateTime.Now;
+                        if(task.newTime[role]) task.startTime[role]=DateTime.Now;
                         status.LogDebug("Start reading data from file " + task.loglist[role].Peek());
                         
                         Dictionary<string,List<List<object>>> logRawData=TORDEVAN.JsonFile.DeserializeObjectFromFile<Dictionary<string,List<List<object>>>>(path: Path.Combine(task.loglist[role].Peek()));
@@ -224,7 +225,7 @@ namespace dxhissim
                                 if(passTime>10000000000){
                                     passTime=interval-(passTime+1000-passTime%1000);
                                 }
-                                store.Write(new TORDEVAN.TagData(item.Key,task.startTime.AddMilliseconds(passTime),dataRow[1]),role);
+                                store.Write(new TORDEVAN.TagData(item.Key,task.startTime[role].AddMilliseconds(passTime),dataRow[1]),role);
                             }
 
                             if(!item.Value.Any()){
