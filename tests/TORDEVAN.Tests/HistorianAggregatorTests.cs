@@ -1,4 +1,4 @@
-// dxhisagg (036) end to end: promotion of a past day's trend files, closing of alarms, filtered audit counts.
+// dxhisagg (036) end to end: promotion of a past day's trend files (purged by value, percent and interval), closing of alarms, filtered audit counts, report rollups.
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,16 +18,21 @@ public class HistorianAggregatorTests
         Directory.CreateDirectory(audit);
         var t = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-1).AddHours(10)).ToUnixTimeMilliseconds();
         var day = DateTime.UtcNow.AddDays(-1).ToString("yyyyMMdd");
-        File.WriteAllText(Path.Combine(data, $"-{day}-10.log"), $"{{\"t1\":[[{t},1.0],[{t + 1000},5.0],[{t + 2000},3.0]]}}");
-        File.WriteAllText(Path.Combine(data, "datacount.log"), $"{{\"{day}\": 3}}");
+        // purge +-1 drops 10.5, +-10% drops 16.2 (1.2 from 15), +-2s drops 15 (1 s after 12): 10, 12, 20 stay
+        File.WriteAllText(Path.Combine(data, $"-{day}-10.log"), $"{{\"t1\":[[{t},10.0],[{t + 1000},10.5],[{t + 4000},12.0],[{t + 5000},15.0],[{t + 8000},16.2],[{t + 10000},20.0]]}}");
+        File.WriteAllText(Path.Combine(data, "datacount.log"), $"{{\"{day}\": 6}}");
+        // this hour's samples for the report: every trigger appends the hour so far, the day rolls up one line per hour
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60000;
+        File.WriteAllText(Path.Combine(data, $"-{DateTime.UtcNow:yyyyMMdd-HH}.log"), $"{{\"t1\":[[{now + 1000},2.0],[{now},1.0]]}}");
+        File.WriteAllText(Path.Combine(dir, "report.html"), "<td data-rpt=\"${t1@log.avg}\"></td>");
         File.WriteAllText(Path.Combine(alarms, $"-{DateTime.UtcNow:yyyyMMdd}-1.log"), $"{{\"a1\":[[{t},[\"7\",\"x\"]]],\"a2\":[[{t},[\"1\",\"y\"]]]}}");
         File.WriteAllText(Path.Combine(audit, day + ".log"), $"{{\"e1\":[[{t},[\"7\",\"u1\"]]]}}\n{{\"e2\":[[{t + 1},[\"7\",\"u2\"]]]}}\n");
         var config = Path.Combine(dir, "dxhisagg.json");
         File.WriteAllText(config, $$"""
             { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "agg1", "meta": { "name": "dxhisagg" },
-              "task": [ { "enable": true, "id": "dev1", "url": "{{data}}", "trigger": ["1000"], "purge": ["365d"], "timeout": "0", "data": [ { "$csv": "dxhisagg.csv" } ] } ] }
+              "task": [ { "enable": true, "id": "dev1", "url": "{{data}}", "trigger": ["1000"], "purge": ["365d", "+-1", "+-10%", "+-2s"], "timeout": "0", "data": [ { "$csv": "dxhisagg.csv" } ] } ] }
             """);
-        File.WriteAllText(Path.Combine(dir, "dxhisagg.csv"), "disable,name,url,description,purge\n");
+        File.WriteAllText(Path.Combine(dir, "dxhisagg.csv"), "disable,name,url,description,purge\n,rpt,report.html,,\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
         using var module = new ModuleProcess("dxhisagg", $"-s=c -c={config}");
         Assert.NotNull(listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxhisagg.") && m.topic.EndsWith("/DEM0/onchange")));
@@ -40,11 +45,17 @@ public class HistorianAggregatorTests
         for (int i = 0; i < 150 && !(File.Exists(year) && File.Exists(promoted) && File.Exists(filtered) && Directory.GetFiles(alarms, "!*.log").Any()); i++) Thread.Sleep(100);
 
         Assert.True(File.Exists(promoted) && !File.Exists(Path.Combine(data, $"-{day}-10.log")), module.Output);
+        Assert.Equal(new[] { 10.0, 12.0, 20.0 }, JObject.Parse(File.ReadAllText(promoted))["t1"].Select(p => (double)p[1]).Order());
         var points = JObject.Parse(File.ReadAllText(year))["t1"].Select(p => (double)p[1]).ToList();
-        Assert.Equal(new[] { 5.0, 1.0 }, points);
+        Assert.Equal(new[] { 20.0, 10.0 }, points);
         Assert.Equal(2, (long)JObject.Parse(File.ReadAllText(Path.Combine(data, "datacount.log")))[day[..4]]);
         Assert.Contains("\"a1\"", File.ReadAllText(Directory.GetFiles(alarms, "!*.log").Single()));
         Assert.DoesNotContain("\"a1\"", File.ReadAllText(Directory.GetFiles(alarms, "-*.log").Single()));
         Assert.Equal(1, (long)JObject.Parse(File.ReadAllText(filtered))["total"]);
+
+        var report = Path.Combine(data, "his.log.report", "agg1", "dev1", "rpt", $"report.html-{DateTime.UtcNow:yyyyMMdd}");
+        for (int i = 0; i < 100 && !(File.Exists(report + ".log") && Directory.GetFiles(Path.GetDirectoryName(report), Path.GetFileName(report) + "-*.log").Sum(f => File.ReadAllLines(f).Length) >= 3); i++) Thread.Sleep(100);
+        var daily = JObject.Parse(File.ReadAllText(report + ".log"));
+        Assert.Equal((1.5, 2L), ((double)daily["t1@log.avg"][1], (long)daily["t1@log.avg._count"][1]));
     }
 }

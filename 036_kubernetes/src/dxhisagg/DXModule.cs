@@ -717,11 +717,29 @@ namespace dxhisagg
         {
             if (!device.purgeByVal.Any() && !device.purgeByPercentage.Any() && !device.purgeByInterval.Any()) { return; }
             var dic = JsonFile.DeserializeObjectFromFile<Dictionary<string, List<List<dynamic>>>>(file);
-            foreach (var datapoint in device.purgeByVal) { }
-            foreach (var datapoint in device.purgeByPercentage) { }
-            foreach (var datapoint in device.purgeByInterval) { }
+            foreach (var datapoint in device.purgeByVal) { PurgePoints(dic, (last, point) => Math.Abs(PointNumber(point) - PointNumber(last)) < datapoint); }
+            foreach (var datapoint in device.purgeByPercentage) { PurgePoints(dic, (last, point) => Math.Abs(PointNumber(point) - PointNumber(last)) < Math.Abs(PointNumber(last)) * datapoint / 100); }
+            foreach (var datapoint in device.purgeByInterval) { PurgePoints(dic, (last, point) => (PointTime(point) - PointTime(last))?.TotalSeconds < datapoint); }
             JsonFile.SerializeObjectToFile(dic, file, false);
         }
+
+        /* Per tag in time order, drop a point that lies within the band of the last kept one (non-numbers and points without a time are kept). */
+        private static void PurgePoints(Dictionary<string, List<List<dynamic>>> dic, Func<List<dynamic>, List<dynamic>, bool> within)
+        {
+            foreach (var points in dic.Values)
+            {
+                List<dynamic> last = null;
+                var drop = new HashSet<List<dynamic>>();
+                foreach (var point in points.OrderBy(x => PointTime(x)))
+                {
+                    if (last != null && within(last, point)) { drop.Add(point); }
+                    else { last = point; }
+                }
+                points.RemoveAll(drop.Contains);
+            }
+        }
+
+        private static double PointNumber(List<dynamic> point) => point.Count > 1 && point[1] != null && ParseAPI.IsNumeric((object)point[1]) ? Convert.ToDouble((object)point[1]) : double.NaN;
 
         private void ManageFileData(string url, string date, AggregationConfigTask device)
         {
@@ -1488,7 +1506,7 @@ namespace dxhisagg
                 var merged = new Dictionary<string, List<List<dynamic>>>();
                 foreach (var file in sourceFiles)
                 {
-                    foreach (string line in ReadLinesShared(file).Where(l => !string.IsNullOrWhiteSpace(l)))
+                    foreach (string line in ReadLinesShared(file).Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(1))
                     {
                         try
                         {
