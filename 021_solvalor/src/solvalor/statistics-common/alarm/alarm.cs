@@ -257,8 +257,8 @@ namespace solvalor
                 double v;
                 if (double.TryParse(alarm.dbVal, out v))
                 {
-                    alarm.Exp1.deadbandVal = v;
-                    alarm.Exp2.deadbandVal = v;
+                    alarm.Exp1.deadbandVal = (alarm.Exp1.condition?.Contains('<') == true ? -v: v);
+                    alarm.Exp2.deadbandVal = (alarm.Exp2.condition?.Contains('<') == true ? -v: v);
                 }
             }
             alarmProcesses.Add(alarm);
