@@ -176,7 +176,8 @@ public class SqlTests
 
         var t = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         client.Publish("xda.json://DEM0.dxmod.a1/DEM0/onchange", $"{{\"p.temp\":[[{t},21.5]],\"p.run\":[[{t},true]]}}").Wait();
-        client.Publish("xda.json://DEM0.dxmod.a1/DEM0/onchange", $"{{\"p.temp\":[[{t + 500},22.5]]}}").Wait();
+        // modules stamp their onchange in ISO text
+        client.Publish("xda.json://DEM0.dxmod.a1/DEM0/onchange", $"{{\"p.temp\":[[\"{DateTimeOffset.FromUnixTimeMilliseconds(t + 500):yyyy-MM-ddTHH:mm:ss.fffzzz}\",22.5]]}}").Wait();
         client.Publish("xda.json://DEM0.alm.a1/DEM0/onalm", $"{{\"p.alarm\":[[{t},[\"1\",\"high\",42,null,500]]]}}").Wait();
         client.Publish("xda.json://DEM0.alm.a1/DEM0/onaudit", $"{{\"p.audit\":[[{t},[\"7\",\"ack\",\"op\",\"\"]]]}}").Wait();
         string trend = $"p.run|{t}|1\np.temp|{t}|21.5\np.temp|{t + 500}|22.5", alarm = $"p.alarm|{t + 500}|1|high|42|", audit = $"p.audit|{t}|7|ack|op|";

@@ -59,7 +59,7 @@ namespace dxsqllog
                             continue;
                         }
                         var tdl = points.Where(p => name != "onchange" || !task.dataList.Any() || task.dataList.Contains(p.Key))
-                            .SelectMany(p => p.Value.Select(gx => new TagData(p.Key, DateTimeOffset.FromUnixTimeMilliseconds(gx[0].Value<long>()).UtcDateTime, gx[1]))).ToList();
+                            .SelectMany(p => p.Value.Select(gx => new TagData(p.Key, DateTimeOffset.FromUnixTimeMilliseconds(Ms(gx[0])).UtcDateTime, gx[1]))).ToList();
                         if (!tdl.Any())
                         {
                             continue;
@@ -133,7 +133,7 @@ namespace dxsqllog
         {
             var rows = points.SelectMany(p => p.Value.Where(gx => gx.Count > 1).Select(gx =>
             {
-                long ms = gx[0].Value<long>() + (alarm && gx[1] is JArray o && o.Count > 4 ? (long?)o[4] ?? 0 : 0);
+                long ms = Ms(gx[0]) + (alarm && gx[1] is JArray o && o.Count > 4 ? (long?)o[4] ?? 0 : 0);
                 var values = alarm ? Enumerable.Range(0, 4).Select(i => gx[1] is JArray a && a.Count > i ? Sql(a[i]) : "null") : new[] { Sql(gx[1]) };
                 return $"({Sql(p.Key)}, '{DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime:yyyy-MM-dd HH:mm:ss.fff}', {ms}, {string.Join(", ", values)})";
             })).ToList();
@@ -157,6 +157,9 @@ namespace dxsqllog
                 status.LogDebug($"{rows.Count} row(s) logged to {table}.");
             }
         }
+
+        // a point's time: epoch ms, or the ISO text modules publish their onchange with
+        private static long Ms(JToken t) => ((JValue)t).Value.TryToTimestamp(out var d) ? ParseAPI.ToEpochMilliseconds(d) : t.Value<long>();
 
         private static string Sql(JToken v)
         {
