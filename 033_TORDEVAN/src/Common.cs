@@ -350,7 +350,7 @@ namespace TORDEVAN
             var logFolder = Path.Combine(Path.GetDirectoryName(cmdline.config), "log");
             var logDebug = cmdline.verbose >= 2;
 
-            return Host.CreateDefaultBuilder()
+            var builder = Host.CreateDefaultBuilder()
                 .ConfigureLogging(logging =>
                 {
                     logging.ClearProviders();
@@ -365,6 +365,8 @@ namespace TORDEVAN
                     services.AddSingleton(cmdline);
                     services.AddHostedService<T>();
                 });
+            //  -s=s: the Windows service manager runs the host; it needs the service lifetime.
+            return cmdline.mode == OperatingMode.Service && IsWindows() ? builder.UseWindowsService() : builder;
         }
 
         //  -c=<config> (or a bare path), -v=<verbose>, -s=<c|s|i|1|u>, -g=<generation>, -a=<1|0>.

@@ -34,7 +34,7 @@ namespace TORDEVAN
             Console.WriteLine($"DX {ProcessName} version {ProductVersion} {description}");
             DisplayCommandLineInfo(cmdline);
 
-            if (!File.Exists(cmdline.config) || string.IsNullOrWhiteSpace(Common.ReadFile(cmdline.config, System.Text.Encoding.UTF8)))
+            if (cmdline.mode != OperatingMode.UninstallService && (!File.Exists(cmdline.config) || string.IsNullOrWhiteSpace(Common.ReadFile(cmdline.config, System.Text.Encoding.UTF8))))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(cmdline.config));
                 JsonFile.SerializeObjectToFile(defaultJson, cmdline.config);

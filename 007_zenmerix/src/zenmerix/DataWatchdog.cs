@@ -80,6 +80,7 @@ namespace TORDEVAN
 				return;
 			}
 
+			_isStopped = false;
 			var checkInterval = Math.Clamp(_timeoutMs / 12, MinCheckIntervalMs, MaxCheckIntervalMs);
 			_status.LogInformation($"Data watchdog started (timeout: {_timeoutMs / 1000}s, check interval: {checkInterval / 1000}s)");
 			_timer = new Timer(CheckDataFlow, null,

@@ -448,7 +448,7 @@ namespace TORDEVAN
                 }
 
                 SplitTopic(topic, out string origin, out string src, out string dst, out string name);
-                if (!option.allowDataBounceBack && origin == Source)
+                if (!option.allowDataBounceBack && origin == Source && name != "onidle")
                 {
                     return Task.CompletedTask;
                 }

@@ -440,6 +440,7 @@ namespace TORDEVAN
                 redundancyManager = new RedundancyManager(GetJsonFileHashCode(), GetUniqueId(), config.projects, Assembly.GetEntryAssembly()?.GetName().Name, _redundancyUniqueGuid);
 
                 redundancyManager.Initialize(tags, status, token, taskIds);
+                redundancyManager.StartHeartbeat();
 
                 redundancyManager.OnActiveNodesChanged += (activeNodes) =>
                 {
@@ -1760,7 +1761,7 @@ namespace TORDEVAN
                 return;
             }
 
-            if (data.Any(x => (long)x.Value == 0))  //  stop
+            if (data.Any(x => (long)x.Value == 0 || (long)x.Value == (long)Command.Exit))  //  stop
             {
                 cmd = Command.Stop;
             }

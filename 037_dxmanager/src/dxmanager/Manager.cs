@@ -1048,6 +1048,14 @@ namespace dxmanager
             tags.Set(new TagData(tag, DateTime.Now, (long)command), new SetOption { useMultipubTopic = false, retain = false });
         }
 
+        //  The id a module listens and publishes under (DXModule.GetUniqueId): the config's id qualified with its container folder.
+        private static string ModuleUniqueId(string configRoot, string relPath, string id)
+        {
+            var container = NormalizeContainerName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(Path.Combine(configRoot, relPath)))));
+            var uniqueId = TORDEVAN.ConfigEdit.UniqueIdFrom(relPath, id);
+            return string.IsNullOrEmpty(container) ? uniqueId : uniqueId + "$" + container;
+        }
+
         private void RestartModule(string moduleName, string uniqueId)
         {
             if (string.IsNullOrWhiteSpace(moduleName) || tags == null) return;
@@ -1073,7 +1081,7 @@ namespace dxmanager
                 var content = Editor.ReadLive(relPath).content;
                 module = TORDEVAN.ConfigEdit.ResolveModuleName(relPath, content, configRoot);
                 var json = JToken.Parse(content);
-                uniqueId = TORDEVAN.ConfigEdit.UniqueIdFrom(relPath, (string)json["id"]);
+                uniqueId = ModuleUniqueId(configRoot, relPath, (string)json["id"]);
                 project = (string)json["servers"]?.FirstOrDefault()?["project"];
                 roles = CollectRoles(configRoot, content);
             }
@@ -1124,7 +1132,7 @@ namespace dxmanager
 
             if (console)
             {
-                PublishCommand(plan.module, plan.oldUniqueId, Command.Exit);
+                PublishCommand(plan.module, ModuleUniqueId(configRoot, oldRel, plan.oldUniqueId), Command.Exit);
             }
             else if (TORDEVAN.ConfigEdit.IsSafeModuleName(plan.module))
             {
@@ -1140,12 +1148,12 @@ namespace dxmanager
 
             if (console)
             {
-                if (plan.tombstoneOldSource) StopThenTombstone(configRoot, oldRel, plan.module, plan.oldUniqueId, plan.roles, plan.project);
+                if (plan.tombstoneOldSource) StopThenTombstone(configRoot, oldRel, plan.module, ModuleUniqueId(configRoot, oldRel, plan.oldUniqueId), plan.roles, plan.project);
                 else ScheduleKillFallback(plan.oldFull);
             }
             else if (plan.tombstoneOldSource)
             {
-                TombstoneModule(plan.module, plan.oldUniqueId, plan.roles, plan.project);
+                TombstoneModule(plan.module, ModuleUniqueId(configRoot, oldRel, plan.oldUniqueId), plan.roles, plan.project);
             }
 
             result.ok = started.ok;
@@ -1278,7 +1286,7 @@ namespace dxmanager
             try
             {
                 var c = Editor.ReadLive(relPath).content;
-                return (TORDEVAN.ConfigEdit.ResolveModuleName(relPath, c, configRoot), TORDEVAN.ConfigEdit.UniqueIdFrom(relPath, (string)JToken.Parse(c)["id"]));
+                return (TORDEVAN.ConfigEdit.ResolveModuleName(relPath, c, configRoot), ModuleUniqueId(configRoot, relPath, (string)JToken.Parse(c)["id"]));
             }
             catch { return (null, null); }
         }
@@ -1458,7 +1466,7 @@ namespace dxmanager
                         var rel = Path.GetRelativePath(configRoot, jsonFile).Replace('\\', '/');
                         TombstoneRoles(
                             TORDEVAN.ConfigEdit.ResolveModuleName(rel, json, configRoot),
-                            TORDEVAN.ConfigEdit.UniqueIdFrom(rel, (string)doc["id"]),
+                            ModuleUniqueId(configRoot, rel, (string)doc["id"]),
                             gone,
                             (string)doc["servers"]?.FirstOrDefault()?["project"]);
                         status.LogInformation($"Cleared retained role topics of {Path.GetFileName(jsonFile)} for removed role(s) {string.Join(", ", gone)}.");
@@ -1472,7 +1480,7 @@ namespace dxmanager
                 var module = TORDEVAN.ConfigEdit.ResolveModuleName(relPath, oldContent, configRoot);
                 TombstoneRoles(
                     module,
-                    TORDEVAN.ConfigEdit.UniqueIdFrom(relPath, (string)old["id"]),
+                    ModuleUniqueId(configRoot, relPath, (string)old["id"]),
                     removedRoles,
                     (string)old["servers"]?.FirstOrDefault()?["project"]);
                 status.LogInformation($"Cleared retained role topics of {module} for removed role(s) {string.Join(", ", removedRoles)}.");

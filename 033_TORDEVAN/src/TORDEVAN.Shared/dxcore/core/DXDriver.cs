@@ -81,6 +81,7 @@ namespace TORDEVAN
             _tearingDown = true; // v= makes onfail publish below return early
 
             watchdog?.Stop();
+            store.onDataChanged = null;
 
             StopDevices();
 
@@ -141,7 +142,7 @@ namespace TORDEVAN
             // v= build watchdog instance using config settings
             string moduleDirectory = Path.GetDirectoryName(cmdline.config);
             string logDirectory = Path.Combine(moduleDirectory, "log");
-            watchdog = new DataWatchdog(config.watchdog, status, logDirectory, Module.ProcessName, () => cmd = Command.Restart);
+            watchdog ??= new DataWatchdog(config.watchdog, status, logDirectory, Module.ProcessName, () => cmd = Command.Restart);
 
             // v= register all tasks with watchdog for data flow monitoring.
             // v= the logical task id drives telemetry; the unique task id is the data baseline key.
@@ -307,8 +308,8 @@ namespace TORDEVAN
                 bool isBroadcast = topicDst == "all" && config.projects.Contains(topicSrc);
                 string role = ((topicDst == topicSrc.Split('.').First()) || config.projects.Contains(topicDst) || isBroadcast) ? "" : topicDst;
 
-                ProcessOnTriggerData(data, role);
                 ProcessWriteTags(data, role, topicSrc);
+                ProcessOnTriggerData(data, role);
                 ProcessOnInit(data.Where(d => d.Name.Equals("?") && d.Topic.Equals(oninit)), topicSrc, role);
                 ProcessOnChange(data.Where(d => d.Name.Equals("?") && d.Topic.Equals(onchange)), topicSrc);
             }

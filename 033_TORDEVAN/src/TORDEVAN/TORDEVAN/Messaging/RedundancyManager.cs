@@ -178,7 +178,7 @@ namespace TORDEVAN
             }
         }
 
-        private void StartHeartbeat()
+        public void StartHeartbeat()
         {
             _heartbeatTimer = new System.Threading.Timer(
                 _ => HeartbeatCallback(),
