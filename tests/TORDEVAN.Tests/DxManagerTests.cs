@@ -17,6 +17,7 @@ public class DxManagerTests
     {
         public readonly int Tcp = Broker.FreePort(), Ws = Broker.FreePort();
         public readonly string Dir = TempDir.Create();
+        public string Run => Path.Combine(Path.GetDirectoryName(Dir), "run");
         Process process;
         readonly System.Text.StringBuilder output = new();
 
@@ -48,6 +49,7 @@ public class DxManagerTests
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = Dir };
             psi.Environment["DX_BIN"] = ModuleProcess.BinDir;
             if (path != null) psi.Environment["PATH"] = path + ":" + psi.Environment["PATH"];
+            psi.Environment["DX_SERVICE_RUN"] = Run;
             process = Process.Start(psi);
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -97,6 +99,21 @@ public class DxManagerTests
     }
 
     static readonly string TagTopic = $"xda.json://{Project}/{Project}/ns.grp1.self";
+
+    static int requests;
+
+    /// <summary>A dx-config request of editor ed1 to dxmanager and its answer (got holds xda.json://+/ed1/oncfg).</summary>
+    static JObject Ask(ManagerRun mgr, IMqttClient c, List<(string topic, string payload)> got, string op, object args = null)
+    {
+        var body = JObject.FromObject(args ?? new { });
+        var id = Interlocked.Increment(ref requests).ToString();
+        body["reqId"] = id;
+        body["op"] = op;
+        c.PublishStringAsync("xda.json://ed1/dx-config/oncfg/?", body.ToString()).Wait();
+        var m = WaitFor(got, x => x.topic.StartsWith($"xda.json://{Project}.dxmanager.") && (string)JObject.Parse(x.payload)["req_id"] == id);
+        Assert.True(m != null, op + " not answered\n" + mgr.Output);
+        return JObject.Parse(m.Value.payload);
+    }
 
     [Fact]
     public void BrokerCarriesModuleTagsOverTcpAndWebSocket()
@@ -158,29 +175,27 @@ public class DxManagerTests
     [Fact]
     public void ModulesFromRowsAreStartedAndStoppedOnStop()
     {
-        // Stand-in for the Linux service tool the modules' -s=i/-s=u call: runs the module in the config's folder.
-        var tools = Path.GetDirectoryName(TempDir.Create());
-        File.WriteAllText(Path.Combine(tools, "dxservice"),
-            "#!/bin/sh\necho \"$*\" >> dxservice.calls\ncase \"$1\" in\n" +
-            "  start) nohup \"$DX_BIN/$2\" -s=c -c=\"$3\" > \"$2.log\" 2>&1 & echo $! > \"$2.pid\" ;;\n" +
-            "  stop) kill \"$(cat \"$2.pid\")\" ;;\nesac\n");
-        File.SetUnixFileMode(Path.Combine(tools, "dxservice"), (UnixFileMode)0x1ed);
         using var mgr = new ManagerRun();
         mgr.ModuleConfig("ns");
-        File.WriteAllText(Path.Combine(mgr.Dir, "dxmanager.csv"), "disable,name,description\nfalse,ns.json,scan\n");
-        mgr.Start(tools);
-        var got = new List<(string, string)>();
-        using (var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, TagTopic))
-            Assert.True(WaitFor(got, m => m.topic == TagTopic) != null, mgr.Output);
-        var pid = int.Parse(File.ReadAllText(Path.Combine(mgr.Dir, "dxnetscan.pid")).Trim());
+        mgr.ModuleConfig("ns2");
+        File.WriteAllText(Path.Combine(mgr.Dir, "dxmanager.csv"), "disable,name,description,mode\nfalse,ns.json,scan,\nfalse,ns2.json,scan,console\n");
+        mgr.Start(DxService.Tool);
+        var got = new List<(string topic, string payload)>();
+        var ns2Topic = $"xda.json://{Project}/{Project}/ns2.grp1.self";
+        using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, TagTopic, ns2Topic, "xda.json://+/ed1/oncfg");
+        Assert.True(WaitFor(got, m => m.topic == TagTopic) != null && WaitFor(got, m => m.topic == ns2Topic) != null, mgr.Output);
+        int Pid(string name) => int.Parse(File.ReadAllText(Directory.GetFiles(mgr.Run, $"dxnetscan@*-{name}.json.pid").Single()).Trim());
+        var (pid, pid2) = (Pid("ns"), Pid("ns2"));
 
+        // a console module is stopped by dxmanager's Exit command; the stop (-s=u) of a deleted config does not write it back
+        Assert.True((bool)Ask(mgr, c, got, "stop", new { path = "ns2.json" })["ok"]);
+        Assert.True(DxService.Ended(pid2), "the Exit command did not end ns2\n" + mgr.Output);
+        Assert.True((bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"]);
         mgr.Stop();
-        var calls = Path.Combine(mgr.Dir, "dxservice.calls");
-        for (int i = 0; i < 50 && File.ReadAllLines(calls).Length < 2; i++) Thread.Sleep(100);
-        Assert.Equal(new[] { "start dxnetscan ns.json", "stop dxnetscan ns.json" }, File.ReadAllLines(calls));
-        var stat = $"/proc/{pid}/stat";
-        for (int i = 0; i < 100 && File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z "); i++) Thread.Sleep(100);
-        Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), "module still running");
+
+        Assert.True(DxService.Ended(pid), "module still running");
+        Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns.json")), "the stop wrote the deleted config back");
+        Assert.Empty(Directory.GetFiles(mgr.Run, "*.pid"));
     }
 
     [Fact]
@@ -192,18 +207,7 @@ public class DxManagerTests
         mgr.Start();
         var got = new List<(string, string)>();
         using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, "xda.json://+/ed1/oncfg");
-        int n = 0;
-        JObject Ask(string op, object args = null)
-        {
-            var body = JObject.FromObject(args ?? new { });
-            body["reqId"] = (++n).ToString();
-            body["op"] = op;
-            c.PublishStringAsync("xda.json://ed1/dx-config/oncfg/?", body.ToString()).Wait();
-            var id = n.ToString();
-            var m = WaitFor(got, x => x.topic.StartsWith($"xda.json://{Project}.dxmanager.") && (string)JObject.Parse(x.payload)["req_id"] == id);
-            Assert.True(m != null, op + " not answered\n" + mgr.Output);
-            return JObject.Parse(m.Value.payload);
-        }
+        JObject Ask(string op, object args = null) => DxManagerTests.Ask(mgr, c, got, op, args);
         string Hash(string f) => (string)Ask("get", new { path = f })["baseHash"];
 
         Assert.True((bool)Ask("index")["ok"]);

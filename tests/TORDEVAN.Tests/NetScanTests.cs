@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using dxnetscan;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -37,7 +39,7 @@ public class NetScanTests
         var config = WriteConfig(dir, broker.Port,
             $"disable,name,description,url\n,open,,127.0.0.1:{openPort}\n,closed,,127.0.0.1:{closedPort}\n,icmp,,127.0.0.1\n,empty,,\ntrue,skipped,,127.0.0.1\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
-        using var module = new ModuleProcess("dxnetscan", $"-s=c -c={config}");
+        var run = DxService.Run("dxnetscan", "i", config);
 
         var openMsg = listener.WaitFor(m => m.topic == "xda.json://DEM0/DEM0/netscan.grp1.open");
         var closedMsg = listener.WaitFor(m => m.topic == "xda.json://DEM0/DEM0/netscan.grp1.closed");
@@ -45,13 +47,55 @@ public class NetScanTests
         var taskStatus = listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxnetscan.netscan$") && m.topic.EndsWith("/DEM0/onchange")
             && JObject.Parse(m.payload)["netscan.grp1"]?[0][1].Value<bool>() == false);
         open.Stop();
+        var pid = DxService.Pid(run);
+        File.Delete(config);
+        DxService.Run("dxnetscan", "u", config, run);
 
-        Assert.True(TagValue(openMsg, "netscan.grp1.open") > 0, module.Output);
+        Assert.True(TagValue(openMsg, "netscan.grp1.open") > 0, DxService.Log(run));
         Assert.Equal(0, TagValue(closedMsg, "netscan.grp1.closed"));
         Assert.True(TagValue(icmpMsg, "netscan.grp1.icmp") > 0);
         Assert.NotNull(taskStatus);
         Assert.DoesNotContain(listener.Messages, m => m.topic.EndsWith("netscan.grp1.empty") || m.topic.EndsWith("netscan.grp1.skipped"));
-        Assert.Contains("No license found.", module.Output);
+        Assert.Contains("No license found.", DxService.Log(run));
+        Assert.True(DxService.Ended(pid), "-s=u did not stop the module");
+        Assert.False(File.Exists(config), "-s=u wrote the deleted config back");
+    }
+
+    [Fact]
+    public void RedundantInstancesSplitTheTasksAndTheOtherTakesThemWhenOneStops()
+    {
+        using var broker = new Broker();
+        var open = new TcpListener(IPAddress.Loopback, 0);
+        open.Start();
+        var dir = TempDir.Create();
+        var config = Path.Combine(dir, "dxnetscan.json");
+        var tasks = string.Join(",", Enumerable.Range(1, 4).Select(i => $$"""{ "enable": true, "id": "t{{i}}", "trigger": 500, "timeout": 500, "data": [ { "$csv": "dxnetscan.csv" } ] }"""));
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0", "priority": 1 } ],
+              "id": "red", "update": [ "500" ], "meta": { "name": "dxnetscan" }, "task": [ {{tasks}} ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "dxnetscan.csv"), $"disable,name,description,url\n,h,,127.0.0.1:{((IPEndPoint)open.LocalEndpoint).Port}\n");
+        using var listener = new Listener(broker.Port, "xda.json://+/DEM0/onchange");
+        // the tasks an instance holds: the last "Task '<id>' -> <instance> (this instance: True|False)" line of each task
+        static HashSet<string> Held(ModuleProcess m) => Regex.Matches(m.Output, @"Task '(red\.t\d)' -> \S+ \(this instance: (True|False)\)")
+            .GroupBy(x => x.Groups[1].Value).Where(g => g.Last().Groups[2].Value == "True").Select(g => g.Key).ToHashSet();
+
+        using var a = new ModuleProcess("dxnetscan", $"-s=c -v=2 -c={config}");
+        Assert.True(a.WaitForOutput("Redundancy initialized"), a.Output);
+        var b = new ModuleProcess("dxnetscan", $"-s=c -v=2 -c={config}");
+        Assert.True(a.WaitForOutput("Redundancy: Instance joined") && b.WaitForOutput("Redundancy: Instance joined"), a.Output + b.Output);
+        Thread.Sleep(1000);
+        var (heldA, heldB) = (Held(a), Held(b));
+        var before = listener.Messages.Count;
+        b.Dispose();
+        for (int i = 0; i < 100 && Held(a).Count < 4; i++) Thread.Sleep(100);
+
+        Assert.Equal(4, heldA.Count + heldB.Count);
+        Assert.Equal(4, heldA.Union(heldB).Count());
+        Assert.Contains("Redundancy: Instance closed", a.Output);
+        Assert.Equal(4, Held(a).Count);
+        Assert.True(heldB.Count == 0 || listener.WaitFor(m => listener.Messages.Skip(before).Contains(m) && heldB.All(t => JObject.Parse(m.payload)[t + ".h"] != null)) != null, a.Output);
+        open.Stop();
     }
 
     [Fact]
@@ -91,5 +135,38 @@ public class NetScanTests
         var fallback = new NetscanConfig().Create(json, path, ref msg);
         Assert.True(fallback.IsDefault);
         Assert.Empty(fallback.customServers);
+    }
+}
+
+/// <summary>The shipped stand-in for the OS service tool (stubs/dxservice) on the PATH of a module's -s=i / -s=u.</summary>
+internal static class DxService
+{
+    public static readonly string Tool = Path.GetFullPath(Path.Combine(ModuleProcess.BinDir, "..", "stubs", "dxservice"));
+
+    /// <summary>Runs bin/module -s=verb -c=config in the config's folder; the services' pids and output go to run (beside the project folder when null).</summary>
+    public static string Run(string module, string verb, string config, string run = null)
+    {
+        run ??= Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(config)), "run");
+        var psi = new ProcessStartInfo(Path.Combine(ModuleProcess.BinDir, module), $"-s={verb} -c={config}")
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(config) };
+        psi.Environment["PATH"] = Tool + ":" + psi.Environment["PATH"];
+        psi.Environment["DX_BIN"] = ModuleProcess.BinDir;
+        psi.Environment["DX_SERVICE_RUN"] = run;
+        using var p = Process.Start(psi);
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return run;
+    }
+
+    public static string Log(string run) => string.Concat(Directory.GetFiles(run, "*.log").Select(File.ReadAllText));
+
+    public static int Pid(string run) => int.Parse(File.ReadAllText(Directory.GetFiles(run, "*.pid").Single()).Trim());
+
+    /// <summary>Whether the process has ended (or is a zombie) within 10 s.</summary>
+    public static bool Ended(int pid)
+    {
+        var stat = $"/proc/{pid}/stat";
+        for (int i = 0; i < 100 && File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z "); i++) Thread.Sleep(100);
+        return !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z ");
     }
 }

@@ -29,16 +29,22 @@ public class ScriptTests
         var dir = TempDir.Create();
         Directory.CreateDirectory(Path.Combine(dir, "js"));
         File.WriteAllText(Path.Combine(dir, "js", "calc.js"), "tag.set(\"plus1\", tag.get(\"in\") + 1);");
-        var config = WriteConfig(dir, broker.Port, "", "false,out,300,,$in * 2,\nfalse,calc.js,300,,,\n");
+        var config = WriteConfig(dir, broker.Port, "", "false,out,300,,$in * 2,\nfalse,calc.js,300,,,\nfalse,dbl,${in},,$in * 2,\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
-        using var module = new ModuleProcess("dxscript", $"-s=c -c={config}");
-        Assert.True(module.WaitForOutput("Connected to server"), module.Output);
+        var run = DxService.Run("dxscript", "i", config);
+        for (int i = 0; i < 150 && !DxService.Log(run).Contains("Connected to server"); i++) Thread.Sleep(100);
         Thread.Sleep(500);
 
         listener.Publish("xda.json://DEM0/DEM0/in", $$"""{"in":[[{{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}},21]]}""").Wait();
 
-        Assert.NotNull(WaitForTag(listener, "DEM0", "out", 42));
-        Assert.NotNull(WaitForTag(listener, "DEM0", "plus1", 22));
+        var outMsg = WaitForTag(listener, "DEM0", "out", 42);
+        var plus1 = WaitForTag(listener, "DEM0", "plus1", 22);
+        // the ${in} trigger of the first write of in runs on the stored new value
+        var dbl = listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxscript.my$") && m.payload.Contains("\"dbl\""));
+        DxService.Run("dxscript", "u", config, run);
+        Assert.NotNull(outMsg);
+        Assert.NotNull(plus1);
+        Assert.Equal(42, JObject.Parse(dbl.Value.payload)["dbl"][0][1].Value<double>());
     }
 
     [Fact]
