@@ -26,6 +26,9 @@ namespace TORDEVAN
 
         public static string ProcessName => Path.GetFileNameWithoutExtension(ProcessPath);
 
+        //  Icon of the program for the config editor (ConfigTag's $cfg.meta): these builds embed none.
+        public static string ProcessIconBase64 => null;
+
         public static async Task Start<T>(object defaultJson, string description, string[] args) where T : class, IHostedService
         {
             var host = Common.CreateHostBuilder<T>(args).Build();

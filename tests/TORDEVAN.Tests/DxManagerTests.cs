@@ -188,12 +188,12 @@ public class DxManagerTests
         var (pid, pid2) = (Pid("ns"), Pid("ns2"));
 
         // a console module is stopped by dxmanager's Exit command; the stop (-s=u) of a deleted config does not write it back
-        Assert.True((bool)Ask(mgr, c, got, "stop", new { path = "ns2.json" })["ok"]);
-        Assert.True(DxService.Ended(pid2), "the Exit command did not end ns2\n" + mgr.Output);
-        Assert.True((bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"]);
+        var stopped = (bool)Ask(mgr, c, got, "stop", new { path = "ns2.json" })["ok"] && DxService.Ended(pid2);
+        var deleted = (bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"];
         mgr.Stop();
 
-        Assert.True(DxService.Ended(pid), "module still running");
+        Assert.True(stopped, "the Exit command did not end ns2\n" + mgr.Output);
+        Assert.True(deleted && DxService.Ended(pid) && DxService.Ended(pid2), "module still running");
         Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns.json")), "the stop wrote the deleted config back");
         Assert.Empty(Directory.GetFiles(mgr.Run, "*.pid"));
     }

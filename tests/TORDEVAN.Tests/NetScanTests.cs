@@ -82,7 +82,7 @@ public class NetScanTests
 
         using var a = new ModuleProcess("dxnetscan", $"-s=c -v=2 -c={config}");
         Assert.True(a.WaitForOutput("Redundancy initialized"), a.Output);
-        var b = new ModuleProcess("dxnetscan", $"-s=c -v=2 -c={config}");
+        using var b = new ModuleProcess("dxnetscan", $"-s=c -v=2 -c={config}");
         Assert.True(a.WaitForOutput("Redundancy: Instance joined") && b.WaitForOutput("Redundancy: Instance joined"), a.Output + b.Output);
         Thread.Sleep(1000);
         var (heldA, heldB) = (Held(a), Held(b));

@@ -80,6 +80,7 @@ namespace TORDEVAN
 
     public void OnData(List<TagData> data,string topicSrc,string topicDst)
     {
+      FullNames(data);
       if(data != null && data.Any() && configTags != null && configTags.Any())
       {
         string module = projectName + "/" + MODULE;
@@ -505,6 +506,12 @@ namespace TORDEVAN
       statusManager?.status.LogException(e.GetException(), "Error while monitoring file change.");
     }
 
+    // TagData splits a name at its last '/' (Topic/Name); the config paths here are whole names.
+    private static void FullNames(List<TagData> data)
+    {
+      data?.Where(x => !string.IsNullOrEmpty(x.Topic)).ToList().ForEach(x => { x.Name = x.Topic + "/" + x.Name; x.Topic = ""; });
+    }
+
     private List<ConfigTagValue> Set(TagData val, string topicSrc)
     {
       return Set(new List<TagData> { val }, topicSrc);
@@ -515,6 +522,7 @@ namespace TORDEVAN
       if(string.IsNullOrEmpty(filename)) return null;
       if(vals == null || !vals.Any()) return null;
       if(configTags == null) return null;
+      FullNames(vals);
 
       List<ConfigTagValue> updatedTags = new List<ConfigTagValue>();
       (from a in (from tag in configTags join val in vals on tag.Path equals val.Name select new { tag, val }).Where(a => a.tag.Source == ConfigSource.Unknown || a.tag.Source == ConfigSource.JsonFile || a.tag.Source == ConfigSource.CsvFileName) select new { tag = a.tag, val = a.val}).ToList().ForEach(a => {
