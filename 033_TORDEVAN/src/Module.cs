@@ -26,6 +26,9 @@ namespace TORDEVAN
 
         public static string ProcessName => Path.GetFileNameWithoutExtension(ProcessPath);
 
+        //  Icon of the program for the config editor (ConfigTag's $cfg.meta): these builds embed none.
+        public static string ProcessIconBase64 => null;
+
         public static async Task Start<T>(object defaultJson, string description, string[] args) where T : class, IHostedService
         {
             var host = Common.CreateHostBuilder<T>(args).Build();
@@ -34,7 +37,7 @@ namespace TORDEVAN
             Console.WriteLine($"DX {ProcessName} version {ProductVersion} {description}");
             DisplayCommandLineInfo(cmdline);
 
-            if (!File.Exists(cmdline.config) || string.IsNullOrWhiteSpace(Common.ReadFile(cmdline.config, System.Text.Encoding.UTF8)))
+            if (cmdline.mode != OperatingMode.UninstallService && (!File.Exists(cmdline.config) || string.IsNullOrWhiteSpace(Common.ReadFile(cmdline.config, System.Text.Encoding.UTF8))))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(cmdline.config));
                 JsonFile.SerializeObjectToFile(defaultJson, cmdline.config);
