@@ -27,7 +27,7 @@ namespace calrinex
 
                 meta = new BaseConfigMeta ()
                 {
-                    name = "Mqtt",
+                    name = "calrinex",
                 },
 
                 update = new List<string> ()

@@ -9,6 +9,7 @@ namespace dxopcuasvr
             return new OpcUaConfigJson()
             {
                 id = Strings.M(),
+                meta = new TORDEVAN.BaseConfigMeta() { name = "dxopcuasvr" },
                 task = new List<OpcUaConfigTaskJson>
                 {
                     new OpcUaConfigTaskJson()

@@ -1,3 +1,3 @@
 using dxmemobus;
 
-await TORDEVAN.Common.CreateHostBuilder<MemobusMaster>(args).Build().RunAsync();
+await TORDEVAN.Module.Start<MemobusMaster>(MemobusConfigJson.Default(), "performs read/write data from/to Yaskawa MEMOBUS device(s) for TORDEVAN project.", args);

@@ -6,6 +6,7 @@ namespace draratix;
 public class MewtocolConfigJson: DriverConfigJson<MewtocolConfigTaskJson> {
     public static MewtocolConfigJson Default() => new() {
         id = "Mewtocol",
+        meta = new BaseConfigMeta { name = "draratix" },
         update = new List<string>{"1000"},
         task = new List<MewtocolConfigTaskJson>(){
             new() {

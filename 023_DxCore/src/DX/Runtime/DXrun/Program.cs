@@ -344,7 +344,7 @@ namespace dxrun
             if (log != null)
                 log.WriteLine("Creating project '" + project + "' in " + destination);
 
-            if (!Directory.Exists(sourceDirectory))
+            if (!Directory.Exists(sourceDirectory) && !File.Exists(Path.Combine(destination, "project.dx")))
             {
                 string blankSource = Path.Combine(configDir, "templates", "blank");
 

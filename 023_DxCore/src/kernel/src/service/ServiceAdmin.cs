@@ -267,17 +267,17 @@ internal sealed partial class ServiceBackend
     {
         if (!TORDEVAN.Common.IsWindows())
         {
-            // Linux modules are extensionless dx* executables.
+            // Linux modules are extensionless executables with a templates/<name>.json.
             foreach (string n in Directory.EnumerateFiles(_exeDir)
                 .Select(Path.GetFileName)
-                .Where(b => b != null && b.StartsWith("dx", StringComparison.OrdinalIgnoreCase)
+                .Where(b => b != null && File.Exists(Path.Combine(_exeDir, "templates", b + ".json"))
                     && b.IndexOf('.') < 0 && b != "createdump" && b != "run")
                 .OrderBy(b => b, StringComparer.OrdinalIgnoreCase))
                 o.WriteLine("  " + n);
             return;
         }
-        foreach (string n in Directory.EnumerateFiles(_exeDir, "dx*.exe")
-            .Select(x => Path.GetFileNameWithoutExtension(x))
+        foreach (string n in Directory.EnumerateFiles(_exeDir, "*.exe")
+            .Select(x => Path.GetFileNameWithoutExtension(x)).Where(x => File.Exists(Path.Combine(_exeDir, "templates", x + ".json")))
             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
             o.WriteLine("  " + n);
     }

@@ -354,6 +354,7 @@ internal sealed partial class ServiceBackend
         if (string.IsNullOrWhiteSpace(dir)) return "the path is empty";
         string? real = LinuxRealPath(dir);
         if (string.IsNullOrWhiteSpace(real)) return "the path could not be resolved";
+        if (IsUnderProjectsRoot(real)) return null;
         if (Common.IsWindows())
         {
             string trimmed = real.TrimEnd('\\');
@@ -368,7 +369,6 @@ internal sealed partial class ServiceBackend
             if (IsUnderAny(real, LinuxProtectedRoots, StringComparison.Ordinal, '/'))
                 return "the folder is a protected location";
         }
-        if (IsUnderProjectsRoot(real)) return null;
         StringComparison cmp = Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         string[] allowed = AllowRoots().Select(r => LinuxRealPath(r)).OfType<string>().ToArray();
         if (allowed.Length == 0 || !IsUnderAny(real, allowed, cmp, Path.DirectorySeparatorChar))

@@ -83,7 +83,7 @@ internal sealed partial class ServiceBackend
                                }
                                return sp != null && File.Exists(sp) ? File.ReadAllText(sp) : null;
                            })() },
-            // The types a new project.dx row can name: the dx* executables installed in this folder.
+            // The types a new project.dx row can name: the module executables installed in this folder.
             "types"    => new { reqId = req.reqId, ok = true, types = InstalledModuleTypes() },
             // The new-entry template for a module type: templates/<type>.json beside the executable.
             "defaults" => new Func<object>(() => {
@@ -329,14 +329,14 @@ internal sealed partial class ServiceBackend
         catch (Exception ex) { return (false, "could not update meta.name: " + ex.Message); }
     }
 
-    // The installable module types: the dx* executables in this manager's folder (exe-stem form),
+    // The installable module types: the executables in this manager's folder with a templates/<type>.json (exe-stem form),
     // never the manager or dxrun itself.
     private List<string> InstalledModuleTypes()
-        => (TORDEVAN.Common.IsWindows() ? Directory.EnumerateFiles(_exeDir, "dx*.exe").Select(f => Path.GetFileNameWithoutExtension(f)!)
+        => (TORDEVAN.Common.IsWindows() ? Directory.EnumerateFiles(_exeDir, "*.exe").Select(f => Path.GetFileNameWithoutExtension(f)!)
                                       : Directory.EnumerateFiles(_exeDir).Select(f => Path.GetFileName(f)!)
-                                         .Where(b => b != null && b.StartsWith("dx", StringComparison.OrdinalIgnoreCase)
+                                         .Where(b => b != null
                                                      && b.IndexOf('.') < 0 && b != "createdump" && b != "run"))
-            .Where(n => TORDEVAN.ConfigEdit.IsSafeModuleName(n)
+            .Where(n => TORDEVAN.ConfigEdit.IsSafeModuleName(n) && File.Exists(Path.Combine(_exeDir, "templates", n + ".json"))
                         && !string.Equals(n, "dxmanager", StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(n, "dxrun", StringComparison.OrdinalIgnoreCase))
             // Name order.
