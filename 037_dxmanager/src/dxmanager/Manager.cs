@@ -571,8 +571,8 @@ namespace dxmanager
 
                     case "types":
                         // Installed engine modules the Config tab offers in New… —
-                        // enumerated directly from the program folder.
-                        var types = Directory.EnumerateFiles(AppContext.BaseDirectory, "dx*.exe")
+                        // the module programs with a templates/<type>.json in the program folder.
+                        var types = Directory.EnumerateFiles(Path.Combine(AppContext.BaseDirectory, "templates"), "*.json")
                             .Select(f => Path.GetFileNameWithoutExtension(f))
                             .Where(n => TORDEVAN.ConfigEdit.IsSafeModuleName(n)
                                 && !string.Equals(n, SelfManagerModule, StringComparison.OrdinalIgnoreCase)
