@@ -1098,7 +1098,8 @@ namespace dxmanager
                 }
                 else if (TORDEVAN.ConfigEdit.IsSafeModuleName(module))
                 {
-                    RunToCompletion(Path.Combine(AppContext.BaseDirectory, module + ".exe"), "-s=u -c=\"" + full + "\"");
+                    if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u")).Wait();
+                    else RunToCompletion(Path.Combine(AppContext.BaseDirectory, module + ".exe"), "-s=u -c=\"" + full + "\"");
                 }
             }
 
@@ -1136,7 +1137,8 @@ namespace dxmanager
             }
             else if (TORDEVAN.ConfigEdit.IsSafeModuleName(plan.module))
             {
-                RunToCompletion(Path.Combine(AppContext.BaseDirectory, plan.module + ".exe"), "-s=u -c=\"" + plan.oldFull + "\"");
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = plan.module, path = plan.oldFull }, "-s=u")).Wait();
+                else RunToCompletion(Path.Combine(AppContext.BaseDirectory, plan.module + ".exe"), "-s=u -c=\"" + plan.oldFull + "\"");
             }
 
             var moved = TORDEVAN.ConfigEdit.ApplyRenameFiles(Editor.Writer, configRoot, oldRel, newRel, plan.content, baseHash, "dxmanager.csv");
@@ -1239,7 +1241,7 @@ namespace dxmanager
             if (string.Equals(module, SelfManagerModule, StringComparison.OrdinalIgnoreCase)) { result.error = $"{SelfManagerModule} runs the project and cannot be started from the editor."; return result; }
 
             if (!TORDEVAN.ConfigEdit.IsSafeModuleName(module)) { result.error = $"module name '{module}' is not allowed."; return result; }
-            if (!File.Exists(Path.Combine(AppContext.BaseDirectory, module + ".exe"))) { result.error = $"module '{module}' is not installed."; return result; }
+            if (!File.Exists(Path.Combine(AppContext.BaseDirectory, module + (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "")))) { result.error = $"module '{module}' is not installed."; return result; }
 
             // Already running (console mode)? Don't start a second instance.
             var modeStart = ResolveModeForConfig(full);
@@ -1253,7 +1255,7 @@ namespace dxmanager
             // SERVICE mode: verify the service actually reached RUNNING instead of
             // reporting 'started' on launch. Poll briefly; only flip ok=false when
             // it is definitively not Running.
-            if (!IsConsoleMode(modeStart))
+            if (!IsConsoleMode(modeStart) && RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var _svcText = ServiceName(module, ProjectForConfig(relPath), Path.GetFileName(full));
                 string st = null;
@@ -1302,7 +1304,8 @@ namespace dxmanager
             bool liveStop = TORDEVAN.ConfigWriter.TryConfine(configRoot, relPath, out var fullStop, out _);
             if (liveStop && !IsConsoleMode(ResolveModeForConfig(fullStop)))
             {
-                ServiceStop(module, ProjectForConfig(relPath), Path.GetFileName(fullStop));
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = fullStop }, "-s=u"));
+                else ServiceStop(module, ProjectForConfig(relPath), Path.GetFileName(fullStop));
             }
             else
             {
@@ -1325,7 +1328,8 @@ namespace dxmanager
             bool live = TORDEVAN.ConfigWriter.TryConfine(configRoot, relPath, out var full, out _);
             if (live && !IsConsoleMode(ResolveModeForConfig(full)))
             {
-                ServiceRestart(module, ProjectForConfig(relPath), Path.GetFileName(full));
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u") + "; " + LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=i"));
+                else ServiceRestart(module, ProjectForConfig(relPath), Path.GetFileName(full));
             }
             else
             {
