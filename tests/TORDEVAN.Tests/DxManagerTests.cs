@@ -184,14 +184,27 @@ public class DxManagerTests
         var ns2Topic = $"xda.json://{Project}/{Project}/ns2.grp1.self";
         using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, TagTopic, ns2Topic, "xda.json://+/ed1/oncfg");
         Assert.True(WaitFor(got, m => m.topic == TagTopic) != null && WaitFor(got, m => m.topic == ns2Topic) != null, mgr.Output);
-        int Pid(string name) => int.Parse(File.ReadAllText(Directory.GetFiles(mgr.Run, $"dxnetscan@*-{name}.json.pid").Single()).Trim());
+        int Pid(string name, int old = 0)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                foreach (var f in Directory.GetFiles(mgr.Run, $"dxnetscan@*-{name}.json.pid"))
+                    if (int.TryParse(File.ReadAllText(f).Trim(), out var p) && p != old && Directory.Exists("/proc/" + p)) return p;
+            return old;
+        }
         var (pid, pid2) = (Pid("ns"), Pid("ns2"));
+
+        // a service-mode row is stopped, started and restarted through its own -s=u/-s=i (dxservice)
+        var old = pid;
+        var svcStopped = (bool)Ask(mgr, c, got, "stop", new { path = "ns.json" })["ok"] && DxService.Ended(old);
+        var svcStarted = (bool)Ask(mgr, c, got, "start", new { path = "ns.json" })["ok"] && (pid = Pid("ns", old)) != old;
+        var svcRestarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns.json" })["ok"] && DxService.Ended(old = pid) && (pid = Pid("ns", old)) != old;
 
         // a console module is stopped by dxmanager's Exit command; the stop (-s=u) of a deleted config does not write it back
         var stopped = (bool)Ask(mgr, c, got, "stop", new { path = "ns2.json" })["ok"] && DxService.Ended(pid2);
-        var deleted = (bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"];
+        var deleted = (bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"] && DxService.Ended(pid);
         mgr.Stop();
 
+        Assert.True((svcStopped, svcStarted, svcRestarted) == (true, true, true), $"service-mode ns: stopped {svcStopped}, started {svcStarted}, restarted {svcRestarted}\n" + mgr.Output);
         Assert.True(stopped, "the Exit command did not end ns2\n" + mgr.Output);
         Assert.True(deleted && DxService.Ended(pid) && DxService.Ended(pid2), "module still running");
         Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns.json")), "the stop wrote the deleted config back");
