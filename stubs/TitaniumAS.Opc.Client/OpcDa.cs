@@ -46,9 +46,15 @@ namespace TitaniumAS.Opc.Client.Da
         }
 
         // The item table, read afresh on every call so the tester can change it while the client runs
+        // (while the file is being rewritten, the table last read)
+        private JObject last = new();
         internal JObject Table()
         {
-            lock (this) return JObject.Parse(File.ReadAllText(Uri.LocalPath));
+            lock (this)
+            {
+                try { return last = JObject.Parse(File.ReadAllText(Uri.LocalPath)); }
+                catch (Exception e) when (e is IOException || e is JsonReaderException) { return (JObject)last.DeepClone(); }
+            }
         }
 
         internal void Store(IEnumerable<(string id, object value)> values)

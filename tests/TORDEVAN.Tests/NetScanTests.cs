@@ -92,7 +92,7 @@ public class NetScanTests
 
         Assert.Equal(4, heldA.Count + heldB.Count);
         Assert.Equal(4, heldA.Union(heldB).Count());
-        Assert.Contains("Redundancy: Instance closed", a.Output);
+        Assert.True(a.WaitForOutput("Redundancy: Instance closed"), a.Output);
         Assert.Equal(4, Held(a).Count);
         Assert.True(heldB.Count == 0 || listener.WaitFor(m => listener.Messages.Skip(before).Contains(m) && heldB.All(t => JObject.Parse(m.payload)[t + ".h"] != null)) != null, a.Output);
         open.Stop();
