@@ -38,7 +38,7 @@ public class MqttMapTests
         var row = JObject.Parse(tag.Value.payload)["Mqtt.plc1.temp"][0];
         Assert.Equal(21.5, (double)row[1]);
         Assert.Equal(new DateTime(2025, 1, 1, 10, 0, 1, DateTimeKind.Utc), ((DateTime)row[0]).ToUniversalTime());
-        Assert.NotNull(json);
+        Assert.True(json != null, module.Output);
         Assert.True((int)JObject.Parse(json.Value.payload)["a"]["b"] >= 42, json.Value.payload);
     }
 }

@@ -180,7 +180,8 @@ namespace calrinex
                     }
                     );
                 }
-                else if (connection[identifier].connector is MqttConnector existing)
+                // a sibling task sharing the connection may still be connecting: wait for its connector
+                else if (SpinWait.SpinUntil(() => connection[identifier].connector != null, 5000) && connection[identifier].connector is MqttConnector existing)
                 {
                     if (task.connector.customTopics != null)
                     {
