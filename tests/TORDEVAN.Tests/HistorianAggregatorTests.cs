@@ -55,7 +55,8 @@ public class HistorianAggregatorTests
 
         var report = Path.Combine(data, "his.log.report", "agg1", "dev1", "rpt", $"report.html-{DateTime.UtcNow:yyyyMMdd}");
         for (int i = 0; i < 100 && !(File.Exists(report + ".log") && Directory.GetFiles(Path.GetDirectoryName(report), Path.GetFileName(report) + "-*.log").Sum(f => File.ReadAllLines(f).Length) >= 3); i++) Thread.Sleep(100);
-        var daily = JObject.Parse(File.ReadAllText(report + ".log"));
+        JObject daily = null; // each trigger rewrites the file: read it whole
+        for (int i = 0; i < 50 && daily == null; i++) try { daily = JObject.Parse(File.ReadAllText(report + ".log")); } catch (Newtonsoft.Json.JsonReaderException) { Thread.Sleep(100); }
         Assert.Equal((1.5, 2L), ((double)daily["t1@log.avg"][1], (long)daily["t1@log.avg._count"][1]));
     }
 }
