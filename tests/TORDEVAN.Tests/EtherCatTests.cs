@@ -35,7 +35,7 @@ public class EtherCatTests
         Assert.True(listener.Seen("ec.dev1.set", "5", true), module.Output);
         Assert.True(listener.Seen("ec.dev2.raw", "-2", true), module.Output);
 
-        listener.Publish("xda.json://DEM0/DEM0/ec.dev1.set", $"{{\"ec.dev1.set\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},513]]}}").Wait();
+        listener.Publish("xda.json://DEM0/DEM0/ec.dev1.set", $"{{\"ec.dev1.set\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000},513]]}}").Wait();
         Assert.True(listener.Seen("ec.dev1.set", "513", true), module.Output);
         Assert.Equal("0102", (string)JArray.Parse(File.ReadAllText(bus))[1]["sdo"]["0x8000:1"]);
     }

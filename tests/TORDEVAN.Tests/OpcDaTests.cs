@@ -29,7 +29,7 @@ public class OpcDaTests
         File.WriteAllText(items, """{ "Random.Int4": 30, "Random.Real8": 2.5, "Write.Int": 0 }""");
         Assert.True(listener.Seen("da.srv1.i4", "60", true), module.Output);
 
-        listener.Publish("xda.json://DEM0/DEM0/da.srv1.w", $"{{\"da.srv1.w\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},84]]}}").Wait();
+        listener.Publish("xda.json://DEM0/DEM0/da.srv1.w", $"{{\"da.srv1.w\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000},84]]}}").Wait();
         // the value is unscaled into the item; the next poll reads it back scaled
         Assert.True(listener.Seen("da.srv1.w", "84", true), module.Output);
         Assert.Equal(42, (int)JObject.Parse(File.ReadAllText(items))["Write.Int"]);

@@ -33,9 +33,9 @@ internal sealed class PlcDriverRun : IDisposable
             Assert.True(Listener.Seen(tag, value), $"{tag} != {value}\n{Module.Output}");
     }
 
-    // Sets a tag of the driver as another module would; the driver writes it to the PLC.
+    // Sets a tag of the driver as another module would; the driver writes it to the PLC (stamped ahead of the next poll, which would make an older write stale).
     public void WriteTag(string tag, string json) =>
-        Listener.Publish($"xda.json://DEM0/DEM0/{tag}", $"{{\"{tag}\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},{json}]]}}").Wait();
+        Listener.Publish($"xda.json://DEM0/DEM0/{tag}", $"{{\"{tag}\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000},{json}]]}}").Wait();
 
     public void Dispose()
     {
