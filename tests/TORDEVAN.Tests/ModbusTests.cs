@@ -72,6 +72,9 @@ public class ModbusTests
             foreach (var m in new[] { "m1", "m2" })
                 foreach (var (tag, value) in new[] { ("c1", "True"), ("d1", "True"), ("i1", "-3"), ("h1", "456"), ("f1", "1.5"), ("n1", "-70000") })
                     Assert.True(listener.Seen($"master.{m}.{tag}", value), $"master.{m}.{tag} != {value}\n{master.Output}");
+            // a value outside the int16 row's range fails and is logged (not wrapped into the register)
+            listener.Publish("xda.json://DEM0.tester.t1/DEM0/onchange", $"{{\"slave.s1.h1\":[[{now + 1},70000]]}}").Wait();
+            Assert.True(slave.WaitForOutput("Tag: slave.s1.h1"), slave.Output);
         }
     }
 

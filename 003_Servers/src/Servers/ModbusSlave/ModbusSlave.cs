@@ -341,12 +341,12 @@ namespace dxmodslave
                                       string.Compare(x.type, "short", true) == 0 ||
                                       string.Compare(x.type, "ushort", true) == 0)
                   {
-                    slave.Write(address, (ushort)Convert.ToInt32(input));
+                    slave.Write(address, Convert.ToInt32(input) < 0 ? (ushort)Convert.ToInt16(input) : Convert.ToUInt16(input));
 
                   }
                   else if (string.Compare(x.type, "int32", true) == 0 || string.Compare(x.type, "uint32", true) == 0)
                   {
-                    slave.Write(address, (uint)Convert.ToInt64(input));
+                    slave.Write(address, Convert.ToInt64(input) < 0 ? (uint)Convert.ToInt32(input) : Convert.ToUInt32(input));
 
                   }
                   else if (string.Compare(x.type, "real32", true) == 0 || string.Compare(x.type, "float", true) == 0)
@@ -414,12 +414,12 @@ namespace dxmodslave
                                     string.Compare(x.type, "short", true) == 0 ||
                                     string.Compare(x.type, "ushort", true) == 0)
                   {
-                    slave.Write(station + inputAdd, (ushort)Convert.ToInt32(input));
+                    slave.Write(station + inputAdd, Convert.ToInt32(input) < 0 ? (ushort)Convert.ToInt16(input) : Convert.ToUInt16(input));
 
                   }
                   else if (string.Compare(x.type, "int32", true) == 0 || string.Compare(x.type, "uint32", true) == 0)
                   {
-                    slave.Write(station + inputAdd, (uint)Convert.ToInt64(input));
+                    slave.Write(station + inputAdd, Convert.ToInt64(input) < 0 ? (uint)Convert.ToInt32(input) : Convert.ToUInt32(input));
 
                   }
                   else if (string.Compare(x.type, "real32", true) == 0 || string.Compare(x.type, "float", true) == 0)
