@@ -409,7 +409,7 @@ namespace sellevel
                         .ToArray();
 
                     var boolAddressIndex = BuildAddressIndex(boolAddresses);
-                    var boolRanges = GroupContiguousRanges(boolAddresses);
+                    var boolRanges = GroupContiguousRanges(boolAddresses, 1);
                     OperateResult<byte[]> boolResult = ReadBatch(device, boolAddresses, boolRanges, boolAddressIndex);
                     if (boolResult.IsSuccess)
                     {
