@@ -50,12 +50,12 @@ public class AbEipTests
         Assert.True(plc.WaitForOutput("WRITE @4.150.3.2=0000"), plc.Output);
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000;
-        foreach (var (tag, value) in new[] { ("cip.d1", "789"), ("cip.s1", "\"abc\""), ("slc.b1", "false"), ("m8.i1", "7"), ("cip.h1", "10"), ("df1.n1", "7") })
+        foreach (var (tag, value) in new[] { ("cip.d1", "789"), ("cip.s1", "\"abc\""), ("slc.b1", "false"), ("m8.i1", "7"), ("cip.h1", "10.5"), ("df1.n1", "7") })
             listener.Publish($"xda.json://DEM0/DEM0/ab.{tag}", $"{{\"ab.{tag}\":[[{now},{value}]]}}").Wait();
         foreach (var line in new[] { "WRITE MyDint.0=C40015030000", "WRITE Str.LEN.0=C40003000000", "WRITE Str.DATA.0=C200616263", "WRITE B3.0=0000", "WRITE MicroInt.0=C3000700",
-            "WRITE MyHalf.0=C40014000000" })
+            "WRITE MyHalf.0=C40015000000" })
             Assert.True(plc.WaitForOutput(line), line + "\n" + plc.Output + module.Output);
         Assert.True(df1.WaitForOutput("WRITE N7.0=0700"), df1.Output + module.Output);
-        Assert.True(listener.Seen("ab.cip.h1", "10", true), module.Output);
+        Assert.True(listener.Seen("ab.cip.h1", "10.5", true), module.Output);
     }
 }

@@ -26,9 +26,9 @@ public class MewtocolTests
             Assert.True(listener.Seen($"mew.p1.{tag}", value), $"mew.p1.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000; // ahead of the next poll, which would make an older write stale
-        listener.Publish("xda.json://DEM0/DEM0/mew.p1.w1", $"{{\"mew.p1.w1\":[[{now},789]]}}").Wait();
+        listener.Publish("xda.json://DEM0/DEM0/mew.p1.w1", $"{{\"mew.p1.w1\":[[{now},789.5]]}}").Wait();
         listener.Publish("xda.json://DEM0/DEM0/mew.p1.b1", $"{{\"mew.p1.b1\":[[{now},false]]}}").Wait();
-        Assert.True(plc.WaitForOutput("WRITE D.200=2A06"), plc.Output + module.Output); // 789 / 0.5 = 1578
+        Assert.True(plc.WaitForOutput("WRITE D.200=2B06"), plc.Output + module.Output); // 789.5 / 0.5 = 1579
         Assert.True(listener.Seen("mew.p1.w1", "789", fromModule: true), module.Output);
         Assert.True(plc.WaitForOutput("WRITE R.10=0000"), plc.Output + module.Output);
     }

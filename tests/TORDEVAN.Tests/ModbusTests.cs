@@ -10,7 +10,7 @@ namespace TORDEVAN.Tests;
 public class ModbusTests
 {
     private const string MasterCsv = "disable,name,description,address,type,length,default,scale,addressEx\n"
-        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n";
+        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n,x1,,30,int32,2,,10,4\n";
     private const string SlaveCsv = "disable,name,description,address,stationID,type,length,default,scale,addressEx\n"
         + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n";
 
@@ -96,6 +96,7 @@ public class ModbusTests
                 listener.Publish("xda.json://DEM0/DEM0/master.m1.c1", $"{{\"master.m1.c1\":[[{now},true]]}}").Wait();
                 listener.Publish("xda.json://DEM0/DEM0/master.m1.n1", $"{{\"master.m1.n1\":[[{now},-70000]]}}").Wait();
                 listener.Publish("xda.json://DEM0/DEM0/master.m1.f1", $"{{\"master.m1.f1\":[[{now},-3.5]]}}").Wait();
+                listener.Publish("xda.json://DEM0/DEM0/master.m1.x1", $"{{\"master.m1.x1\":[[{now},-50000]]}}").Wait();
                 Thread.Sleep(1500);
             }
 
@@ -106,6 +107,7 @@ public class ModbusTests
             Assert.True(listener.Seen("slave.s1.n1", "-70000"), slave.Output);
             Assert.True(listener.Seen("slave.s1.f1", "-3.5"), slave.Output);
             Assert.True(listener.Seen("master.m1.n1", "-70000", fromModule: true), master.Output);
+            Assert.True(listener.Seen("master.m1.x1", "-50000", fromModule: true), master.Output); // scale 10: -5000 in the register
         }
     }
 }

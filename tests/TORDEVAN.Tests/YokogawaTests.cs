@@ -26,9 +26,9 @@ public class YokogawaTests
             Assert.True(listener.Seen($"ylt.p1.{tag}", value), $"ylt.p1.{tag} != {value}\n{module.Output}");
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000; // ahead of the next poll, which would make an older write stale
-        listener.Publish("xda.json://DEM0/DEM0/ylt.p1.w1", $"{{\"ylt.p1.w1\":[[{now},789]]}}").Wait();
+        listener.Publish("xda.json://DEM0/DEM0/ylt.p1.w1", $"{{\"ylt.p1.w1\":[[{now},789.5]]}}").Wait();
         listener.Publish("xda.json://DEM0/DEM0/ylt.p1.m1", $"{{\"ylt.p1.m1\":[[{now},false]]}}").Wait();
-        Assert.True(plc.WaitForOutput("WRITE D.200=062A"), plc.Output + module.Output); // 789 / 0.5 = 1578
+        Assert.True(plc.WaitForOutput("WRITE D.200=062B"), plc.Output + module.Output); // 789.5 / 0.5 = 1579
         Assert.True(listener.Seen("ylt.p1.w1", "789", fromModule: true), module.Output);
         Assert.True(plc.WaitForOutput("WRITE M.103=0000"), plc.Output + module.Output);
     }

@@ -859,8 +859,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "byte", true) == 0 || string.Compare(o.type.ToLower(), "int8", true) == 0)
                         {
-                            var realValue = Convert.ToByte(val);
-                            byte newValue = (byte)((o.scale) != 0 ? realValue / o.scale : 0);
+                            var realValue = Convert.ToDouble(val);
+                            byte newValue = Convert.ToByte((o.scale) != 0 ? realValue / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, (short)newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -892,8 +892,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "int16", true) == 0 || string.Compare(o.type.ToLower(), "short", true) == 0)
                         {
-                            short value = Convert.ToInt16(val);
-                            short newValue = (short)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            short newValue = Convert.ToInt16((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -903,8 +903,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "int32", true) == 0 || string.Compare(o.type.ToLower(), "int", true) == 0)
                         {
-                            int value = Convert.ToInt32(val);
-                            int newValue = (int)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            int newValue = Convert.ToInt32((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -914,8 +914,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "int64", true) == 0 || string.Compare(o.type.ToLower(), "long", true) == 0)
                         {
-                            long value = Convert.ToInt64(val);
-                            long newValue = (long)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            long newValue = Convert.ToInt64((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -925,8 +925,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "uint16", true) == 0 || string.Compare(o.type.ToLower(), "ushort", true) == 0)
                         {
-                            ushort value = Convert.ToUInt16(val);
-                            ushort newValue = (ushort)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            ushort newValue = Convert.ToUInt16((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -936,8 +936,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "uint32", true) == 0 || string.Compare(o.type.ToLower(), "uint", true) == 0)
                         {
-                            uint value = Convert.ToUInt32(val);
-                            uint newValue = (uint)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            uint newValue = Convert.ToUInt32((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)
@@ -947,8 +947,8 @@ namespace sellevel
                         }
                         if (string.Compare(o.type.ToLower(), "uint64", true) == 0 || string.Compare(o.type.ToLower(), "ulong", true) == 0)
                         {
-                            ulong value = Convert.ToUInt64(val);
-                            ulong newValue = (ulong)((o.scale) != 0 ? value / o.scale : 0);
+                            double value = Convert.ToDouble(val);
+                            ulong newValue = Convert.ToUInt64((o.scale) != 0 ? value / o.scale : 0);
                             OperateResult ipWriteResult = yokogawaLinkTcp.Write(o.address, newValue);
 
                             if (!ipWriteResult.IsSuccess)

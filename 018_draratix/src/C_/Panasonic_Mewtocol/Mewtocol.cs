@@ -862,7 +862,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (short)(x.scale != 0 ? Convert.ToInt16(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToInt16(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");
@@ -877,7 +877,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (int)(x.scale != 0 ? Convert.ToInt32(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToInt32(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");
@@ -892,7 +892,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (long)(x.scale != 0 ? Convert.ToInt64(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToInt64(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");
@@ -907,7 +907,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (ushort)(x.scale != 0 ? Convert.ToUInt16(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToUInt16(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");
@@ -922,7 +922,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (uint)(x.scale != 0 ? Convert.ToUInt32(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToUInt32(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");
@@ -937,7 +937,7 @@ namespace draratix
                     {
                         try
                         {
-                            var result = panasonicMewtocolNet.Write(x.address, (ulong)(x.scale != 0 ? Convert.ToUInt64(obj) / x.scale : 0));
+                            var result = panasonicMewtocolNet.Write(x.address, Convert.ToUInt64(x.scale != 0 ? Convert.ToDouble(obj) / x.scale : 0));
                             if (!result.IsSuccess)
                             {
                                 status.LogError($"Failed to write address {x.address}.{result.Message}");

@@ -1740,8 +1740,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToByte(objVal);
-                            byte d = (byte)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            byte d = Convert.ToByte(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1791,8 +1791,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt16(objVal);
-                            short d = (short)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            short d = Convert.ToInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1808,8 +1808,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt32(objVal);
-                            int d = (int)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            int d = Convert.ToInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1825,8 +1825,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt64(objVal);
-                            long d = (long)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            long d = Convert.ToInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1842,8 +1842,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt16(objVal);
-                            ushort d = (ushort)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ushort d = Convert.ToUInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1859,8 +1859,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt32(objVal);
-                            uint d = (uint)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            uint d = Convert.ToUInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1876,8 +1876,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt64(objVal);
-                            ulong d = (ulong)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ulong d = Convert.ToUInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -1938,8 +1938,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToByte(objVal);
-                            byte d = (byte)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            byte d = Convert.ToByte(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, (short)d);
                             if (!data.IsSuccess)
                             {
@@ -1989,8 +1989,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt16(objVal);
-                            short d = (short)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            short d = Convert.ToInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2006,8 +2006,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt32(objVal);
-                            int d = (int)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            int d = Convert.ToInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2023,8 +2023,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt64(objVal);
-                            long d = (long)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            long d = Convert.ToInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2040,8 +2040,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt16(objVal);
-                            ushort d = (ushort)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ushort d = Convert.ToUInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2057,8 +2057,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt32(objVal);
-                            uint d = (uint)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            uint d = Convert.ToUInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2074,8 +2074,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt64(objVal);
-                            ulong d = (ulong)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ulong d = Convert.ToUInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2136,8 +2136,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToByte(objVal);
-                            byte d = (byte)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            byte d = Convert.ToByte(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2187,8 +2187,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt16(objVal);
-                            short d = (short)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            short d = Convert.ToInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2204,8 +2204,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt32(objVal);
-                            int d = (int)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            int d = Convert.ToInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2221,8 +2221,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt64(objVal);
-                            long d = (long)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            long d = Convert.ToInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2238,8 +2238,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt16(objVal);
-                            ushort d = (ushort)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ushort d = Convert.ToUInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2255,8 +2255,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt32(objVal);
-                            uint d = (uint)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            uint d = Convert.ToUInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2272,8 +2272,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt64(objVal);
-                            ulong d = (ulong)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ulong d = Convert.ToUInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2334,8 +2334,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToByte(objVal);
-                            byte d = (byte)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            byte d = Convert.ToByte(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, (short)d);
                             if (!data.IsSuccess)
                             {
@@ -2385,8 +2385,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt16(objVal);
-                            short d = (short)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            short d = Convert.ToInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2402,8 +2402,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt32(objVal);
-                            int d = (int)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            int d = Convert.ToInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2419,8 +2419,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToInt64(objVal);
-                            long d = (long)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            long d = Convert.ToInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2436,8 +2436,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt16(objVal);
-                            ushort d = (ushort)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ushort d = Convert.ToUInt16(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2453,8 +2453,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt32(objVal);
-                            uint d = (uint)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            uint d = Convert.ToUInt32(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {
@@ -2470,8 +2470,8 @@ namespace pelmeno
                     {
                         try
                         {
-                            var val = Convert.ToUInt64(objVal);
-                            ulong d = (ulong)(x.scale != 0 ? val / x.scale : 0);
+                            var val = Convert.ToDouble(objVal);
+                            ulong d = Convert.ToUInt64(x.scale != 0 ? val / x.scale : 0);
                             var data = allenBradleyNet.Write(x.address, d);
                             if (!data.IsSuccess)
                             {

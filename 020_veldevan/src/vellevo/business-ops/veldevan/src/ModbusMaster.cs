@@ -2363,20 +2363,20 @@ namespace veldevan
                     {
                         if (String.Compare(item.type, "int16", true) == 0)
                         {
-                            ushort convert = (ushort)Convert.ToInt16(value);
-                            ushort data = (ushort)(item.scale != 0 ? convert / item.scale : 0);
+                            double convert = Convert.ToDouble(value);
+                            ushort data = (ushort)Convert.ToInt16(item.scale != 0 ? convert / item.scale : 0);
                             writedata_4x.Add(item.address, data);
                         }
                         else if (String.Compare(item.type, "uint16", true) == 0)
                         {
-                            UInt16 convert = Convert.ToUInt16(value);
-                            UInt16 data = (ushort)(item.scale != 0 ? convert / item.scale : 0);
+                            double convert = Convert.ToDouble(value);
+                            UInt16 data = Convert.ToUInt16(item.scale != 0 ? convert / item.scale : 0);
                             writedata_4x.Add(item.address, data);
                         }
                         else if (String.Compare(item.type, "int32", true) == 0)
                         {
-                            UInt32 convert = (UInt32)Convert.ToInt32(value);
-                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
+                            double convert = Convert.ToDouble(value);
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt32)Convert.ToInt32(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             writedata_4x.Add(item.address, data1);
@@ -2384,8 +2384,8 @@ namespace veldevan
                         }
                         else if (String.Compare(item.type, "uint32", true) == 0)
                         {
-                            UInt32 convert = Convert.ToUInt32(value);
-                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt32)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
+                            double convert = Convert.ToDouble(value);
+                            byte[] bytes = OrderWords(BitConverter.GetBytes(Convert.ToUInt32(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             writedata_4x.Add(item.address, data1);
@@ -2402,8 +2402,8 @@ namespace veldevan
                         }
                         else if (String.Compare(item.type, "int64", true) == 0)
                         {
-                            UInt64 convert = (UInt64)Convert.ToInt64(value);
-                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
+                            double convert = Convert.ToDouble(value);
+                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt64)Convert.ToInt64(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             ushort data3 = BitConverter.ToUInt16(bytes, 4);
@@ -2415,8 +2415,8 @@ namespace veldevan
                         }
                         else if (String.Compare(item.type, "uint64", true) == 0)
                         {
-                            UInt64 convert = Convert.ToUInt64(value);
-                            byte[] bytes = OrderWords(BitConverter.GetBytes((UInt64)(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
+                            double convert = Convert.ToDouble(value);
+                            byte[] bytes = OrderWords(BitConverter.GetBytes(Convert.ToUInt64(item.scale != 0 ? convert / item.scale : 0)), dataFormat);
                             ushort data1 = BitConverter.ToUInt16(bytes, 0);
                             ushort data2 = BitConverter.ToUInt16(bytes, 2);
                             ushort data3 = BitConverter.ToUInt16(bytes, 4);
