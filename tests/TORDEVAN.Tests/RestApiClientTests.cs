@@ -1,4 +1,4 @@
-// dxrestapicli (002): an HTTP request on a timer (basic auth here; two tasks on one interval) -> tags from the JSON reply, and the reply's names in <id>.<task>.all.csv.
+// dxrestapicli (002): an HTTP request on a timer (basic auth here; two tasks on one interval) or on a tag named by an array trigger -> tags from the JSON reply, and the reply's names in <id>.<task>.all.csv.
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -37,7 +37,9 @@ public class RestApiClientTests
               "task": [ { "enable": true, "id": "api", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "basic", "authID": "u", "authPassword": "p",
                           "method": "get", "body": "", "header": [], "trigger": 300, "data": [ { "$csv": "api.csv" } ] },
                         { "enable": true, "id": "b", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "basic", "authID": "u", "authPassword": "p",
-                          "method": "get", "body": "", "header": [], "trigger": 300, "data": [ { "$csv": "api.csv" } ] } ] }
+                          "method": "get", "body": "", "header": [], "trigger": 300, "data": [ { "$csv": "api.csv" } ] },
+                        { "enable": true, "id": "c", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "basic", "authID": "u", "authPassword": "p",
+                          "method": "get", "body": "", "header": [], "trigger": [ "${go}" ], "data": [ { "$csv": "api.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "api.csv"), "name,type\ntemp,\nitems[1].v,\nnested.a,\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
@@ -53,5 +55,7 @@ public class RestApiClientTests
         Assert.Equal("name,type\ntemp,\nitems[0].v,\nitems[1].v,\nnested.a,\n", File.ReadAllText(Path.Combine(dir, "rest.api.all.csv")).Replace("\r", ""));
         Assert.Contains("Task 'api': 200 OK.", module.Output);
         Assert.True(listener.Seen("rest.b.temp", "21.5"), module.Output);
+        listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},1]]}}").Wait();
+        Assert.True(listener.Seen("rest.c.temp", "21.5"), module.Output);
     }
 }

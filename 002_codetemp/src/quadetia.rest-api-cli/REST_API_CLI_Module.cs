@@ -132,9 +132,9 @@ namespace dxrestapicli
             //ADD CRON EXPRESSION TAGS
             foreach (var cf in this.config.task)
             {
-                if (cf.trigger is Array)
+                if (cf.trigger is System.Collections.IList)
                 {
-                    foreach (var ci in (Array)cf.trigger)
+                    foreach (var ci in (System.Collections.IList)cf.trigger)
                     {
                         if (!string.IsNullOrEmpty(ci.ToString()) && !int.TryParse(ci.ToString(), out _))
                             cronTags.Add(ci.ToString());
@@ -181,6 +181,7 @@ namespace dxrestapicli
             else if (!string.IsNullOrWhiteSpace(trigger.ToString()))
             {
                 device.triggerObj.Register(trigger.ToString());
+                device.triggerObj.Subscribe(this.tags);
                 device.triggerbytag = true;
             }
             else if (string.IsNullOrWhiteSpace(trigger.ToString()))
