@@ -1,4 +1,4 @@
-// dxcustdrv (025): lines written to one end of a socat pty pair become tags (Bgn/End + regex, plain line, regex, Bgn/End); each line is matched against every row.
+// dxcustdrv (025): lines written to one end of a socat pty pair become tags (Bgn/End + regex, plain line, regex, Bgn/End); each line is matched against every row, every line waiting at a tick.
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,11 +36,13 @@ public class SerialComTests
                     port.Flush();
                     Thread.Sleep(500);
                 }
+            File.WriteAllText(b, string.Concat(Enumerable.Range(0, 100).Select(i => $"n{i}\n")));  // a backlog: 100 lines at once, 20 s at one line per tick
 
             Assert.True(listener.Seen("cust.p1.temp", "21.5"));
             Assert.True(listener.Seen("cust.p1.raw", "hello world"));
             Assert.True(listener.Seen("cust.p1.weight", "W123"));
             Assert.True(listener.Seen("cust.p1.state", "S:RUN!"), module.Output);
+            Assert.True(listener.Seen("cust.p1.raw", "n99"), module.Output);
         }
         finally
         {

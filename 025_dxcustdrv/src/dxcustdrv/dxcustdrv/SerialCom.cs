@@ -23,7 +23,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
     protected override void IOBuilder(dynamic client, SerialComConfigTask task, CancellationToken token)
     {
         SerialPort serialPort = (SerialPort)client;
-        TriggerTask(task, token, () => Read(serialPort, task));
+        TriggerTask(task, token, () => { while (Read(serialPort, task)) { } });
     }
     protected override bool StartTask(SerialComConfigTask task, CancellationToken token)
     {
@@ -125,7 +125,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
         return p;
     }
 
-    private void Read(SerialPort serialPort, SerialComConfigTask port)
+    private bool Read(SerialPort serialPort, SerialComConfigTask port)
     {
         string val = null;
         port.dataVal.ForEach(t =>
@@ -199,5 +199,6 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                 serialPort.DiscardInBuffer();
             }
         });
+        return val != null && serialPort.BytesToRead > 0;
     }
 }
