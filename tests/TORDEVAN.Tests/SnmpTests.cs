@@ -1,4 +1,4 @@
-// dxsnmp (006) against Debian's snmpd on a free loopback port: OIDs polled -> tags, a tag write -> SNMP set, the startup walk -> dxsnmp_<task>.all.csv.
+// dxsnmp (006) against Debian's snmpd on a free loopback port: OIDs polled -> tags, a tag write -> SNMP set, the startup walk -> dxsnmp_<task>.all.csv, each task's walk in its own file.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -47,6 +47,8 @@ public class SnmpTests
         File.WriteAllText(config, $$"""
             { "servers": [ { "url": "127.0.0.1:{{brokerPort}}", "project": "DEM0" } ], "id": "snmp", "meta": { "name": "dxsnmp" },
               "task": [ { "enable": true, "id": "a1", "url": "127.0.0.1:{{agentPort}}", "community": "public", "trigger": 300, "timeout": 1000,
+                          "data": [ { "$csv": "dxsnmp.csv" } ] },
+                        { "enable": true, "id": "a2", "url": "127.0.0.1:{{agentPort}}", "community": "public", "trigger": 300, "timeout": 1000,
                           "data": [ { "$csv": "dxsnmp.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "dxsnmp.csv"),
@@ -98,10 +100,11 @@ public class SnmpTests
         var path = Path.Combine(dir, "dxsnmp_a1.all.csv");
         using var module = Start(dir, agent.Port, broker.Port);
 
-        string[] rows = [];
-        for (int i = 0; i < 100 && rows.Length != walked + 1; i++, Thread.Sleep(100))
-            try { rows = File.ReadAllLines(path); } catch (IOException) { }  // missing, or still locked by the writer
+        string[] rows = [], rows2 = [];
+        for (int i = 0; i < 100 && (rows.Length != walked + 1 || rows2.Length != walked + 1); i++, Thread.Sleep(100))
+            try { rows = File.ReadAllLines(path); rows2 = File.ReadAllLines(Path.Combine(dir, "dxsnmp_a2.all.csv")); } catch (IOException) { }  // missing, or still locked by the writer
 
+        Assert.Equal(walked + 1, rows2.Length);  // the second task's walk of the same agent, kept to itself
         Assert.Equal(walked + 1, rows.Length);
         Assert.Equal("address,type,length,scale,disable,name,description,default", rows[0]);
         Assert.Contains("1.3.6.1.2.1.1.6.0,OctetString,,,false,tag6,,", rows);

@@ -20,7 +20,6 @@ namespace dxsnmp
         private const int CIRCUIT_BREAKER_RECOVERY_MS = 30000;  // retry interval when circuit is open (30s)
 
         private ConcurrentDictionary<string, SnmpSharpNet.UdpTarget> snmpTargets = new();
-        private List<DriverConfigDataCsv> AllAddress = new List<DriverConfigDataCsv>();  
 
         public Snmp(CommandLineOption _cmdline, ILogger<Snmp> _logger, IHostApplicationLifetime _appLifetime) : base(_cmdline, _logger, _appLifetime){}
 
@@ -58,6 +57,7 @@ namespace dxsnmp
                     OctetString community = new OctetString(device.community);
                     ObjectIdentifier section = new ObjectIdentifier("1.3.6.1."); 
                     IList<Variable> result = new List<Variable>();
+                    var AllAddress = new List<DriverConfigDataCsv>();
                     Messenger.Walk(VersionCode.V1, target, community, section, result, 60000, WalkMode.WithinSubtree);
                     int idx = 1;
                     foreach (Variable var in result) {
