@@ -93,19 +93,21 @@ public class AlarmTests
     [Fact]
     public void DeadbandKeepsAlarmActiveUntilValueLeavesTheBandThenAckCloses()
     {
-        const string fixedVal = "log1.device1.Fixed", percent = "log1.device1.Pct", low = "log1.device1.LowPct";
-        using var run = new AlarmRun("false,Fixed,,$T1,>,50,,,5,,,\nfalse,Pct,,$T2,>,50,,,10,%,,\nfalse,LowPct,,$T5,<,20,,,10,%,,\n");
+        const string fixedVal = "log1.device1.Fixed", percent = "log1.device1.Pct", low = "log1.device1.LowPct", neg = "log1.device1.NegPct";
+        using var run = new AlarmRun("false,Fixed,,$T1,>,50,,,5,,,\nfalse,Pct,,$T2,>,50,,,10,%,,\nfalse,LowPct,,$T5,<,20,,,10,%,,\nfalse,NegPct,,$T6,<,-20,,,10,%,,\n");
 
-        run.Send(("T1", 60), ("T2", 60), ("T5", 15));
+        run.Send(("T1", 60), ("T2", 60), ("T5", 15), ("T6", -25));
         Assert.True(run.Wait("onalm", fixedVal, r => State(r) == 1), run.Output);
         Assert.True(run.Wait("onalm", percent, r => State(r) == 1));
         Assert.True(run.Wait("onalm", low, r => State(r) == 1));
+        Assert.True(run.Wait("onalm", neg, r => State(r) == 1));
 
-        run.Send(("T1", 48), ("T2", 48), ("T5", 21));                  // past the limit, inside the band (a '<' band lies above 20)
+        run.Send(("T1", 48), ("T2", 48), ("T5", 21), ("T6", -19));     // past the limit, inside the band (a '<' band lies above 20, -20's up to -18)
         Thread.Sleep(1500);
         Assert.DoesNotContain(run.Rows("onalm", fixedVal), r => State(r) == 2);
         Assert.DoesNotContain(run.Rows("onalm", percent), r => State(r) == 2);
         Assert.DoesNotContain(run.Rows("onalm", low), r => State(r) == 2);
+        Assert.DoesNotContain(run.Rows("onalm", neg), r => State(r) == 2);
 
         run.Send(("T1", 40), ("T2", 40), ("T5", 23));                  // out of the band
         Assert.True(run.Wait("onalm", fixedVal, r => State(r) == 2));

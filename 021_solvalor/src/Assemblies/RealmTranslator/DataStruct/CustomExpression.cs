@@ -60,18 +60,18 @@ namespace solvalor
                 double dif; // 퍼센트 적용된 값임 절대로 상대값 아님.
                 if (tag1 != null && tag2 != null && double.TryParse((string)dict[tag1].Value.ToString(), out double tag1val) && double.TryParse((string)dict[tag2].Value.ToString(), out double tag2val))
                 {
-                    dif = tag1val * deadbandVal / 100;
-                    double dif2 = tag2val * deadbandVal / 100;
+                    dif = Math.Abs(tag1val) * deadbandVal / 100;
+                    double dif2 = Math.Abs(tag2val) * deadbandVal / 100;
                     return Compare(dict[tag1].Value, dict[tag2].Value, dif) || Compare(dict[tag1].Value, dict[tag2].Value, dif2);
                 }
                 if (tag1 == null && double.TryParse(val1.ToString(), out double valval1))
                 {
-                    dif = valval1 * deadbandVal / 100;
+                    dif = Math.Abs(valval1) * deadbandVal / 100;
                     return Compare(val1, dict[tag2].Value, dif);
                 }
                 if (tag2 == null && double.TryParse(val2.ToString(), out double valval2))
                 {
-                    dif = valval2 * deadbandVal / 100;
+                    dif = Math.Abs(valval2) * deadbandVal / 100;
                     return Compare(dict[tag1].Value, val2, dif);
                 }
             }
