@@ -1125,10 +1125,10 @@ namespace dxhislog
             });
         }
 
-        /* Points in a trend file (0 when absent); the count file grows by what a write adds. */
+        /* Points in a trend file as the store keeps them, a time|value repeat (the shutdown rows) once (0 when absent); the count file grows by what a write adds. */
         private static long PointCount(string path)
         {
-            return File.Exists(path) ? JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(File.ReadAllText(path), false)?.Sum(x => x.Value.Count) ?? 0 : 0;
+            return File.Exists(path) ? JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(File.ReadAllText(path), false)?.Sum(x => x.Value.Select(p => $"{p[0]}|{p[1]}").Distinct().Count()) ?? 0 : 0;
         }
 
         /* Every update of the shared count file goes through the file lock. */

@@ -79,6 +79,13 @@ public sealed class ModuleProcess : IDisposable
         return false;
     }
 
+    /// <summary>Stops the module as a service stop does (SIGTERM): it runs its shutdown.</summary>
+    public void Stop()
+    {
+        Process.Start("kill", $"-TERM {process.Id}").WaitForExit();
+        process.WaitForExit(15000);
+    }
+
     public void Dispose()
     {
         try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(3000); } } catch { }

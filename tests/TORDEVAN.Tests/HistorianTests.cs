@@ -62,6 +62,14 @@ public class HistorianTests
         Assert.Equal("ack", (string)audit["user1"][0][1][1]);
         var manifest = WaitForFile(Path.Combine(data, "his.log.audit"), "datacount.json", o => o["daily"] != null);
         Assert.Equal(1, (long)manifest["daily"][now.ToString("yyyyMMdd")]);
+        // after a restart (shutdown rows in the hour file) one more point counts one more
+        module.Stop();
+        using var restarted = new ModuleProcess("dxhislog", $"-s=c -c={config}");
+        Assert.True(restarted.WaitForOutput("Loading Logger alm"), restarted.Output);
+        Thread.Sleep(3500);
+        listener.Publish("xda.json://DEM0.dxsim.sim1/DEM0/onchange", $$"""{"sim1.t1":[[{{ms(DateTime.UtcNow)}},3.5]]}""").Wait();
+        count = WaitForFile(data, "datacount.log", o => o.Properties().Sum(p => (long)p.Value) >= 4);
+        Assert.True(count != null, File.ReadAllText(Path.Combine(data, "datacount.log")));
     }
 
     [Fact]
