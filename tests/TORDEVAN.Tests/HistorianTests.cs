@@ -79,9 +79,12 @@ public class HistorianTests
         var dir = TempDir.Create();
         var data = Path.Combine(dir, "data");
         Directory.CreateDirectory(data);
-        // two adjacent hour files as dxhislog writes them (newest first, date stamp third), a role folder, and count files which are skipped
-        File.WriteAllText(Path.Combine(data, "-20240301-11.log"), "{\"s.a\":[[\n1709290801000,5,\"0301\"]]}");
-        File.WriteAllText(Path.Combine(data, "-20240301-10.log"), "{\"s.a\":[[\n1709290799000,3,\"0301\"],[\n1709290797000,1,\"0301\"]],\n\"s.b\":[[\n1709290798000,\"on\",\"0301\"]]}");
+        // two adjacent hour files as dxhislog writes them (newest first, date stamp third), yesterday's promoted by dxhisagg beside its month
+        // rollup, a role folder, and count and other files which are skipped
+        File.WriteAllText(Path.Combine(data, "-20240301-00.log"), "{\"s.a\":[[\n1709251201000,5,\"0301\"]]}");
+        foreach (var name in new[] { "20240229-23.log", "202402.log" })
+            File.WriteAllText(Path.Combine(data, name), "{\"s.a\":[[\n1709251199000,3,\"0229\"],[\n1709251197000,1,\"0229\"]],\n\"s.b\":[[\n1709251198000,\"on\",\"0229\"]]}");
+        File.WriteAllText(Path.Combine(data, "notes.log"), "not a trend file");
         File.WriteAllText(Path.Combine(data, "datacount.log"), "{ \"20240301\": 4 }");
         Directory.CreateDirectory(Path.Combine(data, "r1"));
         File.WriteAllText(Path.Combine(data, "r1", "-20240301-10.log"), "{\"r.x\":[[\n1709290798000,7,\"0301\"]]}");
@@ -99,6 +102,7 @@ public class HistorianTests
             return points.Count >= 4;
         }) != null, module.Output);
         Assert.Equal(new[] { "s.a=1", "s.b=on", "s.a=3", "s.a=5" }, points.Take(4).Select(p => $"{p.tag}={p.value}"));
+        Assert.Equal(1, (int)JObject.Parse(listener.Messages.First(m => m.payload.Contains("\"s.a\"")).payload)["s.a"][0][1]); // in time order
         Assert.Equal(new[] { 1000.0, 2000, 4000 }, points.Skip(1).Take(3).Select(p => (p.ts - points[0].ts).TotalMilliseconds));
         Assert.True(listener.Seen("r.x", "7", true), module.Output);
     }

@@ -169,9 +169,9 @@ namespace dxhissim
                 foreach (string role in roleList)
                 {
                     if (!task.loglist[role].Any()){
-                        List<string> list=Directory.GetFiles(Path.Combine(task.url, role), "*.log",SearchOption.TopDirectoryOnly).ToList<string>();
+                        List<string> list=Directory.GetFiles(Path.Combine(task.url, role), "*.log",SearchOption.TopDirectoryOnly).Where(x=>System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(x), @"^-?\d{8}-\d{2}\.log$")).ToList<string>();
                         list.Remove(Path.Combine(task.url, role, "datacount.log"));
-                        task.loglist[role]=new Queue<string>(list.OrderBy(x=>x,StringComparer.Ordinal));
+                        task.loglist[role]=new Queue<string>(list.OrderBy(x=>Path.GetFileName(x).TrimStart('-'),StringComparer.Ordinal));
                         status.LogDebug("Searching for log files at " + task.url);
                         task.newTime[role]=true;
                     }
