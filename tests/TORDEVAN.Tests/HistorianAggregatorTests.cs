@@ -24,6 +24,9 @@ public class HistorianAggregatorTests
         // this hour's samples for the report: every trigger appends the hour so far, the day rolls up one line per hour
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60000;
         File.WriteAllText(Path.Combine(data, $"-{DateTime.UtcNow:yyyyMMdd-HH}.log"), $"{{\"t1\":[[{now + 1000},2.0],[{now},1.0]]}}");
+        // a role with no trend file for this hour yet: only its other hour's samples 1, 2, 3 are reported
+        Directory.CreateDirectory(Path.Combine(data, "r1"));
+        File.WriteAllText(Path.Combine(data, "r1", $"-{DateTime.UtcNow.AddHours(DateTime.UtcNow.Hour == 0 ? 1 : -1):yyyyMMdd-HH}.log"), $"{{\"t1\":[[{now + 2000},3.0],[{now + 1000},2.0],[{now},1.0]]}}");
         File.WriteAllText(Path.Combine(dir, "report.html"), "<td data-rpt=\"${t1@log.avg}\"></td>");
         File.WriteAllText(Path.Combine(alarms, $"-{DateTime.UtcNow:yyyyMMdd}-1.log"), $"{{\"a1\":[[{t},[\"7\",\"x\"]]],\"a2\":[[{t},[\"1\",\"y\"]]]}}");
         File.WriteAllText(Path.Combine(audit, day + ".log"), $"{{\"e1\":[[{t},[\"7\",\"u1\"]]]}}\n{{\"e2\":[[{t + 1},[\"7\",\"u2\"]]]}}\n");
@@ -58,5 +61,6 @@ public class HistorianAggregatorTests
         JObject daily = null; // each trigger rewrites the file: read it whole
         for (int i = 0; i < 50 && daily == null; i++) try { daily = JObject.Parse(File.ReadAllText(report + ".log")); } catch (Newtonsoft.Json.JsonReaderException) { Thread.Sleep(100); }
         Assert.Equal((1.5, 2L), ((double)daily["t1@log.avg"][1], (long)daily["t1@log.avg._count"][1]));
+        Assert.Equal(3, (long)JObject.Parse(File.ReadAllText(Path.Combine(data, "his.log.report", "r1", "agg1", "dev1", "rpt", $"report.html-{DateTime.UtcNow:yyyyMMdd}.log")))["t1@log.avg._count"][1]);
     }
 }

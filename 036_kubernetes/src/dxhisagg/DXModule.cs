@@ -1299,7 +1299,7 @@ namespace dxhisagg
                             string n = Path.GetFileNameWithoutExtension(f);
                             if (n.StartsWith('!') || n.StartsWith('+')) return false;
                             string stem = n.TrimStart('-');
-                            return stem.StartsWith(currentDate + "-") || stem == currentDate;
+                            return stem.StartsWith(currentDate + "-" + triggerTime.ToString("HH"));
                         })
                         .OrderByDescending(f => f)
                         .FirstOrDefault();
