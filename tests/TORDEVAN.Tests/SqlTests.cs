@@ -187,5 +187,9 @@ public class SqlTests
         var alarmDb = Path.Combine(dir, "sqllog.alm.db");
         Assert.Equal(alarm, Rows(alarmDb, "SELECT K, U, V1, V2, V3, V4 FROM alarms", alarm));
         Assert.Equal(audit, Rows(alarmDb, "SELECT K, U, V1, V2, V3, V4 FROM alarms_audit", audit));
+        // a batch repeating a logged point beside a new one: both connections are typed SQLite, the repeat is skipped, the new point logged
+        client.Publish("xda.json://DEM0.dxmod.a1/DEM0/onchange", $"{{\"p.temp\":[[{t},21.5],[{t + 1000},23.5]]}}").Wait();
+        client.Publish("xda.json://DEM0.alm.a1/DEM0/onalm", $"{{\"p.alarm\":[[{t},[\"1\",\"high\",42,null,500]],[{t + 1000},[\"2\",\"high\",40,null,500]]]}}").Wait();
+        Assert.Equal(("23.5", "2"), (Rows(db, $"SELECT V FROM trend WHERE U = {t + 1000}", "23.5"), Rows(alarmDb, $"SELECT V1 FROM alarms WHERE U = {t + 1500}", "2")));
     }
 }

@@ -187,6 +187,7 @@ namespace TORDEVAN
                 {"provider=teradata;", new _ConnectionInfo(65535, Server.TeraData, Provider.Odbc)},
                 {"provider=dmole43;", new _ConnectionInfo(0x430, Server.DBMaker, Provider.OleDb)},
                 {"provider=nzoledb;", new _ConnectionInfo(65535, Server.Netezza, Provider.OleDb)},
+                {"driver={sqlite3 odbc driver", new _ConnectionInfo(65535, Server.SQLite, Provider.Odbc)},
                 {"driver=sqlite3 odbc driver", new _ConnectionInfo(65535, Server.SQLite, Provider.Odbc)},
                 {"driver={sql ", new _ConnectionInfo(65535, Server.MSSQL, Provider.Odbc)},
                 {"driver=sql ", new _ConnectionInfo(65535, Server.MSSQL, Provider.Odbc)},
@@ -495,9 +496,25 @@ namespace TORDEVAN
             }
             else
             {
-                retVal = new _ConnectionInfo(65535, Server.Unknown, Provider.Odbc);
+                // unixODBC keeps the DSN's driver in odbc.ini: the user's ($ODBCINI or ~/.odbc.ini), then the system's
+                string driverName = new[] { Environment.GetEnvironmentVariable("ODBCINI") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".odbc.ini"),
+                    Path.Combine(Environment.GetEnvironmentVariable("ODBCSYSINI") ?? "/etc", "odbc.ini") }.Where(File.Exists).Select(f => OdbcIniDriver(f, dsn)).FirstOrDefault(x => x != null);
+                var key = driverName == null ? null : connectionStringData_Msdasql.Keys.FirstOrDefault(x => driverName.ToLower().Contains(x));
+                retVal = key != null ? new _ConnectionInfo(connectionStringData_Msdasql[key]) { provider = Provider.Odbc } : new _ConnectionInfo(65535, Server.Unknown, Provider.Odbc);
             }
             return retVal!;
+        }
+
+        // The Driver= line of a DSN's section in an odbc.ini file (null when absent).
+        private static string? OdbcIniDriver(string file, string dsn)
+        {
+            string? section = null;
+            foreach (var line in File.ReadLines(file).Select(l => l.Trim()))
+            {
+                if (line.StartsWith('[')) section = line.Trim('[', ']').Trim();
+                else if (string.Equals(section, dsn, StringComparison.OrdinalIgnoreCase) && line.Split('=', 2) is [var name, var value] && name.Trim().Equals("driver", StringComparison.OrdinalIgnoreCase)) return value.Trim();
+            }
+            return null;
         }
 
         private _ConnectionInfo? ParseExtendedPropertiesString(DbConnectionStringBuilder csbuilder, ref string connectionString)
