@@ -198,16 +198,25 @@ public class DxManagerTests
         var svcStopped = (bool)Ask(mgr, c, got, "stop", new { path = "ns.json" })["ok"] && DxService.Ended(old);
         var svcStarted = (bool)Ask(mgr, c, got, "start", new { path = "ns.json" })["ok"] && (pid = Pid("ns", old)) != old;
         var svcRestarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns.json" })["ok"] && DxService.Ended(old = pid) && (pid = Pid("ns", old)) != old;
+        string Hash(string f) => (string)Ask(mgr, c, got, "get", new { path = f })["baseHash"];
+        var renamed = (bool)Ask(mgr, c, got, "rename", new { path = "ns.json", newPath = "ns3.json", baseHash = Hash("ns.json") })["ok"] && DxService.Ended(old = pid) && (pid = Pid("ns3", old)) != old;
 
         // a console module is stopped by dxmanager's Exit command; the stop (-s=u) of a deleted config does not write it back
         var stopped = (bool)Ask(mgr, c, got, "stop", new { path = "ns2.json" })["ok"] && DxService.Ended(pid2);
-        var deleted = (bool)Ask(mgr, c, got, "delete", new { path = "ns.json", baseHash = (string)Ask(mgr, c, got, "get", new { path = "ns.json" })["baseHash"] })["ok"] && DxService.Ended(pid);
+        var deleted = (bool)Ask(mgr, c, got, "delete", new { path = "ns3.json", baseHash = Hash("ns3.json") })["ok"] && DxService.Ended(pid);
+        // a restart of the stopped console row starts it, of the running one hands the module over to a successor
+        for (int i = 0; i < 100 && Directory.Exists("/proc/" + pid2); i++) Thread.Sleep(100); // the stand-in counts an unreaped process as running
+        lock (got) got.Clear();
+        var conStarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns2.json" })["ok"] && (pid2 = Pid("ns2", old = pid2)) != old && WaitFor(got, m => m.topic == ns2Topic) != null;
+        var conRestarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns2.json" })["ok"];
+        for (int i = 0; i < 150 && !DxService.Log(mgr.Run).Contains("Handover complete"); i++) Thread.Sleep(100);
         mgr.Stop();
 
-        Assert.True((svcStopped, svcStarted, svcRestarted) == (true, true, true), $"service-mode ns: stopped {svcStopped}, started {svcStarted}, restarted {svcRestarted}\n" + mgr.Output);
+        Assert.True((svcStopped, svcStarted, svcRestarted, renamed) == (true, true, true, true), $"service-mode ns: stopped {svcStopped}, started {svcStarted}, restarted {svcRestarted}, renamed {renamed}\n" + mgr.Output);
+        Assert.True(conStarted && conRestarted && DxService.Log(mgr.Run).Contains("Handover complete"), "the restart of console row ns2 did not reach it\n" + mgr.Output);
         Assert.True(stopped, "the Exit command did not end ns2\n" + mgr.Output);
         Assert.True(deleted && DxService.Ended(pid) && DxService.Ended(pid2), "module still running");
-        Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns.json")), "the stop wrote the deleted config back");
+        Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns3.json")), "the stop wrote the deleted config back");
         Assert.Empty(Directory.GetFiles(mgr.Run, "*.pid"));
     }
 

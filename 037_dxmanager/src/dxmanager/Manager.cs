@@ -1128,7 +1128,8 @@ namespace dxmanager
             }
             else
             {
-                wasRunning = QueryServiceState(ResolveInstalledServiceName(ServiceName(plan.module, ProjectForConfig(oldRel), Path.GetFileName(plan.oldFull)))) == "Running";
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) lock (_childrenLock) { wasRunning = _children.Any(c => c.Proc == null && c.Task.start && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
+                else wasRunning = QueryServiceState(ResolveInstalledServiceName(ServiceName(plan.module, ProjectForConfig(oldRel), Path.GetFileName(plan.oldFull)))) == "Running";
             }
 
             if (console)
@@ -1312,6 +1313,7 @@ namespace dxmanager
                 PublishCommand(module, uniqueId, Command.Exit);
                 if (liveStop) ScheduleKillFallback(fullStop);
             }
+            if (liveStop) lock (_childrenLock) { for (int i = 0; i < _children.Count; i++) if (_children[i].Proc == null && string.Equals(_children[i].Task.path, fullStop, StringComparison.OrdinalIgnoreCase)) _children[i] = (_children[i].Task with { start = false }, null); } // the Linux start's record: stopped
             result.ok = true;
             return result;
         }
@@ -1334,7 +1336,7 @@ namespace dxmanager
             else
             {
                 bool running = false;
-                if (live) lock (_childrenLock) { running = _children.Any(c => c.Proc != null && !SafeHasExited(c.Proc) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); }
+                if (live) lock (_childrenLock) { running = _children.Any(c => (c.Proc == null ? c.Task.start : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); } // the Linux start records no process handle
                 if (running) PublishCommand(module, uniqueId, Command.Restart);
                 else return HandleStart(configRoot, relPath); // a stopped module is started by a restart
             }
