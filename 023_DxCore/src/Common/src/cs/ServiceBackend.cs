@@ -110,12 +110,13 @@ namespace dxrun
                 // systemctl list-units covers loaded units; the unit files in /etc/systemd/system
                 // add configured units that are not loaded.
                 var seen = new HashSet<string>(StringComparer.Ordinal);
+                var units = InstalledModuleTypes().Append("dxmanager").Select(t => t + "@*.service").ToArray();   // units are named <ProcessName>@...
                 try
                 {
                     // --plain --no-legend returns columns UNIT LOAD ACTIVE SUB DESCRIPTION;
                     // the first token is the unit name.
-                    foreach (string line in CaptureSystemctl("list-units", "--type=service", "--all",
-                                                              "--plain", "--no-legend", "dx*@*.service").Split('\n'))
+                    foreach (string line in CaptureSystemctl(new[] { "list-units", "--type=service", "--all",
+                                                              "--plain", "--no-legend" }.Concat(units).ToArray()).Split('\n'))
                     {
                         string t = line.Trim();
                         if (t.Length == 0) continue;
@@ -127,7 +128,7 @@ namespace dxrun
                 catch { }
                 try
                 {
-                    foreach (string f in Directory.EnumerateFiles("/etc/systemd/system", "dx*@*.service"))
+                    foreach (string f in units.SelectMany(u => Directory.EnumerateFiles("/etc/systemd/system", u)))
                         seen.Add(Path.GetFileName(f));
                 }
                 catch { }

@@ -331,12 +331,12 @@ internal sealed partial class ServiceBackend
 
     // The installable module types: the executables in this manager's folder with a templates/<type>.json (exe-stem form),
     // never the manager or dxrun itself.
-    private List<string> InstalledModuleTypes()
-        => (TORDEVAN.Common.IsWindows() ? Directory.EnumerateFiles(_exeDir, "*.exe").Select(f => Path.GetFileNameWithoutExtension(f)!)
-                                      : Directory.EnumerateFiles(_exeDir).Select(f => Path.GetFileName(f)!)
+    private static List<string> InstalledModuleTypes()
+        => (TORDEVAN.Common.IsWindows() ? Directory.EnumerateFiles(AppContext.BaseDirectory, "*.exe").Select(f => Path.GetFileNameWithoutExtension(f)!)
+                                      : Directory.EnumerateFiles(AppContext.BaseDirectory).Select(f => Path.GetFileName(f)!)
                                          .Where(b => b != null
                                                      && b.IndexOf('.') < 0 && b != "createdump" && b != "run"))
-            .Where(n => TORDEVAN.ConfigEdit.IsSafeModuleName(n) && File.Exists(Path.Combine(_exeDir, "templates", n + ".json"))
+            .Where(n => TORDEVAN.ConfigEdit.IsSafeModuleName(n) && File.Exists(Path.Combine(AppContext.BaseDirectory, "templates", n + ".json"))
                         && !string.Equals(n, "dxmanager", StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(n, "dxrun", StringComparison.OrdinalIgnoreCase))
             // Name order.
