@@ -175,6 +175,7 @@ public class DxRunTests
         Assert.True((bool)created["ok"], created.ToString());
         Assert.True(File.Exists(Path.Combine(svc.Box.Root, "PB", "project.dx")));
         Assert.True(svc.Box.Running("dxmanager dxmanager.json\ndxnetscan dxnetscan.json\ndxweb dxweb.json"), svc.Box.Units);
+        Assert.DoesNotContain("is not installed", svc.Box.Run("start PB")); // the blank template's dxmanager row: the manager dxrun starts itself
         var list = Ask("dx-project", "onproj", new { reqId = "3", op = "list", token });
         Assert.Equal(new[] { "PA", "PB" }, list["projects"].ToObject<string[]>().Order());
         var index = Ask("dx-config", "oncfg", new { reqId = "4", op = "index", project = "PB", token });

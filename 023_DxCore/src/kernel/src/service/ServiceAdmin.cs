@@ -376,6 +376,7 @@ internal sealed partial class ServiceBackend
 
         // Not installed for this environment: skip, don't fail the project, so
         // applying a project never tries to spawn a module it can't find.
+        if (string.Equals(moduleName, "dxmanager", StringComparison.OrdinalIgnoreCase)) return true; // the project's manager row: Spawn starts it
         if (!InstalledModuleTypes().Any(t => string.Equals(t, moduleName, StringComparison.OrdinalIgnoreCase)))
         {
             o.WriteLine($"dxrun: skipped '{m.name}' in project '{project}' — module type '{moduleName}' is not installed; link it in DX Edit.");
