@@ -241,6 +241,8 @@ public class DxManagerTests
         Assert.True((bool)Ask("save", new { path = "ns.csv", content = "disable,name,description,url\n,a,,h\n" })["ok"]);
         Assert.True((bool)Ask("apply", new { path = "ns.csv", content = "disable,name,description,url\n,b,,h\n" })["ok"]);
         Assert.Equal("disable,name,description,url\n,b,,h\n", File.ReadAllText(Path.Combine(mgr.Dir, "ns.csv")));
+        var arrayTrigger = File.ReadAllText(Path.Combine(mgr.Dir, "ns.json")).Replace("\"trigger\": 500", "\"trigger\": [\"2000\"]");
+        Assert.True((bool)Ask("apply", new { path = "ns.json", content = arrayTrigger })["ok"], "the shipped schema refused an array trigger");
         Assert.True((bool)Ask("rename", new { path = "ns.json", newPath = "ns2.json", baseHash = Hash("ns.json") })["ok"]);
         Assert.True(File.Exists(Path.Combine(mgr.Dir, "ns2.json")) && !File.Exists(Path.Combine(mgr.Dir, "ns.json")));
         Assert.True((bool)Ask("delete", new { path = "ns2.json", baseHash = Hash("ns2.json") })["ok"]);
