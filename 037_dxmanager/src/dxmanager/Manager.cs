@@ -1313,7 +1313,7 @@ namespace dxmanager
                 PublishCommand(module, uniqueId, Command.Exit);
                 if (liveStop) ScheduleKillFallback(fullStop);
             }
-            if (liveStop) lock (_childrenLock) { for (int i = 0; i < _children.Count; i++) if (_children[i].Proc == null && string.Equals(_children[i].Task.path, fullStop, StringComparison.OrdinalIgnoreCase)) _children[i] = (_children[i].Task with { start = false }, null); } // the Linux start's record: stopped
+            if (liveStop) MarkLinuxStart(fullStop, false);
             result.ok = true;
             return result;
         }
@@ -1330,7 +1330,7 @@ namespace dxmanager
             bool live = TORDEVAN.ConfigWriter.TryConfine(configRoot, relPath, out var full, out _);
             if (live && !IsConsoleMode(ResolveModeForConfig(full)))
             {
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u") + "; " + LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=i"));
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) { LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u") + "; " + LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=i")); MarkLinuxStart(full, true); }
                 else ServiceRestart(module, ProjectForConfig(relPath), Path.GetFileName(full));
             }
             else
@@ -1342,6 +1342,12 @@ namespace dxmanager
             }
             result.ok = true;
             return result;
+        }
+
+        // The Linux start's record of a module (no process handle) says whether it runs: a stop clears it, a restart sets it.
+        private void MarkLinuxStart(string full, bool start)
+        {
+            lock (_childrenLock) for (int i = 0; i < _children.Count; i++) if (_children[i].Proc == null && string.Equals(_children[i].Task.path, full, StringComparison.OrdinalIgnoreCase)) _children[i] = (_children[i].Task with { start = start }, null);
         }
 
         /// <summary>After Exit, if the module hasn't terminated, kill its process so the UI is accurate.</summary>
