@@ -144,6 +144,7 @@ public class DxRunTests
         Assert.Contains("dxrun: project 'PA' started as a service.", box.Run("start PA"));
         Assert.True(box.Running("dxmanager dxmanager.json\ndxnetscan ns.json\nsolvalor alarm.json"), box.Units);
         Assert.True(Eventually(() => box.Log("dxmanager").Contains("Successfully started DX Manager")), box.Log("dxmanager"));
+        Assert.Contains("  solvalor@", box.Run("status")); // the units of every module type, not only dx*
         Assert.Contains("dxrun: project 'PA' stopped.", box.Run("stop PA"));
         Assert.True(box.Running(""), box.Units);
         var list = box.Run("list");
@@ -174,6 +175,7 @@ public class DxRunTests
         Assert.True((bool)created["ok"], created.ToString());
         Assert.True(File.Exists(Path.Combine(svc.Box.Root, "PB", "project.dx")));
         Assert.True(svc.Box.Running("dxmanager dxmanager.json\ndxnetscan dxnetscan.json\ndxweb dxweb.json"), svc.Box.Units);
+        Assert.DoesNotContain("is not installed", svc.Box.Run("start PB")); // the blank template's dxmanager row: the manager dxrun starts itself
         var list = Ask("dx-project", "onproj", new { reqId = "3", op = "list", token });
         Assert.Equal(new[] { "PA", "PB" }, list["projects"].ToObject<string[]>().Order());
         var index = Ask("dx-config", "oncfg", new { reqId = "4", op = "index", project = "PB", token });

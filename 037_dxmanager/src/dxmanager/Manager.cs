@@ -1128,7 +1128,8 @@ namespace dxmanager
             }
             else
             {
-                wasRunning = QueryServiceState(ResolveInstalledServiceName(ServiceName(plan.module, ProjectForConfig(oldRel), Path.GetFileName(plan.oldFull)))) == "Running";
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) lock (_childrenLock) { wasRunning = _children.Any(c => c.Proc == null && c.Task.start && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
+                else wasRunning = QueryServiceState(ResolveInstalledServiceName(ServiceName(plan.module, ProjectForConfig(oldRel), Path.GetFileName(plan.oldFull)))) == "Running";
             }
 
             if (console)
@@ -1312,6 +1313,7 @@ namespace dxmanager
                 PublishCommand(module, uniqueId, Command.Exit);
                 if (liveStop) ScheduleKillFallback(fullStop);
             }
+            if (liveStop) MarkLinuxStart(fullStop, false);
             result.ok = true;
             return result;
         }
@@ -1328,18 +1330,24 @@ namespace dxmanager
             bool live = TORDEVAN.ConfigWriter.TryConfine(configRoot, relPath, out var full, out _);
             if (live && !IsConsoleMode(ResolveModeForConfig(full)))
             {
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u") + "; " + LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=i"));
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) { LinuxProcess.RunCommand(LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=u") + "; " + LinuxModuleCommand(new MRunTask { moduleName = module, path = full }, "-s=i")); MarkLinuxStart(full, true); }
                 else ServiceRestart(module, ProjectForConfig(relPath), Path.GetFileName(full));
             }
             else
             {
                 bool running = false;
-                if (live) lock (_childrenLock) { running = _children.Any(c => c.Proc != null && !SafeHasExited(c.Proc) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); }
+                if (live) lock (_childrenLock) { running = _children.Any(c => (c.Proc == null ? c.Task.start : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); } // the Linux start records no process handle
                 if (running) PublishCommand(module, uniqueId, Command.Restart);
                 else return HandleStart(configRoot, relPath); // a stopped module is started by a restart
             }
             result.ok = true;
             return result;
+        }
+
+        // The Linux start's record of a module (no process handle) says whether it runs: a stop clears it, a restart sets it.
+        private void MarkLinuxStart(string full, bool start)
+        {
+            lock (_childrenLock) for (int i = 0; i < _children.Count; i++) if (_children[i].Proc == null && string.Equals(_children[i].Task.path, full, StringComparison.OrdinalIgnoreCase)) _children[i] = (_children[i].Task with { start = start }, null);
         }
 
         /// <summary>After Exit, if the module hasn't terminated, kill its process so the UI is accurate.</summary>
