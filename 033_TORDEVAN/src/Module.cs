@@ -62,7 +62,7 @@ namespace TORDEVAN
                     }
                     else
                     {
-                        var info = new ProcessStartInfo { FileName = "dxservice", UseShellExecute = false };
+                        var info = new ProcessStartInfo { FileName = "dxservice", UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(cmdline.config)) };
                         foreach (var arg in new[] { install ? "start" : "stop", ProcessName, Path.GetFileName(cmdline.config), cmdline.generation })
                             if (!string.IsNullOrEmpty(arg)) info.ArgumentList.Add(arg);
                         try { Process.Start(info)?.WaitForExit(); }

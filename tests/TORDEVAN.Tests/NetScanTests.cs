@@ -143,12 +143,12 @@ internal static class DxService
 {
     public static readonly string Tool = Path.GetFullPath(Path.Combine(ModuleProcess.BinDir, "..", "stubs", "dxservice"));
 
-    /// <summary>Runs bin/module -s=verb -c=config in the config's folder; the services' pids and output go to run (beside the project folder when null).</summary>
+    /// <summary>Runs bin/module -s=verb -c=config from the run folder's parent, not the config's folder, as a user does; the services' pids and output go to run (beside the project folder when null).</summary>
     public static string Run(string module, string verb, string config, string run = null)
     {
         run ??= Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(config)), "run");
         var psi = new ProcessStartInfo(Path.Combine(ModuleProcess.BinDir, module), $"-s={verb} -c={config}")
-            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(config) };
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(run) };
         psi.Environment["PATH"] = Tool + ":" + psi.Environment["PATH"];
         psi.Environment["DX_BIN"] = ModuleProcess.BinDir;
         psi.Environment["DX_SERVICE_RUN"] = run;
