@@ -118,7 +118,7 @@ namespace TORDEVAN
 			state.LastDataTime = now;
 
 			// If we were in a restart cycle, data flow has recovered
-			if (_restartInProgress)
+			if (_restartCount > 0)
 			{
 				_restartInProgress = false;
 				_restartCount = 0;
