@@ -458,6 +458,7 @@ namespace TORDEVAN
 
             if (staleInstances.Any())
             {
+                RecalculateTaskAssignments();
                 OnActiveNodesChanged?.Invoke(_hasher.GetActiveNodes());
             }
         }
