@@ -1,5 +1,5 @@
 // dxforward (038): on trigger, tag values (from another module's onchange, or a plain tag topic) go into a text file, a PDF and a mail (to a one-shot SMTP sink), and <name>.output pulses.
-// File name and mail subject come from tags; the mail has a header and footer and goes out only once there is content.
+// File name and mail subject come from tags (the subject inside an onchange batch); the mail has a header and footer and goes out only once there is content.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -54,12 +54,11 @@ public class ForwardTests
         File.WriteAllText(Path.Combine(dir, "foot.txt"), "-- dxforward");
         using var listener = new Listener(broker.Port, "xda.json://#");
         listener.Publish("xda.json://DEM0/DEM0/fname", """{"fname":[[1796925679768,"report.txt"]]}""", retain: true).Wait();
-        listener.Publish("xda.json://DEM0/DEM0/subj", """{"subj":[[1796925679768,"Pump report"]]}""", retain: true).Wait();
         using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
         Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
         Thread.Sleep(1000); // a few trigger ticks with nothing buffered: header and footer alone send no mail
 
-        listener.Publish("xda.json://DEM0.other.x1/DEM0/onchange", """{"line":[[1796925679768,"first line\\nsecond line"]]}""").Wait();
+        listener.Publish("xda.json://DEM0.other.x1/DEM0/onchange", """{"line":[[1796925679768,"first line\\nsecond line"]],"subj":[[1796925679768,"Pump report"]]}""").Wait();
         listener.Publish("xda.json://DEM0/DEM0/note", """{"note":[[1796925679768,"pump 3 stopped"]]}""", retain: true).Wait();
 
         foreach (var name in new[] { "log", "rep", "alarm" })

@@ -460,6 +460,10 @@ namespace TORDEVAN
                     try
                     {
                         changed = cache.Set(td);
+                        if (name == "onchange")
+                        {
+                            JsonConvert.DeserializeObject<JObject>(payload, jsonSettings).Properties().ToList().ForEach(p => cache.Set(Decode(p.Name, new JObject(p).ToString())));
+                        }
                     }
                     catch (Exception)
                     {
