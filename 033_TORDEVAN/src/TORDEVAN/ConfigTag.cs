@@ -798,7 +798,7 @@ namespace TORDEVAN
 
     private void WriteCsv()
     {
-      configTags.Where(x => x.Source == ConfigSource.CsvFileName).Select(x => GetFullPath((string)x.Value, filename).ToLower()).ToList().ForEach(x =>
+      configTags.Where(x => x.Source == ConfigSource.CsvFileName).Select(x => GetFullPath((string)x.Value, filename)).ToList().ForEach(x =>
       {
         WriteCsv(x);
       });
