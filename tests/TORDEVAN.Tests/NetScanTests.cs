@@ -86,16 +86,15 @@ public class NetScanTests
         Assert.True(a.WaitForOutput("Redundancy: Instance joined") && b.WaitForOutput("Redundancy: Instance joined"), a.Output + b.Output);
         Thread.Sleep(1000);
         var (heldA, heldB) = (Held(a), Held(b));
-        var before = listener.Messages.Count;
         b.Dispose();
+        open.Stop(); // a value that only a scan after b's end can give: a closes what it took over with 0
         for (int i = 0; i < 100 && Held(a).Count < 4; i++) Thread.Sleep(100);
 
         Assert.Equal(4, heldA.Count + heldB.Count);
         Assert.Equal(4, heldA.Union(heldB).Count());
         Assert.True(a.WaitForOutput("Redundancy: Instance closed"), a.Output);
         Assert.Equal(4, Held(a).Count);
-        Assert.True(heldB.Count == 0 || listener.WaitFor(m => listener.Messages.Skip(before).Contains(m) && heldB.All(t => JObject.Parse(m.payload)[t + ".h"] != null)) != null, a.Output);
-        open.Stop();
+        Assert.True(heldB.All(t => listener.WaitFor(m => JObject.Parse(m.payload)[t + ".h"]?.Last?[1].Value<long>() == 0) != null), a.Output);
     }
 
     [Fact]
