@@ -1124,7 +1124,7 @@ namespace dxmanager
             bool wasRunning;
             if (console)
             {
-                lock (_childrenLock) { wasRunning = _children.Any(c => c.Proc != null && !SafeHasExited(c.Proc) && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
+                lock (_childrenLock) { wasRunning = _children.Any(c => (c.Proc == null ? c.Task.start : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
             }
             else
             {
