@@ -160,6 +160,7 @@ public class DxManagerTests
         var pfx = Path.Combine(dir, "server.pfx");
         File.WriteAllBytes(pfx, req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx, ""));
         using var mgr = new ManagerRun(cert: pfx).Start();
+        Thread.Sleep(1000); // the index is kept (retained) before the editors subscribe: a subscribe at the same moment as its publish can miss it
         var topic = "xda.json://+/dx-config";
         var tls = new List<(string, string)>();
         var wss = new List<(string, string)>();
