@@ -10,12 +10,12 @@ namespace TORDEVAN.Tests;
 
 public class NetScanTests
 {
-    private static string WriteConfig(string dir, int brokerPort, string csv)
+    private static string WriteConfig(string dir, int brokerPort, string csv, string extra = "")
     {
         var config = Path.Combine(dir, "dxnetscan.json");
         File.WriteAllText(config, $$"""
             { "servers": [ { "url": "127.0.0.1:{{brokerPort}}", "project": "DEM0" } ],
-              "id": "netscan", "meta": { "name": "dxnetscan" },
+              "id": "netscan", "meta": { "name": "dxnetscan" },{{extra}}
               "task": [ { "enable": true, "id": "grp1", "trigger": 500, "timeout": 500, "data": [ { "$csv": "dxnetscan.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "dxnetscan.csv"), csv);
@@ -59,6 +59,20 @@ public class NetScanTests
         Assert.Contains("No license found.", DxService.Log(run));
         Assert.True(DxService.Ended(pid), "-s=u did not stop the module");
         Assert.False(File.Exists(config), "-s=u wrote the deleted config back");
+    }
+
+    [Fact]
+    public void WatchdogCountsUpTheRestartsOfADeadTaskUnderUpdate()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var config = WriteConfig(dir, broker.Port, $"disable,name,description,url\n,closed,,127.0.0.1:{Broker.FreePort()}\n",
+            """ "watchdog": 1000, "update": [ "500" ],""");
+        using var module = new ModuleProcess("dxnetscan", $"-s=c -c={config}");
+
+        // the status tags and the port's 0 a restart writes into the new store are no recovery of the dead task
+        Assert.True(module.WaitForOutput("(attempt 2/3)", 40000), module.Output);
+        Assert.DoesNotContain("Data flow recovered", module.Output);
     }
 
     [Fact]

@@ -116,15 +116,6 @@ namespace TORDEVAN
 				state.HasReceivedData = true;
 			}
 			state.LastDataTime = now;
-
-			// If we were in a restart cycle, data flow has recovered
-			if (_restartCount > 0)
-			{
-				_restartInProgress = false;
-				_restartCount = 0;
-				_status.LogInformation("Data watchdog: Data flow recovered after restart");
-				LogFile("Data flow recovered after restart");
-			}
 		}
 
 		/// <summary>
@@ -257,6 +248,14 @@ namespace TORDEVAN
 					var age = now - t.LastDataTime;
 					var msg = $"[{t.TaskId}] No new data for {age.TotalMinutes:F1} min. Last data: {t.LastDataTime:yyyy-MM-dd HH:mm:ss} UTC (url: {t.Url})";
 					LogFile(msg);
+				}
+
+				// If we were in a restart cycle, data flow has recovered once a connected task has fresh data
+				if (fresh > 0 && _restartCount > 0)
+				{
+					_restartCount = 0;
+					_status.LogInformation("Data watchdog: Data flow recovered after restart");
+					LogFile("Data flow recovered after restart");
 				}
 
 				var filteredTotal = stalled + connDown + fresh + skipped;
