@@ -1007,7 +1007,7 @@ namespace dxhislog
 
         private void TransferDataToFile(LoggerConfigTask task)
         {
-            FlushToFile(task);
+            FlushToFile(task).Wait();
         }
 
         private async Task FlushToFile(LoggerConfigTask task)

@@ -62,13 +62,23 @@ public class HistorianTests
         Assert.Equal("ack", (string)audit["user1"][0][1][1]);
         var manifest = WaitForFile(Path.Combine(data, "his.log.audit"), "datacount.json", o => o["daily"] != null);
         Assert.Equal(1, (long)manifest["daily"][now.ToString("yyyyMMdd")]);
-        // after a restart (shutdown rows in the hour file) one more point counts one more
+        // points of four roles (DEM0: none) just before the stop are written before the shutdown rows, which stay on top; after a restart one more point counts one more
+        string[] roles = ["r1", "r2", "r3", "DEM0"];
+        foreach (var role in roles)
+            listener.Publish($"xda.json://DEM0.dxsim.sim1/{role}/onchange", $$"""{"sim1.t1":[[{{ms(DateTime.UtcNow)}},2.75]]}""").Wait();
+        Thread.Sleep(300);
         module.Stop();
+        foreach (var role in roles)
+        {
+            var stopped = JObject.Parse(File.ReadAllText(Path.Combine(data, role == "DEM0" ? "" : role, $"-{DateTime.UtcNow:yyyyMMdd-HH}.log")));
+            Assert.True((string)stopped["sim1.t1"][0][2] == "shutdown" && stopped["sim1.t1"].Any(x => (double?)x[1] == 2.75), role + ": " + stopped);
+        }
+        Assert.Equal(4, JObject.Parse(File.ReadAllText(Path.Combine(data, "datacount.log"))).Properties().Sum(p => (long)p.Value));
         using var restarted = new ModuleProcess("dxhislog", $"-s=c -c={config}");
         Assert.True(restarted.WaitForOutput("Loading Logger alm"), restarted.Output);
         Thread.Sleep(3500);
         listener.Publish("xda.json://DEM0.dxsim.sim1/DEM0/onchange", $$"""{"sim1.t1":[[{{ms(DateTime.UtcNow)}},3.5]]}""").Wait();
-        count = WaitForFile(data, "datacount.log", o => o.Properties().Sum(p => (long)p.Value) >= 4);
+        count = WaitForFile(data, "datacount.log", o => o.Properties().Sum(p => (long)p.Value) >= 5);
         Assert.True(count != null, File.ReadAllText(Path.Combine(data, "datacount.log")));
     }
 
