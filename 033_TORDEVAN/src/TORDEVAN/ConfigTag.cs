@@ -423,9 +423,9 @@ namespace TORDEVAN
     {
       Unwatch();
 
-      watchFiles[filename.ToLower()] = File.GetLastWriteTimeUtc(filename);
+      watchFiles[filename] = File.GetLastWriteTimeUtc(filename);
 
-      configTags.Where(x => x.Source == ConfigSource.CsvFileName).Select(x => GetFullPath((string)x.Value, filename).ToLower()).ToList().ForEach(x =>
+      configTags.Where(x => x.Source == ConfigSource.CsvFileName).Select(x => GetFullPath((string)x.Value, filename)).ToList().ForEach(x =>
       {
         watchFiles[x] = File.GetLastWriteTimeUtc(x);
       });
@@ -466,7 +466,7 @@ namespace TORDEVAN
     {
       lock (watchLock)
       {
-        var changedFilename = e.FullPath.ToLower();
+        var changedFilename = e.FullPath;
         if(e.ChangeType == WatcherChangeTypes.Changed && watchFiles.ContainsKey(changedFilename))
         {
           // https://stackoverflow.com/questions/1764809/filesystemwatcher-changed-event-is-raised-twice
@@ -486,7 +486,7 @@ namespace TORDEVAN
     {
       lock (watchLock)
       {
-        var oldFilename = e.OldFullPath.ToLower();
+        var oldFilename = e.OldFullPath;
         var newFilename = e.FullPath.ToLower();
         if(!newFilename.EndsWith(".tmp") && watchFiles.ContainsKey(oldFilename))
         {
