@@ -212,11 +212,17 @@ public class DxManagerTests
         var conRestarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns2.json" })["ok"];
         for (int i = 0; i < 150 && !DxService.Log(mgr.Run).Contains("Handover complete"); i++) Thread.Sleep(100);
         var conRenamed = (bool)Ask(mgr, c, got, "rename", new { path = "ns2.json", newPath = "ns4.json", baseHash = Hash("ns2.json") })["ok"] && Pid("ns4") != 0;
+        // a console module that has ended by itself (SIGTERM, as its trial ends) is started again by a restart
+        var p4 = Pid("ns4");
+        Process.Start("kill", $"-TERM {p4}").WaitForExit();
+        for (int i = 0; i < 100 && Directory.Exists("/proc/" + p4); i++) Thread.Sleep(100);
+        var endedRestarted = (bool)Ask(mgr, c, got, "restart", new { path = "ns4.json" })["ok"] && Pid("ns4", p4) != p4;
         mgr.Stop();
 
         Assert.True((svcStopped, svcStarted, svcRestarted, renamed) == (true, true, true, true), $"service-mode ns: stopped {svcStopped}, started {svcStarted}, restarted {svcRestarted}, renamed {renamed}\n" + mgr.Output);
         Assert.True(conStarted && conRestarted && DxService.Log(mgr.Run).Contains("Handover complete"), "the restart of console row ns2 did not reach it\n" + mgr.Output);
         Assert.True(conRenamed, "the renamed running console row ns4 was not started\n" + mgr.Output);
+        Assert.True(endedRestarted, "the restart of console row ns4, ended by itself, started nothing\n" + mgr.Output);
         Assert.True(stopped, "the Exit command did not end ns2\n" + mgr.Output);
         Assert.True(deleted && DxService.Ended(pid) && DxService.Ended(pid2), "module still running");
         Assert.False(File.Exists(Path.Combine(mgr.Dir, "ns3.json")), "the stop wrote the deleted config back");

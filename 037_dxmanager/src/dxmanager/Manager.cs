@@ -1124,7 +1124,7 @@ namespace dxmanager
             bool wasRunning;
             if (console)
             {
-                lock (_childrenLock) { wasRunning = _children.Any(c => (c.Proc == null ? c.Task.start : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
+                lock (_childrenLock) { wasRunning = _children.Any(c => (c.Proc == null ? c.Task.start && LinuxModuleLives(c.Task) : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
             }
             else
             {
@@ -1283,6 +1283,9 @@ namespace dxmanager
             catch { return true; }
         }
 
+        // A module the Linux start ran (no process handle) lives while a process of it runs on the row's config (-c=, from its folder), its successor's after a handover too.
+        private static bool LinuxModuleLives(MRunTask t) => Process.GetProcessesByName(t.moduleName).Any(p => { try { var c = File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').FirstOrDefault(a => a.StartsWith("-c=")); return c != null && string.Equals(Path.GetFullPath(c[3..], new DirectoryInfo($"/proc/{p.Id}/cwd").LinkTarget ?? "/"), t.path, StringComparison.OrdinalIgnoreCase); } catch { return false; } });
+
         /// <summary>Live module name + unique id for stop/restart (from disk, never a tag).</summary>
         private (string module, string uniqueId) ResolveLiveIdentity(string configRoot, string relPath)
         {
@@ -1336,7 +1339,7 @@ namespace dxmanager
             else
             {
                 bool running = false;
-                if (live) lock (_childrenLock) { running = _children.Any(c => (c.Proc == null ? c.Task.start : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); } // the Linux start records no process handle
+                if (live) lock (_childrenLock) { running = _children.Any(c => (c.Proc == null ? c.Task.start && LinuxModuleLives(c.Task) : !SafeHasExited(c.Proc)) && string.Equals(c.Task.path, full, StringComparison.OrdinalIgnoreCase)); } // the Linux start records no process handle
                 if (running) PublishCommand(module, uniqueId, Command.Restart);
                 else return HandleStart(configRoot, relPath); // a stopped module is started by a restart
             }
