@@ -145,6 +145,7 @@ public class DxRunTests
         Assert.True(box.Running("dxmanager dxmanager.json\ndxnetscan ns.json\nsolvalor alarm.json"), box.Units);
         Assert.True(Eventually(() => box.Log("dxmanager").Contains("Successfully started DX Manager")), box.Log("dxmanager"));
         Assert.Contains("  solvalor@", box.Run("status")); // the units of every module type, not only dx*
+        Assert.Contains("Successfully started DX Manager", box.Run("logs PA")); // a unit's own output
         Assert.Contains("dxrun: project 'PA' stopped.", box.Run("stop PA"));
         Assert.True(box.Running(""), box.Units);
         var list = box.Run("list");
