@@ -137,6 +137,7 @@ namespace dxrun
             }
             try
             {
+                var types = InstalledModuleTypes().Append("dxmanager").ToHashSet(StringComparer.OrdinalIgnoreCase);   // services are named <exe>[_id][_project]@...
                 var si = new ProcessStartInfo { FileName = "sc.exe", Arguments = "query state= all", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
                 using var p = Process.Start(si);
                 string txt = p.StandardOutput.ReadToEnd();
@@ -146,7 +147,7 @@ namespace dxrun
                     string t = line.Trim();
                     if (!t.StartsWith("SERVICE_NAME:", StringComparison.OrdinalIgnoreCase)) continue;
                     string nm = t.Substring("SERVICE_NAME:".Length).Trim();
-                    if (nm.StartsWith("dx", StringComparison.OrdinalIgnoreCase) && nm.Contains('@')) rows.Add(nm);
+                    if (types.Contains(ParseServiceName(nm).exe) && nm.Contains('@')) rows.Add(nm);
                 }
             }
             catch { /* best effort */ }
@@ -250,6 +251,7 @@ namespace dxrun
             try
             {
                 string txt = CaptureSc("query state= all");
+                var types = InstalledModuleTypes().Append("dxmanager").ToHashSet(StringComparer.OrdinalIgnoreCase);
                 string cur = null;
                 foreach (string raw in txt.Split('\n'))
                 {
@@ -260,7 +262,7 @@ namespace dxrun
                     }
                     else if (line.StartsWith("STATE", StringComparison.OrdinalIgnoreCase) && cur != null)
                     {
-                        if (cur.StartsWith("dx", StringComparison.OrdinalIgnoreCase) && cur.Contains('@'))
+                        if (types.Contains(ParseServiceName(cur).exe) && cur.Contains('@'))
                         {
                             int lastSp = line.LastIndexOf(' ');
                             string tok = lastSp >= 0 ? line.Substring(lastSp + 1).Trim() : line;
