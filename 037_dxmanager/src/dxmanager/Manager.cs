@@ -1128,7 +1128,7 @@ namespace dxmanager
             }
             else
             {
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) lock (_childrenLock) { wasRunning = _children.Any(c => c.Proc == null && c.Task.start && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) lock (_childrenLock) { wasRunning = _children.Any(c => c.Proc == null && c.Task.start && LinuxModuleLives(c.Task) && string.Equals(c.Task.path, plan.oldFull, StringComparison.OrdinalIgnoreCase)); }
                 else wasRunning = QueryServiceState(ResolveInstalledServiceName(ServiceName(plan.module, ProjectForConfig(oldRel), Path.GetFileName(plan.oldFull)))) == "Running";
             }
 
