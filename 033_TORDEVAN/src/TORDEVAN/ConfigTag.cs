@@ -166,6 +166,7 @@ namespace TORDEVAN
         plist.AddRange( configTags.Where(x => x.Source == ConfigSource.JsonFile).Select(x => "$cfg.set/" + module + "/" + x.Path + "/#") );
         plist.AddRange( configTags.Where(x => x.Source == ConfigSource.JsonFile).Select(x => "$cfg.get/" + module + "/" + x.Path + "/#") );
         if(editorManager != null) editorManager.Register(plist,OnChangeEnum.Any);
+        Watch();
       }
 
       List<ConfigMeta> meta = Meta(configTags, projectName, filename);
@@ -347,6 +348,7 @@ namespace TORDEVAN
           if(ts != null && ts.Any())
           {
             csvTags.AddRange(ts);
+            mapPaths.RemoveAll(m => m.JsonPath == x.Path);
             mapPaths.Add(new MapPath{ JsonPath = x.Path, PhysicalPath = csvFilename});
           }
         });
