@@ -460,15 +460,15 @@ namespace dxrestapicli
                 }
                 if (h is string)
                 {
-                    var headerKeyPair = ((string)h).Replace(" ", "").Split(":");
-                    webRequest.Headers.Add(headerKeyPair[0], headerKeyPair[1]);
+                    var headerKeyPair = ((string)h).Split(":", 2);
+                    webRequest.Headers.Add(headerKeyPair[0].Trim(), headerKeyPair[1].Trim());
                 }
             });
 
             if ("POST" == webRequest.Method || "PUT" == webRequest.Method)
             {
                 string tempBody = "";
-                if (device.body.Contains("/"))
+                if (device.body.Contains("/") && File.Exists(device.body))
                 {
                     tempBody = File.ReadAllText(device.body);
                 }
