@@ -117,14 +117,21 @@ namespace dxmodslave
         //Create Serial Server
         Task.Run(async () =>
         {
-          serial = await ConnectToSerial(slave, task.url.ToString()!, token);
-          status.LogSuccess($"Successfully loaded Modbus Slave at {task.url}.");
-          serial_slave_list.TryAdd(task.stationID, slave);
-          device_list.TryAdd(task.stationID, task);
-          slave.OnDataReceived += (object sender, HslCommunication.Core.Net.PipeSession source, byte[] data) =>
+          try
           {
-            ProcessOnDataReceived(task, slave, data);
-          };
+            serial = await ConnectToSerial(slave, task.url.ToString()!, token);
+            status.LogSuccess($"Successfully loaded Modbus Slave at {task.url}.");
+            serial_slave_list.TryAdd(task.stationID, slave);
+            device_list.TryAdd(task.stationID, task);
+            slave.OnDataReceived += (object sender, HslCommunication.Core.Net.PipeSession source, byte[] data) =>
+            {
+              ProcessOnDataReceived(task, slave, data);
+            };
+          }
+          catch (Exception ex) when (!token.IsCancellationRequested)
+          {
+            status.LogException(ex, $"Failed to load Modbus Slave at {task.url}.");
+          }
         });
       }
 
@@ -172,7 +179,8 @@ namespace dxmodslave
 
         if (!occupied)
         {
-          slave.StartSerialSlave(port);
+          var result = slave.StartSerialSlave(port);
+          if (!result.IsSuccess) throw new IOException(result.Message);
           break;
         }
         await Task.Delay(TimeSpan.FromMilliseconds(5000), token);
@@ -199,6 +207,9 @@ namespace dxmodslave
           kvp.Value.CloseSerialSlave();
         }
       }
+      slave_list.Clear();
+      serial_slave_list.Clear();
+      device_list.Clear();
     }
 
     private void ProcessOnDataReceived(ModbusSlaveConfigTask device, ModbusTcpServer slave, byte[] data)
