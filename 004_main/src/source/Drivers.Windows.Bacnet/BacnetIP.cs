@@ -41,6 +41,9 @@ namespace quaneno
         // exclusive->shared fallback. Two tasks on the same NIC can hit either concurrently.
         private readonly object _clientCreateLock = new object();
 
+        // WritePriority lives on the shared client, so set, write and reset happen as one step.
+        private readonly object _writePriorityLock = new object();
+
         // URLs whose IP was not bindable once, so a bad url is warned once rather than on every resolve.
         private readonly ConcurrentDictionary<string, byte> _warnedBindUrls = new();
 
@@ -380,6 +383,11 @@ namespace quaneno
                     bool subscribed = comm.SubscribeCOVRequest(adr, oid, invokeId,
                         false, false, 0, NextInvokeId());
                     status.LogDebug($"tag {tag.name} with address {tag.address} Subscribed status: {subscribed}");
+                    if (!subscribed)
+                    {
+                        all_ok = false;
+                        device.subscription = false;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -563,7 +571,7 @@ namespace quaneno
                                 ldata_old[0] = new BacnetValue(tagData.Value, value is bool b ? (b ? 1u : 0u) : Convert.ToUInt32(value));
                                 break;
                             case BacnetApplicationTags.BACNET_APPLICATION_TAG_UNSIGNED_INT:
-                                ldata_old[0] = new BacnetValue(Convert.ToUInt16(value));
+                                ldata_old[0] = new BacnetValue(tagData.Value, Convert.ToUInt32(value));
                                 break;
                             case BacnetApplicationTags.BACNET_APPLICATION_TAG_SIGNED_INT:
                                 ldata_old[0] = new BacnetValue(Convert.ToInt32(value));
@@ -587,10 +595,13 @@ namespace quaneno
                         (BacnetObjectTypes)tag.objectType, tag.address);
                     // Per call, not on the client: one client serves every device on a segment,
                     // so a persistent priority would leak into writes from other tasks.
-                    comm.WritePriority = priority;
                     bool suc;
-                    try { suc = comm.WritePropertyRequest(adr, eItem, property, ldata_old, NextInvokeId()); }
-                    finally { comm.WritePriority = 0; }
+                    lock (_writePriorityLock)
+                    {
+                        comm.WritePriority = priority;
+                        try { suc = comm.WritePropertyRequest(adr, eItem, property, ldata_old, NextInvokeId()); }
+                        finally { comm.WritePriority = 0; }
+                    }
                     if (suc)
                         status.LogInformation("Successfully wrote value to tag " + tag.name);
                 }
