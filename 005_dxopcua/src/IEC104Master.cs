@@ -553,6 +553,10 @@ namespace dxiec104
             {
                 return;
             }
+            lock (connectionLock)
+            {
+                tasks = tasks.ToList();
+            }
             switch (connectionEvent)
             {
                 case ConnectionEvent.OPENED:
@@ -607,6 +611,10 @@ namespace dxiec104
             if (!con.IsRunning || !connection_tasks.TryGetValue(key, out var tasks))
             {
                 return;
+            }
+            lock (connectionLock)
+            {
+                tasks = tasks.ToList();
             }
             foreach (var ca in tasks.SelectMany(t => t.dataVal).Select(x => x.ca).Distinct())
             {
