@@ -221,6 +221,7 @@ namespace TORDEVAN
         public static string SerializeJsonES6(string json)
         {
             var tmpContent = json.Replace("``", "!@##@!").Replace("\\\\`", "@#$$#@").Replace("\\`", "@#$$#@")
+                .Replace(@"\\", "$%##%$")
                 .Replace("\\\"", "#$%%$#"); ; //"@#$$#@" to replace "\`"
 
 
@@ -293,6 +294,7 @@ namespace TORDEVAN
                         .Replace("`", "\\`")
                         .Replace(@"\\", @"\")
                         .Replace(@"\t", "\t")
+                        .Replace("$%##%$", @"\")
                         ;
 
                     output += "`";
@@ -313,6 +315,7 @@ namespace TORDEVAN
 
             output = output.Replace("!@##@!", "``").Replace("@#$$#@", "`")
                 .Replace("#$%%$#", "\\\"")
+                .Replace("$%##%$", @"\\")
                 ;
 
             return output;
@@ -409,8 +412,8 @@ namespace TORDEVAN
                 {
                     var txt = File.ReadAllText(targetPath);
                     if (!string.IsNullOrWhiteSpace(txt))
-                        existing = JsonFile.DeserializeObject<
-                            Dictionary<string, List<List<object>>>>(txt) ?? existing;
+                        existing = JsonConvert.DeserializeObject<
+                            Dictionary<string, List<List<object>>>>(JsonFile.DeserializeJsonES6(txt)) ?? existing;
                 }
                 catch { return; }
             }
