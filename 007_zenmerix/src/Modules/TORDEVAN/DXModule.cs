@@ -1216,7 +1216,7 @@ namespace TORDEVAN
 
         private bool TryAdoptAndRun(CancellationToken token)
         {
-            bool started = true;
+            bool started = false;
             string productStopError = null;
             try
             {
@@ -1535,9 +1535,19 @@ namespace TORDEVAN
             {
                 config.task.ForEach(async (task) =>
                 {
-                    LOAD_TASK_MSG(task);
-                    await Task.Delay(10 * (task.index + 1));
-                    await Task.Run(() => StartTask(task, token), token);
+                    try
+                    {
+                        LOAD_TASK_MSG(task);
+                        await Task.Delay(10 * (task.index + 1));
+                        await Task.Run(() => StartTask(task, token), token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                    }
+                    catch (Exception ex)
+                    {
+                        status?.LogError($"Failed to run task(s). Please restart again.\n{ex.ToString()}");
+                    }
                 });
             }
             else
