@@ -176,7 +176,9 @@ namespace TORDEVAN
                 else if (date is string ts)
                 {
                     // try convert string to numeric type
-                    if (long.TryParse(ts, NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms))
+                    if (long.TryParse(ts, NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms)
+                        && ms >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds()
+                        && ms <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
                     {
                         var offset = DateTimeOffset.FromUnixTimeMilliseconds(ms);
                         result = offset.UtcDateTime;
@@ -201,7 +203,7 @@ namespace TORDEVAN
                         result = offset.UtcDateTime;
                         return true;
                     }
-                    catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException)
+                    catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException || ex is ArgumentOutOfRangeException)
                     {
 
                     }
@@ -294,7 +296,7 @@ namespace TORDEVAN
             val = 0;
             if (x != null && y != null && IsNumeric(x) && IsNumeric(y))
             {
-                val = Convert.ToDouble(x) + Convert.ToDouble(y);
+                val = Convert.ToDouble(x, CultureInfo.InvariantCulture) + Convert.ToDouble(y, CultureInfo.InvariantCulture);
                 return true;
             }
 
@@ -310,8 +312,8 @@ namespace TORDEVAN
             {
                 if (IsNumeric(x) && y != null && IsNumeric(y))
                 {
-                    x = Convert.ToDouble(x);
-                    y = Convert.ToDouble(y);
+                    x = Convert.ToDouble(x, CultureInfo.InvariantCulture);
+                    y = Convert.ToDouble(y, CultureInfo.InvariantCulture);
                 }
 
                 switch (op)
