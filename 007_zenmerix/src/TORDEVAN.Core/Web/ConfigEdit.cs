@@ -146,7 +146,9 @@ namespace TORDEVAN
                     string jsonText;
                     try { jsonText = File.ReadAllText(f); }
                     catch { continue; }
-                    var meta = JsonConvert.DeserializeObject<DummyMeta>(jsonText)?.meta;
+                    BaseConfigMeta meta;
+                    try { meta = JsonConvert.DeserializeObject<DummyMeta>(jsonText)?.meta; }
+                    catch { meta = null; }
                     bool hasDeclared = !string.IsNullOrWhiteSpace(meta?.name);
                     var mname = hasDeclared ? meta.name : typeOf?.Invoke(rel);
                     if (string.IsNullOrWhiteSpace(mname)) continue;
@@ -588,6 +590,17 @@ namespace TORDEVAN
             if (!deletion.ok)
             {
                 try { writer.Delete(newRel, null); } catch { }
+                try
+                {
+                    var (csvNow, csvNowSha256) = writer.ReadLive(launchListFile);
+                    var reverted = RepointCsvRow(csvNow, Path.GetFileName(newRel), Path.GetFileName(oldRel));
+                    if (reverted != null)
+                    {
+                        writer.SaveDraft(launchListFile, reverted);
+                        writer.ApplyCommit(launchListFile, csvNowSha256);
+                    }
+                }
+                catch { /* best effort, as with the repoint above */ }
                 result.error = deletion.error;
                 return result;
             }
