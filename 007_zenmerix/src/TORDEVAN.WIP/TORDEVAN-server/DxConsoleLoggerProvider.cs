@@ -153,7 +153,7 @@ namespace TORDEVAN
             {
                 var message = formatter(state, exception);
                 bool isDebug = message.StartsWith("[dbug]");
-                if (!IsEnabled(logLevel, isDebug && _logDebug))
+                if ((isDebug && !_logDebug) || !IsEnabled(logLevel, isDebug && _logDebug))
                     return;
 
                 // Containers, systemd, pipes, files: plain lines, no console cosmetics.
