@@ -196,8 +196,8 @@ namespace TORDEVAN
         // Existing snapshots are unaffected - this field is not persisted.
         internal string BuildDedupKey(TagData d)
         {
-            if (DedupKeySelector != null)
-                return DedupKeySelector(d);
+            if (DedupKeySelector?.Invoke(d) is string customKey)
+                return customKey;
 
             string valStr = d.Value == null ? "null"
                           : d.Value is JToken jt                    ? jt.ToString(Formatting.None)
@@ -365,6 +365,7 @@ namespace TORDEVAN
             copy.LastOnInitTimestamps = new ConcurrentDictionary<string, DateTime>(this.LastOnInitTimestamps);
             copy.LastWriteValues = new ConcurrentDictionary<string, object>(this.LastWriteValues ?? new ConcurrentDictionary<string, object>());
             copy.LastWriteTimestamps = new ConcurrentDictionary<string, DateTime>(this.LastWriteTimestamps ?? new ConcurrentDictionary<string, DateTime>());
+            copy.DedupKeys = this.DedupKeys == null ? null : new HashSet<string>(this.DedupKeys, StringComparer.Ordinal);
             return copy;
         }
 
