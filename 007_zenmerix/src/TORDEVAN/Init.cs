@@ -75,6 +75,7 @@ public static class Init
         if (!string.IsNullOrWhiteSpace(prefix)) sb.Append(prefix);
 
         foreach (var x in dict)
+            lock (_latestTagDataLock)
             lock (_tagsDatasetLocker)
             {
                 if (n_payload)
