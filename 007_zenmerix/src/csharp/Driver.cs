@@ -306,7 +306,7 @@ namespace TORDEVAN
 
       try
       {
-        bool dstAll = topicDst == "all" && config.projects.Contains(topicSrc);
+        bool dstAll = topicDst == "all" && config.projects.Contains(topicSrc.Split('.').First());
         string topicRole = (topicDst == topicSrc.Split('.').First() || config.projects.Contains(topicDst) || dstAll)
         ? "" : topicDst;
         ProcessOnTriggerData(data, topicRole);
