@@ -425,6 +425,9 @@ namespace TORDEVAN
                 if (Object.Equals(val, null))
                     return false;
 
+                if (Value == null || src.Value == null)
+                    return Value == src.Value;
+
                 if (val.ToString().Equals("0"))
                 {
                     if (!Value.GetType().Equals(src.Value.GetType()))
@@ -448,9 +451,9 @@ namespace TORDEVAN
                     {
                         if (0 == value0)
                         {
-                            return !(value1 == value0);
+                            return value1 == value0;
                         }
-                        if ((value1 - value0) / value0 > targetValue0 / 100.0)
+                        if (Math.Abs((value1 - value0) / value0) > targetValue0 / 100.0)
                             return false;
 
 
