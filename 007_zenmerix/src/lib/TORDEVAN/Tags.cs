@@ -250,8 +250,11 @@ namespace TORDEVAN
 
                 // Initialize the tag.
                 Tag t = new Tag();
-                tags.Add($"{connectorOption.server}:{connectorOption.port}".ToLower(), t);
-                connectionState.Add($"{connectorOption.server}:{connectorOption.port}", false); // not connected yet, init to false.
+                lock (gate)
+                {
+                    tags.Add($"{connectorOption.server}:{connectorOption.port}".ToLower(), t);
+                    connectionState.Add($"{connectorOption.server}:{connectorOption.port}", false); // not connected yet, init to false.
+                }
 
                 // Connect the tag objects.
                 t.status = status;
@@ -311,6 +314,12 @@ namespace TORDEVAN
                 {
                     i++;
                 }
+            }
+
+            lock (gate)
+            {
+                tags = null;
+                connectionState.Clear();
             }
         }
 
