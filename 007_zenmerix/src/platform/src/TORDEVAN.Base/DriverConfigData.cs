@@ -20,7 +20,7 @@ public abstract class DriverConfigData<DXData> : BaseConfigData<DXData> where DX
             this.address = src.address;
             this.type = src.type;
             this.length = int.TryParse(src.length, out var len) ? len : -1;
-            this.scale = double.TryParse(src.scale, out var scale) ? scale : 1;
+            this.scale = double.TryParse(src.scale, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var scale) ? scale : 1;
         }
     }
 }
