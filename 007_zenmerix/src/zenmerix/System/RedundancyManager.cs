@@ -523,6 +523,7 @@ namespace TORDEVAN
 
             if (staleInstances.Any())
             {
+                RecomputeTaskAssignmentsAndNotify();
                 OnActiveNodesChanged?.Invoke(_hasher.GetActiveNodes());
             }
         }
