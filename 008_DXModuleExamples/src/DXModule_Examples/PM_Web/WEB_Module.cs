@@ -323,7 +323,7 @@ namespace dxweb
                 }
                 else if (files_url.StartsWith("."))
                 {
-                    string val = files_url.Substring(2);
+                    string val = files_url.StartsWith("..") ? files_url : files_url.Substring(2);
                     val = val.Replace("/", Path.DirectorySeparatorChar.ToString());
                     files_url = Path.Combine(basepath, val);
                 }
