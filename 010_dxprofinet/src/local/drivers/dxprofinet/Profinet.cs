@@ -323,18 +323,22 @@ namespace dxprofinet
                     for (int j = 0; j < count; j++)
                     {
                         string addr = $"{area}{startNum + j}";
-                        if (addressIndex.TryGetValue(addr, out int idx))
+                        if (addressIndex.ContainsKey(addr))
                         {
-                            Array.Copy(result.Content, j, allBytes, idx * 2, 2);
+                            for (int k = 0; k < addresses.Length; k++)
+                                if (addresses[k] == addr)
+                                    Array.Copy(result.Content, j, allBytes, k * 2, 2);
                         }
                     }
                 }
                 else
                 {
                     // Fallback: single address, just copy first 2 bytes
-                    if (addressIndex.TryGetValue(start, out int idx))
+                    if (addressIndex.ContainsKey(start))
                     {
-                        Array.Copy(result.Content, 0, allBytes, idx * 2, Math.Min(result.Content.Length, 2));
+                        for (int k = 0; k < addresses.Length; k++)
+                            if (addresses[k] == start)
+                                Array.Copy(result.Content, 0, allBytes, k * 2, Math.Min(result.Content.Length, 2));
                     }
                 }
             }
@@ -370,6 +374,7 @@ namespace dxprofinet
                     catch (Exception exe)
                     {
                         status.LogError("Failed to read bool batch. " + exe.Message);
+                        SetTag(new TagData(kvp.Key, DateTime.Now, null), null, task.uniqueTaskId);
                     }
                 }
             }
@@ -388,17 +393,29 @@ namespace dxprofinet
                         T[] values = transform(result.Content, 0, batch.Count);
                         for (int i = 0; i < batch.Count; i++)
                         {
-                            SetTag(new TagData(batch[i].Key, DateTime.Now, values[i]), null, task.uniqueTaskId);
+                            object? value = values[i];
+                            var tag = task.dataVal.FirstOrDefault(d => d.name == batch[i].Key);
+                            double tagScale = tag != null ? Convert.ToDouble(tag.scale) : scale;
+                            if (tagScale != 1.0)
+                            {
+                                double scaled = tagScale * Convert.ToDouble(values[i]);
+                                value = Convert.ChangeType(typeof(T) == typeof(float) || typeof(T) == typeof(double) ? scaled : Math.Truncate(scaled), typeof(T));
+                            }
+                            SetTag(new TagData(batch[i].Key, DateTime.Now, value), null, task.uniqueTaskId);
                         }
                     }
                     else
                     {
                         status.LogError("Failed to read batch. " + result.Message);
+                        foreach (var kvp in batch)
+                            SetTag(new TagData(kvp.Key, DateTime.Now, null), null, task.uniqueTaskId);
                     }
                 }
                 catch (Exception exe)
                 {
                     status.LogError("Failed to read batch. " + exe.Message);
+                    foreach (var kvp in batch)
+                        SetTag(new TagData(kvp.Key, DateTime.Now, null), null, task.uniqueTaskId);
                 }
             }
 
@@ -463,6 +480,8 @@ namespace dxprofinet
             if (device.batchTagNames != null && device.batchTagNames.Any())
             {
                 hadSuccess = ProcessBatchReads(siemensS7Net, device);
+                if (!hadSuccess)
+                    code.Code = 1;
             }
 
             // Individual reads for data points NOT in any batch
