@@ -28,7 +28,7 @@ namespace dxiec61850
         private void reportHandler(Report report, object parameter)
         {
             MmsValue values = report.GetDataSetValues();
-            string dataSetName = report.GetDataSetName().Split('_')[1];
+            string dataSetName = report.GetDataSetName().Split('_', 2)[1];
             for (int i = 0; i < values.Size(); i++)
             {
                 Tuple<string, string> tagRef = tagRef_Map[((IEC61850ConfigTask)parameter).id + '/' + dataSetName][i];
@@ -71,9 +71,9 @@ namespace dxiec61850
                         
                         IedConnection con = new IedConnection();
 
-                        if (!connectionList.TryAdd(task.url, con))
+                        if (!connectionList.TryAdd(task.id, con))
                         {
-                            con = connectionList[task.url];
+                            con = connectionList[task.id];
                         }
 
                         ArrangeTags(task);
@@ -412,9 +412,9 @@ namespace dxiec61850
                         rcb.SetRCBValues();
                     }
                 }
-            } catch (Exception)
+            } catch (Exception e)
             {
-
+                status.LogDebug($"Failed to browse IEC 61850 Master {device.id}. {e.ToString()}");
             }
             
         }
