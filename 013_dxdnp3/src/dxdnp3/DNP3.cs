@@ -192,6 +192,12 @@ namespace dxdnp3
                 new AssociationInformation()
                 );
 
+            channel.AddPoll(
+                associationId,
+                Request.ClassRequest(true, true, true, true),
+                TimeSpan.FromSeconds(1)
+            );
+
             channel.Enable();
 
             // Store channel and handler
