@@ -361,12 +361,16 @@ namespace sellevel
                         if (addressIndex.TryGetValue(fullAddr, out int idx))
                         {
                             // 每个 word 2 字节，按序放回去
-                            Array.Copy(
-                                result.Content,
-                                i * 2,
-                                combined,
-                                idx * 2,
-                                2);
+                            for (int j = 0; j < addresses.Length; j++)
+                            {
+                                if (addresses[j] != fullAddr) continue;
+                                Array.Copy(
+                                    result.Content,
+                                    i * 2,
+                                    combined,
+                                    j * 2,
+                                    2);
+                            }
                         }
                     }
                 }
@@ -375,12 +379,16 @@ namespace sellevel
                     // 非规范地址：直接按整个 range 放回它在 addressIndex 里的位置
                     if (addressIndex.TryGetValue(startAddress, out int idx))
                     {
-                        Array.Copy(
-                            result.Content,
-                            0,
-                            combined,
-                            idx * 2,
-                            Math.Min(result.Content.Length, 2));
+                        for (int j = 0; j < addresses.Length; j++)
+                        {
+                            if (addresses[j] != startAddress) continue;
+                            Array.Copy(
+                                result.Content,
+                                0,
+                                combined,
+                                j * 2,
+                                Math.Min(result.Content.Length, 2));
+                        }
                     }
                 }
             }
