@@ -192,7 +192,10 @@ namespace dxhissim
                         if(task.newTime[role]) task.startTime[role]=DateTime.Now;
                         status.LogDebug("Start reading data from file " + task.loglist[role].Peek());
                         
-                        Dictionary<string,List<List<object>>> logRawData=TORDEVAN.JsonFile.DeserializeObjectFromFile<Dictionary<string,List<List<object>>>>(path: Path.Combine(task.loglist[role].Peek()));
+                        Dictionary<string,List<List<object>>> logRawData=null;
+                        try { logRawData=TORDEVAN.JsonFile.DeserializeObjectFromFile<Dictionary<string,List<List<object>>>>(path: Path.Combine(task.loglist[role].Peek())); }
+                        catch (Exception readEx) { status.LogException(readEx); }
+                        if (logRawData==null) { task.loglist[role].Dequeue(); continue; }
                         
                         task.logData[role]=new ConcurrentDictionary<string,Stack<List<object>>>();
                         foreach (var item in logRawData){
@@ -203,7 +206,7 @@ namespace dxhissim
 
                         task.refresh[role]=false;
 
-                        if(task.newTime[role]){
+                        if(task.newTime[role]&&task.logData[role].Any()){
                         //initialize time of data simulator
                         task.timeCheck[role]=task.logData[role].Select(x=>(long)x.Value.Peek()[0]).DefaultIfEmpty(long.MaxValue).Min();
                         if(task.timeCheck[role]>10000000000){
