@@ -31,6 +31,9 @@ namespace draratix
 
         ConcurrentDictionary<string, PanasonicMewtocolOverTcp> panasonicMewtocolNetList = new ConcurrentDictionary<string, PanasonicMewtocolOverTcp>();
 
+        [ThreadStatic]
+        private static bool readHadSuccess;
+
         protected override void InitializeLicense()
         {
             if (!Authorization.SetAuthorizationCode("YOUR_HSL_AUTHORIZATION_CODE"))
@@ -294,15 +297,19 @@ namespace draratix
                     for (int i = 0; i < count; i++)
                     {
                         var fullAddr = $"{prefix}{baseNum + i}";
-                        if (addressIndex.TryGetValue(fullAddr, out int index))
-                            Array.Copy(result.Content, i * 2, buffer, index * 2, 2);
+                        if (addressIndex.ContainsKey(fullAddr))
+                            for (int k = 0; k < addresses.Length; k++)
+                                if (addresses[k] == fullAddr)
+                                    Array.Copy(result.Content, i * 2, buffer, k * 2, 2);
                     }
                 }
                 else
                 {
                     // Non-standard address: look up the start address only
-                    if (addressIndex.TryGetValue(startAddr, out int index))
-                        Array.Copy(result.Content, 0, buffer, index * 2, Math.Min(result.Content.Length, 2));
+                    if (addressIndex.ContainsKey(startAddr))
+                        for (int k = 0; k < addresses.Length; k++)
+                            if (addresses[k] == startAddr)
+                                Array.Copy(result.Content, 0, buffer, k * 2, Math.Min(result.Content.Length, 2));
                 }
             }
 
@@ -703,6 +710,11 @@ namespace draratix
                      status.LogError($"Failed to read from the tag name({x.name}) of {x.address.ToString()} with the type of ({x.type}).");
                  }
 
+                 if (tag != null)
+                 {
+                     readHadSuccess = true;
+                 }
+
                  if (config.update != null)
                  {
                      store.Write(tag);
@@ -780,17 +792,19 @@ namespace draratix
 
                 if (x.addressEx != 0)
                 {
-                    demand = GetDemandList(true);
+                    demand = ExpandTag(x);
                 }
                 else
                 {
-                    demand = GetDemandList(false);
+                    demand.Add(x);
                 }
 
                 if (demand.Any())
                 {
+                    readHadSuccess = false;
                     Read(PanasonicMewtocolNet, token, demand);
-                    hadSuccess = true;
+                    if (readHadSuccess)
+                        hadSuccess = true;
                 }
             });
 
@@ -995,11 +1009,31 @@ namespace draratix
             if (input.addressEx != 0)
             {
                 string buffer = input.address;
-                int num = Convert.ToInt32(buffer.Substring(1));
+                var m = Regex.Match(buffer, @"^([^\d]*)(\d+)");
+                int num = Convert.ToInt32(m.Groups[2].Value);
                 num = num + n;
-                output = buffer.Substring(0, 1) + num.ToString();
+                output = m.Groups[1].Value + num.ToString();
             }
             return output;
+        }
+
+        private List<MewtocolConfigData> ExpandTag(MewtocolConfigData x)
+        {
+            List<MewtocolConfigData> rtn = new List<MewtocolConfigData>();
+            for (int i = 0; i < x.addressEx; i++)
+            {
+                MewtocolConfigData buffer = new MewtocolConfigData();
+                buffer.addressEx = 0;
+                buffer.type = x.type;
+                buffer.scale = x.scale;
+                buffer.description = x.description;
+                buffer.length = x.length;
+                buffer.@default = x.@default;
+                buffer.name = x.name + "." + i.ToString();
+                buffer.address = GetAddress(x, i);
+                rtn.Add(buffer);
+            }
+            return rtn;
         }
 
         public List<MewtocolConfigData> GetAddressEx()
@@ -1007,7 +1041,6 @@ namespace draratix
             List<MewtocolConfigData> rtn = new List<MewtocolConfigData>();
             config.task.ForEach(setting =>
             {
-                rtn = new List<MewtocolConfigData>();
                 setting.dataVal.ForEach(x =>
                 {
                     if (x.addressEx != 0)
