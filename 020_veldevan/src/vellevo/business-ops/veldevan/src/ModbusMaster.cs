@@ -34,6 +34,7 @@ namespace veldevan
         private ConcurrentDictionary<string, IModbus> modbusnet_list = new ConcurrentDictionary<string, IModbus>();
         private ConcurrentDictionary<string, DeviceStatus> modbusnet_prevDeviceStatus = new ConcurrentDictionary<string, DeviceStatus>();
         private ConcurrentDictionary<string, List<string>> modbusnet_monitoredItemsList = new ConcurrentDictionary<string, List<string>>();
+        private ConcurrentDictionary<string, (Dictionary<int, Dictionary<int, int[]>> typeBlock, Dictionary<int, Dictionary<string, Dictionary<int, int[]>>> batchBlock)> modbusnet_readBlocks = new ConcurrentDictionary<string, (Dictionary<int, Dictionary<int, int[]>> typeBlock, Dictionary<int, Dictionary<string, Dictionary<int, int[]>>> batchBlock)>();
 
         private ConcurrentDictionary<string, (DateTime writeTime, object value)> writeHoldoff = new ConcurrentDictionary<string, (DateTime, object)>();
         private readonly object writeHoldoffLock = new object();
@@ -67,8 +68,9 @@ namespace veldevan
             }
 
             task.activeConnection = modbusnet;
+            modbusnet_readBlocks[task.id] = (typeBlock, batchBlock);
 
-            this.TriggerTaskAsync(task, token, () => this.ReadAsync(task, modbusnet_prevDeviceStatus, typeBlock, batchBlock, token));
+            this.TriggerTaskAsync(task, token, () => this.ReadAsync(task, modbusnet_prevDeviceStatus, modbusnet_readBlocks[task.id].typeBlock, modbusnet_readBlocks[task.id].batchBlock, token));
             this.TriggerUpdate(token, () => this.ProcessOndemandTag(task, this.modbusnet_monitoredItemsList, typeBlock, token));
             this.WriteProcess(task, token, (name2value) => this.Write(modbusnet, task, name2value, token));
         }
@@ -657,10 +659,11 @@ namespace veldevan
 
                             if (modbustcpnet_monitoredItemsList.TryGetValue(device.id, out List<string> monitoredItemsList2))
                             {
-                                LoadReadRequests(device, out var typeBlock2, out _, monitoredItemsList2);
+                                LoadReadRequests(device, out var typeBlock2, out var batchBlock2, monitoredItemsList2);
                                 if (typeBlock2.Any())
                                 {
                                     typeBlock = typeBlock2;
+                                    modbusnet_readBlocks[device.id] = (typeBlock2, batchBlock2);
                                 }
                             }
                         }
@@ -689,7 +692,7 @@ namespace veldevan
                 }
                 else
                 {
-                    read = device.dataVal.GetRange(0, device.maxPoll);
+                    read = device.dataVal.GetRange(0, Math.Min(device.maxPoll, device.dataVal.Count));
                 }
             }
             else
@@ -2004,7 +2007,7 @@ namespace veldevan
                 {
                     real64.Add(tTags[i].address);
                 }
-                else if (String.Compare(tTags[i].type, "string", true) == 0)
+                else if (String.Compare(tTags[i].type, "string", true) == 0 || String.Compare(tTags[i].type, "str", true) == 0)
                 {
                     strAddress.Add(tTags[i].address);
                     strLength.Add(tTags[i].length);
@@ -2675,12 +2678,11 @@ namespace veldevan
                                     else if (String.Compare(type1, "int32", true) == 0 || String.Compare(type1, "uint32", true) == 0 || String.Compare(type1, "real32", true) == 0)
                                     {
                                         ushort[] result_4x = new ushort[nQuantity];
-                                        for (int i = 0, j = Convert.ToUInt16(nStartingAddress); i < nQuantity; i += 2, j += 2)
+                                        for (int i = 0, j = Convert.ToUInt16(nStartingAddress); i < nQuantity; i++, j++)
                                         {
-                                            if (writedata_4x.TryGetValue(j, out ushort temp1) && writedata_4x.TryGetValue(j + 1, out ushort temp2))
+                                            if (writedata_4x.TryGetValue(j, out ushort temp1))
                                             {
                                                 result_4x[i] = temp1;
-                                                result_4x[i + 1] = temp2;
                                                 data_isavailable = true;
                                             }
                                         }
@@ -2702,14 +2704,11 @@ namespace veldevan
                                     else if (String.Compare(type1, "int64", true) == 0 || String.Compare(type1, "uint64", true) == 0 || String.Compare(type1, "real64", true) == 0)
                                     {
                                         ushort[] result_4x = new ushort[nQuantity];
-                                        for (int i = 0, j = Convert.ToUInt16(nStartingAddress); i < nQuantity; i += 4, j += 4)
+                                        for (int i = 0, j = Convert.ToUInt16(nStartingAddress); i < nQuantity; i++, j++)
                                         {
-                                            if (writedata_4x.TryGetValue(j, out ushort temp1) && writedata_4x.TryGetValue(j + 1, out ushort temp2) && writedata_4x.TryGetValue(j + 2, out ushort temp3) && writedata_4x.TryGetValue(j + 3, out ushort temp4))
+                                            if (writedata_4x.TryGetValue(j, out ushort temp1))
                                             {
                                                 result_4x[i] = temp1;
-                                                result_4x[i + 1] = temp2;
-                                                result_4x[i + 2] = temp3;
-                                                result_4x[i + 3] = temp4;
                                                 data_isavailable = true;
                                             }
                                         }
