@@ -85,6 +85,10 @@ namespace solvalor
             {
                 if (condition.Equals("=") && ParseAPI.Sum(deadband * -1, input1, out double deaddown))
                 {
+                    if (double.TryParse(input2?.ToString(), out double value2))
+                    {
+                        return value2 >= Math.Min(deaddown, deadup) && value2 <= Math.Max(deaddown, deadup);
+                    }
                     return ParseAPI.ToExpression(condition, deaddown, input2) || ParseAPI.ToExpression(condition, deadup, input2);
                 }
                 return ParseAPI.ToExpression(condition, deadup, input2);
