@@ -168,7 +168,7 @@ namespace solvalor
                 if (tag3 != null && valueRef.ContainsKey(tag3))
                     payload.Add(valueRef[tag3].Value);
                 else
-                    payload.Add(alarm.Exp2.val1);
+                    payload.Add(alarm.Exp2.val2);
             }
             // use epoch for time measurement
             long timestamp = Convert.ToInt64((currentTime.ToUniversalTime()).Subtract(DateTime.UnixEpoch).TotalMilliseconds);
