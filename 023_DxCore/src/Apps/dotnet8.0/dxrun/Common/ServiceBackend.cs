@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Collections.Concurrent;
+using System.Threading.Tasks;
 
 namespace dxrun
 {
@@ -128,9 +129,12 @@ namespace dxrun
                 psi.ArgumentList.Add(mode);
             using (var p = Process.Start(psi))
             {
-                var stdout = p.StandardOutput.ReadToEnd();
-                var stderr = p.StandardError.ReadToEnd();
-                p.WaitForExit(120000);
+                var stdoutTask = p.StandardOutput.ReadToEndAsync();
+                var stderrTask = p.StandardError.ReadToEndAsync();
+                bool drained = Task.WaitAll(new Task[] { stdoutTask, stderrTask }, 120000);
+                p.WaitForExit(drained ? 120000 : 0);
+                var stdout = stdoutTask.IsCompleted ? stdoutTask.Result : "";
+                var stderr = stderrTask.IsCompleted ? stderrTask.Result : "";
                 if (!string.IsNullOrWhiteSpace(stdout)) o.WriteLine(stdout.TrimEnd());
                 if (!string.IsNullOrWhiteSpace(stderr)) o.WriteLine(stderr.TrimEnd());
                 return p.HasExited ? p.ExitCode : 0;
