@@ -68,16 +68,11 @@ public sealed class FenceLock : IDisposable
         return false;
     }
 
-    /// <summary>Release the lock and delete the lock file.</summary>
+    /// <summary>Release the lock; the lock file stays in place.</summary>
     public void Dispose()
     {
         try { _fs?.Dispose(); } catch { }
         _fs = null;
-        try
-        {
-            if (File.Exists(Path)) File.Delete(Path);
-        }
-        catch { }
     }
 }
 
