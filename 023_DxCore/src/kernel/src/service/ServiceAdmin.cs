@@ -294,8 +294,9 @@ internal sealed partial class ServiceBackend
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
             psiNix.ArgumentList.Add(mode);
             using var proc = Process.Start(psiNix)!;
+            var errTask = proc.StandardError.ReadToEndAsync();
             string outp = proc.StandardOutput.ReadToEnd();
-            string err = proc.StandardError.ReadToEnd();
+            string err = errTask.GetAwaiter().GetResult();
             proc.WaitForExit(120000);
             if (!string.IsNullOrWhiteSpace(outp)) o.WriteLine(outp.TrimEnd());
             if (!string.IsNullOrWhiteSpace(err)) o.WriteLine(err.TrimEnd());
@@ -308,8 +309,9 @@ internal sealed partial class ServiceBackend
             UseShellExecute = false, RedirectStandardOutput = true,
             RedirectStandardError = true, CreateNoWindow = true };
         using var proc2 = Process.Start(psi)!;
+        var errTask2 = proc2.StandardError.ReadToEndAsync();
         string outp2 = proc2.StandardOutput.ReadToEnd();
-        string err2 = proc2.StandardError.ReadToEnd();
+        string err2 = errTask2.GetAwaiter().GetResult();
         proc2.WaitForExit(120000);
         if (!string.IsNullOrWhiteSpace(outp2)) o.WriteLine(outp2.TrimEnd());
         if (!string.IsNullOrWhiteSpace(err2)) o.WriteLine(err2.TrimEnd());
@@ -460,8 +462,9 @@ internal sealed partial class ServiceBackend
         var psi = new ProcessStartInfo { FileName = path, Arguments = args, WorkingDirectory = workdir,
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
+        var errTask = proc.StandardError.ReadToEndAsync();
         string outp = proc.StandardOutput.ReadToEnd();
-        string err = proc.StandardError.ReadToEnd();
+        string err = errTask.GetAwaiter().GetResult();
         proc.WaitForExit(120000);
         if (!string.IsNullOrWhiteSpace(outp)) o.WriteLine(outp.TrimEnd());
         if (!string.IsNullOrWhiteSpace(err)) o.WriteLine(err.TrimEnd());
