@@ -124,8 +124,14 @@ internal sealed partial class ServiceBackend {
     }
 
     void ScheduleConsoleKill(string dir, string module) {
+        var targets = new List<System.Diagnostics.Process>();
+        if (_consoleChildren.TryGetValue(ConsoleKey(dir), out var kids))
+            lock (kids) foreach (var c in kids) {
+                try { if (!c.proc.HasExited && string.Equals(c.proc.ProcessName, module, StringComparison.OrdinalIgnoreCase)) targets.Add(c.proc); } catch { }
+            }
         _ = Task.Run(async () => {
-            try { await Task.Delay(StopGraceMs); KillConsoleChildren(dir, module); } catch { }
+            try { await Task.Delay(StopGraceMs); } catch { }
+            foreach (var p in targets) { try { if (!p.HasExited) p.Kill(true); } catch { } }
         });
     }
 
@@ -227,6 +233,7 @@ internal sealed partial class ServiceBackend {
     // primary falls back to the atomic-write .bak.
     static DxRunFile ReadDxRunFile() {
         try {
+            _dxRunReadFailed = false;
             string path = Path.Combine(ProjectsRoot(), "dxrun.json");
             if (!File.Exists(path)) {
                 var fresh = new DxRunFile();
@@ -253,7 +260,16 @@ internal sealed partial class ServiceBackend {
             d.containerRoots ??= new List<string>();
             MigrateEngineConfig(d);
             return d;
-        } catch { return new DxRunFile(); }
+        } catch { _dxRunReadFailed = true; return new DxRunFile(); }
+    }
+
+    [ThreadStatic] static bool _dxRunReadFailed;
+
+    // Like ReadDxRunFile, but throws when the file could not be read, so a save never overwrites it.
+    static DxRunFile ReadDxRunFileForWrite() {
+        var f = ReadDxRunFile();
+        if (_dxRunReadFailed) throw new IOException("dxrun.json could not be read.");
+        return f;
     }
 
     // Legacy root-level brokerUrl/brokerPort → servers[] entry (only when no servers exist);
@@ -320,7 +336,7 @@ internal sealed partial class ServiceBackend {
     // Stores servers[] in dxrun.json.
     static void SaveEngineServers(JsonArray servers) {
        lock (_regLock) {
-        var f = ReadDxRunFile();
+        var f = ReadDxRunFileForWrite();
         var list = new List<JsonElement>();
         using (var doc = JsonDocument.Parse(servers.ToJsonString()))
             foreach (var e in doc.RootElement.EnumerateArray()) list.Add(e.Clone());
@@ -335,7 +351,7 @@ internal sealed partial class ServiceBackend {
 
     static void SaveRegistry(Dictionary<string, string> reg) {
         try {
-            var f = ReadDxRunFile();     // preserve non-project keys verbatim (allowRoots/containerRoots/servers/…)
+            var f = ReadDxRunFileForWrite();     // preserve non-project keys verbatim (allowRoots/containerRoots/servers/…)
             f.projects = reg;
             string path = RegistryPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -351,7 +367,7 @@ internal sealed partial class ServiceBackend {
     static void SaveFailover(FailoverCfg cfg) {
        lock (_regLock) {  // atomic read-modify-write so a concurrent registry/engine write can't drop the failover
         try {
-            var f = ReadDxRunFile();
+            var f = ReadDxRunFileForWrite();
             f.failover = cfg;
             string path = RegistryPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -369,7 +385,7 @@ internal sealed partial class ServiceBackend {
     static void AllowExternalRoot(string? parentDir) {
         if (string.IsNullOrWhiteSpace(parentDir)) return;
         lock (_regLock) {
-            var f = ReadDxRunFile();
+            var f = ReadDxRunFileForWrite();
             f.allowRoots ??= new List<string>();
             string real = (LinuxRealPath(parentDir) ?? parentDir).TrimEnd(Path.DirectorySeparatorChar);
             var cmp = TORDEVAN.Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
@@ -387,7 +403,7 @@ internal sealed partial class ServiceBackend {
     static void RemoveAllowRoot(string dir) {
         if (string.IsNullOrWhiteSpace(dir)) return;
         lock (_regLock) {
-            var f = ReadDxRunFile();
+            var f = ReadDxRunFileForWrite();
             if (f.allowRoots == null || f.allowRoots.Count == 0) return;
             var cmp  = TORDEVAN.Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             string real = (LinuxRealPath(dir) ?? dir).TrimEnd(Path.DirectorySeparatorChar);
@@ -450,7 +466,7 @@ internal sealed partial class ServiceBackend {
     static void AddContainerRoot(string dir) {
         if (string.IsNullOrWhiteSpace(dir)) return;
         lock (_regLock) {
-            var f = ReadDxRunFile();
+            var f = ReadDxRunFileForWrite();
             f.containerRoots ??= new List<string>();
             string real = (LinuxRealPath(dir) ?? dir).TrimEnd(Path.DirectorySeparatorChar);
             var cmp = TORDEVAN.Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
@@ -469,7 +485,7 @@ internal sealed partial class ServiceBackend {
     static void RemoveContainerRoot(string dir) {
         if (string.IsNullOrWhiteSpace(dir)) return;
         lock (_regLock) {
-            var f = ReadDxRunFile();
+            var f = ReadDxRunFileForWrite();
             if (f.containerRoots == null || f.containerRoots.Count == 0) return;
             var cmp  = TORDEVAN.Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             string real = (LinuxRealPath(dir) ?? dir).TrimEnd(Path.DirectorySeparatorChar);
