@@ -149,7 +149,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                         serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
                         if (!string.IsNullOrWhiteSpace(t.Bgn) || !String.IsNullOrWhiteSpace(t.End))
                         {
-                            if (val.StartsWith(t.Bgn) && val.EndsWith(t.End))
+                            if (val.StartsWith(t.Bgn ?? string.Empty) && val.EndsWith(t.End ?? string.Empty))
                             {
                                 readData = val;
                                 this.SetTag(new TagData(t.name, DateTime.Now, readData), uniqueTaskId: port.uniqueTaskId);
@@ -169,7 +169,7 @@ public class SerialCom : DXDriver<SerialComConfig, SerialComConfigTask, SerialCo
                         serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
                         if (!string.IsNullOrWhiteSpace(t.Bgn) || !String.IsNullOrWhiteSpace(t.End))
                         {
-                            if (val.StartsWith(t.Bgn) && val.EndsWith(t.End))
+                            if (val.StartsWith(t.Bgn ?? string.Empty) && val.EndsWith(t.End ?? string.Empty))
                             {
                                 var m = Regex.Match(val, t.packet);
                                 if (m.Captures.Count > 0)
