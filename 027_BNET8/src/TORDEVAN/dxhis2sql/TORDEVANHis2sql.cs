@@ -856,7 +856,16 @@ namespace dxhis2sql
 
                         if (!string.IsNullOrWhiteSpace(content))
                         {
-                            var jsonContents = fileContentToJSONWithRetry(filePath, content, role);
+                            Dictionary<string, List<List<object>>> jsonContents = null;
+                            try
+                            {
+                                jsonContents = fileContentToJSONWithRetry(filePath, content, role);
+                            }
+                            catch (JsonReaderException parseEx)
+                            {
+                                this.status.LogError($"Skipping unreadable file '{Path.GetFileName(filePath)}': {parseEx.Message}");
+                                recordProcessedFile(role, filePath);
+                            }
                             if (jsonContents != null)
                             {
                                 foreach (var jsonContent in jsonContents)
