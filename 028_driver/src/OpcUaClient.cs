@@ -297,11 +297,11 @@ namespace dxopcuacli
                     }
 
                     // Delete existing temp folder.
-                    if (Directory.Exists(arc))
+                    if (Directory.Exists(arc) && !Directory.EnumerateFileSystemEntries(arc).Any())
                     {
                         try
                         {
-                            Directory.Delete(arc, true);
+                            Directory.Delete(arc, false);
                         }
                         catch (IOException e)
                         {
@@ -610,6 +610,7 @@ namespace dxopcuacli
                         }
                         catch (Exception e)
                         {
+                            i++;
                             status.LogException(e, $"Tag: {dev.name}. Failed to process OPC UA client read response.");
                         }
                     }
@@ -906,7 +907,7 @@ namespace dxopcuacli
                                 {
                                     removeCount = roughCount - device.maxPoll;
                                 }
-                                monitoredItemsList.RemoveRange(0, removeCount);
+                                monitoredItemsList.RemoveRange(0, Math.Min(removeCount, monitoredItemsList.Count));
                                 monitoredItemsList.AddRange(onDemandTagsList);
                             }
                             opcuacli_monitoredItemsList[device.id] = monitoredItemsList;
