@@ -187,6 +187,13 @@ namespace UnifiedAutomation.UaClient
             }).Where(r => context.NodeClassMask == 0 || ((uint)r.NodeClass & context.NodeClassMask) != 0).ToList();
         }
 
+        // the stand-in's Browse hands out every reference at once, so there is never a rest to fetch
+        public List<ReferenceDescription> BrowseNext(ref byte[] continuationPoint)
+        {
+            continuationPoint = null;
+            return new List<ReferenceDescription>();
+        }
+
         public void Disconnect()
         {
             closing = true;

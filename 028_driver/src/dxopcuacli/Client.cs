@@ -67,6 +67,10 @@ namespace dxopcuacli
                 if (m_session != null)
                 {
                     references = m_session.Browse(nodeToBrowse, browseContext, null, out m_continuationPoint);
+                    while (m_continuationPoint != null && m_continuationPoint.Length > 0)
+                    {
+                        references.AddRange(m_session.BrowseNext(ref m_continuationPoint));
+                    }
                 }
 
                 if (parentNode != "")
@@ -492,6 +496,7 @@ namespace dxopcuacli
                 catch (Exception ex)
                 {
                     status.LogException(ex, "Create subscription failed with message.");
+                    m_subscription = null;
                 }
             }
             else
