@@ -132,7 +132,7 @@ namespace dxopcdacli
             }
             catch (Exception)
             {
-                CsvForTagName(filePath, outputCsv);
+                throw;
             }
         }
         #endregion//OPCDA
