@@ -72,6 +72,8 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                     if (omronFinsUdp_list.ContainsKey(listKey))
                     {
                         omronFinsUdp = omronFinsUdp_list[listKey];
+                        IOBuilder(omronFinsUdp, task, token);
+                        return true;
                     }
                     else
                     {
@@ -106,6 +108,8 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                     if (omronFinsNet_list.ContainsKey(listKey))
                     {
                         omronFinsNet = omronFinsNet_list[listKey];
+                        IOBuilder(omronFinsNet, task, token);
+                        return true;
                     }
                     else
                     {
@@ -144,6 +148,8 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                                     SetTaskStatus(task, false);
                                     firstTry = false;
                                 }
+                                if (token.WaitHandle.WaitOne(1000))
+                                    return false;
                             }
                         }
                     }
@@ -1196,18 +1202,22 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                 for (int w = 0; w < wordCount; w++)
                 {
                     string wordAddr = $"{prefix}{baseNum + w}";
-                    if (addressIndex.TryGetValue(wordAddr, out var idx))
+                    if (addressIndex.ContainsKey(wordAddr))
                     {
-                        Array.Copy(readResult.Content, w * 2, allBytes, idx * 2, 2);
+                        for (int k = 0; k < addresses.Length; k++)
+                            if (addresses[k] == wordAddr)
+                                Array.Copy(readResult.Content, w * 2, allBytes, k * 2, 2);
                     }
                 }
             }
             else
             {
                 // Fallback: exact address match, single word
-                if (addressIndex.TryGetValue(startAddress, out var idx))
+                if (addressIndex.ContainsKey(startAddress))
                 {
-                    Array.Copy(readResult.Content, 0, allBytes, idx * 2, Math.Min(readResult.Content.Length, 2));
+                    for (int k = 0; k < addresses.Length; k++)
+                        if (addresses[k] == startAddress)
+                            Array.Copy(readResult.Content, 0, allBytes, k * 2, Math.Min(readResult.Content.Length, 2));
                 }
             }
         }
@@ -1242,18 +1252,22 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                 for (int w = 0; w < wordCount; w++)
                 {
                     string wordAddr = $"{prefix}{baseNum + w}";
-                    if (addressIndex.TryGetValue(wordAddr, out var idx))
+                    if (addressIndex.ContainsKey(wordAddr))
                     {
-                        Array.Copy(readResult.Content, w * 2, allBytes, idx * 2, 2);
+                        for (int k = 0; k < addresses.Length; k++)
+                            if (addresses[k] == wordAddr)
+                                Array.Copy(readResult.Content, w * 2, allBytes, k * 2, 2);
                     }
                 }
             }
             else
             {
                 // Fallback: exact address match, single word
-                if (addressIndex.TryGetValue(startAddress, out var idx))
+                if (addressIndex.ContainsKey(startAddress))
                 {
-                    Array.Copy(readResult.Content, 0, allBytes, idx * 2, Math.Min(readResult.Content.Length, 2));
+                    for (int k = 0; k < addresses.Length; k++)
+                        if (addresses[k] == startAddress)
+                            Array.Copy(readResult.Content, 0, allBytes, k * 2, Math.Min(readResult.Content.Length, 2));
                 }
             }
         }
@@ -1437,7 +1451,7 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
             HandleReadError(readResult, "word addresses");
             foreach (var kvp in wordTags)
             {
-                result[kvp.Key] = false;
+                result.Remove(kvp.Key);
             }
         }
     }
@@ -1489,7 +1503,7 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
             {
                 foreach (var tag in kvp.Value)
                 {
-                    result[tag.Key] = false;
+                    result.Remove(tag.Key);
                 }
             }
         }
@@ -1672,7 +1686,7 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
             HandleReadError(readResult, "word addresses");
             foreach (var kvp in wordTags)
             {
-                result[kvp.Key] = false;
+                result.Remove(kvp.Key);
             }
         }
     }
@@ -1723,7 +1737,7 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
             {
                 foreach (var tag in kvp.Value)
                 {
-                    result[tag.Key] = false;
+                    result.Remove(tag.Key);
                 }
             }
         }
@@ -1946,18 +1960,22 @@ public class FinsMaster : DXDriver<FinsConfig, FinsConfigTask, FinsConfigJson, F
                 for (int w = 0; w < wordCount; w++)
                 {
                     string wordAddr = $"{prefix}{baseNum + w}";
-                    if (addressIndex.TryGetValue(wordAddr, out var idx))
+                    if (addressIndex.ContainsKey(wordAddr))
                     {
-                        Array.Copy(readResult.Content, w * 2, allBytes, idx * 2, 2);
+                        for (int k = 0; k < addresses.Length; k++)
+                            if (addresses[k] == wordAddr)
+                                Array.Copy(readResult.Content, w * 2, allBytes, k * 2, 2);
                     }
                 }
             }
             else
             {
                 // Exact address match, single word fallback
-                if (addressIndex.TryGetValue(startAddress, out var idx))
+                if (addressIndex.ContainsKey(startAddress))
                 {
-                    Array.Copy(readResult.Content, 0, allBytes, idx * 2, Math.Min(readResult.Content.Length, 2));
+                    for (int k = 0; k < addresses.Length; k++)
+                        if (addresses[k] == startAddress)
+                            Array.Copy(readResult.Content, 0, allBytes, k * 2, Math.Min(readResult.Content.Length, 2));
                 }
             }
         }
