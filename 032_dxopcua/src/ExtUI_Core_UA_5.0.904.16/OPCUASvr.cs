@@ -366,7 +366,7 @@ namespace Annotations
                     }
                 }
 
-                if (classTag.Any())
+                if (classTag.Any() && t2.IsGood())
                 {
                     tags.Set(classTag, null);
                 }
@@ -625,15 +625,23 @@ namespace Annotations
                         var listSource = valueList.Where(a => nodeNames.Contains(a.UserData.ToString())).ToList();
                         if (listSource.Any())
                         {
-                            for (int i = 0; i < listSource.Count; i++)
+                            for (int i = 0; i < valueList1.Count; i++)
                             {
+                                string nodeName = valueList1[i].UserData.ToString();
+                                ValueDataSource source = listSource.FirstOrDefault(a => a.UserData.ToString() == nodeName);
                                 Variant variant;
-                                if (dictNode.TryGetValue(listSource[i].UserData.ToString(), out variant))
+                                if (source != null && dictNode.TryGetValue(nodeName, out variant))
                                 {
-                                    listSource[i].Write(0, variant, 0u, DateTime.UtcNow);
-                                    NotifyDataChange(Server.DefaultRequestContext, listSource[i], 0);
-                                    uint codeG = 0;
+                                    StatusCode codeG = source.Write(0, variant, 0u, DateTime.UtcNow);
+                                    if (codeG.IsGood())
+                                    {
+                                        NotifyDataChange(Server.DefaultRequestContext, source, 0);
+                                    }
                                     statusCodes.Add(codeG);
+                                }
+                                else
+                                {
+                                    statusCodes.Add(0x80340000u); // BadNodeIdUnknown
                                 }
                             }
                         }
