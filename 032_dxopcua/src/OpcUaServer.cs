@@ -108,7 +108,7 @@ namespace dxopcuasvr
 
                         lock (syncObject)
                         {
-                            messageQue[task.id].AddRange(filtered);
+                            messageQue.GetOrAdd(task.id, _ => new List<TagData>()).AddRange(filtered);
                         }
                     }
                 });
@@ -223,11 +223,14 @@ namespace dxopcuasvr
             {
                 var tmpQue = new List<TagData>();
 
-                if (messageQue.ContainsKey(task.id) && messageQue.TryGetValue(task.id, out var lstQue))
+                lock (syncObject)
                 {
-                    tmpQue.AddRange(lstQue);
+                    if (messageQue.ContainsKey(task.id) && messageQue.TryGetValue(task.id, out var lstQue))
+                    {
+                        tmpQue.AddRange(lstQue);
 
-                    _ = messageQue.TryRemove(task.id, out _);
+                        _ = messageQue.TryRemove(task.id, out _);
+                    }
                 }
 
                 if (tmpQue.Any())
