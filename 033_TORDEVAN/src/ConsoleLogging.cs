@@ -133,7 +133,7 @@ namespace TORDEVAN
             {
                 var logmsg = formatter(state, exception);
                 var isDebug = logmsg.StartsWith("[dbug]");
-                if (!IsEnabled(logLevel, isDebug && logDebug))
+                if ((isDebug && !logDebug) || !IsEnabled(logLevel, isDebug && logDebug))
                     return;
 
                 if (!RichConsole())
