@@ -22,7 +22,7 @@ namespace TORDEVAN
             TagData _tagData = null;
 
             if (data != null)
-                lock (writeTags_lock) //multiple threads
+                lock (bufferLock) //multiple threads
                 {
                     // 버퍼에 있으면 업데이트, 없으면 추가
                     if (buffer.TryGetValue(data.Name, out _tagData))
