@@ -71,6 +71,7 @@ namespace TORDEVAN
     protected override async Task EndWork()
     {
       if (hasEndWork) return;
+      if (config == null) { await base.EndWork(); return; } // the configuration never loaded: no task to tear down
 
       _tearingDown = true;
       watchdog?.Stop();

@@ -334,7 +334,7 @@ namespace TORDEVAN
         #region implementation of DXModule
         private bool StartWork(CancellationToken stoppingToken)
         {
-            var started = true;
+            var started = false;
             // Reason startup failed, if it did; reported to the launcher through the fail marker.
             string failReason = null;
             try
@@ -675,6 +675,8 @@ namespace TORDEVAN
                     //  Add a small stagger so sibling tasks do not start at the same moment.
                     await Task.Delay(10 * (x.index + 1));
 
+                    try
+                    {
                     await Task.Run(() =>
                     {
                         var started = false;
@@ -699,6 +701,8 @@ namespace TORDEVAN
                         }
                         FlushStateOninit();
                     }, token);
+                    }
+                    catch (OperationCanceledException) { }
                 });
             }
             else

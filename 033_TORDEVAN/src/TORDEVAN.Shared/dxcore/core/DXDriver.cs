@@ -78,6 +78,11 @@ namespace TORDEVAN
         {
             if (hasEndWork)
                 return;
+            if (config == null) // the configuration never loaded: no task to tear down
+            {
+                await base.EndWork();
+                return;
+            }
             _tearingDown = true; // v= makes onfail publish below return early
 
             watchdog?.Stop();
