@@ -310,7 +310,7 @@ namespace TORDEVAN
 
             try
             {
-                bool isBroadcast = topicDst == "all" && config.projects.Contains(topicSrc);
+                bool isBroadcast = topicDst == "all" && config.projects.Contains(topicSrc.Split('.').First());
                 string role = ((topicDst == topicSrc.Split('.').First()) || config.projects.Contains(topicDst) || isBroadcast) ? "" : topicDst;
 
                 ProcessWriteTags(data, role, topicSrc);
