@@ -527,7 +527,7 @@ namespace TORDEVAN
       FullNames(vals);
 
       List<ConfigTagValue> updatedTags = new List<ConfigTagValue>();
-      (from a in (from tag in configTags join val in vals on tag.Path equals val.Name select new { tag, val }).Where(a => a.tag.Source == ConfigSource.Unknown || a.tag.Source == ConfigSource.JsonFile || a.tag.Source == ConfigSource.CsvFileName) select new { tag = a.tag, val = a.val}).ToList().ForEach(a => {
+      (from a in (from tag in configTags join val in vals on tag.Path equals val.Name select new { tag, val }).Where(a => a.tag.Source == ConfigSource.Unknown || a.tag.Source == ConfigSource.Json || a.tag.Source == ConfigSource.JsonFile || a.tag.Source == ConfigSource.CsvFileName) select new { tag = a.tag, val = a.val}).ToList().ForEach(a => {
         updatedTags.Add(new ConfigTagValue{ Path = a.tag.Path, Value = a.val.Value, Source = a.tag.Source, Index = a.tag.Index, Time = a.val.Timestamp });
       });
       vals.Where(x => Regex.IsMatch(x.Name, @".\.\$csv\/update$")).ToList().ForEach(x => updatedTags.Add(new ConfigTagValue{ Path = x.Name, Value = x.Value, Source = ConfigSource.Csv, Index = -1, Time = x.Timestamp}));
@@ -575,7 +575,7 @@ namespace TORDEVAN
       var serObj = JsonFile.DeserializeJsonES6(content);
       var jObj = JObject.Parse(serObj);
       List<string> updatedPath = new List<string>();
-      vals.Where(x => x.Source == ConfigSource.Unknown || x.Source == ConfigSource.CsvFileName).ToList().ForEach(x =>
+      vals.Where(x => x.Source == ConfigSource.Unknown || x.Source == ConfigSource.Json || x.Source == ConfigSource.CsvFileName).ToList().ForEach(x =>
       {
         string path = x.Path.Substring(rootObj.Length + 1);
         JToken jt = x.Value==null ? JValue.CreateNull() : JToken.FromObject(x.Value);
