@@ -33,7 +33,7 @@ namespace TORDEVAN {
                 this.address = src.address;
                 this.type = src.type;
                 this.length = int.TryParse (src.length, out var len) ? len : -1;
-                this.scale = double.TryParse (src.scale, out var _scale) ? _scale : 1;
+                this.scale = double.TryParse (src.scale, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var _scale) ? _scale : 1;
             }
         }
     }
