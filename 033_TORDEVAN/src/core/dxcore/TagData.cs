@@ -57,6 +57,10 @@ namespace TORDEVAN
                 {
                     return false;
                 }
+                if (Value == null || src.Value == null)
+                {
+                    return Value == src.Value;
+                }
                 if (val.ToString().Equals("0"))
                 {
                     if (!Value.GetType().Equals(src.Value.GetType()))
@@ -84,11 +88,11 @@ namespace TORDEVAN
                     {
                         if (val1 == 0)
                         {
-                            return val2 != val1;
+                            return val2 == val1;
                         }
                         else
                         {
-                            if ((val2 - val1) / val1 > thr / 100)
+                            if (Math.Abs((val2 - val1) / val1) > thr / 100)
                             {
                                 return false;
                             }
@@ -397,7 +401,7 @@ namespace TORDEVAN
             int s;
             if ((allowedTopic[d] == '$' && topic[0] != '$') || (topic[0] == '$' && allowedTopic[d] != '$'))
             {
-                return true;
+                return false;
             }
             for (s = 0; d < ldst && s < lsrc;)
             {
