@@ -635,6 +635,7 @@ namespace TORDEVAN
                 writer.SaveDraft(newRel, content); writer.ApplyCommit(newRel);
             }
             catch (Exception ex) { result.error = ex.Message; return result; }
+            string repointedFrom = null;
             try
             {
                 var (csvContent, csvHash) = writer.ReadLive(launchListFile);
@@ -642,6 +643,7 @@ namespace TORDEVAN
                 if (updated != null)
                 {
                     writer.SaveDraft(launchListFile, updated); writer.ApplyCommit(launchListFile, csvHash);
+                    repointedFrom = csvContent;
                 }
             }
             catch { /* no launch list to repoint: nothing to do */ }
@@ -651,6 +653,10 @@ namespace TORDEVAN
             {
                 // Roll the new file back when the source could not be deleted.
                 try { writer.Delete(newRel); } catch { }
+                if (repointedFrom != null)
+                {
+                    try { writer.SaveDraft(launchListFile, repointedFrom); writer.ApplyCommit(launchListFile); } catch { }
+                }
                 result.error = del.error; return result;
             }
             result.ok = true;
