@@ -290,7 +290,7 @@ namespace TORDEVAN
         /// </summary>
         public static string SerializeJsonES6(string json)
         {
-            var ret = json.Replace("``", "!@##@!").Replace("\\\\`", "@#$$#@").Replace("\\`", "@#$$#@").Replace("\\\"", "#$%%$#");
+            var ret = json.Replace("``", "!@##@!").Replace("\\\\`", "@#$$#@").Replace("\\`", "@#$$#@").Replace("\\\\", "$%##%$").Replace("\\\"", "#$%%$#");
             var newJson = "";
             var last = 0;
             do
@@ -345,7 +345,7 @@ namespace TORDEVAN
                     newJson += ret.Substring(last, pos - last);
                     var txt = ret.Substring(pos + 1, postpos - pos - 1);
                     newJson += "`";
-                    newJson += txt.Replace(newline, "\n").Replace("#$%%$#", "\"").Replace("`", "\\`").Replace("\\\\", "\\").Replace("\\t", "\t");
+                    newJson += txt.Replace(newline, "\n").Replace("#$%%$#", "\"").Replace("`", "\\`").Replace("\\t", "\t").Replace("$%##%$", "\\");
                     newJson += "`";
                     last = postpos + 1;
                     continue;
@@ -360,7 +360,7 @@ namespace TORDEVAN
             {
                 newJson = ret;
             }
-            newJson = newJson.Replace("!@##@!", "``").Replace("@#$$#@", "`").Replace("#$%%$#", "\\\"");
+            newJson = newJson.Replace("!@##@!", "``").Replace("@#$$#@", "`").Replace("#$%%$#", "\\\"").Replace("$%##%$", "\\\\");
             return newJson;
         }
 
