@@ -161,8 +161,10 @@ namespace TORDEVAN {
 				var status_connected = false;
 				status?.LogTrace($"Connecting to {dest}...");
 				var connected = new Tag();
-				tags.Add($"{(tagOption.server)}:{tagOption.port}".ToLower(), connected);
-				IsConnected.Add($"{tagOption.server}:{tagOption.port}", false);
+				lock (connectionLock) {
+					tags.Add($"{(tagOption.server)}:{tagOption.port}".ToLower(), connected);
+					IsConnected.Add($"{tagOption.server}:{tagOption.port}", false);
+				}
 				connected.status = status;
 				var tag_connected = await connected.Connect(tagOption, cbData, cbConnect);
 				lock (registered) registered.ForEach(r => connected.Register(r.tags, r.option));
@@ -199,6 +201,8 @@ namespace TORDEVAN {
 					++index;
 				}
 			}
+			tags = null;
+			lock (connectionLock) IsConnected.Clear();
 		}
 
 		public bool ReintializeCheck() {
