@@ -346,9 +346,9 @@ namespace TORDEVAN {
                 }
                 try {
                     var watcher = new FileSystemWatcher(dir, fileName) {
-                        NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime
+                        NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.FileName
                     };
-                    watcher.Changed += (s, e) => {
+                    FileSystemEventHandler reload = (s, e) => {
                         // Defer reload slightly; some writers emit temp rename events
                         Thread.Sleep(200);
                         var rows = LoadCsv(absPath, logger);
@@ -357,6 +357,9 @@ namespace TORDEVAN {
                             logger?.Invoke("info", $"TemplateResolver: reloaded CSV '{absPath}' after change.");
                         }
                     };
+                    watcher.Changed += reload;
+                    watcher.Created += reload;
+                    watcher.Renamed += (s, e) => reload(s, e);
                     watcher.EnableRaisingEvents = true;
                     watchers[absPath] = watcher;
                 } catch (Exception ex) {
