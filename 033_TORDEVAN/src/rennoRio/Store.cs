@@ -698,6 +698,9 @@ namespace TORDEVAN
                     if (!tagLocater.TryGetValue(t, out int index))
                     {
                         TagStored tagStored = new TagStored(IsEpoch);
+                        tagStored.TrackWindow = trackWindow;
+                        tagStored.DedupEvents = DedupEvents;
+                        tagStored.DedupKeySelector = DedupKeySelector;
                         tagStored.Add(new TagData(t, DateTime.Now, null), DefaultTopic, role);
                         tagStored.OwnerRole = role;
                         tagStored.DeclaredRoles.Add(role);
@@ -838,6 +841,7 @@ namespace TORDEVAN
             lock (bufferLock)
             {
                 new_buffer.ElementAt(tagLocater[tag]).Buffer.Clear();
+                new_buffer.ElementAt(tagLocater[tag]).ResetDedup();
             }
         }
         /// <summary>
