@@ -313,6 +313,10 @@ namespace TORDEVAN
             {
                 tag.Register(COMPARE_TAG_INDEX.Keys.ToList(), OnChangeEnum.Value);
             }
+            if (ON_TAG_VALUE_EQUAL.Any())
+            {
+                tag.Register(ON_TAG_VALUE_EQUAL.Keys.ToList(), OnChangeEnum.Value);
+            }
         }
 
         /// <summary>
@@ -332,12 +336,12 @@ namespace TORDEVAN
                     };
             }
 
-            if (ON_TIMESTAMP_UPDATE.Contains(x.Name) || ON_TAG_VALUE_CHANGES_ANY.Contains(x.Name))
+            if (CheckTagMatch(ON_TIMESTAMP_UPDATE, x.Name, out _) || CheckTagMatch(ON_TAG_VALUE_CHANGES_ANY, x.Name, out _))
             {
                 isTriggered = true;
                 triggerTag.Add(x.Name);
             }
-            else if (ON_TAG_VALUE_CHANGES_SPECIFIED.Contains(x.Name))
+            else if (CheckTagMatch(ON_TAG_VALUE_CHANGES_SPECIFIED, x.Name, out var vkey))
             {
                 if (!LAST_TRIGGERED_VALUE.ContainsKey(x.Name))
                 {
@@ -348,7 +352,7 @@ namespace TORDEVAN
                 {
                     if (double.TryParse(x.Value?.ToString(), out var d) &&
                         LAST_TRIGGERED_VALUE.TryGetValue(x.Name, out var lastValue) &&
-                        VALUE_GROUP.TryGetValue(x.Name, out var lastNumber))
+                        VALUE_GROUP.TryGetValue(vkey, out var lastNumber))
                         if (Math.Abs(d - lastValue) >= lastNumber)
                         {
                             isTriggered = true;
@@ -357,7 +361,7 @@ namespace TORDEVAN
                         }
                 }
             }
-            else if (ON_TAG_VALUE_CHANGES_PERCENTILE.Contains(x.Name))
+            else if (CheckTagMatch(ON_TAG_VALUE_CHANGES_PERCENTILE, x.Name, out var pkey))
             {
                 if (!LAST_TRIGGERED_PERCENTILE.ContainsKey(x.Name))
                 {
@@ -368,8 +372,8 @@ namespace TORDEVAN
                 {
                     if (double.TryParse(x.Value?.ToString(), out var d) &&
                         LAST_TRIGGERED_PERCENTILE.TryGetValue(x.Name, out var lastValue) &&
-                        PERCENTILE_GROUP.TryGetValue(x.Name, out var lastNumber))
-                        if (lastValue * (1 + (lastNumber / 100)) == d || lastValue - ((lastNumber / 100) * lastValue) == d)
+                        PERCENTILE_GROUP.TryGetValue(pkey, out var lastNumber))
+                        if (Math.Abs(d - lastValue) >= Math.Abs(lastValue) * (lastNumber / 100))
                         {
                             isTriggered = true;
                             triggerTag.Add(x.Name);
@@ -410,7 +414,7 @@ namespace TORDEVAN
             match = "";
             foreach (var test in list)
             {
-                if (System.Text.RegularExpressions.Regex.IsMatch(tagname, @"^" + test.Replace(@".", @"(\.)").Replace("*", "(.*)") + "$"))
+                if (System.Text.RegularExpressions.Regex.IsMatch(tagname, @"^" + System.Text.RegularExpressions.Regex.Escape(test).Replace(@"\*", "(.*)") + "$"))
                 {
                     match = test;
                     result = true;
