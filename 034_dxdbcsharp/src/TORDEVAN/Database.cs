@@ -216,7 +216,7 @@ namespace TORDEVAN
                 case SqlDbType.Real:
                     return src.ToString();
                 case SqlDbType.Bit:
-                    return ((bool)src) == false ? "false" : "true";
+                    return ((bool)src) == false ? "'0'" : "'1'";
             }
 
             return "null";
@@ -337,6 +337,7 @@ namespace TORDEVAN
                 cmd = db.CreateCommand();
                 cmd.CommandText = sql;
                 cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = timeout;
             }
             catch (Exception ex)
             {
@@ -714,7 +715,7 @@ namespace TORDEVAN
                         foreach (DataRow dtRow in x.Rows)
                         {
                             string val = "\tSELECT ";
-                            val += GetInsertCol(columns, dtRow, null, $" AS {qL}" + ALIAS_COLUMN + $"{qR}, "); // Get column values
+                            val += GetInsertCol(columns, dtRow, null, $" AS {qL}" + ALIAS_COLUMN + $"{qR}"); // Get column values
                             val = val.TrimEnd().TrimEnd(',') + fromDual + " UNION ALL\n";
                             sql += val;
 
@@ -982,17 +983,17 @@ namespace TORDEVAN
         /// <returns></returns>
         public static async Task<int> ExecuteNonQueryAsync(this DbConnection db, List<string> sqls, int timeout = DEFAULTTIMEOUT)
         {
-            // Run asynchronous execution concurrently by using Task
+            // Run asynchronous execution one at a time, as one connection allows only one active command
             // See https://docs.microsoft.com/en-us/dotnet/api/system.data.sqlclient.sqlcommand.executenonqueryasync?view=netframework-4.8
 
             // List of tasks to execute
             List<Task<int>> tasks = new List<Task<int>>();
 
             // Add tasks
-            sqls.ForEach((sql) =>
+            foreach (var sql in sqls)
             {
-                tasks.Add(db.ExecuteNonQueryAsync(sql, timeout));
-            });
+                tasks.Add(Task.FromResult(await db.ExecuteNonQueryAsync(sql, timeout)));
+            }
 
             // Wait for all tasks to complete
             await Task.WhenAll(tasks);
@@ -1443,7 +1444,7 @@ namespace TORDEVAN
                 case SqlDbType.Real:
                     return length <= 0 ? "double" : $"double({Math.Min(length, 255)}, 30)";
                 case SqlDbType.Decimal:
-                    return length <= 0 ? "decimal(10,10)" : $"decimal({Math.Min(length, 65)}, {Math.Min(length, 30)})";
+                    return length <= 0 ? "decimal(65,30)" : $"decimal(65, {Math.Min(length, 30)})";
                 case SqlDbType.Bit:
                     return "bool";
                 case SqlDbType.NVarChar:
