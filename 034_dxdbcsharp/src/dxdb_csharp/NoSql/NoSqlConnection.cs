@@ -16,6 +16,7 @@ namespace TORDEVAN{
         private MongoClient cliMongo;
         private DatabaseTyppe cliType = DatabaseTyppe.Unknown;
         private object state_lock=new object();
+        private string _Options=string.Empty;
 
         public NoSqlConnection(){
             this._State=ConnectionState.Closed;
@@ -78,6 +79,7 @@ namespace TORDEVAN{
         {
             this._Host=string.Empty;
 			this._Database=string.Empty;
+            this._Options=string.Empty;
             if(this._ConnectionString.StartsWith("mongodb", StringComparison.InvariantCultureIgnoreCase))
             {
                 this.cliType=DatabaseTyppe.MongoDB;
@@ -91,6 +93,12 @@ namespace TORDEVAN{
                     {
                         this._Host=this._ConnectionString.Substring(0, i1);
                         this._Database=this._ConnectionString.Substring(i1 + "/".Length);
+                        var i2=this._Database.IndexOf("?");
+                        if(i2 >= 0)
+                        {
+                            this._Options=this._Database.Substring(i2);
+                            this._Database=this._Database.Substring(0, i2);
+                        }
                     }
                     else
                     {
@@ -117,7 +125,7 @@ namespace TORDEVAN{
         {
             if (!string.IsNullOrWhiteSpace (databaseName) && !string.IsNullOrWhiteSpace(this._Host)) {
                 bool isOpen = this.State != ConnectionState.Closed;
-				ConnectionString=this._Host + "/" + databaseName.Trim ();
+				ConnectionString=this._Host + "/" + databaseName.Trim () + this._Options;
                 if (isOpen)
 					Open ();
 			}
@@ -146,7 +154,7 @@ namespace TORDEVAN{
                 {
                     case DatabaseTyppe.MongoDB:
                         this._State=ConnectionState.Connecting;
-                        this.cliMongo=new MongoClient(this._Host);
+                        this.cliMongo=new MongoClient(string.IsNullOrEmpty(this._Options) ? this._Host : this._Host + "/" + this._Options);
                         this._State=ConnectionState.Open;
                         break;
                 }
