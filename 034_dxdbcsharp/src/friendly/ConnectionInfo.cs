@@ -316,7 +316,7 @@ namespace TORDEVAN
                 // OleDb - "Provider" is a required parameter
                 if (csbuilder.ContainsKey("provider"))
                 {
-                    if (!OperatingSystem.IsWindows() && !csbuilder["provider"].ToString().StartsWith("MSDASQL", StringComparison.OrdinalIgnoreCase))
+                    if (!OperatingSystem.IsWindows() && !csbuilder["provider"].ToString().StartsWith("MSDASQL", StringComparison.OrdinalIgnoreCase) && !csbuilder["provider"].ToString().StartsWith("NOSQL", StringComparison.OrdinalIgnoreCase))
                         throw new PlatformNotSupportedException("OLE DB connection strings are only supported on Windows.");
 
                     var oleDbCsBuilder = OperatingSystem.IsWindows() ? new OleDbConnectionStringBuilder(connectionString) : null;
