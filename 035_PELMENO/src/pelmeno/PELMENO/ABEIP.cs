@@ -388,7 +388,7 @@ namespace pelmeno
 
         private EEIPClient GetOrCreateExplicitClient(ABEIPConfigTask task)
         {
-            return eeipExplicitClient_list.GetOrAdd(task.id, _ =>
+            var explicitClient = eeipExplicitClient_list.GetOrAdd(task.id, _ =>
             {
                 try
                 {
@@ -406,6 +406,11 @@ namespace pelmeno
                 }
                 return null;
             });
+            if (explicitClient == null)
+            {
+                ((ICollection<KeyValuePair<string, EEIPClient>>)eeipExplicitClient_list).Remove(new KeyValuePair<string, EEIPClient>(task.id, null));
+            }
+            return explicitClient;
         }
 
         private bool? TryProcessReadCipPath(ABEIPConfigData x, ABEIPConfigTask device)
