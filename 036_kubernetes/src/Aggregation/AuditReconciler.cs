@@ -91,7 +91,14 @@ namespace dxhisagg {
       // YYYYMMDD.log, deduping against existing keys, and deleted afterwards.
       //
       // After merge, the cross-date logic below sees a single canonical file per date.
+      var sqlBefore = Directory.EnumerateFiles(roleDir, "*_sql.log", SearchOption.TopDirectoryOnly).ToList();
       MergeSqlSuffixedFiles(roleDir, todayUtc, status);
+      foreach (var sqlPath in sqlBefore) {
+        if (File.Exists(sqlPath)) continue;
+        roleTouched = true;
+        var mergedDate = ExtractYyyyMmDd(Path.GetFileNameWithoutExtension(sqlPath));
+        if (mergedDate != null) affectedDates.Add(mergedDate);
+      }
 
       // Collect file inventory before any rewrites.
       var files = Directory.EnumerateFiles(roleDir, "*.log", SearchOption.TopDirectoryOnly)
@@ -246,6 +253,9 @@ namespace dxhisagg {
             if (!(evt is JArray evtArr) || evtArr.Count < 1) { keepGroup.Add(evt); continue; }
             long epoch;
             if (!TryExtractEpochMs(evtArr[0], out epoch)) { keepGroup.Add(evt); continue; }
+            if (epoch < DateTimeOffset.MinValue.ToUnixTimeMilliseconds() || epoch > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()) {
+              keepGroup.Add(evt); skippedImplausible++; continue;
+            }
             string rowDate = DateTimeOffset.FromUnixTimeMilliseconds(epoch).UtcDateTime.ToString("yyyyMMdd");
 
             if (rowDate == srcDate) { keepGroup.Add(evt); continue; }
@@ -297,12 +307,16 @@ namespace dxhisagg {
       // Append to destination files.
       foreach (var (destDate, destGroups) in perDestByGroup) {
         string destPath = Path.Combine(dir, destDate + ".log");
+        JObject appendOuter = new JObject();
+        foreach (var (gname, garr) in destGroups) appendOuter[gname] = garr;
+        string appendLine = appendOuter.ToString(Formatting.None) + Environment.NewLine;
         try {
-          JObject appendOuter = new JObject();
-          foreach (var (gname, garr) in destGroups) appendOuter[gname] = garr;
-          File.AppendAllText(destPath, appendOuter.ToString(Formatting.None) + Environment.NewLine);
+          File.AppendAllText(destPath, appendLine);
         } catch (Exception ex) {
           status.LogException(ex, "Audit reconcile: failed to append to " + destPath);
+          File.AppendAllText(srcPath, appendLine);  // Put the rows back into their source file.
+          moved -= destGroups.Values.Sum(g => g.Count);
+          affected.Remove(destDate);
         }
       }
 
@@ -346,7 +360,8 @@ namespace dxhisagg {
           }
 
           // Both exist. Load canonical's lines into a dedup set keyed by each line's
-          // first group key and the first-column epoch of its first event. Lines with
+          // first group key, the first-column epoch of its first event and the full
+          // line text. Lines with
           // a key already seen are treated as duplicates; the first occurrence is kept,
           // later duplicates are dropped. Lines without a key are kept as they are.
           HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
@@ -356,7 +371,7 @@ namespace dxhisagg {
             if (string.IsNullOrWhiteSpace(line)) { canonicalLines.Add(line); continue; }
             string fingerprint = TryExtractDedupKey(line);
             if (fingerprint == null) { canonicalLines.Add(line); continue; }
-            if (!seen.Add(fingerprint)) { canonicalDupsDropped++; continue; }
+            if (!seen.Add(fingerprint + "|" + line)) { canonicalDupsDropped++; continue; }
             canonicalLines.Add(line);
           }
 
@@ -368,7 +383,7 @@ namespace dxhisagg {
             if (string.IsNullOrWhiteSpace(line)) continue;
             string fingerprint = TryExtractDedupKey(line);
             if (fingerprint == null) { sqlAppends.Add(line); continue; }
-            if (!seen.Add(fingerprint)) { sqlDupsDropped++; continue; }
+            if (!seen.Add(fingerprint + "|" + line)) { sqlDupsDropped++; continue; }
             sqlAppends.Add(line);
           }
 
