@@ -600,7 +600,7 @@ namespace dxhisagg
                         result[kvp.Key] = v;
                 }
             }
-            catch { }
+            catch { throw; }
             return result;
         }
 
