@@ -246,7 +246,7 @@ namespace dxhisagg
             {
                 try
                 {
-                    File.Delete(tmpPath);
+                    if (File.Exists(filePath)) File.Delete(tmpPath);
                 }
                 catch { /* ignore */ }
                 return;
@@ -464,7 +464,7 @@ namespace dxhisagg
             {
                 try
                 {
-                    File.Delete(tmpPath);
+                    if (File.Exists(filePath)) File.Delete(tmpPath);
                 }
                 catch { /* ignore */ }
                 return;
