@@ -184,6 +184,7 @@ namespace dxhisagg
                         status.LogDebug("Received closed alarm command for " + string.Join(',', closed.Keys));
 
                         List<string> updatedList = Directory.EnumerateFiles(tempDir, "+*.log", SearchOption.TopDirectoryOnly).Where(x => !x.EndsWith("_sql.log")).OrderDescending().ToList();
+                        List<string> extractedList = new List<string>();
                         foreach (string file in Directory.EnumerateFiles(tempDir, "-*.log", SearchOption.TopDirectoryOnly).Where(x => !x.EndsWith("_sql.log")).OrderDescending())
                         {
                             lock (fileLock)
@@ -232,12 +233,13 @@ namespace dxhisagg
                                             reserialize = true;
                                         }
                                     }
-                                    if (reserialize)
+                                    if (data != null)
                                     {
                                         // Extract to Featured Folder
                                         string dirPath = Path.GetDirectoryName(file);
                                         string newFile = "-" + Path.GetFileName(file).TrimStart('+');
                                         JsonFile.SerializeObjectToFile(data, Path.Combine(dirPath, newFile), true);
+                                        extractedList.Add(file);
 
                                     }
                                 }
@@ -310,7 +312,7 @@ namespace dxhisagg
                                 }
                             } catch(Exception ex) { status.LogException(ex, "Failed to append closed alarm tag"); }
                         }
-                        foreach (var file in updatedList) { File.Delete(file); }
+                        foreach (var file in extractedList) { File.Delete(file); }
                     }
                 }
             });
@@ -392,8 +394,11 @@ namespace dxhisagg
                 }
                 catch (Exception ex) { status.LogException(ex, "Incremental trend cross-date reconcile failed"); }
 
-                FileSearch(device);
-                ProcessFile(device, taglist);
+                lock (device.fileToExtract)
+                {
+                    FileSearch(device);
+                    ProcessFile(device, taglist);
+                }
 
                 if (device.reportLayouts.Any())
                 {
@@ -459,6 +464,7 @@ namespace dxhisagg
         private void QueueRepromotion(AggregationConfigTask device, Dictionary<string, HashSet<string>> movedByRole)
         {
             if (movedByRole == null || movedByRole.Count == 0) return;
+            lock (device.fileToExtract)
             foreach (var roleEntry in movedByRole)
             {
                 if (!device.fileToExtract.ContainsKey(roleEntry.Key))
@@ -568,7 +574,7 @@ namespace dxhisagg
                 Dictionary<string, long> datacount = new Dictionary<string, long>();
                 if (Directory.Exists(url))
                 {
-                    foreach (var file in Directory.EnumerateFiles(url, "*.log", SearchOption.TopDirectoryOnly).Where(x => !x.EndsWith("_sql.log") && !x.Contains('-')).ToList())
+                    foreach (var file in Directory.EnumerateFiles(url, "*.log", SearchOption.TopDirectoryOnly).Where(x => !x.EndsWith("_sql.log") && !Path.GetFileName(x).Contains('-')).ToList())
                     {
                         var logData = CombineData(file);
                         datacount.Add(Path.GetFileNameWithoutExtension(file), logData.Sum(x => x.Value.Count));
@@ -785,9 +791,13 @@ namespace dxhisagg
                         string targetFile = Path.Combine(Path.GetDirectoryName(file), extractFile.TrimStart('-'));
                         if (File.Exists(targetFile))
                         {
-                            File.Delete(targetFile);
+                            JsonFile.SerializeObjectToFile(CombineData(file, CombineData(targetFile)), targetFile, false);
+                            File.Delete(file);
                         }
-                        File.Move(file, targetFile);
+                        else
+                        {
+                            File.Move(file, targetFile);
+                        }
                     }
                 }
             }
