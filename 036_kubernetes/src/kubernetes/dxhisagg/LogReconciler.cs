@@ -252,7 +252,7 @@ namespace dxhisagg
             {
                 string text = File.ReadAllText(srcPath);
                 if (String.IsNullOrWhiteSpace(text)) return 0;
-                source = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, true);
+                source = JsonConvert.DeserializeObject<Dictionary<string, List<List<object>>>>(JsonFile.DeserializeJsonES6(text));
             }
             catch (Exception ex)
             {
@@ -359,13 +359,13 @@ namespace dxhisagg
                 {
                     string text = File.ReadAllText(targetPath);
                     if (!String.IsNullOrWhiteSpace(text))
-                        existing = JsonFile.DeserializeObject<Dictionary<string, List<List<object>>>>(text, true)
+                        existing = JsonConvert.DeserializeObject<Dictionary<string, List<List<object>>>>(JsonFile.DeserializeJsonES6(text))
                                    ?? new Dictionary<string, List<List<object>>>();
                 }
                 catch (Exception ex)
                 {
                     status.LogWarning("Log reconcile: cannot read target " + Path.GetFileName(targetPath) + ": " + ex.Message);
-                    return;
+                    throw;
                 }
             }
 
