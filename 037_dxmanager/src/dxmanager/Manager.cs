@@ -429,7 +429,7 @@ namespace dxmanager
         private string LinuxModuleCommand(MRunTask task, string verb)
         {
             var dir = Path.GetDirectoryName(string.IsNullOrWhiteSpace(task.path) ? cmdline.config : task.path);
-            var cfgArg = string.IsNullOrWhiteSpace(task.path) ? "" : $" -c={Path.GetFileName(task.path)}";
+            var cfgArg = string.IsNullOrWhiteSpace(task.path) ? "" : $" -c='{Path.GetFileName(task.path).Replace("'", "'\\''")}'";
             return $"cd \"{dir}\" && \"{Path.Combine(AppContext.BaseDirectory, task.moduleName)}\" {verb}{cfgArg}";
         }
 		#region Base implementation
@@ -1866,8 +1866,9 @@ namespace dxmanager
                 };
                 using var proc = Process.Start(psi);
                 if (proc == null) return -1;
+                var errTask = proc.StandardError.ReadToEndAsync();
                 proc.StandardOutput.ReadToEnd();
-                var stdErr = proc.StandardError.ReadToEnd();
+                var stdErr = errTask.GetAwaiter().GetResult();
                 if (!proc.WaitForExit(timeoutMs))
                 {
                     try { proc.Kill(entireProcessTree: true); } catch { /* ignore */ }
@@ -2006,10 +2007,10 @@ namespace dxmanager
                        X509Certificate2 certificate = new();
                        if (!string.IsNullOrWhiteSpace(cert))
                        {
-                           if (cert.StartsWith("."))
+                           if (cert.StartsWith("./") || cert.StartsWith(@".\"))
                            {
                                cert = cert.Substring(2);
-                               cert = cert.Replace("/", @"\");
+                               cert = cert.Replace('/', Path.DirectorySeparatorChar);
                            }
                            var fullpath = File.Exists(cert) ? Path.GetFullPath(cert) : Path.Combine(AppContext.BaseDirectory, cert);
                            if (File.Exists(fullpath))
