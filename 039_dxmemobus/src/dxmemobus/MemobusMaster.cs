@@ -99,7 +99,8 @@ namespace dxmemobus
 									status.LogError("Failed loading Memobus at " + task.url + "." + connect.Message);
 									logOnce = false;
 								}
-								Thread.Sleep(1000);
+								if (token.WaitHandle.WaitOne(1000))
+									return false;
 								connect = YaskawaMemobusNet.ConnectServer();
 							}
 						} while (connect.IsSuccess != true);
