@@ -2,6 +2,7 @@
 // Buffers onchange (mode "log") or onalm/onaudit (mode "alarm") payloads and writes them on each trigger as rows
 // (K tag, T time, U epoch ms, V value or V1..V4 alarm fields) into the task's SQL table through 034's Database (ODBC).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -28,6 +29,7 @@ namespace dxsqllog
         };
 
         private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
+        private readonly ConcurrentDictionary<string, Dictionary<string, List<List<JToken>>>> retry = new ConcurrentDictionary<string, Dictionary<string, List<List<JToken>>>>();
 
         public SqlLog(CommandLineOption _cmdline, ILogger<SqlLog> _logger, IHostApplicationLifetime _appLifetime) : base(_cmdline, _logger, _appLifetime)
         {
@@ -114,12 +116,25 @@ namespace dxsqllog
         {
             foreach (var role in task.checkPublish.Keys.ToList().Where(r => task.checkPublish.TryUpdate(r, false, true)))
             {
+                Dictionary<string, List<List<JToken>>> points = null;
                 try
                 {
-                    Insert(task, task.tableName, Parse((task.alarmMode ? task.alarmStore : task.store).ReadAndClear(role)), task.alarmMode);
+                    // rows of the last failed flush are tried once more, apart, so a row that always fails cannot hold back the rest
+                    if (retry.TryRemove(task.id + "|" + role, out var again))
+                    {
+                        try { Insert(task, task.tableName, again, task.alarmMode); }
+                        catch (Exception ex) { status.LogException(ex, $"Task {task.id}: failed again to log to the database, rows dropped."); }
+                    }
+                    points = Parse((task.alarmMode ? task.alarmStore : task.store).ReadAndClear(role));
+                    Insert(task, task.tableName, points, task.alarmMode);
                 }
                 catch (Exception ex)
                 {
+                    if (points != null)
+                    {
+                        retry[task.id + "|" + role] = points;
+                        task.checkPublish[role] = true;
+                    }
                     status.LogException(ex, $"Task {task.id}: failed to log to the database.");
                 }
             }
