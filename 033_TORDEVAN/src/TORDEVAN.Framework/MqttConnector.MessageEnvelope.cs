@@ -205,6 +205,7 @@ namespace TORDEVAN
         {
             var T = (TagStored)MemberwiseClone();
             T.Buffer = new LinkedList<Data>(Buffer.Select(x => (Data)x.Clone()));
+            T.seenKeys = seenKeys == null ? null : new HashSet<string>(seenKeys, System.StringComparer.Ordinal);
             T.TaskIds = new HashSet<string>(TaskIds);
             T.Topics = new HashSet<string>(Topics);
             T.Roles = new HashSet<string>(Roles);
