@@ -395,10 +395,10 @@ namespace TORDEVAN
                 {
                     var watcher = new FileSystemWatcher(dir, fileName)
                     {
-                        NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
+                        NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.FileName,
                     };
 
-                    watcher.Changed += (s, e) =>
+                    FileSystemEventHandler reload = (s, e) =>
                     {
                         // Add a small delay to ensure the file is fully written
                         Thread.Sleep(200);
@@ -409,6 +409,9 @@ namespace TORDEVAN
                             logger?.Invoke("info", $"TemplateResolver: reloaded CSV '{absolutePath}' after change.");
                         }
                     };
+                    watcher.Changed += reload;
+                    watcher.Created += reload;
+                    watcher.Renamed += (s, e) => reload(s, e);
 
                     watcher.EnableRaisingEvents = true;
                     _fileWatchers[absolutePath] = watcher;
