@@ -136,6 +136,7 @@ namespace TORDEVAN
                         result[kvp.Key] = v;
                 }
             }
+            catch (IOException) { throw; }
             catch
             {
                 result.Clear();
