@@ -52,7 +52,7 @@ internal sealed partial class ServiceBackend {
   static void AddDenyRoot(string real) {
     if (string.IsNullOrWhiteSpace(real)) return;
     lock (_regLock) {
-      var file = ReadDxRunFile();
+      var file = ReadDxRunFileForWrite();
       file.denyRoots ??= new List<string>();
       var p = (LinuxRealPath(real) ?? real).TrimEnd(Path.DirectorySeparatorChar);
       var cmp = Common.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
