@@ -261,4 +261,24 @@ public class DxManagerTests
         var bad = Ask("start", new { path = "ghost.json" });
         Assert.Equal((false, "module 'dxnosuch' is not installed."), ((bool)bad["ok"], (string)bad["error"]));
     }
+
+    [Fact]
+    public void ServiceStartOfAConfigNameWithASpaceRunsThatConfig()
+    {
+        using var mgr = new ManagerRun();
+        mgr.ModuleConfig("ns 1");
+        File.WriteAllText(Path.Combine(mgr.Dir, "dxmanager.csv"), "disable,name,description,mode\nfalse,ns 1.json,scan,\n");
+        mgr.Start(DxService.Tool);
+        var got = new List<(string topic, string payload)>();
+        var topic = $"xda.json://{Project}/{Project}/ns 1.grp1.self";
+        using var c = Connect(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", mgr.Tcp), got, topic, "xda.json://+/ed1/oncfg");
+        // the row's name is refused at load; an editor's start runs it through its own -s=i in the config's folder
+        var started = (bool)Ask(mgr, c, got, "start", new { path = "ns 1.json" })["ok"] && WaitFor(got, m => m.topic == topic, 10000) != null;
+        var pids = Directory.GetFiles(mgr.Run, "dxnetscan@*.pid").Select(Path.GetFileName).ToArray();
+        Ask(mgr, c, got, "stop", new { path = "ns 1.json" });
+        mgr.Stop();
+
+        Assert.True(started && pids.Length == 1 && pids[0].EndsWith("-ns 1.json.pid"), $"started {started}, services [{string.Join(", ", pids)}]\n{mgr.Output}{DxService.Log(mgr.Run)}");
+        Assert.Empty(Directory.GetFiles(mgr.Run, "*.pid"));
+    }
 }

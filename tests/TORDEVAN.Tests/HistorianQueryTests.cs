@@ -1,4 +1,5 @@
 // dxhisque (026) end to end: onlog and onaudit requests answered from historian files as dxhislog writes them.
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace TORDEVAN.Tests;
@@ -34,5 +35,29 @@ public class HistorianQueryTests
 
         Assert.Contains("1.5", onlog?.payload ?? module.Output);
         Assert.Equal("[{\"e2\":[[2,[\"7\",\"u2\"]]]},{\"e1\":[[1,[\"7\",\"u1\"]]]}]", audit?.payload);
+    }
+
+    [Fact]
+    public void OpenAlarmTextWithBackslashesIsLoadedAsValidJson()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var data = Path.Combine(dir, "data");
+        Directory.CreateDirectory(Path.Combine(data, "his.log.alarm"));
+        File.WriteAllText(Path.Combine(data, "his.log.alarm", $"-{DateTime.Now:yyyyMMdd}-1.log"),
+            $$"""{"alm.path":[[{{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}},["1","C:\\new\\table",42]]]}""");
+        var config = Path.Combine(dir, "dxhisque.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "query1", "meta": { "name": "dxhisque" },
+              "task": [ { "enable": true, "id": "query", "url": "{{data}}", "trigger": ["500"], "buffer": 1, "data": [ { "$csv": "dxhisque.csv" } ] } ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "dxhisque.csv"), "disable,name,description\n");
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        using var module = new ModuleProcess("dxhisque", $"-s=c -c={config}");
+
+        var load = listener.WaitFor(m => m.topic.EndsWith("/DEM0/onalm/load"));
+
+        Assert.NotNull(load);
+        Assert.Equal(@"C:\new\table", (string)JObject.Parse(load.Value.payload)["alm.path"][0][1][1]);
     }
 }

@@ -116,4 +116,24 @@ public class HistorianTests
         Assert.Equal(new[] { 1000.0, 2000, 4000 }, points.Skip(1).Take(3).Select(p => (p.ts - points[0].ts).TotalMilliseconds));
         Assert.True(listener.Seen("r.x", "7", true), module.Output);
     }
+
+    [Fact]
+    public void SimulatorSkipsAnEmptyOrUnreadableFirstFile()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var data = Path.Combine(dir, "data");
+        Directory.CreateDirectory(Path.Combine(data, "r1"));
+        // the root role starts with an empty hour file, role r1 with an empty object: both go on to the next hour
+        File.WriteAllText(Path.Combine(data, "-20240229-22.log"), "");
+        File.WriteAllText(Path.Combine(data, "-20240229-23.log"), "{\"s.a\":[[1709251199000,3],[1709251197000,1]]}");
+        File.WriteAllText(Path.Combine(data, "r1", "-20240229-22.log"), "{}");
+        File.WriteAllText(Path.Combine(data, "r1", "-20240229-23.log"), "{\"r.x\":[[1709251198000,7]]}");
+        var config = WriteConfig(dir, "dxhissim", broker.Port,
+            $$"""{ "enable": true, "id": "log", "url": "{{data}}", "trigger": 500, "data": [ { "$csv": "dxhissim.csv" } ] }""", "\"update\": [ \"500\" ],");
+        using var listener = new Listener(broker.Port, "xda.json://+/+/onchange");
+        using var module = new ModuleProcess("dxhissim", $"-s=c -c={config}");
+        Assert.True(listener.Seen("s.a", "3", true), module.Output);
+        Assert.True(listener.Seen("r.x", "7", true), module.Output);
+    }
 }

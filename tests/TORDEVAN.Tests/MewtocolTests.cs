@@ -32,4 +32,32 @@ public class MewtocolTests
         Assert.True(listener.Seen("mew.p1.w1", "789", fromModule: true), module.Output);
         Assert.True(plc.WaitForOutput("WRITE R.10=0000"), plc.Output + module.Output);
     }
+
+    [Fact]
+    public void EachTaskReadsItsOwnPlcAndRowsAtOneAddressAllGetItsValue()
+    {
+        using var broker = new Broker();
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        var dir = TempDir.Create();
+        var (portA, portB) = (Broker.FreePort(), Broker.FreePort());
+        File.WriteAllText(Path.Combine(dir, "a.json"), "{ \"D.100\": \"0100\", \"D.200\": \"41424344\" }");
+        File.WriteAllText(Path.Combine(dir, "b.json"), "{ \"D.100\": \"0200\" }");
+        using var plcA = new ModuleProcess("plcstandin", $"mewtocol {portA} {dir}/a.json");
+        using var plcB = new ModuleProcess("plcstandin", $"mewtocol {portB} {dir}/b.json");
+        Assert.True(plcA.WaitForOutput("LISTENING") && plcB.WaitForOutput("LISTENING"), plcA.Output + plcB.Output);
+        string Task(string id, int port) => $"{{ \"id\": \"{id}\", \"url\": \"127.0.0.1:{port}\", \"trigger\": 300, \"station\": 1, \"data\": [ {{ \"$csv\": \"{id}.csv\" }} ] }}";
+        File.WriteAllText(Path.Combine(dir, "draratix.json"), $"{{ \"servers\": [ {{ \"url\": \"127.0.0.1:{broker.Port}\", \"project\": \"DEM0\" }} ], \"id\": \"mew\", "
+            + $"\"update\": [ \"1000\" ], \"task\": [ {Task("p1", portA)}, {Task("p2", portB)} ] }}");
+        // p1 has a string row (read row by row) and two rows at D100; p2 has D100 of the other PLC
+        File.WriteAllText(Path.Combine(dir, "p1.csv"), "disable,name,description,address,type,length,default,scale,addressEx\n"
+            + ",s1,,D200,string,2,,1,0\n,i1,,D100,int16,1,,1,0\n,i2,,D100,int16,1,,10,0\n");
+        File.WriteAllText(Path.Combine(dir, "p2.csv"), "disable,name,description,address,type,length,default,scale,addressEx\n,i1,,D100,int16,1,,1,0\n");
+        using var module = new ModuleProcess("draratix", $"-s=c -c={dir}/draratix.json");
+
+        foreach (var (tag, value) in new[] { ("p1.i1", "1"), ("p1.i2", "10"), ("p2.i1", "2") })
+            Assert.True(listener.Seen($"mew.{tag}", value), $"mew.{tag} != {value}\n{module.Output}");
+        Thread.Sleep(2000); // a few more polls of both tasks: p2 must never publish PLC A's D100
+        Assert.False(listener.Messages.Any(m => m.payload.Contains("\"mew.p2.i1\"") && Newtonsoft.Json.Linq.JObject.Parse(m.payload)["mew.p2.i1"].Any(e => Convert.ToString(e[1]) == "1")),
+            "mew.p2.i1 took the value of p1's PLC\n" + module.Output);
+    }
 }

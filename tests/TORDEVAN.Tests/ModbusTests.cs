@@ -10,9 +10,9 @@ namespace TORDEVAN.Tests;
 public class ModbusTests
 {
     private const string MasterCsv = "disable,name,description,address,type,length,default,scale,addressEx\n"
-        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n,x1,,30,int32,2,,10,4\n";
+        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n,h2,,22,int16,1,,1,4\n,x1,,30,int32,2,,10,4\n";
     private const string SlaveCsv = "disable,name,description,address,stationID,type,length,default,scale,addressEx\n"
-        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n";
+        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n,h2,,22,1,int16,1,,1,4\n";
 
     private static (ModuleProcess slave, ModuleProcess master) Start(Broker broker, int slavePort, string masterTasks)
     {
@@ -108,6 +108,29 @@ public class ModbusTests
             Assert.True(listener.Seen("slave.s1.f1", "-3.5"), slave.Output);
             Assert.True(listener.Seen("master.m1.n1", "-70000", fromModule: true), master.Output);
             Assert.True(listener.Seen("master.m1.x1", "-50000", fromModule: true), master.Output); // scale 10: -5000 in the register
+        }
+    }
+
+    [Fact]
+    public void MaxPollAboveTheRowCountStartsAndInt16WrittenWithInt32KeepsItsValue()
+    {
+        using var broker = new Broker();
+        var slavePort = Broker.FreePort();
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        var (slave, master) = Start(broker, slavePort, MasterTask("m1", slavePort, ", \"maxPoll\": 100"));
+        using (slave) using (master)
+        {
+            Assert.True(listener.Seen("master.m1.h1", "0"), master.Output);
+            // n1 (int32 @20) and h2 (int16 @22) in one message go out as one block of three registers
+            for (int i = 0; i < 10 && !listener.Messages.Any(m => m.payload.Contains("\"slave.s1.h2\"") && m.payload.Contains(",55]")); i++)
+            {
+                var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                listener.Publish("xda.json://DEM0.tester.t1/DEM0/onchange", $"{{\"master.m1.n1\":[[{now},-70000]],\"master.m1.h2\":[[{now},55]]}}").Wait();
+                Thread.Sleep(1500);
+            }
+
+            Assert.True(listener.Seen("slave.s1.n1", "-70000"), slave.Output + master.Output);
+            Assert.True(listener.Seen("slave.s1.h2", "55"), slave.Output + master.Output);
         }
     }
 }

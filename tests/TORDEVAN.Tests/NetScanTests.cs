@@ -126,6 +126,22 @@ public class NetScanTests
     }
 
     [Fact]
+    public void UnreadableConfigEndsTheModule()
+    {
+        var dir = TempDir.Create();
+        var config = Path.Combine(dir, "dxnetscan.json");
+        File.WriteAllText(config, "\"servers\": [ ]"); // the braces left out: no object to read
+        File.WriteAllText(Path.Combine(dir, "dxnetscan.csv"), "disable,name,description,url\n");
+        using var module = new ModuleProcess("dxnetscan", $"-s=c -c={config}");
+
+        for (int i = 0; i < 150 && !module.HasExited; i++) Thread.Sleep(100);
+
+        Assert.True(module.HasExited, module.Output);
+        Assert.Contains("Failed to load module configuration.", module.Output);
+        Assert.DoesNotContain("NullReferenceException", module.Output); // its stop has no task to tear down
+    }
+
+    [Fact]
     public void ConfigLoadComposesNamesDropsDisabledRowsAndParsesServers()
     {
         var dir = TempDir.Create();

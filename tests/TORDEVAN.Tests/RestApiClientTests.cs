@@ -58,4 +58,43 @@ public class RestApiClientTests
         listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},1]]}}").Wait();
         Assert.True(listener.Seen("rest.c.temp", "21.5"), module.Output);
     }
+
+    [Fact]
+    public void EqualityTriggeredPostSendsHeaderWithSpacesAndColonAndInlineBodyWithSlash()
+    {
+        using var broker = new Broker();
+        var port = Broker.FreePort();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(() =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = http.GetContext();
+                var ok = ctx.Request.HttpMethod == "POST" && ctx.Request.Headers["X-Note"] == "a b:c"
+                    && new StreamReader(ctx.Request.InputStream).ReadToEnd() == """{"path":"a/b"}""";
+                var body = Encoding.UTF8.GetBytes(ok ? """{"temp":21.5}""" : "{}");
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(body);
+                ctx.Response.Close();
+            }
+        });
+        var dir = TempDir.Create();
+        var config = Path.Combine(dir, "dxrestapicli.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "rest", "meta": { "name": "dxrestapicli" },
+              "task": [ { "enable": true, "id": "d", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "anonymous",
+                          "method": "post", "body": "{\"path\":\"a/b\"}", "header": [ "X-Note: a b:c" ], "trigger": [ "${go} = 1" ], "data": [ { "$csv": "api.csv" } ] } ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "api.csv"), "name,type\ntemp,\n");
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        using var module = new ModuleProcess("dxrestapicli", $"-s=c -c={config}", dir);
+        Assert.NotNull(listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxrestapicli.") && m.topic.EndsWith("/DEM0/onchange")));
+
+        listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},0]]}}").Wait();
+        Assert.Null(listener.WaitFor(m => m.payload.Contains("\"rest.d.temp\""), 2000));
+        listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},1]]}}").Wait();
+        Assert.True(listener.Seen("rest.d.temp", "21.5"), module.Output);
+    }
 }

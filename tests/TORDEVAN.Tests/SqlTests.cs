@@ -192,4 +192,27 @@ public class SqlTests
         client.Publish("xda.json://DEM0.alm.a1/DEM0/onalm", $"{{\"p.alarm\":[[{t},[\"1\",\"high\",42,null,500]],[{t + 1000},[\"2\",\"high\",40,null,500]]]}}").Wait();
         Assert.Equal(("23.5", "2"), (Rows(db, $"SELECT V FROM trend WHERE U = {t + 1000}", "23.5"), Rows(alarmDb, $"SELECT V1 FROM alarms WHERE U = {t + 1500}", "2")));
     }
+
+    [Fact]
+    public void His2SqlSkipsAnUnreadableFileAndImportsTheOthers()
+    {
+        using var broker = new Broker();
+        var dir = TempDir.Create();
+        var db = Path.Combine(dir, "his.db");
+        var config = Path.Combine(dir, "dxhis2sql.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "my",
+              "task": [ { "id": "log", "url": "Driver=SQLite3 ODBC Driver;Database={{db}}", "role": [ "plant" ], "trigger": [ "500" ], "data": [ { "$csv": "dxhis2sql.csv" } ] } ] }
+            """);
+        Directory.CreateDirectory(Path.Combine(dir, "data", "plant"));
+        File.WriteAllText(Path.Combine(dir, "data", "plant", "-20240501-09.log"), "{\"p.temp\":[[1714557600000,");
+        File.WriteAllText(Path.Combine(dir, "data", "plant", "-20240501-10.log"), "{\"p.temp\":[[1714557600000,21.5]]}");
+        using var module = new ModuleProcess("dxhis2sql", $"-s=c -c={config}", dir);
+
+        // the truncated file is recorded as done (whichever file is picked first), so the next trigger imports the other one
+        Assert.Equal("p.temp|1714557600000|21.5", Rows(db, "SELECT K, U, V FROM plant", "p.temp|1714557600000|21.5"));
+        var processed = Path.Combine(dir, "data", "plant", "processed.txt");
+        for (int i = 0; i < 50 && !(File.Exists(processed) && File.ReadAllText(processed).Contains("-20240501-09.log")); i++) Thread.Sleep(100);
+        Assert.Contains("-20240501-09.log", File.ReadAllText(processed));
+    }
 }
