@@ -53,9 +53,9 @@ namespace dxhislog
                 logFirstWrite = true;
                 this.alarmMode = src.mode.ToLower() == "alarm";
                 this.role = src.role != null ? src.role : string.Empty;
-                bool isoDates = string.IsNullOrEmpty(src.format) || !src.format.Equals("iso", StringComparison.OrdinalIgnoreCase);
-                this.store = new Store(isoDates, true, false) { DedupEvents = true };
-                this.alarmStore = new Store(isoDates, true, false)
+                bool epochTimes = string.IsNullOrEmpty(src.format) || !src.format.Equals("iso", StringComparison.OrdinalIgnoreCase);
+                this.store = new Store(epochTimes, true, false) { DedupEvents = true };
+                this.alarmStore = new Store(epochTimes, true, false)
                 {
                     DedupEvents = true,
                     DedupKeySelector = (TagData d) =>
@@ -70,7 +70,7 @@ namespace dxhislog
                 filter = ParseFilter(src.filter);
                 if (curatedMode)
                 {
-                    liveStore = new Store(isoDates, false, true);
+                    liveStore = new Store(epochTimes, false, true);
                     if (dataList.Any())
                     {
                         foreach (string t in conditionTags) { if (!dataList.Contains(t)) dataList.Add(t); }
