@@ -10,18 +10,18 @@ namespace TORDEVAN.Tests;
 public class ModbusTests
 {
     private const string MasterCsv = "disable,name,description,address,type,length,default,scale,addressEx\n"
-        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n,h2,,22,int16,1,,1,4\n,x1,,30,int32,2,,10,4\n";
+        + ",c1,,0,bool,1,,1,0\n,d1,,1,bool,1,,1,1\n,i1,,2,int16,1,,1,3\n,h1,,3,int16,1,,1,4\n,f1,,10,real32,2,,1,4\n,n1,,20,int32,2,,1,4\n,x1,,30,int32,2,,10,4\n";
     private const string SlaveCsv = "disable,name,description,address,stationID,type,length,default,scale,addressEx\n"
-        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n,h2,,22,1,int16,1,,1,4\n";
+        + ",c1,,0,1,bool,1,,1,0\n,d1,,1,1,bool,1,,1,1\n,i1,,2,1,int16,1,,1,3\n,h1,,3,1,int16,1,,1,4\n,f1,,10,1,real32,2,,1,4\n,n1,,20,1,int32,2,,1,4\n";
 
-    private static (ModuleProcess slave, ModuleProcess master) Start(Broker broker, int slavePort, string masterTasks)
+    private static (ModuleProcess slave, ModuleProcess master) Start(Broker broker, int slavePort, string masterTasks, string masterRows = "", string slaveRows = "")
     {
         var dir = TempDir.Create();
         var server = $"\"servers\": [ {{ \"url\": \"127.0.0.1:{broker.Port}\", \"project\": \"DEM0\" }} ]";
         File.WriteAllText(Path.Combine(dir, "dxmodslav.json"), $"{{ {server}, \"id\": \"slave\", \"task\": [ {{ \"id\": \"s1\", \"stationID\": 1, \"url\": {slavePort}, \"dataSort\": \"ABCD\", \"data\": [ {{ \"$csv\": \"dxmodslav.csv\" }} ] }} ] }}");
-        File.WriteAllText(Path.Combine(dir, "dxmodslav.csv"), SlaveCsv);
+        File.WriteAllText(Path.Combine(dir, "dxmodslav.csv"), SlaveCsv + slaveRows);
         File.WriteAllText(Path.Combine(dir, "veldevan.json"), $"{{ {server}, \"id\": \"master\", \"update\": [ \"1000\" ], \"task\": [ {masterTasks} ] }}");
-        File.WriteAllText(Path.Combine(dir, "veldevan.csv"), MasterCsv);
+        File.WriteAllText(Path.Combine(dir, "veldevan.csv"), MasterCsv + masterRows);
         var slave = new ModuleProcess("dxmodslav", $"-s=c -c={dir}/dxmodslav.json");
         Assert.True(slave.WaitForOutput("Successfully loaded Modbus Slave"), slave.Output);
         return (slave, new ModuleProcess("veldevan", $"-s=c -c={dir}/veldevan.json"));
@@ -117,7 +117,7 @@ public class ModbusTests
         using var broker = new Broker();
         var slavePort = Broker.FreePort();
         using var listener = new Listener(broker.Port, "xda.json://#");
-        var (slave, master) = Start(broker, slavePort, MasterTask("m1", slavePort, ", \"maxPoll\": 100"));
+        var (slave, master) = Start(broker, slavePort, MasterTask("m1", slavePort, ", \"maxPoll\": 100"), ",h2,,22,int16,1,,1,4\n", ",h2,,22,1,int16,1,,1,4\n");
         using (slave) using (master)
         {
             Assert.True(listener.Seen("master.m1.h1", "0"), master.Output);
