@@ -101,14 +101,14 @@ public class NetScanTests
         Thread.Sleep(1000);
         var (heldA, heldB) = (Held(a), Held(b));
         b.Dispose();
-        open.Stop(); // a value that only a scan after b's end can give: a closes what it took over with 0
+        open.Stop(); // a value that only a scan after b's end can give: a closes what it took over with 0 (the newest sample of a batch, which lists the newest first)
         for (int i = 0; i < 100 && Held(a).Count < 4; i++) Thread.Sleep(100);
 
         Assert.Equal(4, heldA.Count + heldB.Count);
         Assert.Equal(4, heldA.Union(heldB).Count());
         Assert.True(a.WaitForOutput("Redundancy: Instance closed"), a.Output);
         Assert.Equal(4, Held(a).Count);
-        Assert.True(heldB.All(t => listener.WaitFor(m => JObject.Parse(m.payload)[t + ".h"]?.Last?[1].Value<long>() == 0) != null), a.Output);
+        Assert.True(heldB.All(t => listener.WaitFor(m => JObject.Parse(m.payload)[t + ".h"]?.MaxBy(e => e[0].Value<DateTime>())?[1].Value<long>() == 0) != null), a.Output);
     }
 
     [Fact]
