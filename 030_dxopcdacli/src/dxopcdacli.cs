@@ -122,17 +122,10 @@ namespace dxopcdacli
 
         public static void CsvForTagName(string filePath, StringBuilder outputCsv)
         {
-            try
+            // Check if the file exists 
+            if (!File.Exists(filePath))
             {
-                // Check if the file exists 
-                if (!File.Exists(filePath))
-                {
-                    File.WriteAllTextAsync(filePath, outputCsv.ToString());
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                File.WriteAllTextAsync(filePath, outputCsv.ToString());
             }
         }
         #endregion//OPCDA

@@ -1045,19 +1045,7 @@ namespace draratix
                 {
                     if (x.addressEx != 0)
                     {
-                        for (int i = 0; i < x.addressEx; i++)
-                        {
-                            MewtocolConfigData buffer = new MewtocolConfigData();
-                            buffer.addressEx = 0;
-                            buffer.type = x.type;
-                            buffer.scale = x.scale;
-                            buffer.description = x.description;
-                            buffer.length = x.length;
-                            buffer.@default = x.@default;
-                            buffer.name = x.name + "." + i.ToString();
-                            buffer.address = GetAddress(x, i);
-                            rtn.Add(buffer);
-                        }
+                        rtn.AddRange(ExpandTag(x));
                     }
                 });
             });

@@ -131,7 +131,7 @@ internal sealed partial class ServiceBackend {
             }
         _ = Task.Run(async () => {
             try { await Task.Delay(StopGraceMs); } catch { }
-            foreach (var p in targets) { try { if (!p.HasExited) p.Kill(true); } catch { } }
+            foreach (var p in targets) { try { if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { } }
         });
     }
 

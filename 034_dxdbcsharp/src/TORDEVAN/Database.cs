@@ -983,23 +983,16 @@ namespace TORDEVAN
         /// <returns></returns>
         public static async Task<int> ExecuteNonQueryAsync(this DbConnection db, List<string> sqls, int timeout = DEFAULTTIMEOUT)
         {
-            // Run asynchronous execution one at a time, as one connection allows only one active command
+            // Run the statements one at a time, as one connection allows only one active command
             // See https://docs.microsoft.com/en-us/dotnet/api/system.data.sqlclient.sqlcommand.executenonqueryasync?view=netframework-4.8
-
-            // List of tasks to execute
-            List<Task<int>> tasks = new List<Task<int>>();
-
-            // Add tasks
+            int affected = 0;
             foreach (var sql in sqls)
             {
-                tasks.Add(Task.FromResult(await db.ExecuteNonQueryAsync(sql, timeout)));
+                affected += await db.ExecuteNonQueryAsync(sql, timeout);
             }
 
-            // Wait for all tasks to complete
-            await Task.WhenAll(tasks);
-
             // Combine results
-            return tasks.Sum(t => t.Result);
+            return affected;
         }
 
         /// <summary>

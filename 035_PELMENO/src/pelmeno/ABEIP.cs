@@ -408,7 +408,7 @@ namespace pelmeno
             });
             if (explicitClient == null)
             {
-                ((ICollection<KeyValuePair<string, EEIPClient>>)eeipExplicitClient_list).Remove(new KeyValuePair<string, EEIPClient>(task.id, null));
+                eeipExplicitClient_list.TryRemove(new KeyValuePair<string, EEIPClient>(task.id, null));
             }
             return explicitClient;
         }

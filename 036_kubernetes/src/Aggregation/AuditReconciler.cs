@@ -359,10 +359,8 @@ namespace dxhisagg {
             continue;
           }
 
-          // Both exist. Load canonical's lines into a dedup set keyed by each line's
-          // first group key, the first-column epoch of its first event and the full
-          // line text. Lines with
-          // a key already seen are treated as duplicates; the first occurrence is kept,
+          // Both exist. Load canonical's lines into a dedup set of whole lines. Lines
+          // already seen are treated as duplicates; the first occurrence is kept,
           // later duplicates are dropped. Lines without a key are kept as they are.
           HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
           List<string> canonicalLines = new List<string>();
@@ -371,7 +369,7 @@ namespace dxhisagg {
             if (string.IsNullOrWhiteSpace(line)) { canonicalLines.Add(line); continue; }
             string fingerprint = TryExtractDedupKey(line);
             if (fingerprint == null) { canonicalLines.Add(line); continue; }
-            if (!seen.Add(fingerprint + "|" + line)) { canonicalDupsDropped++; continue; }
+            if (!seen.Add(line)) { canonicalDupsDropped++; continue; }
             canonicalLines.Add(line);
           }
 
@@ -383,7 +381,7 @@ namespace dxhisagg {
             if (string.IsNullOrWhiteSpace(line)) continue;
             string fingerprint = TryExtractDedupKey(line);
             if (fingerprint == null) { sqlAppends.Add(line); continue; }
-            if (!seen.Add(fingerprint + "|" + line)) { sqlDupsDropped++; continue; }
+            if (!seen.Add(line)) { sqlDupsDropped++; continue; }
             sqlAppends.Add(line);
           }
 

@@ -584,23 +584,19 @@ namespace dxhisagg
         private static Dictionary<string, long> ReadManifestDaily(string manifestPath)
         {
             var result = new Dictionary<string, long>();
-            try
+            string text = File.ReadAllText(manifestPath);
+            if (string.IsNullOrWhiteSpace(text)) return result;
+            var root = JObject.Parse(text);
+            var daily = root["daily"] as JObject;
+            if (daily == null) return result;
+            foreach (var kvp in daily)
             {
-                string text = File.ReadAllText(manifestPath);
-                if (string.IsNullOrWhiteSpace(text)) return result;
-                var root = JObject.Parse(text);
-                var daily = root["daily"] as JObject;
-                if (daily == null) return result;
-                foreach (var kvp in daily)
-                {
-                    if (kvp.Value == null) continue;
-                    if (kvp.Value.Type == JTokenType.Integer)
-                        result[kvp.Key] = kvp.Value.Value<long>();
-                    else if (long.TryParse(kvp.Value.ToString(), out long v))
-                        result[kvp.Key] = v;
-                }
+                if (kvp.Value == null) continue;
+                if (kvp.Value.Type == JTokenType.Integer)
+                    result[kvp.Key] = kvp.Value.Value<long>();
+                else if (long.TryParse(kvp.Value.ToString(), out long v))
+                    result[kvp.Key] = v;
             }
-            catch { throw; }
             return result;
         }
 
