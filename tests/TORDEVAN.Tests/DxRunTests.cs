@@ -211,4 +211,32 @@ public class DxRunTests
         Assert.NotNull(partner.WaitFor(x => x.payload.Contains("\"owns\":[[\"PA\",\"ns.json\"]]")));
         Assert.True(File.Exists(Path.Combine(svc.Box.Root, "PA", ".dxlock", "ns.json.lock")));
     }
+
+    [Fact]
+    public void ConsoleRowStoppedAndStartedAgainKeepsItsNewModule()
+    {
+        using var svc = new Service(project: "PA");
+        File.WriteAllText(Path.Combine(svc.Box.Root, "PA", "project.dx"), "disable,name,description,mode,verbose,autostart\nfalse,ns.json,dxnetscan,console,,true\n");
+        using var ed = new Listener(svc.Broker.Port, "xda.json://+/ed1/oncfg");
+        var token = svc.Mint();
+        bool Ask(string reqId, string op)
+        {
+            ed.Publish("xda.json://ed1/dx-config/oncfg/?", JObject.FromObject(new { reqId, op, path = "ns.json", project = "PA", token }).ToString()).Wait();
+            var m = ed.WaitFor(x => (string)JObject.Parse(x.payload)["reqId"] == reqId);
+            return m != null && (bool)JObject.Parse(m.Value.payload)["ok"];
+        }
+        // the project's dxnetscan processes: ns.json run in the project folder
+        int[] Alive() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)).Where(n =>
+        {
+            try { return File.ReadAllText($"/proc/{n}/cmdline").Contains("ns.json") && new DirectoryInfo($"/proc/{n}/cwd").ResolveLinkTarget(true).FullName.StartsWith(svc.Box.Root); }
+            catch { return false; }
+        }).Select(int.Parse).ToArray();
+
+        Assert.True(Ask("1", "start") && Eventually(() => Alive().Length == 1), svc.Output);
+        Assert.True(Ask("2", "stop") && Ask("3", "start"), svc.Output);
+        Thread.Sleep(7000); // past the stop's 5 s grace, whose kill must not reach the module started after it
+        var alive = Alive();
+        foreach (var pid in alive) try { Process.GetProcessById(pid).Kill(true); } catch { }
+        Assert.NotEmpty(alive);
+    }
 }
