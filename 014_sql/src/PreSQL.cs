@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
@@ -335,6 +337,7 @@ namespace dxpresql
                 sharedConnection = Database.CreateConnection(connectionString, out dummyError);
             }
 
+            DynamicParameters args = new DynamicParameters();
             if (!tagData.Value.ToString().Contains("["))
             {
                 string[] splitAnds = tagData.Value.ToString().Split("&");
@@ -342,7 +345,7 @@ namespace dxpresql
                 splitAnds.ForEach(v =>
                 {
                     string[] splits = v.Split("=");
-                    inserts.Add(splits[1]);
+                    inserts.Add(Parameter(args, splits[1]));
                 });
 
                 string values = string.Join(",", inserts);
@@ -352,14 +355,14 @@ namespace dxpresql
             {
                 string getQueryString = tagData.Value.ToString().Replace("[", "").Replace("]", "");
 
-                sql = "SELECT * FROM " + tableName + " WHERE " + getQueryString + ";";
+                sql = "SELECT * FROM " + tableName + " WHERE " + Conditions(args, getQueryString) + ";";
                 returnData = true;
             }
             else if (tagData.Value.ToString().Contains("()"))
             {
                 string deleteQueryString = tagData.Value.ToString().Replace("[", "").Replace("]", "").Replace(" ", "")
                     .Replace("=()", "").Replace(":", "=");
-                sql = "DELETE FROM " + tableName + " WHERE " + deleteQueryString + ";";
+                sql = "DELETE FROM " + tableName + " WHERE " + Conditions(args, deleteQueryString) + ";";
                 returnData = true;
             }
             else
@@ -369,7 +372,7 @@ namespace dxpresql
                 string[] afterSplitUpdate = splitUpdate[1].Split("]=");
                 string Val = afterSplitUpdate[1];
                 string conds = afterSplitUpdate[0].Replace(":", "=").Replace("+", " AND ").Replace(",", " OR ");
-                sql = "UPDATE " + tableName + " SET " + keyVal + "=" + Val + " WHERE " + conds + ";";
+                sql = "UPDATE " + tableName + " SET " + Condition(args, keyVal, "=", Val) + " WHERE " + Conditions(args, conds) + ";";
             }
 
             if (!string.IsNullOrWhiteSpace(sql))
@@ -381,11 +384,11 @@ namespace dxpresql
 
                 if (!returnData)
                 {
-                    sharedConnection.Query(sql);
+                    sharedConnection.Query(sql, args);
                 }
                 else
                 {
-                    List<dynamic> list = sharedConnection.Query(sql).ToList();
+                    List<dynamic> list = sharedConnection.Query(sql, args).ToList();
                     string json = JsonConvert.SerializeObject(list);
                     string systemTag = "$.dxpresql." + config.id + "." + task.id + "." + tableName + "?" +
                                        tagData.Value;
@@ -394,6 +397,38 @@ namespace dxpresql
                     SetTag(data);
                 }
             }
+        }
+
+        // A value of a system tag ('text' or a number) as a parameter (Dapper's ?name? marks an ODBC parameter by position)
+        private static string Parameter(DynamicParameters args, string value)
+        {
+            string name = "p" + args.ParameterNames.Count();
+            value = value.Trim();
+            if (value.Length > 1 && value.StartsWith("'") && value.EndsWith("'"))
+                args.Add(name, value.Substring(1, value.Length - 2).Replace("''", "'"));
+            else if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out long number))
+                args.Add(name, number);
+            else if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double real))
+                args.Add(name, real);
+            else
+                args.Add(name, value);
+            return "?" + name + "?";
+        }
+
+        // "column op value" with the column checked as a plain name and the value as a parameter
+        private static string Condition(DynamicParameters args, string column, string op, string value)
+        {
+            if (!Regex.IsMatch(column.Trim(), @"^\w+$")) throw new ArgumentException("Invalid column name: " + column);
+            return column.Trim() + op + Parameter(args, value);
+        }
+
+        // The conditions of a system tag ("K='a' AND U>4") with each value as a parameter
+        private static string Conditions(DynamicParameters args, string conds)
+        {
+            Match m = Regex.Match(conds, @"^(?:\s*(\w+)\s*(<=|>=|<>|!=|=|<|>)\s*('(?:[^']|'')*'|[^\s']+)\s*(AND|OR|$))+$", RegexOptions.IgnoreCase);
+            if (!m.Success) throw new ArgumentException("Invalid condition: " + conds);
+            return string.Join(" ", m.Groups[1].Captures.Select((c, i) =>
+                Condition(args, c.Value, m.Groups[2].Captures[i].Value, m.Groups[3].Captures[i].Value) + " " + m.Groups[4].Captures[i].Value)).Trim();
         }
 
         private async Task RunSQLAsync(CancellationToken token, DbConnection conn, string query, string tagkey, PreSQLConfigData t, string id)

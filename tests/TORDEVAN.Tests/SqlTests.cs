@@ -83,16 +83,17 @@ public class SqlTests
         var selected = client.WaitFor(m => RowTag(m, tag + "[U>4]") != null);
         Write(client, tag, "[K:'b'=()]").Wait();
         Assert.NotNull(client.WaitFor(m => RowTag(m, tag + "[K:'b'=()]") != null));
+        Write(client, tag, "K='c'&T='2024-01-01 00:00:00'&U=2&V='it's'").Wait(); // a text with an apostrophe is stored as it is
 
         Assert.Equal("[{\"K\":\"a\",\"T\":\"2024-01-01T00:00:00\",\"U\":5,\"V\":\"x2\"}]", RowTag(selected, tag + "[U>4]"));
-        const string rows = "a|2024-01-01 00:00:00|5|x2";
+        const string rows = "a|2024-01-01 00:00:00|5|x2\nc|2024-01-01 00:00:00|2|it's";
         Assert.Equal(rows, Rows(db, "SELECT * FROM dxpresql ORDER BY K", rows));
 
         module.Dispose(); // a new start publishes the table it finds
         using var again = new ModuleProcess("dxpresql", $"-s=c -c={config}", dir);
         var table = client.WaitFor(m => RowTag(m, tag)?.StartsWith("[") == true);
         Assert.True(table != null, again.Output);
-        Assert.Equal("[{\"K\":\"a\",\"T\":\"2024-01-01T00:00:00\",\"U\":5,\"V\":\"x2\"}]", RowTag(table, tag));
+        Assert.Equal("[{\"K\":\"a\",\"T\":\"2024-01-01T00:00:00\",\"U\":5,\"V\":\"x2\"},{\"K\":\"c\",\"T\":\"2024-01-01T00:00:00\",\"U\":2,\"V\":\"it's\"}]", RowTag(table, tag));
     }
 
     [Fact]
