@@ -75,4 +75,52 @@ public class ForwardTests
         Assert.Contains("Dear operator,\npump 3 stopped\n-- dxforward", mail.Result.Replace("\r", ""));
         smtp.Stop();
     }
+
+    [Fact]
+    public void RowsSharingAContentTagStartAnExistingPdfIsKeptAndAttachmentsAreClosed()
+    {
+        using var broker = new Broker();
+        var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var mail = SmtpSink(smtp);
+        var dir = TempDir.Create();
+        var outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+        var attachment = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "att")).FullName, "shift.txt");
+        File.WriteAllText(attachment, "shift log");
+        File.WriteAllText(Path.Combine(outDir, "report.pdf"), "last week's report");
+        var config = Path.Combine(dir, "dxforward.json");
+        File.WriteAllText(config, $$"""
+            { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "fwd", "meta": { "name": "dxforward" },
+              "task": [ { "enable": true, "id": "t1", "type": "text", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "t1.csv" } ] },
+                        { "enable": true, "id": "p1", "type": "pdf", "url": "{{outDir}}", "trigger": 300, "data": [ { "$csv": "p1.csv" } ] },
+                        { "enable": true, "id": "m1", "type": "email", "url": "127.0.0.1:{{((IPEndPoint)smtp.LocalEndpoint).Port}}", "uid": "dx@example.com",
+                          "reply": "ops@example.com", "format": "text", "attach": [ "att/*.txt" ], "trigger": 300, "data": [ { "$csv": "m1.csv" } ] } ] }
+            """);
+        const string header = "disable,name,title,content,trigger,description\n";
+        File.WriteAllText(Path.Combine(dir, "t1.csv"), header + ",a,a.txt,{a},,\n,b,b.txt,{b},,\n,b2,b2.txt,{b},,\n");
+        File.WriteAllText(Path.Combine(dir, "p1.csv"), header + ",rep,${fname},{a},,\n");
+        File.WriteAllText(Path.Combine(dir, "m1.csv"), header + ",mail,Shift,{a},,\n");
+        using var listener = new Listener(broker.Port, "xda.json://#");
+        listener.Publish("xda.json://DEM0/DEM0/fname", """{"fname":[[1796925679768,"report"]]}""", retain: true).Wait();
+        using var module = new ModuleProcess("dxforward", $"-s=c -c={config}", dir);
+        Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith("/onchange") && m.payload.Contains("\"fwd.m1\":[[")));
+        Thread.Sleep(1000);
+
+        listener.Publish("xda.json://DEM0/DEM0/a", """{"a":[[1796925679768,"x"]]}""").Wait();
+        foreach (var name in new[] { "a", "rep", "mail" })
+            Assert.NotNull(listener.WaitFor(m => m.topic.EndsWith($"/{name}.output") && m.payload.Contains("false")));
+        Assert.Equal("x", File.ReadAllText(Path.Combine(outDir, "a.txt")));
+        Assert.Equal("last week's report", File.ReadAllText(Path.Combine(outDir, "report.pdf")));
+        Assert.Single(Directory.GetFiles(outDir, "report-*.pdf"));
+        Assert.True(mail.Wait(10000), module.Output);
+        Assert.Contains("filename=shift.txt", mail.Result);
+        Thread.Sleep(1000); // more trigger ticks, each building the mail again
+        int handles = Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)).Sum(d =>
+        {
+            try { return Directory.GetFiles(Path.Combine(d, "fd")).Count(f => new FileInfo(f).LinkTarget == attachment); }
+            catch (Exception) { return 0; }
+        });
+        Assert.True(handles <= 1, $"{handles} handles open on the attachment");
+        smtp.Stop();
+    }
 }

@@ -28,6 +28,7 @@ namespace dxforward
         protected override string CSV_DEFAULT_CONTENT => "disable,name,title,content,trigger,description\n";
         private Dictionary<string, Dictionary<string, List<string>>> buffer = new Dictionary<string, Dictionary<string, List<string>>>();
         private List<string> contentTags = new List<string>();
+        private readonly object bufferLock = new object();
         public TORDEVANForward(CommandLineOption _cmdline, ILogger<TORDEVANForward> _logger, IHostApplicationLifetime _appLifetime) : base(_cmdline, _logger, _appLifetime)
         {
             store = new Store(false, true);
@@ -73,8 +74,11 @@ namespace dxforward
                 {
                     var tagName = RegexForTagName(t.content);
 
-                    buffer[x.id].Add(tagName, new List<string>());
-                    contentTags.Add(tagName);
+                    if (!buffer[x.id].ContainsKey(tagName))
+                    {
+                        buffer[x.id].Add(tagName, new List<string>());
+                        contentTags.Add(tagName);
+                    }
 
                 });
 
@@ -121,10 +125,11 @@ namespace dxforward
                             {
                                 if (buffer[x.id].ContainsKey(text.Key))
                                 {
-                                    foreach (var value in text.Value)
-                                    {
-                                        buffer[x.id][text.Key].Add(value[1].ToString());
-                                    }
+                                    lock (bufferLock)
+                                        foreach (var value in text.Value)
+                                        {
+                                            buffer[x.id][text.Key].Add(value[1].ToString());
+                                        }
 
                                 }
                             }
@@ -133,7 +138,7 @@ namespace dxforward
 
                     });
                 }
-                else if (contentTags.Contains(d.Name))
+                else if (contentTags.Contains(d.Name) && d == data.First(c => contentTags.Contains(c.Name))) // the batch once, at its first content tag
                 {
                     config.task.Where(x => x.enable).ForEach(x =>
                     {
@@ -149,7 +154,8 @@ namespace dxforward
                             {
                                 if (buffer[x.id].ContainsKey(t.Name))
                                 {
-                                    buffer[x.id][t.Name].Add((t.Value).ToString());
+                                    lock (bufferLock)
+                                        buffer[x.id][t.Name].Add((t.Value).ToString());
                                 }
                             });
                         }
@@ -258,11 +264,14 @@ namespace dxforward
 
                 if (buffer.ContainsKey(id) && buffer[id].ContainsKey(tagName))
                 {
-                    buffer[id][tagName].ForEach((x) =>
+                    lock (bufferLock)
                     {
-                        textToAppend += x;
-                    });
-                    buffer[id][tagName].Clear();
+                        buffer[id][tagName].ForEach((x) =>
+                        {
+                            textToAppend += x;
+                        });
+                        buffer[id][tagName].Clear();
+                    }
                 }
 
 
@@ -316,7 +325,7 @@ namespace dxforward
                 {
                     var tag = tags.Get(RegexForTagName(t.title));
                     filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString();
-                    if (File.Exists(filePath))
+                    if (File.Exists(filePath) || File.Exists(filePath + ".pdf"))
                     {
                         string currentDateTime = DateTime.Now.ToString("yyyyMMdd-HHmmss");
                         filePath = url + Path.DirectorySeparatorChar + tag.Value?.ToString() + "-" + currentDateTime;
@@ -339,8 +348,11 @@ namespace dxforward
 
                 if (buffer.ContainsKey(id) && buffer[id].ContainsKey(tagName))
                 {
-                    buffer[id][tagName].ForEach((x) => { textToAppend += x; });
-                    buffer[id][tagName].Clear();
+                    lock (bufferLock)
+                    {
+                        buffer[id][tagName].ForEach((x) => { textToAppend += x; });
+                        buffer[id][tagName].Clear();
+                    }
                 }
 
                 if (textToAppend != "")
@@ -387,7 +399,7 @@ namespace dxforward
             {
                 var path = Directory.GetCurrentDirectory();
 
-                var message = new MimeMessage();
+                using var message = new MimeMessage();
                 string senderName = task.uid.Split("@")[0];
                 string fromName = task.reply.Split("@")[0];
 
@@ -409,8 +421,11 @@ namespace dxforward
 
                 if (buffer.ContainsKey(task.id) && buffer[task.id].ContainsKey(tagName))
                 {
-                    buffer[(task.id)][tagName].ForEach((x) => { textToAppend += x; });
-                    buffer[(task.id)][tagName].Clear();
+                    lock (bufferLock)
+                    {
+                        buffer[(task.id)][tagName].ForEach((x) => { textToAppend += x; });
+                        buffer[(task.id)][tagName].Clear();
+                    }
                 }
                 var content = textToAppend;
 
@@ -446,15 +461,16 @@ namespace dxforward
                             string placeholder = match.Groups[1].Value; // Ambil nama tag dari {name}
 
                             // Cari nilai di dalam buffer
-                            if (buffer.ContainsKey(task.id) &&
-                                buffer[task.id].ContainsKey(placeholder) &&
-                                buffer[task.id][placeholder].Count > 0)
-                            {
-                                // Ambil nilai pertama dari buffer lalu kosongkan untuk mencegah duplikasi
-                                string replacement = buffer[task.id][placeholder][0];
-                                buffer[task.id][placeholder].Clear();
-                                return replacement;
-                            }
+                            lock (bufferLock)
+                                if (buffer.ContainsKey(task.id) &&
+                                    buffer[task.id].ContainsKey(placeholder) &&
+                                    buffer[task.id][placeholder].Count > 0)
+                                {
+                                    // Ambil nilai pertama dari buffer lalu kosongkan untuk mencegah duplikasi
+                                    string replacement = buffer[task.id][placeholder][0];
+                                    buffer[task.id][placeholder].Clear();
+                                    return replacement;
+                                }
                             return match.Value; // Jika tidak ditemukan, gunakan nilai asli {name}
                         });
 
