@@ -26,7 +26,8 @@ public class EtherCatTests
                         { "enable": true, "id": "dev2", "url": "{{bus}}", "root": "EK1100", "trigger": 300, "data": [ { "$csv": "dev2.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "dxethercat.csv"), "name,desc,address,subIndex,type\ntemp,,0x6000,1,double\nraw,,0x6010,2,int32\nset,,0x8000,1,uint16\n");
-        File.WriteAllText(Path.Combine(dir, "dev2.csv"), "name,desc,address,subIndex,type\nraw,,0x6010,2,int32\n");
+        // an object the slave lacks fails its own read only
+        File.WriteAllText(Path.Combine(dir, "dev2.csv"), "name,desc,address,subIndex,type\nnone,,0x7777,1,int32\nraw,,0x6010,2,int32\n");
         using var module = new ModuleProcess("dxethercat", $"-s=c -c={dir}/dxethercat.json");
 
         // objects of the slave named by "root" (the second on the bus), decoded per CSV type

@@ -151,105 +151,109 @@ public class EtherCAT : DXDriver<EtherCATConfig, EtherCATConfigTask, EtherCATCon
         {
             foreach (var item in device.dataVal)
             {
-                if (string.Compare("bool", item.type, true) == 0 || string.Compare("boolean", item.type, true) == 0)
+                try
                 {
-                    byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
+                    if (string.Compare("bool", item.type, true) == 0 || string.Compare("boolean", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[2];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
 
-                    var val = BitConverter.ToBoolean(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
+                        var val = BitConverter.ToBoolean(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
 
-                    SetTag(result);
+                        SetTag(result);
+                    }
+                    else if (string.Compare("double", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[8];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToDouble(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("int16", item.type, true) == 0 || string.Compare("short", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[2];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToInt16(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("int32", item.type, true) == 0 || string.Compare("int", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[4];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToInt32(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("int64", item.type, true) == 0 || string.Compare("long", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[8];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToInt64(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("uint16", item.type, true) == 0 || string.Compare("ushort", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[2];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToUInt16(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("uint32", item.type, true) == 0 || string.Compare("uint", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[4];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToUInt32(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
+                    else if (string.Compare("uint64", item.type, true) == 0 || string.Compare("ulong", item.type, true) == 0)
+                    {
+                        byte[] data = new byte[8];
+                        EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
+                            Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
+                            ref data);
+
+                        var val = BitConverter.ToUInt64(data, 0);
+                        TagData result = new TagData(item.name, DateTime.Now, val);
+
+                        SetTag(result);
+                    }
                 }
-                else if (string.Compare("double", item.type, true) == 0)
+                catch (Exception exception)
                 {
-                    byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToDouble(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
+                    status.LogError(exception.Message);
                 }
-                else if (string.Compare("int16", item.type, true) == 0 || string.Compare("short", item.type, true) == 0)
-                {
-                    byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToInt16(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-                else if (string.Compare("int32", item.type, true) == 0 || string.Compare("int", item.type, true) == 0)
-                {
-                    byte[] data = new byte[4];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToInt32(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-                else if (string.Compare("int64", item.type, true) == 0 || string.Compare("long", item.type, true) == 0)
-                {
-                    byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToInt64(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-                else if (string.Compare("uint16", item.type, true) == 0 || string.Compare("ushort", item.type, true) == 0)
-                {
-                    byte[] data = new byte[2];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToUInt16(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-                else if (string.Compare("uint32", item.type, true) == 0 || string.Compare("uint", item.type, true) == 0)
-                {
-                    byte[] data = new byte[4];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToUInt32(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-                else if (string.Compare("uint64", item.type, true) == 0 || string.Compare("ulong", item.type, true) == 0)
-                {
-                    byte[] data = new byte[8];
-                    EcUtilities.SdoRead(master.Context, (ushort)(device.rootIndex + 1),
-                        Convert.ToUInt16(item.address.Replace("0x", ""), 16), item.subIndex,
-                        ref data);
-
-                    var val = BitConverter.ToUInt64(data, 0);
-                    TagData result = new TagData(item.name, DateTime.Now, val);
-
-                    SetTag(result);
-                }
-
-
-
             }
 
            
