@@ -315,6 +315,8 @@ namespace TORDEVAN
                     x = Convert.ToDouble(x, CultureInfo.InvariantCulture);
                     y = Convert.ToDouble(y, CultureInfo.InvariantCulture);
                 }
+                else if (!(x is IComparable && (y == null || x.GetType() == y.GetType()))) // no order in common (a number and a text): only unequal
+                    return op == "!=";
 
                 switch (op)
                 {

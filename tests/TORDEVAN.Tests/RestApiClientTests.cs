@@ -85,13 +85,15 @@ public class RestApiClientTests
         File.WriteAllText(config, $$"""
             { "servers": [ { "url": "127.0.0.1:{{broker.Port}}", "project": "DEM0" } ], "id": "rest", "meta": { "name": "dxrestapicli" },
               "task": [ { "enable": true, "id": "d", "url": "http://127.0.0.1:{{port}}/", "path": "api/data", "authType": "anonymous",
-                          "method": "post", "body": "{\"path\":\"a/b\"}", "header": [ "X-Note: a b:c" ], "trigger": [ "${go} = 1" ], "data": [ { "$csv": "api.csv" } ] } ] }
+                          "method": "post", "body": "{\"path\":\"a/b\"}", "header": [ "X-Note: a b:c" ], "trigger": [ "${go} = 1", "${level} > 5" ], "data": [ { "$csv": "api.csv" } ] } ] }
             """);
         File.WriteAllText(Path.Combine(dir, "api.csv"), "name,type\ntemp,\n");
         using var listener = new Listener(broker.Port, "xda.json://#");
         using var module = new ModuleProcess("dxrestapicli", $"-s=c -c={config}", dir);
         Assert.NotNull(listener.WaitFor(m => m.topic.StartsWith("xda.json://DEM0.dxrestapicli.") && m.topic.EndsWith("/DEM0/onchange")));
 
+        // a text value compared with the number neither triggers nor stops the trigger
+        listener.Publish("xda.json://DEM0/DEM0/level", $"{{\"level\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},\"idle\"]]}}").Wait();
         listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},0]]}}").Wait();
         Assert.Null(listener.WaitFor(m => m.payload.Contains("\"rest.d.temp\""), 2000));
         listener.Publish("xda.json://DEM0/DEM0/go", $"{{\"go\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},1]]}}").Wait();
