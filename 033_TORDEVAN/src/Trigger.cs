@@ -469,11 +469,13 @@ namespace TORDEVAN
                 _tagDataSignal.Release();
         }
 
+        // only this trigger's daisy chains and cron jobs: the chain map and the default scheduler are shared
         public async void Unregister()
         {
-            DaisyChainGroup.Clear();
+            foreach (var daisyChain in DaisyChain_Interval)
+                DaisyChainGroup.TryRemove(daisyChain, out _);
             if (cron)
-                await scheduler.Shutdown();
+                await scheduler.DeleteJobs(cronJobs);
         }
 
         // extract Tag Name from ${Tag Name}, or * when there is none
@@ -484,6 +486,7 @@ namespace TORDEVAN
         }
 
         private bool cron = false;
+        private readonly List<JobKey> cronJobs = new();
         private bool isTriggered = false;
         private List<string> ON_TIMESTAMP_UPDATE = new();//For ${TAGNAME} without +-
         private List<string> ON_TAG_VALUE_CHANGES_ANY = new();//For ${TAGNAME}+-
@@ -550,6 +553,8 @@ namespace TORDEVAN
                         lock (bufferLock)
                             cronExp.Remove(cexp);
                         await scheduler.ScheduleJob(cjob, ctrigger);
+                        lock (bufferLock)
+                            cronJobs.Add(cjob.Key);
                     }
                 }
             });
@@ -656,6 +661,8 @@ namespace TORDEVAN
                         lock (bufferLock)
                             cronExp.Remove(cexp);
                         await scheduler.ScheduleJob(cjob, ctrigger);
+                        lock (bufferLock)
+                            cronJobs.Add(cjob.Key);
                     }
                 }
             });
