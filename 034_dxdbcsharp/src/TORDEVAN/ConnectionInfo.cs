@@ -550,11 +550,12 @@ namespace TORDEVAN
                     csbuilder.Add("pwd", PWD);
                     break;
                 default:
-                    foundServer = false;
+                    csbuilder.Add("uid", UID);
+                    csbuilder.Add("pwd", PWD);
                     break;
             }
 
-            // Second attempt to set the connection string if we know the server type
+            // Second attempt to set the connection string, with the user and password under the server's names
             if (foundServer)
             {
                 connectionString = csbuilder.ToString().Trim();

@@ -217,6 +217,8 @@ namespace TORDEVAN
                     return src.ToString();
                 case SqlDbType.Bit:
                     return ((bool)src) == false ? "'0'" : "'1'";
+                case SqlDbType.Binary when src is byte[] bytes:
+                    return "X'" + Convert.ToHexString(bytes) + "'";
             }
 
             return "null";
