@@ -498,13 +498,13 @@ namespace dxopcuasvr
             configuration.SecurityProfiles.Add(new SecurityProfile
             {
                 ProfileUri = Resources.SecurityPolicyUriBasic128Rsa15,
-                Enabled = true
+                Enabled = false // deprecated (SHA-1)
             });
 
             configuration.SecurityProfiles.Add(new SecurityProfile
             {
                 ProfileUri = Resources.SecurityPolicyUriBasic256,
-                Enabled = true
+                Enabled = false // deprecated (SHA-1)
             });
 
             configuration.SecurityProfiles.Add(new SecurityProfile
