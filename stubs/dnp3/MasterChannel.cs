@@ -1,6 +1,7 @@
 // Plain stand-in for the stepfunc dnp3 master channel (not served): one connection (TCP endpoint or serial device) to the
 // stand-in outstation, requests as JSON lines {"fc","address","headers"}, replies {"points":[{"t","i","v"}]} or {"error"}.
-// Startup integrity poll on connect, periodic polls, reads and writes; no link/transport layers, events or unsolicited data.
+// Startup integrity poll on connect, periodic polls, reads, writes and direct operates (no select-before-operate); no
+// link/transport layers, events or unsolicited data.
 using System.Net.Sockets;
 using System.Text.Json;
 
@@ -128,6 +129,8 @@ namespace dnp3
         public Task<Nothing> Read(AssociationId id, Request request) => Transact(id, FunctionCode.Read, request, ReadType.SinglePoll);
 
         public Task<Nothing> SendAndExpectEmptyResponse(AssociationId id, FunctionCode function, Request request) => Transact(id, function, request, null);
+
+        public Task<Nothing> Operate(AssociationId id, CommandMode mode, CommandSet commands) => Transact(id, FunctionCode.DirectOperate, commands.Request, null);
 
         private void Close()
         {

@@ -1,5 +1,5 @@
-// Plain stand-in for the stepfunc dnp3 .NET bindings (not served): settings, requests, point values and the callback
-// interfaces dxdnp3 uses. Point and attribute types that only appear in dxdnp3's handler signatures carry nothing.
+// Plain stand-in for the stepfunc dnp3 .NET bindings (not served): settings, requests, output commands, point values and
+// the callback interfaces dxdnp3 uses. Point and attribute types that only appear in dxdnp3's handler signatures carry nothing.
 namespace dnp3
 {
     public class Nothing { public static readonly Nothing Value = new(); }
@@ -10,7 +10,9 @@ namespace dnp3
     public enum AppDecodeLevel { Nothing, Header, ObjectHeaders, ObjectValues }
     public enum ClientState { Disabled, Connecting, Connected, WaitAfterFailedConnect, WaitAfterDisconnect, Shutdown }
     public enum PortState { Disabled, Wait, Open, Shutdown }
-    public enum FunctionCode { Confirm = 0, Read = 1, Write = 2 }
+    public enum FunctionCode { Confirm = 0, Read = 1, Write = 2, DirectOperate = 5 }
+    public enum CommandMode { DirectOperate }
+    public enum OpType { LatchOn = 3, LatchOff = 4 }
     public enum ReadType { StartupIntegrity, Unsolicited, SinglePoll, PeriodicPoll }
     public enum DoubleBit { Intermediate, DeterminedOff, DeterminedOn, Indeterminate }
     public enum StringAttr { UserAssignedLocation }
@@ -92,12 +94,13 @@ namespace dnp3
     public struct AssociationId { public ushort Address; }
     public struct PollId { public ushort Association; public ulong Id; }
 
-    // One object header of a request: a group/variation, with an attribute set and a value where it has them
+    // One object header of a request: a group/variation, with an attribute set, a point index and a value where it has them
     public class RequestHeader
     {
         public int g { get; set; }
         public int v { get; set; }
         public int set { get; set; }
+        public int index { get; set; }
         public string value { get; set; }
     }
 
@@ -115,6 +118,26 @@ namespace dnp3
 
         public void AddSpecificAttribute(byte variation, byte set) => Headers.Add(new RequestHeader { g = 0, v = variation, set = set });
         public void AddStringAttribute(byte variation, byte set, string value) => Headers.Add(new RequestHeader { g = 0, v = variation, set = set, value = value });
+    }
+
+    public class ControlCode
+    {
+        public OpType OpType { get; private set; }
+        public static ControlCode FromOpType(OpType opType) => new() { OpType = opType };
+    }
+
+    public class Group12Var1
+    {
+        public ControlCode Code { get; private set; }
+        public static Group12Var1 FromCode(ControlCode code) => new() { Code = code };
+    }
+
+    // Output commands, one header a point: a CROB (g12v1, value its op type) or an analog output double (g41v4)
+    public class CommandSet
+    {
+        internal Request Request { get; } = new();
+        public void AddG12V1U16(ushort index, Group12Var1 value) => Request.Headers.Add(new RequestHeader { g = 12, v = 1, index = index, value = value.Code.OpType.ToString() });
+        public void AddG41V4U16(ushort index, double value) => Request.Headers.Add(new RequestHeader { g = 41, v = 4, index = index, value = value.ToString(System.Globalization.CultureInfo.InvariantCulture) });
     }
 
     public class UtcTimestamp

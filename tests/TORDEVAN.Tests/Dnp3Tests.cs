@@ -8,7 +8,7 @@ namespace TORDEVAN.Tests;
 public class Dnp3Tests
 {
     [Fact]
-    public void ClassPollPointsBecomeTagsAndTagWritesAreAttributeWrites()
+    public void ClassPollPointsBecomeTagsAndTagWritesOperateOutputsOrWriteTheAttribute()
     {
         using var broker = new Broker();
         using var listener = new Listener(broker.Port, "xda.json://#");
@@ -31,6 +31,11 @@ public class Dnp3Tests
 
         listener.Publish("xda.json://DEM0/DEM0/dnp.os1.ai0", $"{{\"dnp.os1.ai0\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},123]]}}").Wait();
         Assert.True(outstation.WaitForOutput("WRITE G0.245=313233"), outstation.Output + master.Output);
+
+        // a write of an output point's tag operates that point (BO.3 01 -> 00), and the next poll reads it back
+        listener.Publish("xda.json://DEM0/DEM0/dnp.os1.bo3", $"{{\"dnp.os1.bo3\":[[{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},0]]}}").Wait();
+        Assert.True(outstation.WaitForOutput("WRITE BO.3=0000000000000000"), outstation.Output + master.Output);
+        Assert.True(listener.Seen("dnp.os1.bo3", "False", true), $"bo3 != False\n{master.Output}");
 
         // a write while the outstation is down is a write error, not the end of the master
         outstation.Dispose();

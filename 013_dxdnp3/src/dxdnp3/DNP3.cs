@@ -271,11 +271,21 @@ namespace dxdnp3
 
                 list_wtite.ForEach(t =>
                 {
-                  
+                    string address = t.address?.ToUpper() ?? "";
+                    if (address.StartsWith("BO") || address.StartsWith("AO"))
+                    {
+                        var commands = new CommandSet();
+                        if (address.StartsWith("BO")) commands.AddG12V1U16(ushort.Parse(address[2..]), Group12Var1.FromCode(ControlCode.FromOpType(Convert.ToDouble(name2value[t.name!]) != 0 ? OpType.LatchOn : OpType.LatchOff)));
+                        else commands.AddG41V4U16(ushort.Parse(address[2..]), Convert.ToDouble(name2value[t.name!]));
+                        channel.Operate(associationId, CommandMode.DirectOperate, commands).GetAwaiter().GetResult();
+                    }
+                    else
+                    {
                         // Send a response
                         var request = new Request();
                         request.AddStringAttribute(245, 0, name2value[t.name!].ToString());
                         channel.SendAndExpectEmptyResponse(associationId, FunctionCode.Write, request).GetAwaiter().GetResult();
+                    }
 
 
                 });
