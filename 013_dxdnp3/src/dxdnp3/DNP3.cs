@@ -275,8 +275,12 @@ namespace dxdnp3
                     if (address.StartsWith("BO") || address.StartsWith("AO"))
                     {
                         var commands = new CommandSet();
-                        if (address.StartsWith("BO")) commands.AddG12V1U16(ushort.Parse(address[2..]), Group12Var1.FromCode(ControlCode.FromOpType(Convert.ToDouble(name2value[t.name!]) != 0 ? OpType.LatchOn : OpType.LatchOff)));
-                        else commands.AddG41V4U16(ushort.Parse(address[2..]), Convert.ToDouble(name2value[t.name!]));
+                        ushort index = ushort.Parse(address.Substring(2));
+                        double value = Convert.ToDouble(name2value[t.name!]);
+                        if (address.StartsWith("BO"))
+                            commands.AddG12V1U16(index, Group12Var1.FromCode(ControlCode.FromOpType(value != 0 ? OpType.LatchOn : OpType.LatchOff)));
+                        else
+                            commands.AddG41V4U16(index, value);
                         channel.Operate(associationId, CommandMode.DirectOperate, commands).GetAwaiter().GetResult();
                     }
                     else

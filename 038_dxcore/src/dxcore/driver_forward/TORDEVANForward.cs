@@ -126,10 +126,12 @@ namespace dxforward
                                 if (buffer[x.id].ContainsKey(text.Key))
                                 {
                                     lock (bufferLock)
+                                    {
                                         foreach (var value in text.Value)
                                         {
                                             buffer[x.id][text.Key].Add(value[1].ToString());
                                         }
+                                    }
 
                                 }
                             }
@@ -155,7 +157,9 @@ namespace dxforward
                                 if (buffer[x.id].ContainsKey(t.Name))
                                 {
                                     lock (bufferLock)
+                                    {
                                         buffer[x.id][t.Name].Add((t.Value).ToString());
+                                    }
                                 }
                             });
                         }
@@ -462,6 +466,7 @@ namespace dxforward
 
                             // Cari nilai di dalam buffer
                             lock (bufferLock)
+                            {
                                 if (buffer.ContainsKey(task.id) &&
                                     buffer[task.id].ContainsKey(placeholder) &&
                                     buffer[task.id][placeholder].Count > 0)
@@ -471,6 +476,7 @@ namespace dxforward
                                     buffer[task.id][placeholder].Clear();
                                     return replacement;
                                 }
+                            }
                             return match.Value; // Jika tidak ditemukan, gunakan nilai asli {name}
                         });
 
